@@ -1,0 +1,14 @@
+using Godot;
+
+namespace CyberHacker.UI.Combat;
+
+/// <summary>
+/// Positional record struct, so two contexts are equal when all six members match.
+/// </summary>
+public readonly record struct AttackPresentationContext(
+	Vector2 From,
+	Vector2 To,
+	bool Hostile,
+	bool Firewall,
+	bool Integrity,
+	EnemyView Target);
