@@ -1,3 +1,5 @@
+using CyberHacker.Data;
+
 namespace CyberHacker.Game;
 
 public sealed record ServiceResult(bool Success, string Message);

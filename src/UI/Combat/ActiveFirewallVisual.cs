@@ -1,4 +1,3 @@
-using CyberHacker.Core.Extensions;
 using Godot;
 
 namespace CyberHacker.UI.Combat;

@@ -1,5 +1,3 @@
-using CyberHacker.Game.Combat;
-using CyberHacker.Game.Data;
 using Godot;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,12 +2,8 @@ using Godot;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CyberHacker.Engine;
 using CyberHacker.Data;
-using CyberHacker.Save;
 using CyberHacker.Combat;
-using CyberHacker.UI.Common;
-using CyberHacker.UI.Map;
 using CyberHacker.UI.Rewards;
 using CyberHacker.Game;
 

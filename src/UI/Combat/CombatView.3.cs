@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using CyberHacker.Assets;
 using CyberHacker.Audio;
 using CyberHacker.Combat;
 using CyberHacker.Data;

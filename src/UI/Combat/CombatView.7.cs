@@ -1,6 +1,5 @@
 using CyberHacker.Combat;
 using CyberHacker.Data;
-using CyberHacker.GameState;
 using Godot;
 using System;
 using System.Collections.Generic;

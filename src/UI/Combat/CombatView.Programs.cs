@@ -1,7 +1,6 @@
 using CyberHacker.Combat;
 using CyberHacker.Data;
 using CyberHacker.Game;
-using CyberHacker.UI.Navigation;
 using Godot;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using CyberHacker.Components;
 using Godot;
 
 namespace CyberHacker.UI.Combat;

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CyberHacker.Data;
 using CyberHacker.Combat;
-using CyberHacker.Systems;
-using CyberHacker.UI.Systems;
 
 namespace CyberHacker.UI.Combat;
 

@@ -5,7 +5,6 @@ using CyberHacker.Data;
 using CyberHacker.Game;
 using CyberHacker.UI.Combat;
 using CyberHacker.UI.Services;
-using CyberHacker.UI.Shared;
 using Godot;
 
 namespace CyberHacker.UI.Loadout;
