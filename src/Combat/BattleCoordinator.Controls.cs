@@ -79,7 +79,7 @@ public sealed partial class BattleCoordinator
             return Reject("Deck selection is stale.");
         }
         int? target = plan.Selection.TargetId;
-        if (option.Program.Definition.Targets == ProgramTargets.SingleEnemy)
+        if (option.Program.Definition.Targets == ProgramTargets.Single)
         {
             if (target is null)
             {
@@ -102,7 +102,7 @@ public sealed partial class BattleCoordinator
         bool committed = false;
         _engine.ProgramTargeted = id => events.Add(new BattleEvent(BattleEventKind.ProgramTargeted, id, option.Program.Definition.Id));
         _engine.PayloadDetonating = id => events.Add(new BattleEvent(BattleEventKind.PayloadDetonated, id));
-        _engine.EffectResolving = (id, multiplier) => events.Add(new BattleEvent(BattleEventKind.EffectResolving, null, id, 0, multiplier));
+        _engine.EffectResolving = (id, multiplier) => events.Add(new BattleEvent(BattleEventKind.EffectResolution, null, id, 0, multiplier));
         // The engine hooks live only for this commit. The finally block unhooks them so later
         // engine calls cannot append to this list.
         try { Capture(() => committed = _engine.CommitDeckReveal(plan, index, target), events); }
@@ -118,7 +118,7 @@ public sealed partial class BattleCoordinator
             BattleEventKind.ProgramExecuted,
             target,
             option.Program.Definition.Id,
-            Message: "DOUBLE EFFECT / FREE"));
+            Detail: "DOUBLE EFFECT / FREE"));
         Cleanup(events, true);
         CheckTerminal(events);
         if (Outcome is null && option.Program.Definition.Effect == ProgramEffect.RemoteExecute)
@@ -145,7 +145,7 @@ public sealed partial class BattleCoordinator
     internal static ProgramCopyZone? ProgramSelectionZone(GameProgram program) => program.Effect switch
     {
         ProgramEffect.RetainProgram => program.Targets == ProgramTargets.RamProgram ? ProgramCopyZone.Ram : null,
-        ProgramEffect.RecallProgram or ProgramEffect.FreeReuse => program.Targets == ProgramTargets.TrashProgram
+        ProgramEffect.RecoverProgram or ProgramEffect.ExileProgram => program.Targets == ProgramTargets.TrashProgram
             ? ProgramCopyZone.Trash : null,
         _ => null,
     };
@@ -157,7 +157,7 @@ public sealed partial class BattleCoordinator
         var zone = ProgramSelectionZone(program);
         if (zone is null) return Reject("Unsupported Program selection.");
         // The source is always the played RAM instance, so copy queries can exclude it.
-        var source = new ProgramCopySelection(State.ProgramCopyScope, ProgramCopyZone.Ram, instanceId);
+        var source = new ProgramCopySelection(State.ProgramCopyScope, ProgramCopyZone.Ram, instanceId, null);
         State.PendingProgramSelection = new PendingProgramSelection(
             Guid.NewGuid(), source, program.Id, zone.Value, program.Effect!.Value);
         return Accept([]);
@@ -207,10 +207,10 @@ public sealed partial class BattleCoordinator
             power,
             State.Power));
         events.Insert(1, new BattleEvent(
-            BattleEventKind.ProgramSelectionEnded,
+            BattleEventKind.ProgramCopyChanged,
             null,
             effect.Outcome.ProgramId,
-            ProgramCopyOutcome: effect.Outcome));
+            CopyOutcome: effect.Outcome));
         Cleanup(events, true);
         CheckTerminal(events);
         return Accept(events) with
@@ -237,7 +237,7 @@ public sealed partial class BattleCoordinator
             Capture(() => top = _engine.PeekRemoteDeckTop(), events);
             if (top is null)
             {
-                events.Add(new BattleEvent(BattleEventKind.FailureFeedback, null, null, 0, 0,
+                events.Add(new BattleEvent(BattleEventKind.RemoteStopped, null, null, 0, 0,
                     "REMOTE EXECUTION — DECK AND TRASH EMPTY"));
                 return;
             }
@@ -252,10 +252,10 @@ public sealed partial class BattleCoordinator
             if (program is not null && _engine.OverclockerActive(program)) issue = "OVERCLOCKER ALREADY ACTIVE — REMOTE EXECUTION STOPPED";
             if (issue is not null)
             {
-                events.Add(new BattleEvent(BattleEventKind.FailureFeedback, null, null, 0, 0, issue));
+                events.Add(new BattleEvent(BattleEventKind.RemoteStopped, null, null, 0, 0, issue));
                 return;
             }
-            if (program!.Targets == ProgramTargets.SingleEnemy)
+            if (program!.Targets == ProgramTargets.Single)
             {
                 // Valid targets are alive and not isolated, are the taunter if one exists, and
                 // have Firewall when the Program hits shields only.
@@ -263,7 +263,7 @@ public sealed partial class BattleCoordinator
                     && (program.TargetsShieldsOnly != true || a.Shields > 0)).ToArray();
                 if (values.Length == 0)
                 {
-                    events.Add(new BattleEvent(BattleEventKind.FailureFeedback, null, null, 0, 0, "NO VALID TARGET — REMOTE EXECUTION STOPPED"));
+                    events.Add(new BattleEvent(BattleEventKind.RemoteStopped, null, null, 0, 0, "NO VALID TARGET — REMOTE EXECUTION STOPPED"));
                     return;
                 }
                 // A still-valid earlier target is kept. A lone valid target is taken and also
@@ -281,7 +281,7 @@ public sealed partial class BattleCoordinator
                         // the sequence went stale.
                         PendingRemoteExecution = new PendingRemoteExecution(Guid.NewGuid(), source, remaining,
                             State.TurnNumber, State.DeckProgramIds.ToArray());
-                        events.Add(new BattleEvent(BattleEventKind.RemoteTargetSelection, null, null, 0, 0,
+                        events.Add(new BattleEvent(BattleEventKind.RemoteTargetRequired, null, null, 0, 0,
                             "REMOTE EXECUTION — SELECT TARGET FOR " + program.Name.ToUpperInvariant()));
                         return;
                     }

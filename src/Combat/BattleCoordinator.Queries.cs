@@ -43,7 +43,7 @@ public sealed partial class BattleCoordinator
         if (program is not null && _engine.OverclockerActive(program)) reason = "Overclocker is already active.";
         if (program is not null && program.AllPowerMultiplier is not null && State.Power <= 0)
             reason = "Requires positive Power.";
-        if (program is not null && program.Targets == ProgramTargets.SingleEnemy &&
+        if (program is not null && program.Targets == ProgramTargets.Single &&
             !State.Adversaries.Any(a => a.Health > 0 && !a.IsIsolated))
             reason = "No active enemy target.";
         if (program is not null && program.TargetsShieldsOnly == true && !State.Adversaries.Any(
@@ -53,7 +53,7 @@ public sealed partial class BattleCoordinator
         // excluded.
         if (reason is null && program is not null && ProgramSelectionZone(program) is { } zone)
         {
-            var source = new ProgramCopySelection(State.ProgramCopyScope, ProgramCopyZone.Ram, instanceId);
+            var source = new ProgramCopySelection(State.ProgramCopyScope, ProgramCopyZone.Ram, instanceId, null);
             if (_engine.QueryProgramCopies(zone, source).Count == 0)
                 reason = zone == ProgramCopyZone.Ram ? "No other Program in RAM."
                     : "No eligible Program in Trash.";
@@ -78,7 +78,7 @@ public sealed partial class BattleCoordinator
         {
             var availability = GetProgramAvailability(id);
             return availability.CanAttempt &&
-                (GetProgram(id).Targets != ProgramTargets.SingleEnemy ||
+                (GetProgram(id).Targets != ProgramTargets.Single ||
                  State.Adversaries.Any(a => a.Health > 0 && !a.IsIsolated));
         }) &&
         GetUsableLoot().Count == 0;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CyberHacker.Data;
 using CyberHacker.Game;
+using CyberHacker.Persistence;
 
 namespace CyberHacker.Combat;
 
@@ -73,11 +74,11 @@ public sealed partial class BattleCoordinator
             added.DamageMultiplier = State.MapDifficultyMultiplier;
         }
         _engine = new BattleEngine(content.Programs.Values.ToList(), content.Adversaries.Values.ToList(), State, random);
-        // True adds to EnemyFirewallDamage and false to PlayerFirewallAbsorbed; negative amounts
+        // True adds to PlayerFirewallAbsorbed and false to EnemyFirewallDamage; negative amounts
         // count as zero.
         _engine.FirewallDamageObserved = (player, amount) => _eventCounters = _eventCounters.Add(player
-            ? new EventCounters { EnemyFirewallDamage = Math.Max(0, amount) }
-            : new EventCounters { PlayerFirewallAbsorbed = Math.Max(0, amount) });
+            ? new EventCounters { PlayerFirewallAbsorbed = Math.Max(0, amount) }
+            : new EventCounters { EnemyFirewallDamage = Math.Max(0, amount) });
         _engine.ShuffleDeck();
     }
 
@@ -105,8 +106,8 @@ public sealed partial class BattleCoordinator
 
     public BattleCommandResult Start()
     {
-        // A battle starts only once, from Preparation.
-        if (State.Phase != BattlePhase.Preparation || Outcome is not null) return Reject("Battle already started.");
+        // A battle starts only once, from Setup.
+        if (State.Phase != BattlePhase.Setup || Outcome is not null) return Reject("Battle already started.");
         var events = new List<BattleEvent>();
         BeginPlayerTurn(events);
         return Accept(events);
@@ -157,7 +158,7 @@ public sealed partial class BattleCoordinator
             return BeginProgramSelection(instanceId, program);
         }
         int? target = null;
-        if (program.Targets == ProgramTargets.SingleEnemy)
+        if (program.Targets == ProgramTargets.Single)
         {
             target = targetId ?? SelectedTargetId;
             // A living taunter overrides even an explicit target.
@@ -211,7 +212,7 @@ public sealed partial class BattleCoordinator
             _engine.ExpirePlayerTurnPrograms();
         }, events);
         State.SetTurnPosition(BattlePhase.EnemyTurn, State.TurnNumber);
-        events.Add(new BattleEvent(BattleEventKind.PhaseChanged, Message: nameof(BattlePhase.EnemyTurn)));
+        events.Add(new BattleEvent(BattleEventKind.PhaseChanged, Detail: nameof(BattlePhase.EnemyTurn)));
         return Accept(events);
     }
 
@@ -307,7 +308,7 @@ public sealed partial class BattleCoordinator
     {
         // The turn number rises each player turn, including skipped ones.
         State.SetTurnPosition(BattlePhase.PlayerTurn, State.TurnNumber + 1);
-        events.Add(new(BattleEventKind.TurnChanged, Message: nameof(BattlePhase.PlayerTurn), After: State.TurnNumber));
+        events.Add(new(BattleEventKind.PhaseChanged, Detail: nameof(BattlePhase.PlayerTurn), After: State.TurnNumber));
         Capture(_engine.BeginPlayerTurn, events);
         if (CheckTerminal(events)) return;
         // A skipped turn repeats the end-of-turn steps, drops the skip effect and hands over to
@@ -324,12 +325,12 @@ public sealed partial class BattleCoordinator
                 _engine.ExpirePlayerTurnPrograms();
             }, events);
             State.SetTurnPosition(BattlePhase.EnemyTurn, State.TurnNumber);
-            events.Add(new(BattleEventKind.PhaseChanged, Message: nameof(BattlePhase.EnemyTurn)));
+            events.Add(new(BattleEventKind.PhaseChanged, Detail: nameof(BattlePhase.EnemyTurn)));
         }
     }
     /// <summary>
     /// Each MoveNext runs inside its own Capture, so an action's state changes follow its
-    /// EnemyActionChanged header. Changes made after the last action are still appended.
+    /// EnemyAction header. Changes made after the last action are still appended.
     /// </summary>
     private void Resolve(IEnumerable<BattleEngine.EnemyAction> actions, List<BattleEvent> events)
     {
@@ -342,7 +343,7 @@ public sealed partial class BattleCoordinator
             if (!moved) { events.AddRange(batch); return; }
             var action = iterator.Current;
             string templateId = State.Adversaries.FirstOrDefault(adversary => adversary.InstanceId == action.AdversaryInstanceId)?.TemplateId;
-            events.Add(new(BattleEventKind.EnemyActionChanged, action.AdversaryInstanceId, templateId, 0, 0, action.Type.ToString(), ActionType: action.Type, ActionText: action.Action, ResolvedAmount: action.ResolvedAttackAmount));
+            events.Add(new(BattleEventKind.EnemyAction, action.AdversaryInstanceId, templateId, 0, 0, action.Type.ToString(), ActionType: action.Type, ActionDescription: action.Action, ResolvedAttackAmount: action.ResolvedAttackAmount));
             events.AddRange(batch);
             // A dead player never gets a second action resolved against them.
             if (_engine.IsPlayerDead()) return;
@@ -429,7 +430,7 @@ public sealed partial class BattleCoordinator
         _engine.HostileFeedback = (id, detail) =>
         {
             Observe();
-            events.Add(new(BattleEventKind.HostilePassive, id, Message: detail));
+            events.Add(new(BattleEventKind.HostilePassive, id, Detail: detail));
         };
         // Hooks are removed even on a throw; no final observation happens then.
         try { action(); Observe(); }

@@ -777,7 +777,7 @@ public sealed class BattleEngine
 				{
 					// Strengthen from the overclock source becomes Overclocked with PlayerTurns
 					// expiry. The program with id backdoor ends at turn end, and the rest are
-					// Permanent and tick down.
+					// PhaseTicks and tick down.
 					BattleEffectType? playerEffectType = program.Effect switch
 					{
 						ProgramEffect.Strengthen => (program.RunLevelSourceId
@@ -804,7 +804,7 @@ public sealed class BattleEngine
 										?? program.Duration ?? 1,
 									Expiry = playerEffectType == BattleEffectType.Overclocked
 										? BattleEffectExpiry.PlayerTurns
-										: program.Id == "backdoor" ? BattleEffectExpiry.PlayerTurnEnd : BattleEffectExpiry.Permanent,
+										: program.Id == "backdoor" ? BattleEffectExpiry.PlayerTurnEnd : BattleEffectExpiry.PhaseTicks,
 								});
 						}
 					}
@@ -1074,13 +1074,13 @@ public sealed class BattleEngine
 				}
 				case ProgramEffect.Vulnerable:
 					// The program with id w0rm always lasts 2 turns and ends at enemy turn end.
-					// Other Vulnerable sources are Permanent. Neither refreshes an existing
+					// Other Vulnerable sources are PhaseTicks. Neither refreshes an existing
 					// Vulnerable.
 					ApplyEnemyVulnerable(adversaryId, program.Id == "w0rm"
 						? 2 : program.StatusDuration ?? program.Duration ?? 1,
 						program.Id == "w0rm"
 							? BattleEffectExpiry.EnemyTurnEnd
-							: BattleEffectExpiry.Permanent);
+							: BattleEffectExpiry.PhaseTicks);
 					break;
 				case ProgramEffect.BlockPrograms:
 				{
@@ -1122,9 +1122,9 @@ public sealed class BattleEngine
 			// Effects on frozen enemies are paused, not counted down.
 			if (enemyId is int id && IsFrozen(id))
 				continue;
-			// Only Permanent-expiry effects count down here. A TurnsRemaining of 999 or more never
+			// Only PhaseTicks-expiry effects count down here. A TurnsRemaining of 999 or more never
 			// expires, and loot uses 999 for that.
-			if (_state.ActiveEffects[i].Expiry == BattleEffectExpiry.Permanent &&
+			if (_state.ActiveEffects[i].Expiry == BattleEffectExpiry.PhaseTicks &&
 				_state.ActiveEffects[i].TurnsRemaining < 999)
 			{
 				_state.ActiveEffects[i].TurnsRemaining--;
@@ -1472,9 +1472,9 @@ public sealed class BattleEngine
 		if (b?.IgnoreShields == true)
 		{
 			var expiry = b.IgnoreShieldsDuration == LootBypassDuration.CurrentPlayerTurn
-				? BattleEffectExpiry.PlayerTurnEnd : BattleEffectExpiry.Permanent;
+				? BattleEffectExpiry.PlayerTurnEnd : BattleEffectExpiry.PhaseTicks;
 			if (!_state.ActiveEffects.Any(e => !e.AdversaryInstanceId.HasValue && e.EffectType == BattleEffectType.IgnoreShields && e.Expiry == expiry
-				&& (expiry != BattleEffectExpiry.Permanent || e.TurnsRemaining >= 999)))
+				&& (expiry != BattleEffectExpiry.PhaseTicks || e.TurnsRemaining >= 999)))
 				_state.ActiveEffects.Add(new BattleEffect { EffectType = BattleEffectType.IgnoreShields, TurnsRemaining = expiry == BattleEffectExpiry.PlayerTurnEnd ? 1 : 999, Expiry = expiry });
 		}
 		Checkpoint?.Invoke();
@@ -1557,9 +1557,9 @@ public sealed class BattleEngine
 			&& !_state.ActiveEffects.Any(e =>
 				!e.AdversaryInstanceId.HasValue
 				&& e.EffectType == BattleEffectType.IgnoreShields
-				&& e.Expiry == BattleEffectExpiry.Permanent
+				&& e.Expiry == BattleEffectExpiry.PhaseTicks
 				&& e.TurnsRemaining >= 999)
-			&& (benefits.IgnoreShieldsDuration == LootBypassDuration.AllBattle
+			&& (benefits.IgnoreShieldsDuration == LootBypassDuration.Battle
 				|| !_state.ActiveEffects.Any(e =>
 					!e.AdversaryInstanceId.HasValue
 					&& e.EffectType == BattleEffectType.IgnoreShields)))
@@ -1603,13 +1603,15 @@ public sealed class BattleEngine
 					.Select(p => new ProgramCopySelection(
 						_state.ProgramCopyScope,
 						zone,
-						p!.InstanceId)),
+						p!.InstanceId,
+						null)),
 			ProgramCopyZone.Trash =>
 				_state.TrashHeapProgramIds.Copies
 					.Select(p => new ProgramCopySelection(
 						_state.ProgramCopyScope,
 						zone,
-						TrashHandle: p.Handle)),
+						null,
+						p.Handle)),
 			_ => Array.Empty<ProgramCopySelection>(),
 		};
 		var results = new List<ProgramCopyOption>();
@@ -2113,10 +2115,10 @@ public sealed class BattleEngine
 		if (enemy is null || template?.Actions is null || template.Actions.Count == 0)
 			return new EnemyIntent(null, null, false, null, null);
 		RefreshCountermeasures();
-		// Effects that end with the player turn, and Permanent ones on their last turn, are left
+		// Effects that end with the player turn, and PhaseTicks ones on their last turn, are left
 		// out of the forecast.
 		var effects = _state.ActiveEffects.Where(e => e.Expiry != BattleEffectExpiry.PlayerTurnEnd
-			&& (e.Expiry != BattleEffectExpiry.Permanent || e.TurnsRemaining > 1)).ToArray();
+			&& (e.Expiry != BattleEffectExpiry.PhaseTicks || e.TurnsRemaining > 1)).ToArray();
 		// An enemy whose health is at or below its pending damage-over-time is shown as dying at
 		// the start of the enemy turn.
 		if (!scheduledOnly && enemy.Health <= enemy.DamageOverTimeEffects.Sum(d => d.Damage)
@@ -2244,7 +2246,7 @@ public sealed class BattleEngine
 		index >= 0 && index < count ? index : 0;
 
 	/// <summary>
-	/// Enemies without actions get priority 5. Sabotage and Silence effects get int.MinValue, so
+	/// Enemies without actions get priority 5. StrengthenOthers effects get int.MinValue, so
 	/// they act last.
 	/// </summary>
 	public int GetCurrentActionPriority(AdversaryBattleState enemy)
@@ -2257,8 +2259,7 @@ public sealed class BattleEngine
 			enemy.CurrentActionIndex, template.Actions.Count)];
 		// Standalone enhancements resolve at the end of the enemy phase.
 		if (currentAction.ActionType == AdversaryActionType.Effect
-			&& currentAction.Effect?.EffectType is ActionEffectType.Sabotage
-				or ActionEffectType.Silence)
+			&& currentAction.Effect?.EffectType is ActionEffectType.StrengthenOthers)
 			return int.MinValue;
 		return currentAction.Priority;
 	}
@@ -2627,7 +2628,7 @@ public sealed class BattleEngine
 						TurnsRemaining = effect.Duration ?? 2,
 						Expiry = effect.UntilNextAttack
 							? BattleEffectExpiry.NextAttackEnd
-							: BattleEffectExpiry.Permanent,
+							: BattleEffectExpiry.PhaseTicks,
 						AdversaryInstanceId = adversary.InstanceId,
 					});
 				}

@@ -88,11 +88,11 @@ public sealed class PendingBattleRewards
             choice.Decision = savedChoice.Decision;
             choice.SelectedProgramId = savedChoice.SelectedProgramId;
         }
-        // The mainframe always uses the Apex cap. A difficulty whose value is 2 caps stolen
-        // credits at 30.
+        // The mainframe always uses the cap of its starting payout 5. A difficulty whose value is
+        // 2 caps stolen credits at 30.
         GameState.RequireSave(s.StolenCredits >= 0 && s.StolenCredits <=
-            (int)(server.Definition.Kind == ServerKind.Mainframe
-                ? ServerDifficulty.Apex : server.Definition.Difficulty) * 15, "Invalid stolen reward metadata.");
+            (server.Definition.Kind == ServerKind.Mainframe
+                ? 5 : (int)server.Definition.Difficulty) * 15, "Invalid stolen reward metadata.");
         pending.StolenCredits = s.StolenCredits;
         pending.ChoicesGenerated = s.ChoicesGenerated;
         return pending;
@@ -105,7 +105,7 @@ public sealed class PendingBattleRewards
     public IReadOnlyList<string> LootIds { get; }
     public IReadOnlyList<RewardChoice> Choices { get; }
     public bool ChoicesGenerated { get; private set; }
-    public bool IsResolved => Choices.All(c => c.Decision != RewardDecision.Unresolved);
+    public bool IsResolved => Choices.All(c => c.Decision != RewardDecision.Pending);
     public bool Continued { get; internal set; }
     internal BattleContent Content { get; }
 

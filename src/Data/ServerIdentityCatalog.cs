@@ -53,7 +53,7 @@ public sealed class ServerIdentityCatalog
             throw new InvalidDataException("Invalid server identity pool.");
     }
     public string Pool(Server server) => server.Definition.Kind switch{ServerKind.Store=>"Store",
-        ServerKind.CodeSmith=>"CodeSmith",_=>server.Environment==ServerEnvironment.None?"Corporate":server.Environment.ToString()};
+        ServerKind.CodeSmith=>"CodeSmith",_=>server.Environment==ServerEnvironment.Unspecified?"Corporate":server.Environment.ToString()};
     public void AssignMissing(IReadOnlyList<Server> servers, long seed, int subnet)
     {
         var assigned = servers.Where(s=>!string.IsNullOrEmpty(s.IdentityName)).Select(s=>s.IdentityName).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -79,7 +79,7 @@ public sealed class ServerIdentityCatalog
                 server.DisplayRole=server.Definition.Kind==ServerKind.Store?"Store":"Code Smith";
             else
             {
-                var roles=server.Environment==ServerEnvironment.None ? Roles["Generic"] :
+                var roles=server.Environment==ServerEnvironment.Unspecified ? Roles["Generic"] :
                     Roles[server.Environment.ToString()].Concat(Roles["Generic"]).ToArray();
                 server.DisplayRole=roles[(int)(EncounterRandom.DeriveSeed(seed,subnet,"server-identity/role/"+server.Id)%(ulong)roles.Length)];
             }

@@ -210,12 +210,12 @@ public partial class GameSession : Node
     }
 
     /// <summary>
-    /// Only a battle still in Preparation, with no outcome, can be cancelled.
+    /// Only a battle still in Setup, with no outcome, can be cancelled.
     /// </summary>
     public bool CancelPreparedBattle()
     {
         if (ActiveCoordinator is null
-            || ActiveCoordinator.State.Phase != BattlePhase.Preparation
+            || ActiveCoordinator.State.Phase != BattlePhase.Setup
             || ActiveCoordinator.Outcome is not null)
         {
             return false;

@@ -1,3 +1,4 @@
+using System.IO;
 using CyberHacker.Combat;
 using CyberHacker.Data;
 using CyberHacker.Persistence;
@@ -64,7 +65,7 @@ public sealed class GameState
         if(choice?.Decision!=RewardDecision.Pending)return false;
         // A null selection skips the choice, and a skipped choice can't be taken later.
         if(selection is null){choice.Decision=RewardDecision.Skipped;return true;}
-        if(choice.Kind==RewardLotteryKind.Program)
+        if(choice.Kind==OptionalRewardKind.Program)
         {
             // Program choices need their lottery to have been generated first. Loot choices don't.
             if(!rewards.ChoicesGenerated)return false;
@@ -107,7 +108,7 @@ public sealed class GameState
         if (integrity is < 0 || integrity > maxIntegrity) throw new ArgumentOutOfRangeException(nameof(integrity));
         if (credits < 0) throw new ArgumentOutOfRangeException(nameof(credits));
         // Out-of-range Alert is clamped rather than rejected.
-        Alert = Math.Clamp(initialAlert, ServerBalance.MinAlert, ServerBalance.MaxAlert);
+        Alert = Math.Clamp(initialAlert, ServerBalance.MinAlert, SubnetRules.MaximumAlert);
         RunSeed = runSeed;
         CurrentSubnet = currentSubnet;
         CompletedSubnets = currentSubnet - 1;
@@ -144,7 +145,7 @@ public sealed class GameState
 
     public void SetAlert(int value)
     {
-        Alert = Math.Clamp(value, ServerBalance.MinAlert, ServerBalance.MaxAlert);
+        Alert = Math.Clamp(value, ServerBalance.MinAlert, SubnetRules.MaximumAlert);
         RefreshAvailability();
     }
     public void AddOwnedProgram(string id) { ValidateId(id); _ownedProgramIds.Add(id); }
@@ -201,7 +202,7 @@ public sealed class GameState
         rewardRandom ??= Random.Shared;
         bool victory = outcome.Kind == BattleOutcomeKind.Victory;
         // The Mainframe of the final subnet ends the run and produces no reward review.
-        bool victoryGrantsNoReward = victory && CurrentSubnet == ServerBalance.FinalSubnet &&
+        bool victoryGrantsNoReward = victory && CurrentSubnet == SubnetGenerator.TotalSubnets &&
                                       server.Definition.Kind == ServerKind.Mainframe;
         // A Mainframe with generated rewards gets its generated loot plus a fixed "program_common"
         // entry. Servers without generation use their authored LootIds.
@@ -271,12 +272,12 @@ public sealed class GameState
 
     private void RefreshAvailability()
     {
-        // Hacked servers are never relocked. Others are Open only while the lock rule reports no
+        // Hacked servers are never relocked. Others are Available only while the lock rule reports no
         // reason at the current Alert.
         foreach (var server in Servers)
             if (server.State != ServerState.Hacked)
                 server.State = SubnetRules.GetLockReason(server.Definition, Alert) is null
-                    ? ServerState.Open : ServerState.Locked;
+                    ? ServerState.Available : ServerState.Locked;
     }
     /// <summary>
     /// The loadout can change only in an active run with no transition, battle or review pending.
@@ -524,7 +525,7 @@ public sealed class GameState
             s.Servers.Select(v => v.TemplateId).Distinct().Count() == catalog.Count &&
             definitions.Count(d => d.Kind == ServerKind.Mainframe) == 1, "Invalid server roster, encounter or Environment.");
         RequireSave(s.Servers.All(v => !v.GenerateOptionalReward ||
-            (catalog[v.TemplateId].Kind is ServerKind.Standard or ServerKind.Mainframe &&
+            (catalog[v.TemplateId].Kind is ServerKind.Combat or ServerKind.Mainframe &&
              v.RewardLootIds.Length == 0)), "Invalid generated reward policy.");
         RequireSave(definitions.All(d => d.Rewards.LootIds.All(content.Loot.ContainsKey) &&
                                          d.EnemyIds.All(id => content.Adversaries.ContainsKey(id))),
@@ -570,7 +571,7 @@ public sealed class GameState
                          v.IdentityName.Length <= 64 && v.DisplayRole.Length <= 64),
                 "Invalid server presentation identity.");
             return new Server(definition, v.Environment)
-            { State = v.Hacked ? ServerState.Hacked : ServerState.Open,
+            { State = v.Hacked ? ServerState.Hacked : ServerState.Available,
               IdentityName = v.IdentityName ?? "", DisplayRole = v.DisplayRole ?? "" };
         }).ToArray());
         ServerIdentityCatalog.Default.AssignMissing(game.Servers, game.RunSeed, game.CurrentSubnet);
@@ -582,10 +583,10 @@ public sealed class GameState
         // A victorious run records FinalSubnet completed subnets. Any other run records
         // CurrentSubnet - 1, the same value the constructor derives.
         RequireSave(s.CompletedSubnets == (save.RunStatus == RunStatus.Victory
-                ? ServerBalance.FinalSubnet : s.CurrentSubnet - 1),
+                ? SubnetGenerator.TotalSubnets : s.CurrentSubnet - 1),
             "Invalid completion history.");
         RequireSave(save.RunStatus != RunStatus.Victory ||
-                    (s.CurrentSubnet == ServerBalance.FinalSubnet && game.MainframeControlled &&
+                    (s.CurrentSubnet == SubnetGenerator.TotalSubnets && game.MainframeControlled &&
                      s.PendingRewards is null && !s.TransitionPending),
             "Invalid Victory state.");
         // A pending transition must look exactly as TryAdvanceSubnet leaves it: Alert 0, full
@@ -608,7 +609,7 @@ public sealed class GameState
             (s.TransitionPending && s.TransitionIntegrityBefore > 0 &&
              s.TransitionIntegrityBefore <= baseMax), "Invalid transition recovery.");
         game.TransitionIntegrityBefore = s.TransitionIntegrityBefore;
-        // Restored servers start as Open or Hacked. Locks are applied from Alert here, before the
+        // Restored servers start as Available or Hacked. Locks are applied from Alert here, before the
         // checks below that read server state.
         game.RefreshAvailability();
         RequireSave(s.DefeatServerId is null || (save.RunStatus == RunStatus.Defeated &&
@@ -639,7 +640,7 @@ public sealed class GameState
                     "Invalid Code Smith offers.");
         RequireSave(s.CodeSmithSlotRarities is null || (
             s.CodeSmithSlotRarities.Length == s.CodeSmithOffers.Length &&
-            s.CodeSmithSlotRarities.All(r => r is Rarity.Common or Rarity.Elite or Rarity.Rare)),
+            s.CodeSmithSlotRarities.All(r => r is Rarity.Common or Rarity.Uncommon or Rarity.Rare)),
             "Invalid Code Smith slot rarities.");
         RequireSave(s.CodeSmithOfferSlots is null || (
             s.CodeSmithOfferSlots.Length == s.CodeSmithOffers.Length &&
@@ -705,7 +706,7 @@ public sealed class GameState
 
     public bool TryAdvanceSubnet(IReadOnlyList<ServerDefinition> nextDefinitions)
     {
-        if (!CanFinishSubnet || CurrentSubnet >= ServerBalance.FinalSubnet) return false;
+        if (!CanFinishSubnet || CurrentSubnet >= SubnetGenerator.TotalSubnets) return false;
         // Generate on a temporary instance so an invalid definition set cannot
         // partially replace the completed Subnet.
         var next = new GameState(0, 30, 30, 0, CurrentSubnet + 1, RunSeed);
@@ -731,8 +732,8 @@ public sealed class GameState
     }
     public bool TryCompleteRun()
     {
-        if (!CanFinishSubnet || CurrentSubnet != ServerBalance.FinalSubnet) return false;
-        CompletedSubnets = ServerBalance.FinalSubnet;
+        if (!CanFinishSubnet || CurrentSubnet != SubnetGenerator.TotalSubnets) return false;
+        CompletedSubnets = SubnetGenerator.TotalSubnets;
         _victory = true;
         return true;
     }
@@ -891,8 +892,8 @@ public sealed class GameState
     public ServiceResult UninstallProgram(string serverId, string programId)
     {
         if (!CanUseService(serverId, ServerKind.CodeSmith)) return Failure("Code Smith is no longer eligible.");
-        // Uninstalling is refused at or below RequiredTotalPrograms owned programs.
-        if (_ownedProgramIds.Count <= ServerBalance.RequiredTotalPrograms) return Failure("Cannot uninstall below 5 owned Programs.");
+        // Uninstalling is refused at or below MinimumPrograms owned programs.
+        if (_ownedProgramIds.Count <= ServicePricing.MinimumPrograms) return Failure("Cannot uninstall below 5 owned Programs.");
         if (!_ownedProgramIds.Contains(programId)) return Failure("Program is no longer owned.");
         if (Credits < 300) return Failure("Insufficient Credits.");
         Credits -= 300;

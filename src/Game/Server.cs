@@ -27,7 +27,7 @@ public sealed class Server
     /// True only once hacked, and only for the two service kinds.
     /// </summary>
     public bool IsServiceUsable => State == ServerState.Hacked
-        && Definition.Kind is ServerKind.UninstallSupply or ServerKind.PlaytestCenter;
+        && Definition.Kind is ServerKind.Store or ServerKind.CodeSmith;
     public string IdentityName { get; internal set; } = "";
     public string DisplayRole { get; internal set; } = "";
 }
