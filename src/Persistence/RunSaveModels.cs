@@ -102,4 +102,15 @@ public sealed class RunSaveWriteException : System.IO.IOException
     public string Stage { get; }
 
     public int Attempts { get; }
+
+    public RunSaveWriteException(string message, string targetPath, string backupPath, string temporaryPath,
+        string stage, int attempts, Exception? innerException)
+        : base(message, innerException)
+    {
+        TargetPath = targetPath;
+        BackupPath = backupPath;
+        TemporaryPath = temporaryPath;
+        Stage = stage;
+        Attempts = attempts;
+    }
 }
