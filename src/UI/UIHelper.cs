@@ -76,6 +76,7 @@ namespace CyberHacker.UI.Combat
         FirewallGain,
         FirewallRemoval,
         Damage,
+        NoPowerDamage,
         VariableDamage
     }
 

@@ -79,7 +79,7 @@ public partial class AntivirusEnergyStrike : Control
             // Scaling X by 0.18 keeps each packet pointing almost straight down despite the
             // sideways spread.
             var d = new Vector2(travelDir.X * .18f, travelDir.Y).Normalized();
-            var n = new Vector2(d.Y, -d.X), tip = p + d * l * .5f, rear = p - d * l * .5f;
+            Vector2 n = new Vector2(d.Y, -d.X), tip = p + d * l * .5f, rear = p - d * l * .5f;
             DrawLine(rear - d * l * .8f, rear, new Color(.1f, 1f, .2f, alpha * .25f), w + 2, true);
             DrawLine(rear - d * l * .65f, rear, new Color(.45f, 1f, .5f, alpha * .8f), Mathf.Max(.7f, w * .6f), true);
             DrawColoredPolygon(new[] { tip, rear + n * w, rear }, new Color(.8f, .95f, .85f, alpha));

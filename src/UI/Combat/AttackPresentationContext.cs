@@ -8,7 +8,7 @@ namespace CyberHacker.UI.Combat;
 public readonly record struct AttackPresentationContext(
 	Vector2 From,
 	Vector2 To,
-	bool Hostile,
-	bool Firewall,
-	bool Integrity,
-	EnemyView Target);
+	bool Hostile = false,
+	bool Firewall = false,
+	bool Integrity = false,
+	EnemyView Target = null);

@@ -67,7 +67,7 @@ public partial class CombatAnimationLayer : Control
 	static float PulseTravel(Pulse p)
 	{
 		if (ExpansionProgramVfx.Handles(p.Visual)) return ExpansionProgramVfx.Arrival(p.Visual);
-		return p.Trojan ? DeathDissolveSeconds : ProgramResultVfx.Handles(p.Visual) ? ProgramResultVfx.Travel(p.Visual) : p.Visual is TravelVisual.Ping or TravelVisual.Echo or TravelVisual.CloneAttack ? SpecialProgramVfx.Travel(p.Visual) : TravelSeconds;
+		return p.Trojan ? DeathDissolveSeconds : ProgramResultVfx.Handles(p.Visual) ? ProgramResultVfx.Travel(p.Visual) : p.Visual is TravelVisual.Tendril or TravelVisual.Infection or TravelVisual.CloneAttack or TravelVisual.Coordinated ? SpecialProgramVfx.Travel(p.Visual) : TravelSeconds;
 	}
 	public int ImpactCountFor(TravelVisual visual) => _impactCounts.GetValueOrDefault(visual);
 	public int SmokeHitCount { get; private set; }
@@ -184,10 +184,10 @@ public partial class CombatAnimationLayer : Control
 				}
 				statusChanged |= PresentationRegistry.PersistentEnergy(pulse.Visual) != StatusEnergy.None;
 				_impactCounts[pulse.Visual] = ImpactCountFor(pulse.Visual) + 1;
-				// Recoil depends on enum order. It is skipped for every visual from Void to
-				// SandyBox and from NullPointer to KeyAttack, and for an enemy that is gone, out
+				// Recoil depends on enum order. It is skipped for every visual from FrostWave to
+				// Containment and from Deadlock to GhostProcess, and for an enemy that is gone, out
 				// of the tree or queued for deletion.
-				if (pulse.Visual is not ((>= TravelVisual.Void and <= TravelVisual.SandyBox) or (>= TravelVisual.NullPointer and <= TravelVisual.KeyAttack)) && IsInstanceValid(pulse.Enemy) && pulse.Enemy.IsInsideTree() && !pulse.Enemy.IsQueuedForDeletion()) pulse.Enemy.PlayImpactRecoil();
+				if (pulse.Visual is not ((>= TravelVisual.FrostWave and <= TravelVisual.Containment) or (>= TravelVisual.Deadlock and <= TravelVisual.GhostProcess)) && IsInstanceValid(pulse.Enemy) && pulse.Enemy.IsInsideTree() && !pulse.Enemy.IsQueuedForDeletion()) pulse.Enemy.PlayImpactRecoil();
 				pulse.Enemy = null;
 			}
 			// Coordinated and expansion visuals have a fixed total lifetime, so their tail is what
@@ -196,7 +196,7 @@ public partial class CombatAnimationLayer : Control
 				: ExpansionProgramVfx.Handles(pulse.Visual) ? ExpansionProgramVfx.Duration(pulse.Visual)-travel
 				: pulse.Trojan ? .16f
 				: ProgramResultVfx.Handles(pulse.Visual) ? ProgramResultVfx.Impact(pulse.Visual)
-				: pulse.Visual is TravelVisual.Echo or TravelVisual.Ping ? .26f : ImpactSeconds;
+				: pulse.Visual is TravelVisual.Infection or TravelVisual.Tendril ? .26f : ImpactSeconds;
 			if (pulse.Age >= travel + tailDuration) _pulses.RemoveAt(i);
 		}
 		SetProcess(Active);
@@ -227,7 +227,7 @@ public partial class CombatAnimationLayer : Control
 			if (ExpansionProgramVfx.Handles(pulse.Visual)) { ExpansionProgramVfx.Draw(this, from, to, pulse.Artwork * Size, new Vector2(Size.X * .5f, to.Y + 70), pulse.Age, pulse.Visual, _protectedAreas, !usedKeyAttack); if (pulse.Visual == TravelVisual.NullPointer) usedKeyAttack = true; }
 			else if (pulse.Trojan) DrawTrojan(from, to, pulse.Age);
 			else if (ProgramResultVfx.Handles(pulse.Visual)) _results.Draw(this, from, to, pulse.Artwork * Size, pulse.Age, pulse.Visual, _protectedAreas);
-			else if (pulse.Visual is TravelVisual.Ping or TravelVisual.Echo) _special.Draw(this, from, to, pulse.Age, pulse.Visual, _protectedAreas);
+			else if (pulse.Visual is TravelVisual.Tendril or TravelVisual.Infection) _special.Draw(this, from, to, pulse.Age, pulse.Visual, _protectedAreas);
 			else if (pulse.Visual == TravelVisual.CloneAttack)
 			{
 				// CloneAttack draws two thin side streams 12 px either side of the origin, plus

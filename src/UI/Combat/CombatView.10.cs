@@ -10,16 +10,6 @@ namespace CyberHacker.UI.Combat;
 
 public partial class CombatView : Control
 {
-    private async void OnTrashCard(int discardIndex, int slot)
-    {
-        // Capture the pending callback first; with none set, the click is ignored and the overlay
-        // stays open.
-        if (TrashOverlay.Callback is not { } select) return;
-        TrashOverlay.Hide();
-        TrashOverlay.SelectionMode = false;
-        await RunAsync(() => select(discardIndex, slot));
-    }
-
     private async void OnDeckReveal(DeckRevealOption option, PendingDeckReveal pending)
     {
         TrashOverlay.Hide();

@@ -34,7 +34,7 @@ public partial class CombatView : Control
 		// 7 plays a hit of 3.
 		if (e.Kind == BattleEventKind.Damage && e.EnemyId is null && e.After < e.Before)
 			AttackAnimations.IntegrityHit(e.Before - e.After);
-		if (e.Kind == BattleEventKind.ProgramActivated)
+		if (e.Kind == BattleEventKind.ProgramExecuted)
 		{
 			// Stored as a fraction of the overlay size and multiplied back by the current Size at
 			// launch. For example, (300,150) in a 600×300 overlay becomes (0.5,0.5). Max(One)
@@ -43,12 +43,12 @@ public partial class CombatView : Control
 			hitTargets.Clear();
 		}
 		else if (e.Kind == BattleEventKind.EffectResolution) hitTargets.Clear();
-		else if (e.Kind is BattleEventKind.DiceRoll or BattleEventKind.Corruption or BattleEventKind.PhaseChanged)
+		else if (e.Kind is BattleEventKind.LootUsed or BattleEventKind.EnemyAction or BattleEventKind.PhaseChanged)
 			program = null;
 		var presentation = PresentationRegistry.Resolve(VisualPresentation(program));
 		if (e.Kind == BattleEventKind.ProgramCopyChanged
 				&& e.CopyOutcome is { Retained: false } outcome
-				&& presentation is TravelVisual.JobRotation or TravelVisual.Recovery)
+				&& presentation is TravelVisual.Vortex or TravelVisual.Recovery)
 		{
 			var source = outcome.Source.Zone == ProgramCopyZone.Trash
 				? GetNodeOrNull<Control>("Margin/Layout/RamRow/TrashPile")
@@ -94,7 +94,7 @@ public partial class CombatView : Control
 				PresentationRegistry.Launch(AttackAnimations, presentation, new(
 					origin * AttackAnimations.Size,
 					AttackAnimations.VisualAnchor(resolvedEnemy.GetNode<Control>("%Artwork")),
-					FallingEnabled: false, losses.Shield, losses.Hull, resolvedEnemy));
+					Hostile: false, losses.FirewallLoss, losses.IntegrityLoss, resolvedEnemy));
 				if (presentation == TravelVisual.CloneAttack
 						&& AttackAnimations.LaunchedCount > launchedBefore)
 					AttachResolvedReplica(events, index, program,
@@ -108,8 +108,8 @@ public partial class CombatView : Control
 			PresentationRegistry.Launch(AttackAnimations, presentation, new(
 				origin * AttackAnimations.Size,
 				AttackAnimations.VisualAnchor(shatteredEnemy.GetNode<Control>("%Artwork")),
-				FallingEnabled: false, StartShattered: true, MultiHit: false, shatteredEnemy));
-		if (presentation is TravelVisual.FirewallChain or TravelVisual.Sentry
+				Hostile: false, Firewall: true, Integrity: false, shatteredEnemy));
+		if (presentation is TravelVisual.Deadlock or TravelVisual.NullPointer
 				&& PresentationRegistry.StatusSucceeded(presentation, e, program))
 		{
 			// Scans forward from this event up to the next animation boundary, and the current
@@ -126,7 +126,7 @@ public partial class CombatView : Control
 				PresentationRegistry.Launch(AttackAnimations, presentation, new(
 					origin * AttackAnimations.Size,
 					AttackAnimations.VisualAnchor(statusEnemy.GetNode<Control>("%Artwork")),
-					FallingEnabled: false, StartShattered: false, MultiHit: false, statusEnemy));
+					Hostile: false, Firewall: false, Integrity: false, statusEnemy));
 			}
 		}
 		else if (PresentationRegistry.StatusSucceeded(presentation, e, program)
@@ -136,14 +136,14 @@ public partial class CombatView : Control
 			PresentationRegistry.Launch(AttackAnimations, presentation, new(
 				origin * AttackAnimations.Size,
 				AttackAnimations.VisualAnchor(singleStatusTarget.GetNode<Control>("%Artwork")),
-				FallingEnabled: false, StartShattered: false, MultiHit: false, singleStatusTarget));
+				Hostile: false, Firewall: false, Integrity: false, singleStatusTarget));
 		if (presentation == TravelVisual.Injection && e.Kind == BattleEventKind.ProgramTargeted
 				&& e.EnemyId is { } targetedEnemy && hitTargets.Add(targetedEnemy)
 				&& _enemies.TryGetValue(targetedEnemy, out var targetedEnemyView))
 			PresentationRegistry.Launch(AttackAnimations, presentation, new(
 				origin * AttackAnimations.Size,
 				AttackAnimations.VisualAnchor(targetedEnemyView.GetNode<Control>("%Artwork")),
-				FallingEnabled: false, StartShattered: false, MultiHit: false, targetedEnemyView));
+				Hostile: false, Firewall: false, Integrity: false, targetedEnemyView));
 		// Gathers the successful heals up to the next enemy action. Only heals that raised a value
 		// on an enemy with a view are kept.
 		if (e.Kind == BattleEventKind.EnemyAction
@@ -172,9 +172,9 @@ public partial class CombatView : Control
 				&& _enemies.TryGetValue(actingEnemy, out var enemy))
 		{
 			enemy.PlayArtworkAttack();
-			var losses = AnimationLosses(events, index);
+			var losses = AnimationLosses(events, index, null);
 			// The generic projectile plays only if the attack actually took shield or hull.
-			if (losses.Shield || losses.Hull)
+			if (losses.FirewallLoss || losses.IntegrityLoss)
 			{
 				// A visual that can project its own attack handles it. The return ends the whole
 				// method, so no later block runs for this event.
@@ -209,7 +209,7 @@ public partial class CombatView : Control
 					PresentationRegistry.ForAction(_session.Content.Adversaries[enemy.TemplateId],
 						e.ActionType!.Value), true), new(
 					AttackAnimations.VisualAnchor(enemy.GetNode<Control>("%Artwork")),
-					AttackAnimations.RamAnchor, FallingEnabled: true, losses.Shield, losses.Hull));
+					AttackAnimations.RamAnchor, Hostile: true, losses.FirewallLoss, losses.IntegrityLoss));
 			}
 		}
 		// Enemies already hit in this activation are skipped, so each target gets one stream until
@@ -224,7 +224,7 @@ public partial class CombatView : Control
 			PresentationRegistry.Launch(AttackAnimations, presentation,
 				new(origin * AttackAnimations.Size,
 					AttackAnimations.VisualAnchor(streamTarget.GetNode<Control>("%Artwork")),
-					FallingEnabled: false, losses.Shield, losses.Hull, streamTarget));
+					Hostile: false, losses.FirewallLoss, losses.IntegrityLoss, streamTarget));
 		}
 	}
 
@@ -234,7 +234,7 @@ public partial class CombatView : Control
 	/// </summary>
 	CombatPresentation? AudioPresentation(BattleEvent e)
 	{
-		if (e.Kind == BattleEventKind.ProgramActivated && e.ContentId is not null)
+		if (e.Kind == BattleEventKind.ProgramExecuted && e.ContentId is not null)
 			return _definitions.GetValueOrDefault(e.ContentId)?.Presentation;
 		return e.Kind == BattleEventKind.EnemyAction && e.EnemyId is int id
 			&& e.ActionType is BattleEngine.EnemyActionType action

@@ -67,7 +67,7 @@ public partial class CombatView : Control
 			Synchronize();
 			// Resumes a battle loaded mid-way: an unstarted battle starts, an interrupted enemy
 			// turn continues, and otherwise an existing outcome is applied.
-			if (_battle.State.Phase == BattlePhase.NotStarted) await RunAsync(_battle.Start, initializing: true);
+			if (_battle.State.Phase == BattlePhase.Setup) await RunAsync(_battle.Start, initializing: true);
 			else if (_battle.State.Phase == BattlePhase.EnemyTurn) await RunAsync(_battle.ResolveEnemyTurn, initializing: true);
 			else FinishIfNeeded();
 		}
@@ -159,9 +159,9 @@ public partial class CombatView : Control
 			}
 			if (!result.Accepted) { Feedback(result.Error ?? "Command rejected."); _busy = false; Synchronize(); UpdateInput(); return; }
 			if (enemyTurn) AudioManager.For(this).Play(SoundEffect.EndTurn);
-			// Only exile copies whose effect is BarrierExile, VirusWipe or SurveillanceDelay get
+			// Only exile copies whose effect is RetainProgram, RecoverProgram or DeckDouble get
 			// the memory-exile animation, and it plays before the command's events.
-			var exileCopy = result.ExecutionCopy is { Destination: ProgramExecutionDestination.Exile } copy && _definitions[copy.ProgramId].Effect is ProgramEffect.BarrierExile or ProgramEffect.VirusWipe or ProgramEffect.SurveillanceDelay ? copy : null;
+			var exileCopy = result.ExecutionCopy is { Destination: ProgramExecutionDestination.Exile } copy && _definitions[copy.ProgramId].Effect is ProgramEffect.RetainProgram or ProgramEffect.RecoverProgram or ProgramEffect.DeckDouble ? copy : null;
 			if (exileCopy != null) await PresentMemoryExile(exileCopy);
 			await PlayAsync(result.Events, resolvingEnemy); if (!_alive) return;
 			while (_alive && _battle.State.Phase == BattlePhase.EnemyTurn && _battle.Outcome == null) await PlayAsync(_battle.ResolveEnemyTurn().Events, true);
@@ -243,7 +243,7 @@ public partial class CombatView : Control
 			if (!_enemies.TryGetValue(enemy.InstanceId, out var view)) view = AddEnemy(enemy.InstanceId, enemy.TemplateId, enemy.Health, enemy.Shields);
 			view.SetVitals(enemy.Health, enemy.Shields);
 			var intent = _battle.GetEnemyIntent(enemy.InstanceId, true);
-			view.SetIntent(StatusText.Intent(intent), StatusText.IntentDetails(intent));
+			view.SetIntent(CyberHacker.Combat.StatusText.Intent(intent), CyberHacker.Combat.StatusText.IntentDetails(intent));
 			view.TooltipText = "Scheduled action; statuses and earlier actions can change its execution.";
 		}
 		// ToArray copies the keys so removing views does not change the dictionary while it is

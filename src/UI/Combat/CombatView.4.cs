@@ -53,7 +53,7 @@ namespace CyberHacker.UI.Combat
             _session.PresentHostile(template); GetNode<EnemyFormation>("%Enemies").UpdateMinimumSize();
             view.TargetRequested += (t) => SelectTarget(t);
             // Dictionary.Add throws on a duplicate id. New enemies start non-interactive.
-            _enemies.Add(id, view); view.SetInteraction(false); return view;
+            _enemies.Add(id, view); view.SetInteraction(false, false); return view;
         }
         /// <summary>
         /// An unknown id is a no-op. The view is detached before QueueFree, which only frees at
@@ -75,37 +75,27 @@ namespace CyberHacker.UI.Combat
         {
             foreach (var pair in _enemies)
             {
-                StatusView[] effects = _statuses.Values.Where(s => s.TargetType == StatusTargetType.Enemy && s.TargetId == pair.Key).ToArray();
-                List<StatusView> presentedEffects = effects.Select(status =>
-                {
-                    // Once this adversary's counter is exhausted, its damage-over-time and control
-                    // effects are always shown as known.
-                    if (_battle.State.Adversaries.FirstOrDefault(state => state.InstanceId == pair.Key)?.CounterExhausted is true
-                        && status.Kind is StatusEffectKind.Bleeding or StatusEffectKind.Burning or StatusEffectKind.Slowed or StatusEffectKind.Scrambled)
-                        return status with { KnownByPlayer = true };
-                    // Asleep is revealed, and kept after inspection, only when the core function
-                    // supports observing sleep. Every other status passes through unchanged.
-                    if (status.Kind != StatusEffectKind.Asleep || status.KnownByPlayer || pair.Value.CoreFunctionContext?.SupportsObservingSleep is not true) return status;
-                    return status with { KnownByPlayer = true, PersistsAfterInspection = true };
-                }).ToList();
+                StatusView[] effects = _statuses.Values.Where(s => s.EnemyId == pair.Key).ToArray();
+                // Every status is known to the player, so all are presented as they stand.
+                List<StatusView> presentedEffects = effects.ToList();
                 pair.Value.SetStatuses(presentedEffects, _displayPhase);
-                StatusView victory = effects.FirstOrDefault(status => status.Kind == StatusEffectKind.AntivirusChecking);
-                // AntivirusChecking marks the enemy isolated. Its Turns is shown, or 0 when
+                StatusView victory = effects.FirstOrDefault(status => status.Type == "Isolated");
+                // Isolated marks the enemy isolated. Its Turns is shown, or 0 when
                 // absent.
                 pair.Value.SetIsolated(victory is not null, victory?.Turns ?? 0);
                 Adversary adversary = _session.Content.Adversaries[pair.Value.TemplateId];
                 var adversaryState = _battle.State.Adversaries.FirstOrDefault(a => a.InstanceId == pair.Value.InstanceId);
                 if (adversaryState is not null) pair.Value.SetCoreProgramStatuses(adversaryState);
-                int bleeding = effects.Count(status => status.Kind == StatusEffectKind.Bleeding), weakened = effects.Count(status => status.Kind == StatusEffectKind.Weakened);
+                int bleeding = effects.Count(IsActiveStrengthen), weakened = effects.Count(status => status.Type == "Weakened");
                 var pendingEnergy = StatusEnergy.None;
                 // Per damage action: Math.Round(damage × multiplier), doubled under the global
                 // boost. Math.Round rounds halves to even: 5 × 1.3 = 6.5 gives 6, boosted 12. Null
                 // damage counts as 0 and null Actions adds nothing.
                 foreach (AdversaryAction action in adversary.Actions ?? [])
-                    if (action.ActionType == AdversaryActionType.Damage) pendingEnergy |= HitEnergy(Math.Round((action.Damage ?? 0) * (adversaryState?.DamageMultiplier ?? 1)) * (_battle.State.EnemiesAlwaysDamageBoost ? 2 : 1), bleeding, weakened);
-                if (effects.Any(status => status.Kind == StatusEffectKind.Paralyzed)) pendingEnergy |= StatusEnergy.Paralysed;
-                if (effects.Any(status => status.Kind == StatusEffectKind.Slowed)) pendingEnergy |= StatusEnergy.Weakened;
-                if (effects.Any(status => status.Kind == StatusEffectKind.Scrambled)) pendingEnergy |= StatusEnergy.Confused;
+                    if (action.ActionType == AdversaryActionType.Attack) pendingEnergy |= HitEnergy(Math.Round((action.Damage ?? 0) * (adversaryState?.DamageMultiplier ?? 1)) * (_battle.State.EnemiesAlwaysDamageBoost ? 2 : 1), bleeding, weakened);
+                if (effects.Any(status => status.Type == "Paralyzed")) pendingEnergy |= StatusEnergy.Paralysed;
+                if (effects.Any(status => status.Type == "Weakened")) pendingEnergy |= StatusEnergy.Weakened;
+                if (effects.Any(status => status.Type == "Confuse")) pendingEnergy |= StatusEnergy.Confused;
                 // Drops energy bits the attack layer already reports as pending for this enemy.
                 pendingEnergy &= ~AttackAnimations.PendingStatusEnergy(pair.Key);
                 // Dead or isolated enemies show no pending energy.
@@ -114,20 +104,20 @@ namespace CyberHacker.UI.Combat
             StatusView[] player = PlayerStatuses();
             _playerStatusIcons.Display(player, _displayPhase);
             _systemStatusEffect.Display(
-                (player.Any(status => status.Kind == StatusEffectKind.Overclocked) ? StatusEnergy.Weakened : StatusEnergy.None)
-                | (player.Any(status => status.Kind == StatusEffectKind.Unstable) ? StatusEnergy.Confused : StatusEnergy.None));
-            AttackAnimations.SetConfused(_displayPhase != BattlePhase.Finished && player.Any(status => status.Kind == StatusEffectKind.Scrambled));
+                (player.Any(status => status.Type == "Overclocked") ? StatusEnergy.Weakened : StatusEnergy.None)
+                | (player.Any(status => status.Type == "Confuse") ? StatusEnergy.Confused : StatusEnergy.None));
+            AttackAnimations.SetConfused(_displayPhase != BattlePhase.Finished && player.Any(status => status.Type == "Confuse"));
             BattleState state = _battle.State;
-            string overclockedText = player.Any(status => status.Kind == StatusEffectKind.Overclocked) ? "OVERCLOCKED\nNEXT PROGRAM DAMAGE x2" : "";
+            string overclockedText = player.Any(status => status.Type == "Overclocked") ? "OVERCLOCKED\nNEXT PROGRAM DAMAGE x2" : "";
             // Shows "n / 3" until the third execution, then "+1 POWER" for the surcharge.
             string rateLimitText = state.RateLimitActive ? $"RATE LIMIT {state.RateLimitExecutions} / {(state.RateLimitExecutions >= 3 ? "+1 POWER" : "3")}" : "";
             string traceText = state.TraceActive ? $"TRACE {state.Trace}/3" : "";
             string segmentedText = state.Segmented ? "SEGMENTED" : "";
             string adrenalineText = state.AdrenalineWeakenAtTurnEnd ? "ADRENALINE\nDAMAGE x2 THIS TURN\nWEAKENED NEXT TURN" : "";
-            string confusedText = state.ActiveGlobalEffects.Any(effect => effect.Kind == GlobalEffectKind.Confused) ? "CONFUSED" : "";
+            string confusedText = state.ActiveGlobalEffects.Any(effect => effect.EffectType == GlobalEffectType.Confuse) ? "CONFUSED" : "";
             string movementText = string.Join("\n", new[] { overclockedText, rateLimitText, traceText, segmentedText, adrenalineText, confusedText }.Where(text => text.Length > 0));
             // The next-turn line is only appended under WEAKENED.
-            GetNode<RichTextLabel>("%Modifiers").Text = string.Join("\n", new[] { player.Any(status => status.Kind == StatusEffectKind.Weakened) ? "WEAKENED\nPROGRAM DAMAGE x0.5" + (player.Any(status => status.Kind == StatusEffectKind.SkipNextPlayerTurn) ? "\nNEXT PLAYER TURN" : "") : "", movementText, _resourcesText, _permanentText }.Where(text => text.Length > 0));
+            GetNode<RichTextLabel>("%Modifiers").Text = string.Join("\n", new[] { player.Any(status => status.Type == "Weakened") ? "WEAKENED\nPROGRAM DAMAGE x0.5" + (player.Any(status => status.Type == "Weakened" && status.PendingPlayerTurn) ? "\nNEXT PLAYER TURN" : "") : "", movementText, _resourcesText, _permanentText }.Where(text => text.Length > 0));
             // The placeholder is used only when no line was produced and the player has no
             // statuses.
             if (GetNode<RichTextLabel>("%Modifiers").Text.Length == 0 && player.Length == 0) GetNode<RichTextLabel>("%Modifiers").Text = "No active modifiers";
@@ -137,8 +127,8 @@ namespace CyberHacker.UI.Combat
             SystemModifiersInfo.Details = "SYSTEM MODIFIERS\n" +
                 (state.HandSize == 5 ? "" : $"RAM DRAW: {state.HandSize} Programs per turn.\n") +
                 (state.SelfDamagePerTurn == 0 ? "" : $"SELF DAMAGE: {state.SelfDamagePerTurn} each player turn.\n") +
-                string.Join("\n", _session.State.EquippedLootIds.Where(id => _session.Content.Loot.TryGetValue(id, out var item) && item.Timing == LootTiming.PermanentWhileEquipped).Concat(_battle.State.ActivatedOneBattleLootIds)
-                    .Select(id => _session.Content.Loot[id]).Select(CyberHacker.Combat.LootText.Describe)) + "\n" +
+                string.Join("\n", _session.State.EquippedLootIds.Where(id => _session.Content.Loot.TryGetValue(id, out var item) && IsPermanentLoot(id)).Concat(_battle.State.ActivatedOneBattleLootIds)
+                    .Select(id => _session.Content.Loot[id]).Select(item => item.Name + ": " + CyberHacker.UI.Services.ServiceItemText.LootEffects(item))) + "\n" +
                 string.Join("\n", player.Select(StatusText)) +
                 (state.RateLimitActive ? "\nRATE LIMIT: first three executions normal; later paid Programs cost +1 Power. Free children count without paying. Resets next player turn; only active sources enable the surcharge." : "") +
                 (state.TraceActive ? "\nTRACE\nPROGRAMS +1 TRACE\n3 TRACE -> VULNERABLE" : "") +
@@ -180,7 +170,7 @@ namespace CyberHacker.UI.Combat
                     if (changedOccupant) view.Reveal.Play(revealIndex++ * 0.055, EventSeconds / 0.12);
                 }
                 else view.ConfigureEmpty(i);
-                view.SetInteraction(false);
+                view.SetInteraction(false, false);
             }
             // Surplus views are detached before QueueFree so LayoutRamSlots and later child
             // queries skip them.

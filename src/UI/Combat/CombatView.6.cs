@@ -36,7 +36,7 @@ public partial class CombatView : Control
             // Backlash batches (EnemyId 0) are held back and played at the next animation
             // boundary, or after the last event.
             if (AnimationBoundary(e) && backlashBatches.Count > 0) {
-                await FlushBacklashAsync();
+                await PresentCorruptBacklash(backlashBatches);
                 if (!_alive) return;
             }
             // In an enemy sequence, consecutive enemy actions are separated by 0.35 s so each
@@ -156,7 +156,7 @@ public partial class CombatView : Control
                     // execution clears it.
                     if (e.Detail == "DOUBLE EFFECT / FREE") ShowExecutionBanner(_definitions[e.ContentId!], "DOUBLE EFFECT ×2"); else _payloadEnemyId = null;
                     Feedback(e.Detail is "DOUBLE EFFECT / FREE" or "REMOTE EXECUTION / FREE" ? e.Detail + " / " + _definitions[e.ContentId!].Name : $"EXECUTING / {_definitions[e.ContentId!].Name} • Power {e.Before} → {e.After}");
-                    Control programTarget = GetNode<HBoxContainer>("%Programs").GetChildren(false).OfType<ProgramView>().FirstOrDefault(v => v.Entry?.Id == e.ContentId) ?? GetNode<HBoxContainer>("%Programs");
+                    Control programTarget = (Control?)GetNode<HBoxContainer>("%Programs").GetChildren(false).OfType<ProgramView>().FirstOrDefault(v => v.ProgramId == e.ContentId) ?? GetNode<HBoxContainer>("%Programs");
                     await FlashAsync(programTarget, new Color(0.4f, 1.0f, 1.0f));
                     break;
                 case BattleEventKind.ProgramTargeted:
@@ -242,7 +242,7 @@ public partial class CombatView : Control
                     if (e.StatusBefore != null) _statuses.Remove(e.StatusBefore.Id);
                     if (e.StatusAfter != null) _statuses[e.StatusAfter.Id] = e.StatusAfter;
                     RenderStatuses();
-                    Feedback(StatusText.Name(e.Detail) + (e.Kind == BattleEventKind.StatusRemoved ? " / Expired" : " / Active"));
+                    Feedback(CyberHacker.Combat.StatusText.Name(e.Detail) + (e.Kind == BattleEventKind.StatusRemoved ? " / Expired" : " / Active"));
                     await PauseAsync();
                     break;
                 case BattleEventKind.ResourcesChanged:
@@ -254,7 +254,7 @@ public partial class CombatView : Control
                     break;
                 case BattleEventKind.ProgramsChanged:
                     var programs = e.ProgramsAfter!;
-                    int corruptInjections = programs.Temporary.Count(p => p.Id == "corrupt_data");
+                    int corruptInjections = programs.Temporary.Count(p => p.Id.StartsWith("corrupt_tmp_", StringComparison.Ordinal));
                     // Overcommit presents its own corruption, so the generic message is left out
                     // for it.
                     if (corruptInjections > 0 && animatedProgram != "overcommit") Feedback($"+{corruptInjections} CORRUPT DATA → TRASH / 1 POWER TO REMOVE");
@@ -325,7 +325,7 @@ public partial class CombatView : Control
                     break;
                 case BattleEventKind.PhaseChanged:
                     // Any detail other than PlayerTurn is shown as the hostile turn.
-                    _displayPhase = e.Detail == nameof(BattlePhase.PlayerTurn) ? BattlePhase.PlayerTurn : BattlePhase.HostileTurn;
+                    _displayPhase = e.Detail == nameof(BattlePhase.PlayerTurn) ? BattlePhase.PlayerTurn : BattlePhase.EnemyTurn;
                     RenderStatuses();
                     Feedback(e.Detail == nameof(BattlePhase.PlayerTurn) ? $"PLAYER TURN {e.After} / Select a Program and target" : "HOSTILE PROCESSES EXECUTING");
                     break;
@@ -351,14 +351,14 @@ public partial class CombatView : Control
             }
         }
         if (!_alive) return;
-        await FlushBacklashAsync();
+        await PresentCorruptBacklash(backlashBatches);
         while (_alive && (AttackAnimations.ExpansionActive || AttackAnimations.CoordinatedActive)) await DelayAsync(0.01);
         if (!_alive) return;
         // Success quietly returns the remote source. A failed/jacked-out turn stays
         // staged for display until Combat retries or resolves it.
         if (_battle.PendingRemoteExecution == null && _remoteStageId != null)
         {
-            var program = GetNode<HBoxContainer>("%Programs").GetChildren(false).OfType<ProgramView>().FirstOrDefault(v => v.Entry?.Id == _remoteStageId);
+            var program = GetNode<HBoxContainer>("%Programs").GetChildren(false).OfType<ProgramView>().FirstOrDefault(v => v.ProgramId == _remoteStageId);
             if (program != null)
             {
                 program.Modulate = Colors.White;

@@ -48,6 +48,17 @@ public partial class CombatView : Control
         await DelayAsync(0.96f / (playerReceives ? 1.6 : 1.0));
         CancelCorruptInjection();
     }
+    private async Task PresentCorruptBacklash(List<CorruptInjectionBatch> backlashBatches)
+    {
+        foreach (var batch in backlashBatches)
+        {
+            // Stops when the view dies. The list is then left uncleared, since Clear only runs
+            // after every batch is shown.
+            if (!_alive) return;
+            await PresentCorruptInjection(batch);
+        }
+        backlashBatches.Clear();
+    }
     private void CancelCorruptInjection()
     {
         // The node may already be freed or queued for deletion, and calling Stop on it then would
@@ -259,7 +270,7 @@ public partial class CombatView : Control
             // Focus goes to the first eligible option. Ineligible options are still listed but
             // disabled.
             if (option.Eligible && first == null) first = choose;
-            choose.Pressed += () => CommitDeckReveal(pending.RequestId, option.Index);
+            choose.Pressed += () => OnDeckReveal(option, pending);
         }
         TrashOverlay.Open(); UpdateInput(); first?.GrabFocus();
     }
@@ -354,10 +365,9 @@ public partial class CombatView : Control
     }
     public static StatusEnergy ProgramEnergy(GameProgram program, int bonus, int strength, int weak, bool sharing)
     {
-        // Programs that hit enemies one after another, or that have neither Damage nor
-        // AllPowerMultiplier, never show an energy state. The flat bonus is left out when damage
-        // is shared, unless the program targets All.
-        return program.Targets is ProgramTargets.EachEnemySequentially or ProgramTargets.EachEnemyThenItem || (program.Damage ?? program.AllPowerMultiplier) == null
+        // Programs that have neither Damage nor AllPowerMultiplier never show an energy state.
+        // The flat bonus is left out when damage is shared, unless the program targets All.
+        return (program.Damage ?? program.AllPowerMultiplier) == null
             ? StatusEnergy.None
             : HitEnergy((program.Damage ?? program.AllPowerMultiplier!.Value) + (sharing && program.Targets != ProgramTargets.All ? 0 : bonus), strength, weak);
     }
@@ -372,8 +382,8 @@ public partial class CombatView : Control
         // Each flag is set only if its modifier actually changes the floored result. Both can be
         // set together: basis 3 with strength 1 and weak 1 gives 3, which is above 1 (weak only)
         // and below 6 (strength only).
-        return (strength > 0 && buffed > Hit(0, weak) ? StatusEnergy.Strong : StatusEnergy.None)
-            | (weak > 0 && buffed < Hit(strength, 0) ? StatusEnergy.Weak : StatusEnergy.None);
+        return (strength > 0 && buffed > Hit(0, weak) ? StatusEnergy.Strengthened : StatusEnergy.None)
+            | (weak > 0 && buffed < Hit(strength, 0) ? StatusEnergy.Weakened : StatusEnergy.None);
     }
     private void RefreshProgramStatusVisuals()
     {

@@ -69,7 +69,7 @@ public partial class CombatView : Control
                 // One button per group commits the first matching copy's selection, not one per
                 // copy.
                 var option = options.First(o => o.Program.Definition.Id == p.Id);
-                var button = new SharedButton { Name = "SelectCopy", Text = _battle.PendingProgramSelection.Effect == ProgramEffect.ExileProgram ? "EXILE" : "RECOVER", Kind = _battle.PendingProgramSelection.Effect == ProgramEffect.ExileProgram ? SharedButtonKind.Danger : SharedButtonKind.Primary, Compact = true };
+                var button = new SharedButton { Name = "SelectCopy", Text = _battle.PendingProgramSelection.Effect == ProgramEffect.ExileProgram ? "EXILE" : "RECOVER", Kind = _battle.PendingProgramSelection.Effect == ProgramEffect.ExileProgram ? SharedButtonKind.Destructive : SharedButtonKind.Primary, Compact = true };
                 // Focus goes to the first row's button; with no buttons, nothing gets focus.
                 row.AddChild(button); first ??= button; button.Pressed += async () => await CommitProgramSelection(option.Selection);
             }

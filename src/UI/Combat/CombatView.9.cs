@@ -43,7 +43,7 @@ public partial class CombatView : Control
     /// </summary>
     private bool IsActiveStrengthen(StatusView s)
         => s.Type is "Strengthen" or "Strengthened"
-            && !(s.Expiry == StatusExpiry.NextEnemyTurn && s.Turns <= 1 && _displayPhase == BattlePhase.PlayerTurn);
+            && !(s.Expiry == BattleEffectExpiry.PhaseTicks && s.Turns <= 1 && _displayPhase == BattlePhase.PlayerTurn);
     private bool IsPermanentLoot(string id) => _session.Content.Loot[id].Duration == LootDuration.Always;
     private LootItem FindLoot(string id) => _session.Content.Loot[id];
 }

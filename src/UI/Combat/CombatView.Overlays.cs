@@ -119,4 +119,14 @@ public partial class CombatView
     /// </summary>
     private StatusView[] TurnEffects() =>
         _battle.Player.Effects.Concat(_battle.GlobalEffects.Where(e => e.EffectType == GlobalEffectType.Confuse && e.AppliesTo == PlayerOrServer.Player).Select(e => e.ToStatus())).Concat(_battle.Adversaries.SelectMany(a => a.Effects).Where(e => e.Type == "Weakened" && e.PendingPlayerTurn)).ToArray();
+
+    private async void OnTrashCard(int discardIndex, int slot)
+    {
+        // Capture the pending callback first; with none set, the click is ignored and the overlay
+        // stays open.
+        if (TrashOverlay.Callback is not { } select) return;
+        TrashOverlay.Hide();
+        TrashOverlay.SelectionMode = false;
+        await RunAsync(() => select(discardIndex, slot));
+    }
 }

@@ -43,18 +43,6 @@ public partial class CombatView
         }
     }
 
-    private async Task PresentCorruptBacklash(List<CorruptInjectionBatch> backlashBatches)
-    {
-        foreach (var batch in backlashBatches)
-        {
-            // Stops when the view dies. The list is then left uncleared, since Clear only runs
-            // after every batch is shown.
-            if (!_alive) return;
-            await PresentCorruptInjection(batch);
-        }
-        backlashBatches.Clear();
-    }
-
     private async Task PresentCorruptInjection(CorruptInjectionBatch batch)
     {
         Control? source = ResolveCorruptInjectionSource(batch);

@@ -11,9 +11,9 @@ public static class CorruptInjectionEvents
         // Without a cause, nothing is animated.
         int? enemy = null; for (int n = index-1;n>=0;n--)
         {
-            var e=events[n]; if (e.Kind==BattleEventKind.EnemyAction) { enemy=e.EnemyId; break; } if (e.Kind==BattleEventKind.PlayerOvercommitted && e.ContentId=="overcommit") { enemy=0; break; }
+            var e=events[n]; if (e.Kind==BattleEventKind.EnemyAction) { enemy=e.EnemyId; break; } if (e.Kind==BattleEventKind.ProgramExecuted && e.ContentId=="overcommit") { enemy=0; break; }
             // Stop the backward search at the last command that handled this notification.
-            if (e.Kind is BattleEventKind.ProgramExecuted or BattleEventKind.LootUsed or BattleEventKind.RingFailed or BattleEventKind.KeyDropped or BattleEventKind.KeyCommitted or BattleEventKind.KeyCorrupted) break;
+            if (e.Kind is BattleEventKind.ProgramExecuted or BattleEventKind.LootUsed) break;
         } if (!enemy.HasValue) return result;
         // Arrivals are temporary corrupt programs whose Id did not exist before.
         var arrivals = after.Temporary.Where(p => p.IsTemporary && p.Effect==ProgramEffect.Corrupt && !before.Temporary.Any(old => old.Id == p.Id)).ToArray();

@@ -187,7 +187,7 @@ public partial class StatusFrameEffect : Control
         if (Energy.HasFlag(StatusEnergy.Weakened) && _glitchAge > 0)
             for (int i = 0; i < 3; i++)
             {
-                var a = Edge(_glitchEdge + i * .17f, 9), b = Edge(_glitchEdge + i * .17f + .012f, 9);
+                Vector2 a = Edge(_glitchEdge + i * .17f, 9), b = Edge(_glitchEdge + i * .17f + .012f, 9);
                 DrawLine(a, b, new(.005f, .01f, .02f, .85f), 7, false);
                 DrawLine(a + new Vector2(2, 1), b + new Vector2(2, 1), new(.1f, .6f, .7f, .55f), 2, false);
                 DrawLine(a - new Vector2(2, 1), b - new Vector2(2, 1), new(.8f, .15f, .35f, .5f), 1, false);
