@@ -22,7 +22,7 @@ public class Node : GodotObject
 
     public SceneTree GetTree() => Tree!;
     public Window GetWindow() => this as Window ?? _parent!.GetWindow();
-    public NodePath GetPath() => (_parent is null ? "" : _parent.GetPath() + "/") + Name;
+    public NodePath GetPath() => (_parent is null ? "/" : _parent.GetPath() + "/") + Name;
 
     public T GetNodeOrNull<T>(NodePath path) where T : class
     {
