@@ -22,7 +22,7 @@ public class Control : Node
 
 public class ColorRect : Control
 {
-    public Color Color { get; set; } = new(1, 1, 1);
+    public Color Color { get; set; }
 }
 
 public class CenterContainer : Control { }

@@ -14,7 +14,7 @@ public class RefCounted : GodotObject { }
 public class Resource : RefCounted { }
 public class PackedScene : Resource { }
 
-public enum Error : long { Ok = 0, Failed = 1, FileNotFound = 7 }
+public enum Error : long { Ok = 0, FileNotFound = 7 }
 
 public sealed class StringName
 {

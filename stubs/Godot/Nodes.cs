@@ -40,7 +40,7 @@ public class Node : GodotObject
         return node!;
     }
 
-    public void AddChild(Node node, bool forceReadableName = false)
+    public void AddChild(Node node)
     {
         if (node.Name.ToString().Length == 0) node.Name = $"@{node.GetType().Name}@{++_unnamed}";
         node._parent = this;
@@ -128,7 +128,7 @@ public class Window : Viewport
 
     public ModeEnum Mode { get; set; }
     public int CurrentScreen { get; set; }
-    public Vector2I Size { get; set; } = new(1280, 720);
+    public Vector2I Size { get; set; }
     public Vector2I Position { get; set; }
     public bool HasFocus() => true;
 }
