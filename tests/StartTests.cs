@@ -9,8 +9,7 @@ public class StartTests
     [Fact]
     public void AutoloadsComeUpFromProjectGodot()
     {
-        ProjectSettings.UserDataDir = System.IO.Directory.CreateTempSubdirectory().FullName;
-        var tree = Main.Start();
+        var tree = Play.Start();
         Main.Process(tree, Main.Frames);
 
         Assert.NotNull(tree.Root.GetNodeOrNull<GameSession>("/root/GameSession"));
