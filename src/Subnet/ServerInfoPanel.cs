@@ -65,7 +65,7 @@ public partial class ServerInfoPanel : PanelContainer
         // A mainframe's credits stay hidden until it is hacked.
         var reward = server.Kind == ServerKind.Mainframe && target.State != Game.ServerState.Hacked ? "Undisclosed" : $"{server.Rewards.Credits} Credits";
         var typeLabel = server.Kind switch { ServerKind.CodeSmith => "Code Smith", _ => server.Kind.ToString() };
-        GetNode<Label>("%Environment").Text = "ENVIRONMENT: " + (target.Environment == ServerEnvironment.None ? "Network" : target.Environment.ToString());
+        GetNode<Label>("%Environment").Text = "ENVIRONMENT: " + (target.Environment == ServerEnvironment.Unspecified ? "Network" : target.Environment.ToString());
         GetNode<Label>("%Environment").Modulate = ServerPresentation.EnvironmentAccent(target.Environment);
         GetNode<Label>("%Security").Text = server.Kind == ServerKind.Mainframe ? "UNDISCLOSED" : server.DifficultyLabel.ToUpperInvariant();
         GetNode<Label>("%State").Text = target.State switch { Game.ServerState.Available => server.Kind == ServerKind.Mainframe ? "MAINFRAME EXPOSED" : "ONLINE", Game.ServerState.Hacked => "CONTROLLED", _ => "LOCKED" };

@@ -6,7 +6,7 @@ public static class BreachArtwork
 {
 	public static void Apply(PanelContainer panel)
 	{
-		SharedArtwork.Frame(panel, "res://Assets/Images/Subnet/breach_success.png", 64, bouncing: false, bounceHeight: 0.5f);
+		SharedArtwork.Frame(panel, "res://Assets/Images/Subnet/breach_success.png", 64, center: false, scale: 0.5f);
 		Node artwork = panel.GetNode<Node2D>("FrameArtwork");
 		artwork.GetNode<ColorRect>("Backing").Hide();
 		Panel interior = new() { Name = "RewardInterior", Position = new Vector2(26, 26), MouseFilter = Control.MouseFilterEnum.Ignore };

@@ -239,7 +239,7 @@ public partial class OperativeRecordDialog : StandardDialog {
         if (Section != "RUN HISTORY" || input is not InputEventKey key || !key.Pressed) {
             return;
         }
-        var scroll = key.Keycode switch { Key.Down => 36, Key.Up => -36, Key.PageDown => 240, Key.PageUp => -240, _ => 0 };
+        var scroll = key.Keycode switch { Key.Down => 36, Key.Up => -36, Key.Pagedown => 240, Key.Pageup => -240, _ => 0 };
         if (scroll != 0) {
             _scroll.ScrollVertical += scroll;
             // The event is consumed so the key does not also move focus.

@@ -105,6 +105,12 @@ namespace CyberHacker.Updates {
 					OS.ShellOpen(_release.DownloadUrl);
 			};
 		}
+		private void ReleaseNotesLink(float x, float y, float width, int size) {
+			LinkButton link = new LinkButton() { Name = "ReleaseNotesLink", Text = "READ THE RELEASE NOTES", Underline = LinkButton.UnderlineMode.OnHover, FocusMode = FocusModeEnum.All, TooltipText = "What's new in this beta" };
+			link.AddThemeFontSizeOverride("font_size", size);
+			link.AddThemeColorOverride("font_color", _accent);
+			At(link, x, y, width, size + 6).Pressed += OpenNotes;
+		}
 
 		private async Task LoadRelease() {
 			BetaRelease release = await BetaUpdateService.Check();

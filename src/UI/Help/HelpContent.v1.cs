@@ -38,7 +38,7 @@ public static class HelpContent
                         "Credits: 0 • Alert: 0",
                         "An 11-copy starter Program collection and two Minor Repair Kits."
                     ],
-                    Diagram: ["01", "02", "03", "04", "05"]),
+                    Flow: ["01", "02", "03", "04", "05"]),
                 new(
                     "02 / Breach the Mainframe",
                     [
@@ -99,7 +99,7 @@ public static class HelpContent
                         "At Alert 0–9, the Mainframe is locked.",
                         "At Alert 10, the Mainframe is exposed. Unhacked ordinary targets, including unhacked Store and Code Smith nodes, lock. Already-Controlled services remain usable."
                     ],
-                    IrreversibleDetail: "Choose which services to breach before Alert reaches 10."),
+                    Callout: "Choose which services to breach before Alert reaches 10."),
                 new(
                     "04 / Controlled targets and hidden rewards",
                     [
@@ -148,7 +148,7 @@ public static class HelpContent
                         "7. Enemy intents resolve.",
                         "8. The next player turn begins, if combat continues."
                     ],
-                    Diagram: ["PLAYER", "EXECUTE", "END TURN", "ENEMIES", "REPEAT"]),
+                    Flow: ["PLAYER", "EXECUTE", "END TURN", "ENEMIES", "REPEAT"]),
                 new(
                     "04 / Execute and recycle",
                     [
@@ -156,7 +156,7 @@ public static class HelpContent
                         "Drawing from an empty Deck shuffles Trash back into Deck.",
                         "Victory requires no living adversaries after cleanup."
                     ],
-                    IrreversibleDetail: "END TURN does not immediately discard unplayed RAM. Those Programs move to Trash at the next player-turn start."),
+                    Callout: "END TURN does not immediately discard unplayed RAM. Those Programs move to Trash at the next player-turn start."),
                 new(
                     "05 / Jack Out",
                     [

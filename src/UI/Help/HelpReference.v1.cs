@@ -22,7 +22,7 @@ public static class HelpReference
             sections.Add(new(p.Name,
                 [$"{p.Rarity} • Power {(p.AllPowerMultiplier.HasValue ? "ALL" : p.PowerCost.ToString())} • Target: {PlayerText.Target(p.Targets)}",
                     ProgramText.Summary(p, true), p.Description],
-                Artwork: Artwork("Programs", p.Id)) { Program = p });
+                Illustration: Artwork("Programs", p.Id)) { Program = p });
         }
 
         // Replaces every section of the given topic.

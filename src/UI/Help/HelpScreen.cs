@@ -75,7 +75,7 @@ public static class HostileReference
             if (h.Taunt == true) lines.Add("Taunt: draws targeted attacks while active.");
             // The picture path comes from the artwork mapping keyed "Enemies/" plus the adversary
             // id.
-            sections.Add(new(h.Name, lines.ToArray(), Asset: $"res://Assets/Images/{CombatArtwork.Mappings[$"Enemies/{h.Id}"]}.png"));
+            sections.Add(new(h.Name, lines.ToArray(), Illustration: $"res://Assets/Images/{CombatArtwork.Mappings[$"Enemies/{h.Id}"]}.png"));
         }
         // The closing note is added even when every adversary is already known.
         sections.Add(new("", new[] { "Additional hostile signatures remain unidentified." }));

@@ -415,12 +415,12 @@ public partial class BattleRewardsView : Control
             {
                 _status.Text = "That decision is unavailable. Review the remaining reward."; return;
             }
-            // Re-read after resolving to pick the sound. A skip plays Skip, loot plays Take, a
-            // program plays Install.
+            // Re-read after resolving to pick the sound. A skip plays RewardSkip, loot plays
+            // RewardLoot, a program plays RewardProgram.
             var choice = _rewards.Choices.Single(c => c.Id == id);
-            Audio.AudioManager.For(this).Play(selection == null ? Audio.SoundEffect.Skip
-                : choice.Kind == OptionalRewardKind.Loot ? Audio.SoundEffect.Take
-                : Audio.SoundEffect.Install);
+            Audio.AudioManager.For(this).Play(selection == null ? Audio.SoundEffect.RewardSkip
+                : choice.Kind == OptionalRewardKind.Loot ? Audio.SoundEffect.RewardLoot
+                : Audio.SoundEffect.RewardProgram);
             _status.Text = "";
         }
         catch (OverflowException)
