@@ -51,6 +51,26 @@ public class StatisticsTests
         Assert.Equal(("won", 2, "completed"), (run.GetProperty("status").GetString(), run.GetProperty("progressValue").GetInt32(), run.GetProperty("endReason").GetString()));
     }
 
+    // The file keeps what a launch left unclosed; the next launch closes and sends it under the same installation.
+    [Fact]
+    public void TheNextLaunchClosesAndSendsTheSessionTheFileKept()
+    {
+        var client = Client(true);
+        client.Observe(9, 3, "active", newRun: true);
+        Until(() => Saved() is { Pending: [{ Revision: > 1 } entry] } && entry.AcknowledgedRevision == entry.Revision);
+        client.Stop();
+        var first = Sent("session")[^1];
+        int before = Sent("session").Length;
+
+        client = Client(true);
+        Until(() => Sent("session").Length == before + 2 && Saved() is { Pending.Count: 1 });
+        client.Stop();
+        var sent = Sent("session");
+        Assert.Contains(sent, s => s.GetProperty("sessionId").GetGuid() == first.GetProperty("sessionId").GetGuid() && s.GetProperty("isClosed").GetBoolean());
+        Assert.All(sent, s => Assert.Equal(first.GetProperty("installationId").GetGuid(), s.GetProperty("installationId").GetGuid()));
+        Assert.Equal(9, Saved()!.Run!.Seed);
+    }
+
     [Theory, InlineData(false), InlineData(true)]
     public async Task ConsentWithdrawnSendsNothingAndDropsTheInstallationId(bool atNextLaunch)
     {
@@ -103,6 +123,8 @@ public class StatisticsTests
         var sent = Sent("session");
         Assert.Equal(sessions, sent.Length);
         Assert.Equal(sessions, sent.Select(s => s.GetProperty("sessionId").GetGuid()).Distinct().Count());
+        // A paused session is kept to be sent later; an expired one gives way to the new one.
+        Assert.Equal(sent[^1].GetProperty("sessionId").GetGuid(), Saved()!.Pending.Single().Session.SessionId);
     }
 
     [Fact]
