@@ -36,7 +36,6 @@ public class StatisticsTests
         var client = Client(true);
         client.Observe(42, 1, "active", newRun: true);
         Until(() => Sent("run").Length > 0);
-        client.Tick(.25, true);
         client.Observe(42, 2, "won");
         await client.CloseAsync();
 
