@@ -179,7 +179,7 @@ public class SaveTests
     }
 
     [Fact]
-    public void OperativeRecordReadsRunsTotalsAndActiveTime()
+    public void OperativeRecordReadsRunsTotalsAndActiveTimeAfterQuit()
     {
         var (tree, session) = Start();
         session.StartNewRun();
@@ -188,6 +188,9 @@ public class SaveTests
         Assert.True(session.ApplyBattleOutcome());
         var statistics = session.State.Statistics;
         tree.CurrentScene = new Node { SceneFilePath = SubnetScene };
+        Main.Process(tree, 60);
+        tree.Root.GetNode<CyberHacker.Statistics.GameStatistics>("/root/GameStatistics").RequestQuit();
+        Assert.Equal(0, typeof(SceneTree).GetField("ExitCode", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tree));
         Main.Process(tree, 60);
 
         (_, session) = Restart(tree);
