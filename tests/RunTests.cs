@@ -81,4 +81,65 @@ public class RunTests
         Assert.Throws<InvalidOperationException>(session.StartNewRun);
         Assert.Same(state, session.State);
     }
+
+    [Fact]
+    public void SubnetMapLocksByAlertAndKeepsTheSelection()
+    {
+        var session = NewRun();
+        var state = session.State;
+        var servers = state.Servers;
+        var mainframe = servers.Single(s => s.Definition.Kind == ServerKind.Mainframe);
+        session.InitializePrototype();
+        Assert.Same(servers, state.Servers);
+        Assert.Equal(ServerState.Locked, mainframe.State);
+        Assert.Equal("Mainframe unlocks at Alert 10.", SubnetRules.GetLockReason(mainframe.Definition, state.Alert));
+        Assert.All(servers.Where(s => s != mainframe), s => Assert.True(s.IsAttackable));
+
+        // The locked mainframe can't be breached, and nothing is registered.
+        session.SelectedSubnetServerId = mainframe.Id;
+        Assert.Throws<InvalidOperationException>(() => session.PrepareBattle(mainframe.Id, session.Content));
+        Assert.Null(state.ActiveBattleId);
+
+        // Five Normal servers raise Alert by 2 each, to 10.
+        string[] hacked = ["node_03", "node_04", "node_05", "node_06", "node_07"];
+        foreach (var id in hacked)
+        {
+            session.SelectedSubnetServerId = id;
+            Win(session, id);
+            SkipRewards(session);
+        }
+        Assert.Equal(("node_07", 10), (session.SelectedSubnetServerId, state.Alert));
+        Assert.True(mainframe.IsAttackable);
+        Assert.All(servers.Where(s => hacked.Contains(s.Id)), s => Assert.Equal(ServerState.Hacked, s.State));
+        Assert.All(servers.Where(s => s != mainframe && !hacked.Contains(s.Id)), s =>
+        {
+            Assert.Equal(ServerState.Locked, s.State);
+            Assert.Equal("Maximum Alert: ordinary servers are locked.", SubnetRules.GetLockReason(s.Definition, state.Alert));
+        });
+        Assert.Equal(10, Saved(session).Alert);
+    }
+
+    [Fact]
+    public void WonBattleIsCommittedToTheRun()
+    {
+        var session = NewRun();
+        var state = session.State;
+        var outcome = Fight(session, "node_02");
+        Assert.True(session.ApplyBattleOutcome(new Random(0)));
+
+        var rewards = state.ActiveRewards!;
+        Assert.Equal(outcome.BattleId, rewards.BattleId);
+        Assert.Equal(40 + outcome.StolenCredits, state.Credits);
+        Assert.Equal((1, 1, 1), (state.Alert, state.Statistics.ServersBreached, state.Statistics.EnemiesDefeated));
+        Assert.Equal(ServerState.Hacked, state.Servers.Single(s => s.Id == "node_02").State);
+        Assert.Equal("res://Scenes/Rewards/BattleRewards.tscn", session.ContinueScene);
+        Assert.Null(session.ActiveCoordinator);
+        var saved = Saved(session);
+        Assert.Equal((state.Credits, rewards.BattleId), (saved.Credits, saved.ActiveRewards!.BattleId));
+
+        // The outcome is applied once, and no battle starts during the review.
+        Assert.False(session.ApplyBattleOutcome());
+        Assert.Throws<InvalidOperationException>(() => session.PrepareBattle("node_01", session.Content));
+        Assert.Equal((40 + outcome.StolenCredits, 1), (state.Credits, state.Statistics.ServersBreached));
+    }
 }
