@@ -68,7 +68,7 @@ public class RunTests
         Assert.NotEqual(first.RunSeed, state.RunSeed);
         Assert.Equal(["brute_force", "brute_force", "brute_force", "brute_force", "shield", "shield", "shield", "shield",
             "exploit", "codebreaker", "firewallbreaker"], state.OwnedProgramIds);
-        Assert.Equal(["heal_small", "heal_small", null, null, null, null], state.LootLoadout);
+        Assert.Equal<string?>(["heal_small", "heal_small", null, null, null, null], state.LootLoadout);
         Assert.Equal((1, 30, 30, 0, 0), (state.CurrentSubnet, state.Integrity, state.MaxIntegrity, state.Credits, state.Alert));
         Assert.Equal(ServerCatalog.Load("res://Data/Servers/subnet_01.json").Select(s => s.Id), state.Servers.Select(s => s.Id));
         Assert.All(state.Servers, s => Assert.False(string.IsNullOrEmpty(s.IdentityName)));
@@ -141,5 +141,89 @@ public class RunTests
         Assert.False(session.ApplyBattleOutcome());
         Assert.Throws<InvalidOperationException>(() => session.PrepareBattle("node_01", session.Content));
         Assert.Equal((40 + outcome.StolenCredits, 1), (state.Credits, state.Statistics.ServersBreached));
+    }
+
+    // node_01 with seed 1 leaves a Neural Dump to take.
+    private static GameSession RunWithNeuralDump()
+    {
+        var session = NewRun();
+        Win(session, "node_01", 1);
+        var rewards = session.State.ActiveRewards!;
+        session.PrepareRewards(rewards.BattleId);
+        Assert.Equal("neural_dump", rewards.Choices.Single().LootId);
+        Assert.True(session.ResolveReward(rewards.BattleId, 0, "neural_dump"));
+        Assert.True(session.ContinueAfterRewards(rewards.BattleId));
+        return session;
+    }
+
+    [Fact]
+    public void LootLoadoutIsSetAndSaved()
+    {
+        var session = RunWithNeuralDump();
+        var state = session.State;
+        Assert.Equal<string?>(["heal_small", "heal_small", null, null, null, null], state.LootLoadout);
+
+        // LootLoadoutDialog's SAVE / CLOSE.
+        string?[] draft = ["neural_dump", null, "heal_small", null, null, "heal_small"];
+        Assert.True(session.CanOpenLoadout);
+        Assert.True(state.TrySetLootLoadout(draft, session.Content).Success);
+        Assert.True(session.Checkpoint());
+        Assert.Equal<string?>(draft, state.LootLoadout);
+        Assert.Equal<string?>(draft, Saved(session).LootLoadout);
+
+        // Seven slots, or a third copy of an item owned twice, are refused and change nothing.
+        Assert.Equal("Exactly six slot positions are required.",
+            state.TrySetLootLoadout([.. draft, "heal_small"], session.Content).Message);
+        Assert.False(state.TrySetLootLoadout(["heal_small", "heal_small", "heal_small", null, null, null], session.Content).Success);
+        Assert.Equal<string?>(draft, state.LootLoadout);
+    }
+
+    [Fact]
+    public void BreachTakesTheSavedLoadoutIntoTheBattle()
+    {
+        var session = NewRun();
+        var state = session.State;
+        string?[] draft = [null, "heal_small", null, null, null, null];
+        Assert.True(state.TrySetLootLoadout(draft, session.Content).Success);
+        Assert.True(session.Checkpoint());
+
+        var battle = session.PrepareBattle("node_01", session.Content);
+        Assert.Equal((battle.BattleId, battle.State), (state.ActiveBattleId, session.ActiveBattle));
+        Assert.Equal<string?>(draft, battle.State.LootSlots);
+        Assert.Equal<string?>(draft, Saved(session).LootLoadout);
+
+        // During the battle the loadout is closed and nothing is saved.
+        Assert.False(session.CanOpenLoadout);
+        Assert.False(state.TrySetLootLoadout(new string?[6], session.Content).Success);
+        Assert.False(session.Checkpoint());
+
+        // A battle that fails to open is cancelled (SubnetView.StartPreparedHack).
+        Assert.True(session.CancelPreparedBattle());
+        Assert.Null(state.ActiveBattleId);
+        Assert.True(session.CanOpenLoadout);
+        Assert.Equal<string?>(draft, state.LootLoadout);
+    }
+
+    [Fact]
+    public void DropLootRemovesOneCopyAndItsSurplusSlot()
+    {
+        var session = NewRun();
+        Win(session, "node_01", 1);
+        Assert.False(session.DropLoot("heal_small").Success);
+        SkipRewards(session);
+        var state = session.State;
+        int credits = state.Credits;
+
+        var dropped = session.DropLoot("heal_small");
+        Assert.Equal((true, "Dropped one Minor Repair Kit."), (dropped.Success, dropped.Message));
+        Assert.Equal(["heal_small"], state.OwnedLootIds);
+        Assert.Equal<string?>(["heal_small", null, null, null, null, null], state.LootLoadout);
+        Assert.True(session.DropLoot("heal_small").Success);
+        Assert.Empty(Saved(session).OwnedLootIds);
+        Assert.Equal(credits, state.Credits);
+
+        // Loot no longer owned, or unknown, can't be dropped.
+        Assert.Equal("This Loot is no longer owned.", session.DropLoot("heal_small").Message);
+        Assert.Equal("Unknown Loot item.", session.DropLoot("no_such_loot").Message);
     }
 }
