@@ -22,13 +22,13 @@ public class RunTests
     private static GameState Saved(GameSession session) => session.InspectSave().State!;
 
     // SubnetView.StartPreparedHack, then the combat screen until the battle ends: the first
-    // program that runs on the first living enemy, else end the turn. A mainframe's hostiles are
-    // cut to 1 Integrity, so the starter kit takes it in one turn.
+    // program that runs on the first living enemy, else end the turn. A run's encounters follow
+    // its random seed, so to win the hostiles are cut to 1 Integrity and no Firewall first.
     private static BattleOutcome Fight(GameSession session, string serverId, int seed = 0, bool play = true)
     {
         var battle = session.PrepareBattle(serverId, session.Content, new Random(seed));
-        if (session.State.Servers.Single(s => s.Id == serverId).Definition.Kind == ServerKind.Mainframe)
-            foreach (var hostile in battle.State.Adversaries) hostile.Health = 1;
+        if (play)
+            foreach (var hostile in battle.State.Adversaries) (hostile.Health, hostile.Shields) = (1, 0);
         battle.Start();
         for (int step = 0; battle.Outcome is null && step < 1000; step++)
         {
@@ -39,6 +39,17 @@ public class RunTests
                 battle.EndPlayerTurn();
         }
         return battle.Outcome!;
+    }
+
+    // Turns ended until the hostiles hit, then JACK OUT: the run keeps the damage.
+    private static void JackOutHurt(GameSession session, string serverId)
+    {
+        var battle = session.PrepareBattle(serverId, session.Content, new Random(0));
+        battle.Start();
+        for (int step = 0; battle.State.Integrity == battle.State.MaxIntegrity && step < 100; step++)
+            if (!battle.EndPlayerTurn().Accepted) battle.ResolveEnemyTurn();
+        Assert.True(battle.JackOut().Accepted);
+        Assert.True(session.ApplyBattleOutcome());
     }
 
     // A won battle committed as CombatView.FinishIfNeeded does.
@@ -130,7 +141,9 @@ public class RunTests
         var rewards = state.ActiveRewards!;
         Assert.Equal(outcome.BattleId, rewards.BattleId);
         Assert.Equal(40 + outcome.StolenCredits, state.Credits);
-        Assert.Equal((1, 1, 1), (state.Alert, state.Statistics.ServersBreached, state.Statistics.EnemiesDefeated));
+        Assert.Equal((1, 1), (state.Alert, state.Statistics.ServersBreached));
+        Assert.Equal(outcome.EnemiesDefeated, state.Statistics.EnemiesDefeated);
+        Assert.True(outcome.EnemiesDefeated > 0);
         Assert.Equal(ServerState.Hacked, state.Servers.Single(s => s.Id == "node_02").State);
         Assert.Equal("res://Scenes/Rewards/BattleRewards.tscn", session.ContinueScene);
         Assert.Null(session.ActiveCoordinator);
@@ -225,5 +238,143 @@ public class RunTests
         // Loot no longer owned, or unknown, can't be dropped.
         Assert.Equal("This Loot is no longer owned.", session.DropLoot("heal_small").Message);
         Assert.Equal("Unknown Loot item.", session.DropLoot("no_such_loot").Message);
+    }
+
+    [Fact]
+    public void RewardsAreTakenOrSkippedThenContinued()
+    {
+        var session = NewRun();
+        var state = session.State;
+
+        // A program chip: CONTINUE waits for the choice, and only an offered program is taken.
+        Win(session, "node_02", 0);
+        var chip = state.ActiveRewards!;
+        Assert.True(session.PrepareRewards(chip.BattleId));
+        Assert.Equal(["brute_force", "w0rm", "shield"], chip.Choices.Single().ProgramIds);
+        Assert.False(session.ContinueAfterRewards(chip.BattleId));
+        Assert.False(session.ResolveReward(chip.BattleId, 0, "overclock"));
+        Assert.True(session.ResolveReward(chip.BattleId, 0, "w0rm"));
+        Assert.False(session.ResolveReward(chip.BattleId, 0, "shield"));
+        Assert.True(session.ContinueAfterRewards(chip.BattleId));
+        Assert.Equal("res://Scenes/Subnet/Subnet.tscn", session.ContinueScene);
+
+        // Loot skipped, then loot taken.
+        Win(session, "node_01", 1);
+        Assert.True(session.ResolveReward(state.ActiveRewards!.BattleId, 0, null!));
+        Assert.True(session.ContinueAfterRewards(state.ActiveRewards!.BattleId));
+        Win(session, "node_03", 1);
+        var loot = state.ActiveRewards!;
+        Assert.True(session.ResolveReward(loot.BattleId, 0, "neural_dump"));
+        Assert.True(session.ContinueAfterRewards(loot.BattleId));
+
+        Assert.False(state.HasPendingRewardReview);
+        Assert.Equal(12, state.OwnedProgramIds.Count);
+        Assert.Equal(["heal_small", "heal_small", "neural_dump"], state.OwnedLootIds);
+        Assert.Equal((1, 1), (state.Statistics.ProgramsAcquired, state.Statistics.LootAcquired));
+        var saved = Saved(session);
+        Assert.Contains("w0rm", saved.OwnedProgramIds);
+        Assert.Equal(state.OwnedLootIds, saved.OwnedLootIds);
+        Assert.Null(saved.ActiveRewards);
+    }
+
+    // A breached service opens after its review, as the newly unlocked one (ServiceView._Ready).
+    private static void Unlock(GameSession session, string serverId, ServerKind kind, string scene)
+    {
+        Assert.False(session.EnterService(serverId, kind).Success);
+        Win(session, serverId);
+        SkipRewards(session);
+        Assert.Equal((serverId, scene), (session.State.NewlyUnlockedServiceId, session.ContinueScene));
+        Assert.True(session.EnterService(serverId, kind).Success);
+        Assert.Equal(serverId, session.ActiveServiceServerId);
+    }
+
+    [Fact]
+    public void StoreSellsAndBuysLootThenUnlockIsAcknowledged()
+    {
+        var session = NewRun();
+        var state = session.State;
+        var loot = session.Content.Loot;
+        Assert.True(state.TrySetLootLoadout(["heal_small", null, null, null, null, null], session.Content).Success);
+        Unlock(session, "store", ServerKind.Store, "res://Scenes/Services/Store.tscn");
+        ServiceResult Store(Func<string, ServiceResult> command) => session.ServiceTransaction(ServerKind.Store, command);
+
+        // Six permanent upgrades not owned, and three expendables.
+        var stock = state.StoreStock;
+        Assert.Equal(Enumerable.Range(0, 9), stock.Select(o => o.DisplaySlot));
+        Assert.All(stock, o => Assert.Equal(o.DisplaySlot < 6, loot[o.ContentId].Duration == LootDuration.Always));
+        Assert.Equal(9, stock.Select(o => o.ContentId).Distinct().Count());
+        Assert.Equal(stock.Select(o => o.ContentId), Saved(session).StoreStock.Select(o => o.ContentId));
+
+        // Buying without enough Credits.
+        Assert.Equal(40, state.Credits);
+        var cheapest = stock.MinBy(o => loot[o.ContentId].Price)!;
+        Assert.Equal("Insufficient Credits.", Store(id => state.PurchaseLoot(id, cheapest.OfferId, session.Content)).Message);
+
+        // One unequipped Repair Kit sells for half its price; the equipped one stays.
+        Assert.True(Store(id => state.SellLoot(id, "heal_small", 2, session.Content)).Success);
+        Assert.Equal("Unequip a copy in Loadout before selling it.", Store(id => state.SellLoot(id, "heal_small", 1, session.Content)).Message);
+        Assert.Equal(40 + 37, state.Credits);
+
+        state.AddCredits(1000); // Credits of later breaches.
+        var bought = new[] { cheapest, stock.First(o => o.DisplaySlot < 6 && o != cheapest) };
+        foreach (var offer in bought)
+            Assert.True(Store(id => state.PurchaseLoot(id, offer.OfferId, session.Content)).Success);
+        Assert.Equal(1077 - bought.Sum(o => loot[o.ContentId].Price), state.Credits);
+        Assert.Equal(7, state.StoreStock.Count);
+        Assert.Equal(3, state.OwnedLootIds.Count);
+        Assert.Equal((state.Credits, 7), (Saved(session).Credits, Saved(session).StoreStock.Count));
+
+        // BACK acknowledges the unlock, then leaves (ServiceView.ShowUnlockExplanation).
+        Assert.True(state.AcknowledgeServiceUnlock("store"));
+        Assert.True(session.Checkpoint());
+        session.LeaveService();
+        Assert.Equal("res://Scenes/Subnet/Subnet.tscn", session.ContinueScene);
+        Assert.Null(Saved(session).NewlyUnlockedServiceId);
+        Assert.False(Store(id => state.SellLoot(id, "heal_small", 1, session.Content)).Success);
+    }
+
+    [Fact]
+    public void CodeSmithBuysUpgradesUninstallsAndRepairs()
+    {
+        var session = NewRun();
+        var state = session.State;
+        JackOutHurt(session, "node_08");
+        Unlock(session, "codesmith", ServerKind.CodeSmith, "res://Scenes/Services/CodeSmith.tscn");
+        ServiceResult Smith(Func<string, ServiceResult> command) => session.ServiceTransaction(ServerKind.CodeSmith, command);
+        Assert.Equal([Rarity.Common, Rarity.Common, Rarity.Common, Rarity.Uncommon, Rarity.Uncommon, Rarity.Rare],
+            state.CodeSmithStock.Select(o => o.IntendedRarity));
+        state.AddCredits(2000); // Credits of later breaches.
+        int credits = state.Credits, integrity = state.Integrity;
+        Assert.True(integrity < state.MaxIntegrity);
+
+        // Buy: the slot gets a new offer.
+        var offer = state.CodeSmithStock[0];
+        var program = session.Content.Programs[offer.ContentId];
+        Assert.True(Smith(id => state.PurchaseProgram(id, offer.OfferId, session.Content)).Success);
+        Assert.Equal(program.Id, state.OwnedProgramIds[^1]);
+        Assert.NotEqual(offer.ContentId, state.CodeSmithStock.Single(o => o.DisplaySlot == 0).ContentId);
+        credits -= ServicePricing.ProgramPrice(program.Rarity);
+
+        // Upgrade Firewall twice, for every copy; its last level goes no further.
+        Assert.True(Smith(id => state.UpgradeProgram(id, "shield", 1, session.Content)).Success);
+        Assert.True(Smith(id => state.UpgradeProgram(id, "shield", 2, session.Content)).Success);
+        Assert.Equal("No authored next level.", Smith(id => state.UpgradeProgram(id, "shield", 3, session.Content)).Message);
+        Assert.Equal(3, session.ResolveProgram("shield").Level);
+        credits -= 300 + 600;
+
+        // Uninstall one copy; repair the missing Integrity at full price.
+        int copies = state.OwnedProgramIds.Count(id => id == "brute_force");
+        Assert.True(Smith(id => state.UninstallProgram(id, "brute_force")).Success);
+        Assert.Equal(copies - 1, state.OwnedProgramIds.Count(id => id == "brute_force"));
+        Assert.True(Smith(id => state.RepairIntegrity(id, "heal_small", session.Content)).Success);
+        Assert.Equal(Math.Min(integrity + 10, state.MaxIntegrity), state.Integrity);
+        credits -= 300 + 75;
+
+        Assert.Equal(credits, state.Credits);
+        var saved = Saved(session);
+        Assert.Equal((credits, state.Integrity, 3), (saved.Credits, saved.Integrity, saved.ProgramUpgradeLevels["shield"]));
+        Assert.Equal(state.OwnedProgramIds, saved.OwnedProgramIds);
+        session.LeaveService();
+        Assert.False(session.CanUseActiveService(ServerKind.CodeSmith));
     }
 }
