@@ -377,4 +377,71 @@ public class RunTests
         session.LeaveService();
         Assert.False(session.CanUseActiveService(ServerKind.CodeSmith));
     }
+
+    [Fact]
+    public void FiveMainframesTakenWinTheRun()
+    {
+        var session = NewRun();
+        var state = session.State;
+        for (int subnet = 1; subnet <= 5; subnet++)
+        {
+            Assert.Equal((subnet, 0, subnet - 1), (state.CurrentSubnet, state.Alert, state.CompletedSubnets));
+            // Ordinary breaches until Alert opens the mainframe.
+            while (state.Alert < SubnetRules.MainframeUnlockAlert)
+            {
+                Win(session, state.Servers.First(s => s.IsAttackable).Id);
+                SkipRewards(session);
+            }
+            var mainframe = state.Servers.Single(s => s.Definition.Kind == ServerKind.Mainframe);
+            Win(session, mainframe.Id);
+            if (subnet == 5) break;
+
+            // A Loot item and a program chip, then the next subnet at full Integrity.
+            Assert.Equal([OptionalRewardKind.Loot, OptionalRewardKind.Program], state.ActiveRewards!.Choices.Select(c => c.Kind));
+            SkipRewards(session);
+            Assert.Equal((subnet + 1, true, state.MaxIntegrity), (state.CurrentSubnet, state.TransitionPending, state.Integrity));
+            Assert.Equal("res://Scenes/Progression/SubnetTransition.tscn", session.ContinueScene);
+            Assert.All(state.Servers, s => Assert.StartsWith($"s{subnet + 1}-", s.Id));
+            Assert.Null(session.SelectedSubnetServerId);
+            Assert.Throws<InvalidOperationException>(() => session.PrepareBattle(state.Servers[0].Id, session.Content));
+
+            // RunProgressionView's CONTINUE enters it once.
+            Assert.True(session.EnterNextSubnet());
+            Assert.False(session.EnterNextSubnet());
+            Assert.Equal("res://Scenes/Subnet/Subnet.tscn", session.ContinueScene);
+        }
+
+        // The last mainframe ends the run with no review; the reveal plays once.
+        Assert.Equal((RunStatus.Victory, 5), (state.Status, state.CompletedSubnets));
+        Assert.False(state.HasPendingRewardReview);
+        Assert.Equal("res://Scenes/Progression/Victory.tscn", session.ContinueScene);
+        Assert.True(session.ConsumeVictoryReveal());
+        Assert.False(session.ConsumeVictoryReveal());
+        Assert.Equal(RunStatus.Victory, Saved(session).Status);
+        Assert.Equal("Victory", session.PlayerStats!.Runs[PlayerStatsStore.RunId(state.RunSeed)].Outcome);
+        Assert.False(session.ContinueRun());
+    }
+
+    [Fact]
+    public void IntegrityZeroLosesTheRun()
+    {
+        var session = NewRun();
+        var state = session.State;
+        Assert.Equal(BattleOutcomeKind.Defeat, Fight(session, "node_08", play: false).Kind);
+        Assert.True(session.ApplyBattleOutcome());
+
+        Assert.Equal((RunStatus.Defeated, 0, "node_08"), (state.Status, state.Integrity, state.DefeatServerId));
+        Assert.NotEqual(ServerState.Hacked, state.Servers.Single(s => s.Id == "node_08").State);
+        Assert.False(state.HasPendingRewardReview);
+        Assert.Equal("res://Scenes/Progression/Defeat.tscn", session.ContinueScene);
+        Assert.Equal(RunStatus.Defeated, Saved(session).Status);
+        Assert.Equal("Defeated", session.PlayerStats!.Runs[PlayerStatsStore.RunId(state.RunSeed)].Outcome);
+
+        // A lost run goes no further; its results can still be viewed.
+        Assert.False(session.ContinueRun());
+        Assert.False(session.DropLoot("heal_small").Success);
+        Assert.Throws<InvalidOperationException>(() => session.PrepareBattle("node_01", session.Content));
+        Assert.True(session.ViewResults());
+        Assert.Equal("res://Scenes/Progression/Defeat.tscn", session.ContinueScene);
+    }
 }
