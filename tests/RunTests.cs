@@ -253,6 +253,7 @@ public class RunTests
         Assert.Equal(["brute_force", "w0rm", "shield"], chip.Choices.Single().ProgramIds);
         Assert.False(session.ContinueAfterRewards(chip.BattleId));
         Assert.False(session.ResolveReward(chip.BattleId, 0, "overclock"));
+        Assert.False(session.ResolveReward(Guid.NewGuid(), 0, "w0rm"));
         Assert.True(session.ResolveReward(chip.BattleId, 0, "w0rm"));
         Assert.False(session.ResolveReward(chip.BattleId, 0, "shield"));
         Assert.True(session.ContinueAfterRewards(chip.BattleId));
@@ -443,5 +444,136 @@ public class RunTests
         Assert.Throws<InvalidOperationException>(() => session.PrepareBattle("node_01", session.Content));
         Assert.True(session.ViewResults());
         Assert.Equal("res://Scenes/Progression/Defeat.tscn", session.ContinueScene);
+    }
+
+    // The rules the jobs rest on.
+
+    [Theory]
+    [InlineData(ServerKind.Mainframe, 0, "Mainframe unlocks at Alert 10.")]
+    [InlineData(ServerKind.Mainframe, 9, "Mainframe unlocks at Alert 10.")]
+    [InlineData(ServerKind.Mainframe, 10, null)]
+    [InlineData(ServerKind.Combat, 9, null)]
+    [InlineData(ServerKind.Combat, 10, "Maximum Alert: ordinary servers are locked.")]
+    [InlineData(ServerKind.Store, 10, "Maximum Alert: ordinary servers are locked.")]
+    public void AlertLocksServers(ServerKind kind, int alert, string? reason)
+    {
+        Assert.Equal(reason, SubnetRules.GetLockReason(new ServerDefinition { Id = "x", Kind = kind }, alert));
+    }
+
+    [Fact]
+    public void AlertStaysWithinItsRangeAndHackedServersStayOpen()
+    {
+        var session = NewRun();
+        var state = session.State;
+        Win(session, "store");
+        state.SetAlert(12);
+        Assert.Equal(10, state.Alert);
+        Assert.Equal(ServerState.Hacked, state.Servers.Single(s => s.Id == "store").State);
+        Assert.Equal(ServerState.Locked, state.Servers.Single(s => s.Id == "codesmith").State);
+        state.SetAlert(-1);
+        Assert.Equal(0, state.Alert);
+        Assert.Equal(ServerState.Available, state.Servers.Single(s => s.Id == "codesmith").State);
+    }
+
+    [Fact]
+    public void PermanentLootChangesMaxIntegrityOnlyWhileEquipped()
+    {
+        var session = NewRun();
+        var state = session.State;
+        foreach (var id in new[] { "ai_integrity_module", "anon", "prototype_chip" }) state.AddOwnedLoot(id);
+        void Equip(params string?[] slots) => Assert.True(state.TrySetLootLoadout([.. slots, .. new string?[6 - slots.Length]], session.Content).Success);
+
+        Equip("ai_integrity_module", "anon");
+        Assert.Equal((30, 45), (state.Integrity, state.MaxIntegrity));
+        Assert.False(state.TrySetLootLoadout(["anon", "anon", null, null, null, null], session.Content).Success);
+        Equip("prototype_chip");
+        Assert.Equal((25, 25), (state.Integrity, state.MaxIntegrity));
+        Equip("ai_integrity_module");
+        Assert.Equal((25, 40), (state.Integrity, state.MaxIntegrity));
+        Assert.True(session.DropLoot("ai_integrity_module").Success);
+        Assert.Equal((25, 30), (state.Integrity, state.MaxIntegrity));
+        Assert.All(state.LootLoadout, Assert.Null);
+    }
+
+    [Fact]
+    public void CodeSmithRefusalsLeaveTheRunAsItWas()
+    {
+        var session = NewRun();
+        var state = session.State;
+        Unlock(session, "codesmith", ServerKind.CodeSmith, "res://Scenes/Services/CodeSmith.tscn");
+        ServiceResult Smith(Func<string, ServiceResult> command) => session.ServiceTransaction(ServerKind.CodeSmith, command);
+        Assert.Equal("Insufficient Credits.", Smith(id => state.UpgradeProgram(id, "shield", 1, session.Content)).Message);
+        state.AddCredits(1000);
+        int credits = state.Credits;
+        Assert.Equal("Upgrade preview is stale.", Smith(id => state.UpgradeProgram(id, "shield", 2, session.Content)).Message);
+        Assert.Equal("Program is not owned.", Smith(id => state.UpgradeProgram(id, "w0rm", 1, session.Content)).Message);
+        Assert.Equal("Integrity already full.", Smith(id => state.RepairIntegrity(id, "heal_small", session.Content)).Message);
+        Assert.Equal("Invalid repair service.", Smith(id => state.RepairIntegrity(id, "powerup", session.Content)).Message);
+        Assert.Equal("Service is no longer eligible.", session.ServiceTransaction(ServerKind.Store, id => state.SellLoot(id, "heal_small", 2, session.Content)).Message);
+        Assert.Equal(credits, state.Credits);
+
+        // A scalable program costs 300 a level and gains 2 damage; uninstalling stops at 5 programs.
+        Assert.True(Smith(id => state.UpgradeProgram(id, "brute_force", 1, session.Content)).Success);
+        Assert.True(Smith(id => state.UpgradeProgram(id, "brute_force", 2, session.Content)).Success);
+        Assert.Equal((credits - 600, 3, 7), (state.Credits, session.ResolveProgram("brute_force").Level, session.ResolveProgram("brute_force").Definition.Damage));
+        state.AddCredits(2000);
+        while (state.OwnedProgramIds.Count > 5) Assert.True(Smith(id => state.UninstallProgram(id, state.OwnedProgramIds[0])).Success);
+        Assert.Equal("Cannot uninstall below 5 owned Programs.", Smith(id => state.UninstallProgram(id, state.OwnedProgramIds[0])).Message);
+    }
+
+    [Fact]
+    public void StoreRefusesAnOwnedPermanentAndAStaleQuantity()
+    {
+        var session = NewRun();
+        var state = session.State;
+        Unlock(session, "store", ServerKind.Store, "res://Scenes/Services/Store.tscn");
+        ServiceResult Store(Func<string, ServiceResult> command) => session.ServiceTransaction(ServerKind.Store, command);
+        state.AddCredits(1000);
+        var permanent = state.StoreStock[0];
+        state.AddOwnedLoot(permanent.ContentId); // The same upgrade from a reward.
+        Assert.Equal("Permanent upgrade already owned.", Store(id => state.PurchaseLoot(id, permanent.OfferId, session.Content)).Message);
+        Assert.Equal("Ownership changed. Select the item again.", Store(id => state.SellLoot(id, "heal_small", 3, session.Content)).Message);
+        Assert.Equal((1040, 9, 3), (state.Credits, state.StoreStock.Count, state.OwnedLootIds.Count));
+    }
+
+    [Theory]
+    [InlineData(1)]
+    [InlineData(3)]
+    [InlineData(5)]
+    public void CodeSmithStockFollowsTheSubnetsRarities(int subnet)
+    {
+        var programs = NewRun().Content.Programs.Values;
+        var stock = CodeSmithStockPolicy.Generate(programs, subnet, new Random(subnet)).ToArray();
+        var rarity = programs.ToDictionary(p => p.Id, p => p.Rarity);
+        Assert.Equal(CodeSmithStockPolicy.Slots(subnet), stock.Select(o => rarity[o.ContentId]));
+        Assert.Equal(Enumerable.Range(0, 6), stock.Select(o => o.DisplaySlot));
+        Assert.Equal(6, stock.Select(o => o.ContentId).Distinct().Count());
+
+        var replacement = CodeSmithStockPolicy.Replacement(programs, subnet, stock[5], rarity[stock[5].ContentId], stock[..5], new Random(0))!;
+        Assert.Equal((5, Rarity.Rare), (replacement.DisplaySlot, rarity[replacement.ContentId]));
+        Assert.DoesNotContain(replacement.ContentId, stock.Select(o => o.ContentId));
+    }
+
+    [Fact]
+    public void NextSubnetRestoresIntegrityAndClosesTheOldServices()
+    {
+        var session = NewRun();
+        var state = session.State;
+        JackOutHurt(session, "node_08");
+        Unlock(session, "store", ServerKind.Store, "res://Scenes/Services/Store.tscn");
+        session.LeaveService();
+        int wounded = state.Integrity;
+        long restored = state.Statistics.Events.PlayerIntegrityRestored;
+        state.SetAlert(10);
+        Win(session, "mainframe");
+        SkipRewards(session);
+
+        Assert.Equal((state.MaxIntegrity, wounded, 0), (state.Integrity, state.TransitionIntegrityBefore, state.Alert));
+        Assert.Equal(restored + state.MaxIntegrity - wounded, state.Statistics.Events.PlayerIntegrityRestored);
+        Assert.Equal((0, 0, null), (state.StoreStock.Count, state.CodeSmithStock.Count, state.NewlyUnlockedServiceId));
+        Assert.False(session.CanOpenLoadout);
+        Assert.True(session.EnterNextSubnet());
+        Assert.Null(state.TransitionIntegrityBefore);
+        Assert.True(session.CanOpenLoadout);
     }
 }
