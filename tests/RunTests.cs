@@ -46,7 +46,7 @@ public class RunTests
     {
         var battle = session.PrepareBattle(serverId, session.Content, new Random(0));
         battle.Start();
-        for (int step = 0; battle.State.Integrity == battle.State.MaxIntegrity && step < 100; step++)
+        for (int step = 0; (battle.State.Integrity == battle.State.MaxIntegrity || !battle.CanJackOut) && step < 100; step++)
             if (!battle.EndPlayerTurn().Accepted) battle.ResolveEnemyTurn();
         Assert.True(battle.JackOut().Accepted);
         Assert.True(session.ApplyBattleOutcome());
