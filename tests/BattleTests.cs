@@ -90,4 +90,170 @@ public class BattleTests
         Assert.NotNull(battle.State.CurrentHandProgramIds.Find(last));
         Assert.Equal(0, battle.State.Power);
     }
+
+    [Fact]
+    public void SpoofAndTrashChoicesCanBeCancelledOrAnswered()
+    {
+        var (_, battle) = Breach();
+        var (state, target) = (battle.State, Enemy(battle, 1));
+        int health = target.Health;
+        // RAM as a draw of owned Spoof, Garbage Collector and Data Recovery would leave it.
+        foreach (var id in new[] { "spoof", "garbage_collector", "data_recovery" }) state.CurrentHandProgramIds.Add(id);
+        Assert.Equal("No eligible Program in Trash.", battle.ExecuteProgramInstance(Ram(battle, "data_recovery")).Error);
+
+        Assert.True(battle.SelectTarget(target.InstanceId).Accepted);
+        var spoof = Ram(battle, "spoof");
+        Assert.True(battle.ExecuteProgramInstance(spoof).Accepted);
+        var reveal = battle.PendingDeckReveal!;
+        Assert.Equal(["shield", "brute_force", "codebreaker"], reveal.Options.Select(o => o.Program.Definition.Id));
+        Assert.False(battle.JackOut().Accepted);
+        Assert.True(battle.CancelDeckReveal(reveal.RequestId).Accepted);
+        Assert.False(battle.SelectDeckReveal(reveal.RequestId, 1).Accepted);
+        Assert.Equal((3, health), (state.Power, target.Health));
+
+        Assert.True(battle.ExecuteProgramInstance(spoof).Accepted);
+        Assert.True(battle.SelectDeckReveal(battle.PendingDeckReveal!.RequestId, 1).Accepted);
+        // Brute Force runs twice for free; Spoof is exiled and the unchosen copies are trashed.
+        Assert.Equal((2, health - 6), (state.Power, target.Health));
+        Assert.Null(state.CurrentHandProgramIds.Find(spoof));
+        Assert.Equal(["shield", "codebreaker", "brute_force"], state.TrashHeapProgramIds);
+        Assert.Equal(["shield", "brute_force", "shield"], state.DeckProgramIds);
+
+        Assert.True(battle.ExecuteProgramInstance(Ram(battle, "garbage_collector")).Accepted);
+        var choice = battle.PendingProgramSelection!;
+        Assert.Equal(ProgramCopyZone.Trash, choice.Zone);
+        var codebreaker = battle.GetPendingProgramTargets().Single(o => o.Program.Definition.Id == "codebreaker");
+        Assert.True(battle.SelectProgramCopy(choice.RequestId, codebreaker.Selection).Accepted);
+        Assert.Null(battle.PendingProgramSelection);
+        Assert.Equal(["shield", "brute_force", "garbage_collector"], state.TrashHeapProgramIds);
+        Assert.False(battle.SelectProgramCopy(choice.RequestId, codebreaker.Selection).Accepted);
+    }
+
+    [Fact]
+    public void EndTurnRunsTheEnemyPhaseAsIntendedAndBeginsTheNextTurn()
+    {
+        var (_, battle) = Breach();
+        var state = battle.State;
+        Assert.False(battle.ResolveEnemyTurn().Accepted);
+        Assert.True(battle.ExecuteProgramInstance(Ram(battle, "shield")).Accepted);
+        var intents = state.Adversaries.Select(a => battle.GetEnemyIntent(a.InstanceId)!).ToArray();
+
+        Assert.True(battle.EndPlayerTurn().Accepted);
+        Assert.Equal((BattlePhase.EnemyTurn, 0), (state.Phase, state.Power));
+        Assert.Equal("Not the player's turn.", battle.ExecuteProgramInstance(Ram(battle, "exploit")).Error);
+        var actions = battle.ResolveEnemyTurn().Events.Where(e => e.Kind == BattleEventKind.EnemyAction).ToArray();
+
+        // Equal priorities act in roster order, each as its intent showed.
+        Assert.Equal(state.Adversaries.Select(a => (int?)a.InstanceId), actions.Select(e => e.EnemyId));
+        Assert.Equal(intents.Select(i => i.Action.ToString()), actions.Select(e => e.ActionType.ToString()));
+        int attack = intents.Where(i => i.Action == AdversaryActionType.Attack).Sum(i => i.Amount!.Value);
+        Assert.Equal(attack, actions.Sum(e => e.ResolvedAttackAmount ?? 0));
+        Assert.Equal(30 - Math.Max(0, attack - 5), state.Integrity);
+        Assert.All(state.Adversaries, a => Assert.Equal(1, a.CurrentActionIndex));
+
+        Assert.Equal((BattlePhase.PlayerTurn, 2), (state.Phase, state.TurnNumber));
+        Assert.Equal((3, 0), (state.Power, state.Firewall));
+        Assert.Equal((5, 5, 1), (state.CurrentHandProgramIds.Count, state.TrashHeapProgramIds.Count, state.DeckProgramIds.Count));
+    }
+
+    [Fact]
+    public void LootIsUsedFromItsSlotAndConsumedCopiesLeaveTheRun()
+    {
+        var (game, battle) = Breach(session =>
+        {
+            session.State.AddOwnedLoot("raiseshields");
+            Assert.True(session.State.TrySetLootLoadout(["heal_small", "raiseshields", "heal_small", null, null, null], session.Content).Success);
+        });
+        var state = battle.State;
+        Assert.Equal("Loot has no effect right now.", battle.UseLootSlot(0).Error);
+        Assert.Equal("Loot is not available.", battle.UseLootSlot(3).Error);
+        Assert.True(battle.UseLootSlot(1).Accepted);
+        Assert.Equal(10, state.Firewall);
+        state.SetIntegrity(15);
+        Assert.True(battle.UseLootSlot(0).Accepted);
+        Assert.Equal(25, state.Integrity);
+        Assert.Equal([null, null, "heal_small", null, null, null], state.LootSlots);
+
+        Assert.True(battle.JackOut().Accepted);
+        Assert.Equal(["raiseshields", "heal_small"], battle.Outcome!.ConsumedLootIds);
+        Assert.True(game.ApplyBattleOutcome());
+        Assert.Equal(["heal_small"], game.State.OwnedLootIds);
+        Assert.Equal([null, null, "heal_small", null, null, null], game.State.LootLoadout);
+        Assert.Equal(25, game.State.Integrity);
+    }
+
+    [Fact]
+    public void JackOutEndsTheBattleAndLeavesTheServerUnhacked()
+    {
+        var (game, battle) = Breach();
+        var state = battle.State;
+        state.CurrentHandProgramIds.Add("phishingattack");
+        Assert.True(battle.ExecuteProgramInstance(Ram(battle, "phishingattack")).Accepted);
+        Assert.Equal(2, state.PendingStolenCredits);
+        Assert.True(battle.EndPlayerTurn().Accepted);
+        Assert.False(battle.JackOut().Accepted);
+        Assert.True(battle.ResolveEnemyTurn().Accepted);
+        int integrity = state.Integrity;
+
+        Assert.True(battle.JackOut().Accepted);
+        Assert.Equal((BattleOutcomeKind.JackOut, BattlePhase.Finished), (battle.Outcome!.Kind, state.Phase));
+        Assert.True(game.ApplyBattleOutcome());
+        Assert.False(game.ApplyBattleOutcome());
+        var run = game.State;
+        Assert.Null(game.ActiveCoordinator);
+        Assert.Equal(ServerState.Available, run.Servers.Single(s => s.Id == state.ServerId).State);
+        Assert.Equal((0, 0, integrity, 1), (run.Alert, run.Credits, run.Integrity, run.Statistics.JackOuts));
+        Assert.False(run.HasPendingRewardReview);
+        Assert.Equal("res://Scenes/Subnet/Subnet.tscn", game.ContinueScene);
+        // The same server can be breached again, at full strength.
+        var again = game.PrepareBattle(state.ServerId, game.Content);
+        Assert.All(again.State.Adversaries, a => Assert.Equal(a.MaxHealth, a.Health));
+    }
+
+    [Fact]
+    public void VictoryHacksTheServerAndLeavesItsRewardsPending()
+    {
+        var (game, battle) = Breach();
+        var state = battle.State;
+        state.CurrentHandProgramIds.Add("phishingattack");
+        Assert.True(battle.ExecuteProgramInstance(Ram(battle, "phishingattack")).Accepted);
+        foreach (var enemy in state.Adversaries) enemy.Health = 3;
+        var (first, second) = (Enemy(battle, 0).InstanceId, Enemy(battle, 1).InstanceId);
+        Assert.True(battle.ExecuteProgramInstance(Ram(battle, "brute_force"), first).Accepted);
+        Assert.Null(battle.Outcome);
+        Assert.Equal("Target is not alive in this battle.", battle.SelectTarget(first).Error);
+        Assert.True(battle.ExecuteProgramInstance(Ram(battle, "brute_force"), second).Accepted);
+        Assert.Equal((BattleOutcomeKind.Victory, 2), (battle.Outcome!.Kind, battle.Outcome.EnemiesDefeated));
+
+        Assert.True(game.ApplyBattleOutcome());
+        var run = game.State;
+        var server = run.Servers.Single(s => s.Id == state.ServerId);
+        Assert.Equal(ServerState.Hacked, server.State);
+        Assert.Equal((2, 60 + 2), (run.Alert, run.Credits));
+        Assert.Equal((1, 2), (run.Statistics.ServersBreached, run.Statistics.EnemiesDefeated));
+        var rewards = run.ActiveRewards!;
+        Assert.Equal((server.Id, 60, 2, true), (rewards.ServerId, rewards.Credits, rewards.StolenCredits, rewards.ChoicesGenerated));
+        Assert.Equal("res://Scenes/Rewards/BattleRewards.tscn", game.ContinueScene);
+        Assert.False(game.SaveBlocked);
+        var other = run.Servers.First(s => s.IsAttackable).Id;
+        Assert.Throws<InvalidOperationException>(() => game.PrepareBattle(other, game.Content));
+    }
+
+    [Fact]
+    public void DefeatEndsTheRun()
+    {
+        var (game, battle) = Breach();
+        battle.State.SetIntegrity(1);
+        for (int turn = 0; turn < 3 && battle.Outcome == null; turn++) EndTurn(battle);
+        Assert.Equal(BattleOutcomeKind.Defeat, battle.Outcome!.Kind);
+        Assert.False(battle.JackOut().Accepted);
+
+        Assert.True(game.ApplyBattleOutcome());
+        var run = game.State;
+        Assert.Equal((RunStatus.Defeated, 0, battle.State.ServerId), (run.Status, run.Integrity, run.DefeatServerId));
+        Assert.Equal(ServerState.Available, run.Servers.Single(s => s.Id == battle.State.ServerId).State);
+        Assert.False(run.HasPendingRewardReview);
+        Assert.Equal("res://Scenes/Progression/Defeat.tscn", game.ContinueScene);
+        Assert.Throws<InvalidOperationException>(() => game.PrepareBattle(battle.State.ServerId, game.Content));
+    }
 }
