@@ -256,4 +256,111 @@ public class BattleTests
         Assert.Equal("res://Scenes/Progression/Defeat.tscn", game.ContinueScene);
         Assert.Throws<InvalidOperationException>(() => game.PrepareBattle(battle.State.ServerId, game.Content));
     }
+
+    // The rules: a run owning just these programs and loot (equipped in this order) breaches a Normal
+    // server of these enemies, as GameSession.PrepareBattle creates the battle, and starts it.
+    static BattleCoordinator Fight(string[] enemies, string[] programs, params string?[] loot)
+    {
+        var content = PrototypeContent.Load();
+        var run = new GameState();
+        foreach (var id in programs) run.AddOwnedProgram(id);
+        foreach (var id in loot.OfType<string>()) run.AddOwnedLoot(id);
+        Assert.True(run.TrySetLootLoadout([.. loot, .. new string?[6 - loot.Length]], content).Success);
+        run.GenerateSubnet([
+            new() { Id = "node", Difficulty = ServerDifficulty.Normal, Rewards = new() { Credits = 60 }, EnemyIds = enemies },
+            new() { Id = "mainframe", Kind = ServerKind.Mainframe, Difficulty = ServerDifficulty.VeryHard, EnemyIds = ["sysadmin"] }]);
+        var battle = BattleCoordinator.Create(run, "node", content, new System.Random(1));
+        Assert.True(battle.Start().Accepted);
+        return battle;
+    }
+
+    static void Execute(BattleCoordinator battle, string programId, int? target = null) =>
+        Assert.True(battle.ExecuteProgramInstance(Ram(battle, programId), target).Accepted);
+
+    [Fact]
+    public void FirewallAbsorbsDamageBeforeIntegrity()
+    {
+        var battle = Fight(["firewall", "blackice", "blackice"], ["brute_force", "exploit", "shield", "backdoor", "codebreaker"]);
+        var (state, wall) = (battle.State, Enemy(battle, 0));
+        Execute(battle, "brute_force", wall.InstanceId);
+        Assert.Equal((3, 20), (wall.Shields, wall.Health));
+        Execute(battle, "exploit", wall.InstanceId);
+        Assert.Equal((0, 18), (wall.Shields, wall.Health));
+        wall.Shields = 6;
+        Execute(battle, "backdoor");
+        Execute(battle, "codebreaker", wall.InstanceId);
+        Assert.Equal((6, 16), (wall.Shields, wall.Health));
+
+        EndTurn(battle);
+        Assert.Equal(30 - 3 - 3, state.Integrity);
+        // 5 Firewall takes the first 5 of the attacks of 4, 4 and 4, and is gone at the next turn.
+        Execute(battle, "shield");
+        EndTurn(battle);
+        Assert.Equal((24 - 12 + 5, 0), (state.Integrity, state.Firewall));
+    }
+
+    [Fact]
+    public void StatusesLastTheirTurns()
+    {
+        var battle = Fight(["blackice"], ["w0rm", "deadlock", "codebreaker", "brute_force", "brute_force"]);
+        var (state, ice) = (battle.State, Enemy(battle, 0));
+        ice.Health = 50;
+        // W0rm: Vulnerable through this player turn and the next; Deadlock: the next action is skipped.
+        Execute(battle, "w0rm");
+        Execute(battle, "deadlock");
+        Execute(battle, "codebreaker");
+        Assert.Equal(50 - 3 - 2 * 2, ice.Health);
+        EndTurn(battle);
+        Assert.Equal(30, state.Integrity);
+        Execute(battle, "brute_force");
+        Assert.Equal(43 - 3 * 2, ice.Health);
+        EndTurn(battle);
+        Assert.Equal(30 - 4, state.Integrity);
+        Execute(battle, "brute_force");
+        Assert.Equal(37 - 3, ice.Health);
+        Assert.Empty(state.ActiveEffects);
+    }
+
+    [Fact]
+    public void EnemiesActInPriorityOrderAsTheirIntentsShow()
+    {
+        var battle = Fight(["portscanner", "soc", "blackice"], ["shield", "shield", "shield", "shield", "shield"]);
+        var state = battle.State;
+        // Each turn behind 15 Firewall: the enemies in the order they acted, each attack as its intent foretold.
+        (string?, int?)[] Turn()
+        {
+            for (int i = 0; i < 3; i++) Execute(battle, "shield");
+            var intents = state.Adversaries.ToDictionary(a => (int?)a.InstanceId, a => battle.GetEnemyIntent(a.InstanceId)!);
+            Assert.True(battle.EndPlayerTurn().Accepted);
+            var actions = battle.ResolveEnemyTurn().Events.Where(e => e.Kind == BattleEventKind.EnemyAction).ToArray();
+            Assert.All(actions, e => Assert.Equal((intents[e.EnemyId].Action.ToString(), intents[e.EnemyId].Amount),
+                (e.ActionType.ToString(), e.ActionType == BattleEngine.EnemyActionType.Attack ? e.ResolvedAttackAmount : intents[e.EnemyId].Amount)));
+            return actions.Select(e => (e.ContentId, e.ResolvedAttackAmount)).ToArray();
+        }
+        // The Port Scanner's Vulnerable doubles the next attack; the SOC's Group Strengthen acts last
+        // and doubles every attack of the next enemy phase.
+        Assert.Equal([("portscanner", null), ("blackice", 6), ("soc", null)], Turn());
+        Assert.Equal(30, state.Integrity);
+        Assert.Equal([("portscanner", 4), ("soc", 12), ("blackice", 8)], Turn());
+        Assert.Equal(30 - 24 + 15, state.Integrity);
+        Assert.Equal([("portscanner", null), ("blackice", 6), ("soc", null)], Turn());
+    }
+
+    [Fact]
+    public void ProgramsSpendAndRefundPower()
+    {
+        var battle = Fight(["firewall", "watchdog", "watchdog"], ["brute_force", "exploit", "firewallbreaker", "botnet", "botnet"]);
+        var (state, wall, first, second) = (battle.State, Enemy(battle, 0), Enemy(battle, 1), Enemy(battle, 2));
+        Execute(battle, "brute_force", first.InstanceId);
+        // A direct kill by Exploit refunds its Power, as does breaking a Firewall to 0.
+        Execute(battle, "exploit", first.InstanceId);
+        Assert.Equal((0, 2), (first.Health, state.Power));
+        Execute(battle, "firewallbreaker", wall.InstanceId);
+        Assert.Equal((0, 20, 2), (wall.Shields, wall.Health, state.Power));
+        // Botnet spends all Power for 3 damage each.
+        Execute(battle, "botnet", second.InstanceId);
+        Assert.Equal((8 - 6, 0), (second.Health, state.Power));
+        Assert.Equal("Botnet requires positive Power.", battle.ExecuteProgramInstance(Ram(battle, "botnet")).Error);
+        Assert.Equal([wall.InstanceId, second.InstanceId], state.Adversaries.Select(a => a.InstanceId));
+    }
 }
