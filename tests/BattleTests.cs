@@ -259,10 +259,12 @@ public class BattleTests
 
     // The rules: a run owning just these programs and loot (equipped in this order) breaches a Normal
     // server of these enemies, as GameSession.PrepareBattle creates the battle, and starts it.
-    static BattleCoordinator Fight(string[] enemies, string[] programs, params string?[] loot)
+    static BattleCoordinator Fight(string[] enemies, string[] programs, params string?[] loot) => Fight(out _, enemies, programs, loot);
+
+    static BattleCoordinator Fight(out GameState run, string[] enemies, string[] programs, params string?[] loot)
     {
         var content = PrototypeContent.Load();
-        var run = new GameState();
+        run = new GameState();
         foreach (var id in programs) run.AddOwnedProgram(id);
         foreach (var id in loot.OfType<string>()) run.AddOwnedLoot(id);
         Assert.True(run.TrySetLootLoadout([.. loot, .. new string?[6 - loot.Length]], content).Success);
@@ -362,5 +364,131 @@ public class BattleTests
         Assert.Equal((8 - 6, 0), (second.Health, state.Power));
         Assert.Equal("Botnet requires positive Power.", battle.ExecuteProgramInstance(Ram(battle, "botnet")).Error);
         Assert.Equal([wall.InstanceId, second.InstanceId], state.Adversaries.Select(a => a.InstanceId));
+    }
+
+    [Fact]
+    public void EquippedPermanentLootShapesTheBattleFromItsStart()
+    {
+        var battle = Fight(["loginprompt", "firewall"], ["brute_force", "brute_force", "shield", "shield", "shield", "shield", "shield"],
+            "firewall", "quantum_processor", "overclocked_ram", "aggressive_kernel", "ai_integrity_module", "packet_burst");
+        var (state, prompt, wall) = (battle.State, Enemy(battle, 0), Enemy(battle, 1));
+        // Auto Firewall 3, Max Power 4, one more Program in RAM, 1 damage a turn, +1 hit damage, +10 Max Integrity.
+        Assert.Equal((3, 4, 4, 6), (state.Firewall, state.Power, state.MaxPower, state.CurrentHandProgramIds.Count));
+        Assert.Equal((29, 40), (state.Integrity, state.MaxIntegrity));
+        Assert.Equal("Permanent loot is applied at battle initialization.", battle.UseLootSlot(0).Error);
+        Execute(battle, "brute_force", prompt.InstanceId);
+        Assert.Equal(10 - 4, prompt.Health);
+        // Packet Burst: 6 fixed damage to each enemy, Firewall first.
+        Assert.True(battle.UseLootSlot(5).Accepted);
+        Assert.Equal((0, 0, 0, 20), (prompt.Health, prompt.Shields, wall.Shields, wall.Health));
+        EndTurn(battle);
+        Assert.Equal((3, 4, 6), (state.Firewall, state.Power, state.CurrentHandProgramIds.Count));
+    }
+
+    [Fact]
+    public void LootEffectsLastAsTheirItemsSay()
+    {
+        var battle = Fight(["blackice", "blackice"], ["brute_force", "brute_force", "brute_force", "brute_force", "brute_force"],
+            "adrenaline_chip", "lockdown", "buddy", "buddy", "powerup");
+        var (state, ice) = (battle.State, Enemy(battle, 0));
+        ice.Health = 50;
+        Assert.Equal("Loot has no effect right now.", battle.UseLootSlot(4).Error);
+        // Adrenaline Chip: double Program damage this turn, Weakened the next.
+        Assert.True(battle.UseLootSlot(0).Accepted);
+        Execute(battle, "brute_force", ice.InstanceId);
+        Assert.Equal(50 - 6, ice.Health);
+        // System Lockdown: every enemy skips its next action; Companion Protocol: 6 Firewall once a battle.
+        Assert.True(battle.UseLootSlot(1).Accepted);
+        Assert.True(battle.UseLootSlot(2).Accepted);
+        Assert.Equal("OneBattle loot is already active.", battle.UseLootSlot(3).Error);
+        Assert.Equal(6, state.Firewall);
+        EndTurn(battle);
+        Assert.Equal(30, state.Integrity);
+        Execute(battle, "brute_force", ice.InstanceId);
+        Assert.Equal(44 - 1, ice.Health);
+        Assert.True(battle.UseLootSlot(4).Accepted);
+        Assert.Equal(3, state.Power);
+        EndTurn(battle);
+        Execute(battle, "brute_force", ice.InstanceId);
+        Assert.Equal(43 - 3, ice.Health);
+    }
+
+    [Fact]
+    public void PhishingStealsDoublingCreditsThatOnlyAVictoryPays()
+    {
+        var battle = Fight(out var run, ["watchdog"], ["phishingattack", "phishingattack", "phishingattack", "phishingattack", "brute_force"]);
+        var state = battle.State;
+        int Phish() => battle.ExecuteProgramInstance(Ram(battle, "phishingattack")).Events.Single(e => e.Kind == BattleEventKind.CreditsStolen).After;
+        Assert.Equal([2, 6, 14], new[] { Phish(), Phish(), Phish() });
+        EndTurn(battle);
+        Assert.Equal(30, Phish());
+        Assert.Equal("ACCESS LOCKED", battle.ExecuteProgramInstance(Ram(battle, "phishingattack")).Error);
+        Enemy(battle, 0).Health = 3;
+        Execute(battle, "brute_force");
+        Assert.Equal((BattleOutcomeKind.Victory, 30, 0), (battle.Outcome!.Kind, battle.Outcome.StolenCredits, state.PendingStolenCredits));
+        Assert.True(run.TryApplyBattleOutcome(battle.Outcome));
+        Assert.Equal((60 + 30, 30), (run.Credits, run.ActiveRewards!.StolenCredits));
+        Assert.Equal(90, run.Statistics.CreditsEarned);
+    }
+
+    [Fact]
+    public void RemoteExecutionRunsTheDeckTopForFreeAfterATargetIsChosen()
+    {
+        var battle = Fight(["blackice", "watchdog"], ["remote_execution"]);
+        var (state, dog) = (battle.State, Enemy(battle, 1));
+        state.DeckProgramIds.AddRange(["brute_force", "shield"]);
+        var started = battle.ExecuteProgramInstance(Ram(battle, "remote_execution"));
+        Assert.Contains(started.Events, e => e.Kind == BattleEventKind.RemoteTargetRequired);
+        var pending = battle.PendingRemoteExecution!;
+        Assert.Equal((1, 2), (state.Power, state.DeckProgramIds.Count));
+        Assert.False(battle.EndPlayerTurn().Accepted);
+        Assert.False(battle.SelectRemoteExecutionTarget(pending.RequestId, 99).Accepted);
+
+        var run = battle.SelectRemoteExecutionTarget(pending.RequestId, dog.InstanceId);
+        Assert.Equal(2, run.Events.Count(e => e.Kind == BattleEventKind.ProgramExecuted && e.Detail == "REMOTE EXECUTION / FREE"));
+        Assert.Equal((8 - 3, 5, 1), (dog.Health, state.Firewall, state.Power));
+        Assert.Null(battle.PendingRemoteExecution);
+        Assert.Equal(["remote_execution", "brute_force", "shield"], state.TrashHeapProgramIds);
+    }
+
+    [Fact]
+    public void MemoryLockRetainsAProgramInRamIntoTheNextTurn()
+    {
+        var battle = Fight(["blackice"], ["memory_lock", "exploit", "shield", "shield", "shield"]);
+        var state = battle.State;
+        var source = Ram(battle, "memory_lock");
+        Assert.True(battle.ExecuteProgramInstance(source).Accepted);
+        var cancelled = battle.PendingProgramSelection!;
+        Assert.Equal(4, battle.GetPendingProgramTargets().Count);
+        Assert.True(battle.CancelProgramSelection(cancelled.RequestId).Accepted);
+        Assert.False(battle.CancelProgramSelection(cancelled.RequestId).Accepted);
+        Assert.NotNull(state.CurrentHandProgramIds.Find(source));
+
+        Assert.True(battle.ExecuteProgramInstance(source).Accepted);
+        var exploit = Ram(battle, "exploit");
+        var option = battle.GetPendingProgramTargets().Single(o => o.Selection.RamInstanceId == exploit);
+        Assert.True(battle.SelectProgramCopy(battle.PendingProgramSelection!.RequestId, option.Selection).Accepted);
+        EndTurn(battle);
+        // Memory Lock is exiled for this battle; the retained Exploit stays and the Firewalls are drawn again.
+        Assert.True(state.CurrentHandProgramIds.Find(exploit)!.Retained);
+        Assert.Equal(["exploit", "shield", "shield", "shield"], state.CurrentHandProgramIds.Order());
+        Assert.Empty(state.TrashHeapProgramIds);
+    }
+
+    [Fact]
+    public void PacketFilterBlocksNonAttackActionsForTwoEnemyPhasesAsTheIntentsShow()
+    {
+        var battle = Fight(["captchasystem"], ["packet_filter", "shield", "shield", "shield", "shield"]);
+        var state = battle.State;
+        EnemyIntent Intent() => battle.GetEnemyIntent(Enemy(battle, 0).InstanceId)!;
+        Execute(battle, "packet_filter");
+        Assert.Equal((AdversaryActionType.Attack, 3, null), (Intent().Action, Intent().Amount, Intent().Note));
+        EndTurn(battle);
+        Assert.Equal(30 - 3, state.Integrity);
+        Assert.Equal("BLOCKED\nCannot execute action", Intent().Note);
+        EndTurn(battle);
+        // The Weaken was blocked; the filter is gone by the third enemy phase.
+        Assert.DoesNotContain(state.UpcomingEffects.Concat(state.ActiveEffects), e => e.EffectType is BattleEffectType.Weakened or BattleEffectType.Blocked);
+        Assert.Equal((AdversaryActionType.Attack, null), (Intent().Action, Intent().Note));
     }
 }

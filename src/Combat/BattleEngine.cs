@@ -2145,7 +2145,7 @@ public sealed class BattleEngine
 		if (!scheduledOnly && Has(enemy, BattleEffectType.Paralyzed))
 			return new EnemyIntent(action.ActionType, action.Effect?.EffectType, false, null, null,
 				"PARALYZED\nSkips next action");
-		if (!scheduledOnly && action.ActionType is AdversaryActionType.Attack or AdversaryActionType.Shield or AdversaryActionType.Heal && Has(enemy, BattleEffectType.Blocked))
+		if (!scheduledOnly && action.ActionType is AdversaryActionType.Effect or AdversaryActionType.Shield or AdversaryActionType.Heal && Has(enemy, BattleEffectType.Blocked))
 			return new EnemyIntent(action.ActionType, action.Effect?.EffectType, false, null, null,
 				"BLOCKED\nCannot execute action");
 		// Counts vulnerability-granting actions from enemies acting earlier, using the same stable
