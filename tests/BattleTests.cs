@@ -46,6 +46,10 @@ public class BattleTests
             Assert.Throws<InvalidOperationException>(() => session.PrepareBattle("mainframe", session.Content));
             Assert.Null(session.ActiveCoordinator);
             Assert.Null(session.State.ActiveBattleId);
+            // A hack the Combat scene failed to open is cancelled before it starts.
+            session.PrepareBattle("node_01", session.Content);
+            Assert.True(session.CancelPreparedBattle());
+            Assert.Null(session.State.ActiveBattleId);
         });
         var server = game.State.Servers.Single(s => s.Id == battle.State.ServerId);
         Assert.Same(battle, game.ActiveCoordinator);
@@ -60,6 +64,7 @@ public class BattleTests
         Assert.All(battle.State.Adversaries, a => Assert.Equal(game.Content.Adversaries[a.TemplateId].Health, a.Health));
         Assert.Equal((30, 30), (battle.State.Integrity, battle.State.MaxIntegrity));
         Assert.False(battle.Start().Accepted);
+        Assert.False(game.CancelPreparedBattle());
     }
 
     [Fact]
@@ -490,5 +495,42 @@ public class BattleTests
         // The Weaken was blocked; the filter is gone by the third enemy phase.
         Assert.DoesNotContain(state.UpcomingEffects.Concat(state.ActiveEffects), e => e.EffectType is BattleEffectType.Weakened or BattleEffectType.Blocked);
         Assert.Equal((AdversaryActionType.Attack, null), (Intent().Action, Intent().Note));
+    }
+
+    [Fact]
+    public void InspectingTheTrashAndShownEnemiesRecordsWhatWasSeen()
+    {
+        var (game, battle) = Breach();
+        Assert.Empty(battle.QueryProgramCopies(ProgramCopyZone.Trash));
+        Execute(battle, "brute_force", Enemy(battle, 0).InstanceId);
+        Execute(battle, "shield");
+        Assert.Equal(["brute_force", "shield"], battle.QueryProgramCopies(ProgramCopyZone.Trash).Select(o => o.Program.Definition.Id));
+
+        // As CombatView.AddEnemy presents each enemy; an unknown id is not recorded.
+        foreach (var enemy in battle.State.Adversaries) game.PresentHostile(enemy.TemplateId);
+        game.PresentHostile("nobody");
+        Assert.True(battle.JackOut().Accepted);
+        Assert.True(game.ApplyBattleOutcome());
+        game.PresentHostile("sysadmin");
+        var profile = new PlayerProfileStore(ProjectSettings.GlobalizePath("user://player-profile.json"));
+        Assert.Equal(battle.State.Adversaries.Select(a => a.TemplateId).Order(), profile.EncounteredHostileIds.Order());
+    }
+
+    [Fact]
+    public void AnInfectionCanWinAtTheEnemyTurnStartBeforeAnyEnemyActs()
+    {
+        var battle = Fight(["watchdog", "blackice"], ["virus", "shield", "shield", "shield", "shield"], "secure");
+        var state = battle.State;
+        (Enemy(battle, 0).Health, Enemy(battle, 1).Health) = (6, 3);
+        state.SetIntegrity(20);
+        Execute(battle, "virus", Enemy(battle, 0).InstanceId);
+        // The Virus ticks on the Watchdog, spreads to the Black ICE, and both attack.
+        EndTurn(battle);
+        Assert.Equal([3, 3], state.Adversaries.Select(a => a.Health));
+        Assert.Equal(20 - 2 - 3, state.Integrity);
+        // Next enemy turn the infections take both before they act; Secure Channel repairs 1 a kill.
+        EndTurn(battle);
+        Assert.Equal((BattleOutcomeKind.Victory, 2), (battle.Outcome!.Kind, battle.Outcome.EnemiesDefeated));
+        Assert.Equal(15 + 2, state.Integrity);
     }
 }
