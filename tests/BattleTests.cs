@@ -37,6 +37,28 @@ public class BattleTests
 
     static AdversaryBattleState Enemy(BattleCoordinator battle, int index) => battle.State.Adversaries[index];
 
+    // The rules: a run owning just these programs and loot (equipped in this order) breaches a Normal
+    // server of these enemies, as GameSession.PrepareBattle creates the battle, and starts it.
+    static BattleCoordinator Fight(string[] enemies, string[] programs, params string?[] loot) => Fight(out _, enemies, programs, loot);
+
+    static BattleCoordinator Fight(out GameState run, string[] enemies, string[] programs, params string?[] loot)
+    {
+        var content = PrototypeContent.Load();
+        run = new GameState();
+        foreach (var id in programs) run.AddOwnedProgram(id);
+        foreach (var id in loot.OfType<string>()) run.AddOwnedLoot(id);
+        Assert.True(run.TrySetLootLoadout([.. loot, .. new string?[6 - loot.Length]], content).Success);
+        run.GenerateSubnet([
+            new() { Id = "node", Difficulty = ServerDifficulty.Normal, Rewards = new() { Credits = 60 }, EnemyIds = enemies },
+            new() { Id = "mainframe", Kind = ServerKind.Mainframe, Difficulty = ServerDifficulty.VeryHard, EnemyIds = ["sysadmin"] }]);
+        var battle = BattleCoordinator.Create(run, "node", content, new System.Random(1));
+        Assert.True(battle.Start().Accepted);
+        return battle;
+    }
+
+    static void Execute(BattleCoordinator battle, string programId, int? target = null) =>
+        Assert.True(battle.ExecuteProgramInstance(Ram(battle, programId), target).Accepted);
+
     [Fact]
     public void BreachStartsTheFirstPlayerTurnAgainstTheServersEnemies()
     {
@@ -262,28 +284,6 @@ public class BattleTests
         Assert.Throws<InvalidOperationException>(() => game.PrepareBattle(battle.State.ServerId, game.Content));
     }
 
-    // The rules: a run owning just these programs and loot (equipped in this order) breaches a Normal
-    // server of these enemies, as GameSession.PrepareBattle creates the battle, and starts it.
-    static BattleCoordinator Fight(string[] enemies, string[] programs, params string?[] loot) => Fight(out _, enemies, programs, loot);
-
-    static BattleCoordinator Fight(out GameState run, string[] enemies, string[] programs, params string?[] loot)
-    {
-        var content = PrototypeContent.Load();
-        run = new GameState();
-        foreach (var id in programs) run.AddOwnedProgram(id);
-        foreach (var id in loot.OfType<string>()) run.AddOwnedLoot(id);
-        Assert.True(run.TrySetLootLoadout([.. loot, .. new string?[6 - loot.Length]], content).Success);
-        run.GenerateSubnet([
-            new() { Id = "node", Difficulty = ServerDifficulty.Normal, Rewards = new() { Credits = 60 }, EnemyIds = enemies },
-            new() { Id = "mainframe", Kind = ServerKind.Mainframe, Difficulty = ServerDifficulty.VeryHard, EnemyIds = ["sysadmin"] }]);
-        var battle = BattleCoordinator.Create(run, "node", content, new System.Random(1));
-        Assert.True(battle.Start().Accepted);
-        return battle;
-    }
-
-    static void Execute(BattleCoordinator battle, string programId, int? target = null) =>
-        Assert.True(battle.ExecuteProgramInstance(Ram(battle, programId), target).Accepted);
-
     [Fact]
     public void FirewallAbsorbsDamageBeforeIntegrity()
     {
@@ -340,8 +340,7 @@ public class BattleTests
             var intents = state.Adversaries.ToDictionary(a => (int?)a.InstanceId, a => battle.GetEnemyIntent(a.InstanceId)!);
             Assert.True(battle.EndPlayerTurn().Accepted);
             var actions = battle.ResolveEnemyTurn().Events.Where(e => e.Kind == BattleEventKind.EnemyAction).ToArray();
-            Assert.All(actions, e => Assert.Equal((intents[e.EnemyId].Action.ToString(), intents[e.EnemyId].Amount),
-                (e.ActionType.ToString(), e.ActionType == BattleEngine.EnemyActionType.Attack ? e.ResolvedAttackAmount : intents[e.EnemyId].Amount)));
+            Assert.Equal(actions.Select(e => $"{intents[e.EnemyId].Action} {intents[e.EnemyId].Amount}"), actions.Select(e => $"{e.ActionType} {e.ResolvedAttackAmount}"));
             return actions.Select(e => (e.ContentId, e.ResolvedAttackAmount)).ToArray();
         }
         // The Port Scanner's Vulnerable doubles the next attack; the SOC's Group Strengthen acts last
