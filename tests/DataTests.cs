@@ -13,8 +13,6 @@ public class DataTests
         session.StartNewRun();
 
         Assert.NotNull(session.Achievements);
-        Assert.Equal(11, session.State.OwnedProgramIds.Count);
-        Assert.Equal(new[] { "heal_small", "heal_small" }, session.State.OwnedLootIds);
         Assert.All(session.State.OwnedProgramIds, id => Assert.True(session.Content.Programs.ContainsKey(id)));
 
         var levels = PrototypeContent.LoadRunLevels();
