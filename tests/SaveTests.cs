@@ -190,7 +190,7 @@ public class SaveTests
         tree.CurrentScene = new Node { SceneFilePath = SubnetScene };
         Main.Process(tree, 60);
         tree.Root.GetNode<CyberHacker.Statistics.GameStatistics>("/root/GameStatistics").RequestQuit();
-        Assert.Equal(0, typeof(SceneTree).GetField("ExitCode", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tree));
+        Assert.Equal(0, tree.ExitCode);
         Main.Process(tree, 60);
 
         (_, session) = Restart(tree);
@@ -380,8 +380,7 @@ public class SaveTests
         return battle.Outcome!.Kind;
     }
 
-    static IEnumerable<Node> Nodes(Node node) => ((IEnumerable<Node>)typeof(Node)
-        .GetMethod("InTreeOrder", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(node, null)!).Skip(1);
+    static IEnumerable<Node> Nodes(Node node) => node.InTreeOrder().Skip(1);
 
     static void Press(BaseButton button) => ((Action?)typeof(BaseButton)
         .GetField("Pressed", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(button))!();
