@@ -69,9 +69,18 @@ public static class BreachRewardPolicy
         if (pool.Count == 0)
             throw new InvalidOperationException("Breach reward requires an eligible Loot definition.");
         int desired = SelectTier(ChipWeights(server.Difficulty, mainframe ? subnet : null), random);
-        int tier = pool.Select(l => (int)l.Rarity).Distinct()
+        return NearestRarity(pool, l => l.Rarity, desired, random).Id;
+    }
+
+    /// <summary>
+    /// A random item of the desired rarity tier, or of the nearest tier present, ties going to the
+    /// lower. The Code Smith picks its offers the same way.
+    /// </summary>
+    public static T NearestRarity<T>(IReadOnlyList<T> pool, Func<T, Rarity> rarity, int desired, Random random)
+    {
+        int tier = pool.Select(i => (int)rarity(i)).Distinct()
             .OrderBy(r => Math.Abs(r - desired)).ThenBy(r => r).First();
-        var exact = pool.Where(l => (int)l.Rarity == tier).ToArray();
-        return exact[random.Next(exact.Length)].Id;
+        var exact = pool.Where(i => (int)rarity(i) == tier).ToArray();
+        return exact[random.Next(exact.Length)];
     }
 }

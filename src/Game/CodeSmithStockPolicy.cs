@@ -60,10 +60,6 @@ public static class CodeSmithStockPolicy
     private static GameProgram? Pick(List<GameProgram> eligible, Rarity rarity, IEnumerable<string> excluded, Random random)
     {
         var pool = eligible.Where(p => !excluded.Contains(p.Id)).ToList();
-        if (pool.Count == 0) return null;
-        int tier = pool.Select(p => (int)p.Rarity).Distinct()
-            .OrderBy(r => Math.Abs(r - (int)rarity)).ThenBy(r => r).First();
-        var exact = pool.Where(p => (int)p.Rarity == tier).ToArray();
-        return exact[random.Next(exact.Length)];
+        return pool.Count == 0 ? null : Combat.BreachRewardPolicy.NearestRarity(pool, p => p.Rarity, (int)rarity, random);
     }
 }
