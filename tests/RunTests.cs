@@ -384,6 +384,7 @@ public class RunTests
     {
         var session = NewRun();
         var state = session.State;
+        string[] bosses = ["sysadmin", "securityarchitect", "daemonhost", "aisentinel", "recognizer"];
         for (int subnet = 1; subnet <= 5; subnet++)
         {
             Assert.Equal((subnet, 0, subnet - 1), (state.CurrentSubnet, state.Alert, state.CompletedSubnets));
@@ -394,6 +395,7 @@ public class RunTests
                 SkipRewards(session);
             }
             var mainframe = state.Servers.Single(s => s.Definition.Kind == ServerKind.Mainframe);
+            Assert.Equal(bosses[subnet - 1], mainframe.Definition.EnemyIds[0]);
             Win(session, mainframe.Id);
             if (subnet == 5) break;
 
