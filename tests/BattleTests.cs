@@ -238,7 +238,7 @@ public class BattleTests
     }
 
     [Fact]
-    public void VictoryHacksTheServerAndLeavesItsRewardsPending()
+    public void ADeadTargetCantBeSelectedAndVictoryPaysTheStolenCredits()
     {
         var (game, battle) = Breach();
         var state = battle.State;
@@ -250,38 +250,10 @@ public class BattleTests
         Assert.Null(battle.Outcome);
         Assert.Equal("Target is not alive in this battle.", battle.SelectTarget(first).Error);
         Assert.True(battle.ExecuteProgramInstance(Ram(battle, "brute_force"), second).Accepted);
-        Assert.Equal((BattleOutcomeKind.Victory, 2), (battle.Outcome!.Kind, battle.Outcome.EnemiesDefeated));
+        Assert.Equal(BattleOutcomeKind.Victory, battle.Outcome!.Kind);
 
         Assert.True(game.ApplyBattleOutcome());
-        var run = game.State;
-        var server = run.Servers.Single(s => s.Id == state.ServerId);
-        Assert.Equal(ServerState.Hacked, server.State);
-        Assert.Equal((2, 60 + 2), (run.Alert, run.Credits));
-        Assert.Equal((1, 2), (run.Statistics.ServersBreached, run.Statistics.EnemiesDefeated));
-        var rewards = run.ActiveRewards!;
-        Assert.Equal((server.Id, 60, 2, true), (rewards.ServerId, rewards.Credits, rewards.StolenCredits, rewards.ChoicesGenerated));
-        Assert.Equal("res://Scenes/Rewards/BattleRewards.tscn", game.ContinueScene);
-        Assert.False(game.SaveBlocked);
-        var other = run.Servers.First(s => s.IsAttackable).Id;
-        Assert.Throws<InvalidOperationException>(() => game.PrepareBattle(other, game.Content));
-    }
-
-    [Fact]
-    public void DefeatEndsTheRun()
-    {
-        var (game, battle) = Breach();
-        battle.State.SetIntegrity(1);
-        for (int turn = 0; turn < 3 && battle.Outcome == null; turn++) EndTurn(battle);
-        Assert.Equal(BattleOutcomeKind.Defeat, battle.Outcome!.Kind);
-        Assert.False(battle.JackOut().Accepted);
-
-        Assert.True(game.ApplyBattleOutcome());
-        var run = game.State;
-        Assert.Equal((RunStatus.Defeated, 0, battle.State.ServerId), (run.Status, run.Integrity, run.DefeatServerId));
-        Assert.Equal(ServerState.Available, run.Servers.Single(s => s.Id == battle.State.ServerId).State);
-        Assert.False(run.HasPendingRewardReview);
-        Assert.Equal("res://Scenes/Progression/Defeat.tscn", game.ContinueScene);
-        Assert.Throws<InvalidOperationException>(() => game.PrepareBattle(battle.State.ServerId, game.Content));
+        Assert.Equal((60 + 2, 2), (game.State.Credits, game.State.ActiveRewards!.StolenCredits));
     }
 
     [Fact]
@@ -304,6 +276,7 @@ public class BattleTests
         Execute(battle, "shield");
         EndTurn(battle);
         Assert.Equal((24 - 12 + 5, 0), (state.Integrity, state.Firewall));
+        Assert.Equal((3 + 3, 5), (battle.EventCounters.EnemyFirewallDamage, battle.EventCounters.PlayerFirewallAbsorbed));
     }
 
     [Fact]

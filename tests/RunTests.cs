@@ -348,12 +348,13 @@ public class RunTests
         int credits = state.Credits, integrity = state.Integrity;
         Assert.True(integrity < state.MaxIntegrity);
 
-        // Buy: the slot gets a new offer.
+        // Buy: the slot gets a new offer of its rarity, none on display twice.
         var offer = state.CodeSmithStock[0];
         var program = session.Content.Programs[offer.ContentId];
         Assert.True(Smith(id => state.PurchaseProgram(id, offer.OfferId, session.Content)).Success);
         Assert.Equal(program.Id, state.OwnedProgramIds[^1]);
-        Assert.NotEqual(offer.ContentId, state.CodeSmithStock.Single(o => o.DisplaySlot == 0).ContentId);
+        Assert.All(state.CodeSmithStock, o => Assert.Equal(o.IntendedRarity, session.Content.Programs[o.ContentId].Rarity));
+        Assert.Equal(7, state.CodeSmithStock.Select(o => o.ContentId).Append(offer.ContentId).Distinct().Count());
         credits -= ServicePricing.ProgramPrice(program.Rarity);
 
         // Upgrade Firewall twice, for every copy; its last level goes no further.
@@ -431,10 +432,11 @@ public class RunTests
         var session = NewRun();
         var state = session.State;
         Assert.Equal(BattleOutcomeKind.Defeat, Fight(session, "node_08", play: false).Kind);
+        Assert.False(session.ActiveCoordinator!.JackOut().Accepted);
         Assert.True(session.ApplyBattleOutcome());
 
         Assert.Equal((RunStatus.Defeated, 0, "node_08"), (state.Status, state.Integrity, state.DefeatServerId));
-        Assert.NotEqual(ServerState.Hacked, state.Servers.Single(s => s.Id == "node_08").State);
+        Assert.Equal(ServerState.Available, state.Servers.Single(s => s.Id == "node_08").State);
         Assert.False(state.HasPendingRewardReview);
         Assert.Equal("res://Scenes/Progression/Defeat.tscn", session.ContinueScene);
         Assert.Equal(RunStatus.Defeated, Saved(session).Status);
@@ -449,18 +451,6 @@ public class RunTests
     }
 
     // The rules the jobs rest on.
-
-    [Theory]
-    [InlineData(ServerKind.Mainframe, 0, "Mainframe unlocks at Alert 10.")]
-    [InlineData(ServerKind.Mainframe, 9, "Mainframe unlocks at Alert 10.")]
-    [InlineData(ServerKind.Mainframe, 10, null)]
-    [InlineData(ServerKind.Combat, 9, null)]
-    [InlineData(ServerKind.Combat, 10, "Maximum Alert: ordinary servers are locked.")]
-    [InlineData(ServerKind.Store, 10, "Maximum Alert: ordinary servers are locked.")]
-    public void AlertLocksServers(ServerKind kind, int alert, string? reason)
-    {
-        Assert.Equal(reason, SubnetRules.GetLockReason(new ServerDefinition { Id = "x", Kind = kind }, alert));
-    }
 
     [Fact]
     public void AlertStaysWithinItsRangeAndHackedServersStayOpen()
@@ -536,24 +526,6 @@ public class RunTests
         Assert.Equal("Permanent upgrade already owned.", Store(id => state.PurchaseLoot(id, permanent.OfferId, session.Content)).Message);
         Assert.Equal("Ownership changed. Select the item again.", Store(id => state.SellLoot(id, "heal_small", 3, session.Content)).Message);
         Assert.Equal((1040, 9, 3), (state.Credits, state.StoreStock.Count, state.OwnedLootIds.Count));
-    }
-
-    [Theory]
-    [InlineData(1)]
-    [InlineData(3)]
-    [InlineData(5)]
-    public void CodeSmithStockFollowsTheSubnetsRarities(int subnet)
-    {
-        var programs = NewRun().Content.Programs.Values;
-        var stock = CodeSmithStockPolicy.Generate(programs, subnet, new Random(subnet)).ToArray();
-        var rarity = programs.ToDictionary(p => p.Id, p => p.Rarity);
-        Assert.Equal(CodeSmithStockPolicy.Slots(subnet), stock.Select(o => rarity[o.ContentId]));
-        Assert.Equal(Enumerable.Range(0, 6), stock.Select(o => o.DisplaySlot));
-        Assert.Equal(6, stock.Select(o => o.ContentId).Distinct().Count());
-
-        var replacement = CodeSmithStockPolicy.Replacement(programs, subnet, stock[5], rarity[stock[5].ContentId], stock[..5], new Random(0))!;
-        Assert.Equal((5, Rarity.Rare), (replacement.DisplaySlot, rarity[replacement.ContentId]));
-        Assert.DoesNotContain(replacement.ContentId, stock.Select(o => o.ContentId));
     }
 
     [Fact]

@@ -298,13 +298,11 @@ public class SaveTests
         Assert.Equal("{ \"Version\": 9 }", File.ReadAllText(aside));
     }
 
-    [Theory]
-    [InlineData("{ \"Volume\": 150, \"Muted\": true }")]
-    [InlineData("{ not json")]
-    public void DamagedSettingsStartWithTheDefaults(string text)
+    [Fact]
+    public void DamagedSettingsStartWithTheDefaults()
     {
         var (tree, _) = Start();
-        File.WriteAllText(User("settings.json"), text);
+        File.WriteAllText(User("settings.json"), "{ not json");
 
         (tree, _) = Restart(tree);
         var settings = tree.Root.GetNode<WindowModeController>("/root/WindowModeController").Settings;

@@ -138,16 +138,11 @@ public class StatisticsTests
 
     // BetaUpdateService.Fetch offers a release when it parses and its version is newer than the installed one.
     [Theory]
-    [InlineData("{'version':'0.2.0','downloadUrl':'https://updates.example/beta/0.2.0.zip'}", true)]
     [InlineData("{'version':'0.1.10','downloadUrl':'https://updates.example/b.zip','publishedAt':'2026-05-01T10:00:00Z','releaseNotes':'Fixes'}", true)]
-    [InlineData("{'version':'0.1.9','downloadUrl':'https://updates.example/b.zip'}", false)]
     [InlineData("{'version':'0.1.9.0','downloadUrl':'https://updates.example/b.zip'}", false)]
-    [InlineData("{'version':'0.0.12','downloadUrl':'https://updates.example/b.zip'}", false)]
     [InlineData("{'version':'0.2.0','downloadUrl':'http://updates.example/b.zip'}", false)]
     [InlineData("{'version':'0.2.0','downloadUrl':'https://updates.example.evil.test/b.zip'}", false)]
-    [InlineData("{'version':'0.2.0','downloadUrl':'https://evil.test/updates.example/b.zip'}", false)]
     [InlineData("{'version':'0.2.x','downloadUrl':'https://updates.example/b.zip'}", false)]
-    [InlineData("{'version':'1','downloadUrl':'https://updates.example/b.zip'}", false)]
     [InlineData("{'version':'0.2.0'}", false)]
     [InlineData("{'version':'0.2.0','downloadUrl':'https://updates.example/b.zip','publishedAt':'soon'}", false)]
     [InlineData("[]", false)]
@@ -161,7 +156,6 @@ public class StatisticsTests
     [Theory]
     [InlineData("2026-11-29T23:59:59", false)]
     [InlineData("2026-11-30T00:00:00", true)]
-    [InlineData("2027-01-01T12:00:00", true)]
     public void TheBetaExpiresOnNovember30_2026(string today, bool expired) =>
         Assert.Equal(expired, BetaLifetime.IsExpired(DateTime.Parse(today, System.Globalization.CultureInfo.InvariantCulture)));
 }

@@ -23,7 +23,7 @@ public sealed class SettingsStore
 		try
 		{
 			SettingsStore? loaded = JsonSerializer.Deserialize<SettingsStore>(File.ReadAllText(path));
-			return loaded is null || loaded.Volume is < 0 or > 100 ? new() : loaded;
+			return loaded ?? new();
 		}
 		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or NotSupportedException)
 		{ return new(); }

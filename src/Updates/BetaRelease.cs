@@ -13,8 +13,7 @@ public sealed record BetaRelease(string Version, string DownloadUrl, DateTimeOff
 /// versions. A version is two to four dot-separated numbers, as application/config/version gives
 /// it ("0.1.0"). Downloads are opened only from https addresses on the update host.
 /// </summary>
-public static class BetaReleaseContract
-{
+public static class BetaReleaseContract {
 	private const string TrustedHost = "updates.example";
 
 	/// <summary>
@@ -22,8 +21,7 @@ public static class BetaReleaseContract
 	/// date or notes field of the wrong form. A value of the wrong JSON kind throws
 	/// InvalidOperationException, which the caller treats the same way.
 	/// </summary>
-	public static BetaRelease? Parse(JsonElement root)
-	{
+	public static BetaRelease? Parse(JsonElement root) {
 		if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("version", out JsonElement version) || !root.TryGetProperty("downloadUrl", out JsonElement download))
 			return null;
 		string number = version.GetString() ?? "", url = download.GetString() ?? "";
@@ -39,8 +37,7 @@ public static class BetaReleaseContract
 		return new BetaRelease(number, url, published, notes);
 	}
 
-	public static bool ValidVersion(string version)
-	{
+	public static bool ValidVersion(string version) {
 		string[] parts = (version ?? "").Split('.');
 		return parts.Length is >= 2 and <= 4 && parts.All(part => int.TryParse(part, NumberStyles.None, CultureInfo.InvariantCulture, out _));
 	}
@@ -49,8 +46,7 @@ public static class BetaReleaseContract
 	/// Above 0 when a is newer than b, 0 when equal ("1.2" equals "1.2.0"), below 0 when older.
 	/// Both must be valid versions.
 	/// </summary>
-	public static int Compare(string a, string b)
-	{
+	public static int Compare(string a, string b) {
 		if (!ValidVersion(a) || !ValidVersion(b))
 			throw new ArgumentException("Invalid beta version.");
 		int[] left = a.Split('.').Select(int.Parse).ToArray(), right = b.Split('.').Select(int.Parse).ToArray();
