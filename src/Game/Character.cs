@@ -13,7 +13,7 @@ public class Character(string _name, int _ram, int _firewall, BattleStyle _pS, I
     /// </summary>
     public string Name = _name; public int Firewall = _firewall, Integrity = _integrity ?? _firewall * 5, Power = _power ?? (_ram + 1) * 2, Ram = _ram, Experience = _experience;
     public BattleStyle PlayerStyle = _pS;
-    public Dictionary<Rarity, int> Statuses = _statuses ?? [];
+    public Dictionary<Rarity, int> Statuses = _statuses?.ToDictionary(s => s.Key, s => s.Value) ?? [];
     /// <summary>
     /// Each list is a copy, so later changes do not affect the sequences passed in.
     /// </summary>
