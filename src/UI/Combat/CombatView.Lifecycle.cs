@@ -60,7 +60,7 @@ public partial class CombatView
             pair.Value.Isolated.Visible = effects.Any(s => s.Type == "Isolated");
             pair.Value.Weakened.Visible = effects.Any(s => s.Type == "Weakened");
             pair.Value.Paralyzed.Visible = effects.Any(s => s.Type == "Paralyzed");
-            pair.Value.Locked.Visible = effects.Any(s => s.Type == "Weakened");
+            pair.Value.Locked.Visible = effects.Any(s => s.Type == "Locked");
             pair.Value.Confuse.Visible = effects.Any(s => s.Type == "Confuse");
             // Defeated enemies (health zero or below) are greyed out.
             pair.Value.Root.Modulate = pair.Value.Health <= 0 ? new Color(0.35f, 0.35f, 0.35f) : Colors.White;
