@@ -16,14 +16,14 @@ public partial class CombatView
         // Always at least one slot, even when MaxRam is zero or negative.
         int newCapacity = Math.Max(1, _battle.Player.MaxRam);
         // A capacity change queues every existing slot and interface node for freeing.
-        if (newCapacity != _ramCapacity) for (int i = 0; i < _ramCapacity; i++) { _ramSlots[i].QueueFree(); _ramInterfaces[i]?.QueueFree(); }
+        if (newCapacity != _ramCapacity) for (int i = 0; i < _ramSlots.Count; i++) { _ramSlots[i]?.QueueFree(); _ramSlots[i] = null!; if (i < _ramInterfaces.Count) { _ramInterfaces[i]?.QueueFree(); _ramInterfaces[i] = null; } }
         _ramCapacity = newCapacity;
-        while (_ramSlots.Count < _ramCapacity) _ramSlots.Add(new Control());
+        while (_ramSlots.Count < Math.Max(5, _ramCapacity)) _ramSlots.Add(null!);
         while (_ramInterfaces.Count < 5) _ramInterfaces.Add(null);
         for (int i = 0; i < 5; i++)
         {
             // Slots beyond capacity are hidden, not removed.
-            if (i >= _ramCapacity) { _ramSlots[i].Visible = false; continue; }
+            if (i >= _ramCapacity) { if (_ramSlots[i] is { } hidden) hidden.Visible = false; continue; }
             // Valid slots are kept; only missing ones are rebuilt.
             if (GodotObject.IsInstanceValid(_ramSlots[i])) continue;
             _ramSlots[i] = new Control { CustomMinimumSize = new Vector2(112, 78), MouseFilter = MouseFilterEnum.Ignore };
