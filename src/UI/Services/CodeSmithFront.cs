@@ -501,7 +501,7 @@ public partial class CodeSmithFront : MarginContainer
     {
         // Slots outside the current upgrade list are ignored. An older tile index can then never
         // pick the wrong program.
-        if (!IsUpgradeMode || ModalOpen || slot < 0 || slot >= _upgradeIds.Length) return;
+        if (!IsUpgradeMode || ModalOpen || _upgrade.Disabled || slot < 0 || slot >= _upgradeIds.Length) return;
         _selectedUpgrade = _upgradeIds[slot];
         RefreshUpgradeGrid();
         UpgradeDetails();
