@@ -88,16 +88,16 @@ public sealed class BattleEngine
 		var originalDeck = _state.DeckProgramIds.ToArray();
 		var originalTrash = _state.TrashHeapProgramIds.Copies.ToArray();
 		var visibleDeck = originalDeck.ToList();
-		Guid[] permutation = Array.Empty<Guid>();
+		Guid[] consumedTrash = Array.Empty<Guid>();
 		var options = new List<DeckRevealOption>();
 		for (var i = 0; i < spoof.RevealCount; i++)
 		{
 			if (visibleDeck.Count == 0)
 			{
-				// At most one reshuffle is simulated. A non-empty permutation means the trash was
+				// At most one reshuffle is simulated. A non-empty consumedTrash means the trash was
 				// already used, so a second empty deck ends the reveal. An empty trash also ends
 				// it.
-				if (permutation.Length != 0 || originalTrash.Length == 0)
+				if (consumedTrash.Length != 0 || originalTrash.Length == 0)
 					break;
 
 				// Uses the cached order so that DrawCards or PeekRemoteDeckTop would reveal the
@@ -105,7 +105,7 @@ public sealed class BattleEngine
 				visibleDeck.AddRange(PlanTrashShuffle(originalTrash));
 				// Records every trash handle, in trash order. A reshuffle moves the whole trash,
 				// so all of these copies are consumed on commit.
-				permutation = originalTrash
+				consumedTrash = originalTrash
 					.Select(p => p.Handle)
 					.ToArray();
 			}
@@ -145,7 +145,7 @@ public sealed class BattleEngine
 			Guid.NewGuid(), source, spoof.Id, _state.TurnNumber,
 			target, options.AsReadOnly());
 		return new DeckRevealPlan(selection, originalDeck, originalTrash,
-			visibleDeck.ToArray(), permutation);
+			visibleDeck.ToArray(), consumedTrash);
 	}
 
 	/// <summary>
@@ -233,19 +233,19 @@ public sealed class BattleEngine
 	internal ProgramCopyResult CommitMemoryProgram(
 		PendingProgramSelection pending, ProgramCopySelection target)
 	{
-		var spoof = ValidateProgramCopy(pending.Source, null)?.Program.Definition;
+		var sourceProgram = ValidateProgramCopy(pending.Source, null)?.Program.Definition;
 		// The source copy is excluded, so a program cannot select itself.
-		var selectedProgram = ValidateProgramCopy(target, pending.Source);
-		if (!CanMoveProgramCopies || spoof is null
-			|| spoof.Id != pending.ProgramId
-			|| spoof.Effect != pending.Effect
-			|| BattleCoordinator.ProgramSelectionZone(spoof) != pending.Zone
-			|| selectedProgram is null
+		var selectedCopy = ValidateProgramCopy(target, pending.Source);
+		if (!CanMoveProgramCopies || sourceProgram is null
+			|| sourceProgram.Id != pending.ProgramId
+			|| sourceProgram.Effect != pending.Effect
+			|| BattleCoordinator.ProgramSelectionZone(sourceProgram) != pending.Zone
+			|| selectedCopy is null
 			|| target.Zone != pending.Zone)
 			return new ProgramCopyResult(false,
 				"Selected Program is no longer available.");
 
-		var cost = EffectiveProgramCost(spoof, pending.Source.RamInstanceId!.Value);
+		var cost = EffectiveProgramCost(sourceProgram, pending.Source.RamInstanceId!.Value);
 		if (_state.Power < cost)
 			return new ProgramCopyResult(false, "Insufficient Power.");
 		// Checkpoint is muted while the sub-operation runs, so no checkpoint fires between the
@@ -275,10 +275,10 @@ public sealed class BattleEngine
 			// source instead.
 			if (pending.Effect == ProgramEffect.ExileProgram)
 			{
-				var copy = _state.TrashHeapProgramIds.AddCopy(spoof.Id);
+				var copy = _state.TrashHeapProgramIds.AddCopy(sourceProgram.Id);
 				LastExecutedCopy = new ProgramExecutionCopy(
 					pending.Source.RamInstanceId!.Value,
-					spoof.Id,
+					sourceProgram.Id,
 					ProgramExecutionDestination.Trash,
 					new ProgramCopySelection(_state.ProgramCopyScope,
 						ProgramCopyZone.Trash, null, copy.Handle));
@@ -287,12 +287,12 @@ public sealed class BattleEngine
 			{
 				LastExecutedCopy = new ProgramExecutionCopy(
 					pending.Source.RamInstanceId!.Value,
-					spoof.Id,
+					sourceProgram.Id,
 					ProgramExecutionDestination.Exile,
 					null);
 			}
 			RegisterExecution();
-			ReleaseUnusedTemporaryDefinition(spoof.Id);
+			ReleaseUnusedTemporaryDefinition(sourceProgram.Id);
 		}
 		finally
 		{
@@ -1849,8 +1849,8 @@ public sealed class BattleEngine
 		RefreshCountermeasures();
 		if (_state.RateLimitActive) _state.RateLimitExecutions++;
 		if (!_state.TraceActive) return;
-		var age = ++_state.Trace;
-		if (age < 3) return;
+		var traceCount = ++_state.Trace;
+		if (traceCount < 3) return;
 		_state.Trace = 0;
 		ApplyPlayerVulnerable();
 	}
@@ -2587,11 +2587,10 @@ public sealed class BattleEngine
 
 			case ActionEffectType.DamageBoost:
 				// DamageBoost entries stack, and each one doubles attacks.
-				var boostTurns = effect.Duration ?? 1;
 				_state.ActiveEffects.Add(new BattleEffect
 				{
 					EffectType = BattleEffectType.Strengthen,
-					TurnsRemaining = boostTurns,
+					TurnsRemaining = effect.Duration ?? 1,
 					AdversaryInstanceId = adversary.InstanceId,
 				});
 				yield return new EnemyAction
@@ -2702,12 +2701,11 @@ public sealed class BattleEngine
 					}
 					else
 					{
-						var limit = 3;
 						yield return new EnemyAction
 						{
 							AdversaryInstanceId = adversary.InstanceId,
 							AdversaryName = template.Name,
-							Action = $"Spawn limit reached ({limit})",
+							Action = $"Spawn limit reached ({MaxSpawnedEnemies})",
 							Type = EnemyActionType.Effect,
 							DamageDealt = 0,
 						};
