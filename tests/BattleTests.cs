@@ -25,7 +25,7 @@ public class BattleTests
         return (session, battle);
     }
 
-    static int Ram(BattleCoordinator battle, string programId) =>
+    static int RamInstanceId(BattleCoordinator battle, string programId) =>
         battle.State.CurrentHandProgramIds.Slots.First(p => p?.ProgramId == programId)!.InstanceId;
 
     // EndTurn, then the enemy phase as RunAsync loops it.
@@ -47,7 +47,7 @@ public class BattleTests
         run = new GameState();
         foreach (var id in programs) run.AddOwnedProgram(id);
         foreach (var id in loot.OfType<string>()) run.AddOwnedLoot(id);
-        Assert.True(run.TrySetLootLoadout([.. loot, .. new string?[6 - loot.Length]], content).Success);
+        Assert.True(run.TrySetLootLoadout([.. loot, .. new string?[GameState.LootSlotCount - loot.Length]], content).Success);
         run.GenerateSubnet([
             new() { Id = "node", Difficulty = ServerDifficulty.Normal, Rewards = new() { Credits = 60 }, EnemyIds = enemies },
             new() { Id = "mainframe", Kind = ServerKind.Mainframe, Difficulty = ServerDifficulty.VeryHard, EnemyIds = ["sysadmin"] }]);
@@ -57,7 +57,7 @@ public class BattleTests
     }
 
     static void Execute(BattleCoordinator battle, string programId, int? target = null) =>
-        Assert.True(battle.ExecuteProgramInstance(Ram(battle, programId), target).Accepted);
+        Assert.True(battle.ExecuteProgramInstance(RamInstanceId(battle, programId), target).Accepted);
 
     [Fact]
     public void BreachStartsTheFirstPlayerTurnAgainstTheServersEnemies()
@@ -96,23 +96,23 @@ public class BattleTests
         var (first, second) = (Enemy(battle, 0), Enemy(battle, 1));
         Assert.False(battle.SelectTarget(99).Accepted);
         Assert.True(battle.SelectTarget(second.InstanceId).Accepted);
-        var (health, secondHealth) = (first.Health, second.Health);
+        var (firstHealth, secondHealth) = (first.Health, second.Health);
 
-        var played = Ram(battle, "brute_force");
+        var played = RamInstanceId(battle, "brute_force");
         Assert.True(battle.ExecuteProgramInstance(played).Accepted);
         Assert.Equal(secondHealth - 3, second.Health);
-        Assert.Equal(health, first.Health);
+        Assert.Equal(firstHealth, first.Health);
         Assert.Equal(2, battle.State.Power);
         Assert.Null(battle.State.CurrentHandProgramIds.Find(played));
         Assert.Equal(["brute_force"], battle.State.TrashHeapProgramIds);
 
-        Assert.True(battle.ExecuteProgramInstance(Ram(battle, "shield")).Accepted);
+        Assert.True(battle.ExecuteProgramInstance(RamInstanceId(battle, "shield")).Accepted);
         Assert.Equal((1, 5), (battle.State.Power, battle.State.Firewall));
-        Assert.Equal("Target has no Firewall.", battle.ExecuteProgramInstance(Ram(battle, "firewallbreaker")).Error);
-        Assert.True(battle.ExecuteProgramInstance(Ram(battle, "exploit"), first.InstanceId).Accepted);
-        Assert.Equal(health - 5, first.Health);
+        Assert.Equal("Target has no Firewall.", battle.ExecuteProgramInstance(RamInstanceId(battle, "firewallbreaker")).Error);
+        Assert.True(battle.ExecuteProgramInstance(RamInstanceId(battle, "exploit"), first.InstanceId).Accepted);
+        Assert.Equal(firstHealth - 5, first.Health);
         // No Power left: the last Brute Force stays in RAM.
-        var last = Ram(battle, "brute_force");
+        var last = RamInstanceId(battle, "brute_force");
         Assert.Equal("Insufficient Power.", battle.ExecuteProgramInstance(last).Error);
         Assert.NotNull(battle.State.CurrentHandProgramIds.Find(last));
         Assert.Equal(0, battle.State.Power);
@@ -126,10 +126,10 @@ public class BattleTests
         int health = target.Health;
         // RAM as a draw of owned Spoof, Garbage Collector and Data Recovery would leave it.
         foreach (var id in new[] { "spoof", "garbage_collector", "data_recovery" }) state.CurrentHandProgramIds.Add(id);
-        Assert.Equal("No eligible Program in Trash.", battle.ExecuteProgramInstance(Ram(battle, "data_recovery")).Error);
+        Assert.Equal("No eligible Program in Trash.", battle.ExecuteProgramInstance(RamInstanceId(battle, "data_recovery")).Error);
 
         Assert.True(battle.SelectTarget(target.InstanceId).Accepted);
-        var spoof = Ram(battle, "spoof");
+        var spoof = RamInstanceId(battle, "spoof");
         Assert.True(battle.ExecuteProgramInstance(spoof).Accepted);
         var reveal = battle.PendingDeckReveal!;
         Assert.Equal(["shield", "brute_force", "codebreaker"], reveal.Options.Select(o => o.Program.Definition.Id));
@@ -146,7 +146,7 @@ public class BattleTests
         Assert.Equal(["shield", "codebreaker", "brute_force"], state.TrashHeapProgramIds);
         Assert.Equal(["shield", "brute_force", "shield"], state.DeckProgramIds);
 
-        Assert.True(battle.ExecuteProgramInstance(Ram(battle, "garbage_collector")).Accepted);
+        Assert.True(battle.ExecuteProgramInstance(RamInstanceId(battle, "garbage_collector")).Accepted);
         var choice = battle.PendingProgramSelection!;
         Assert.Equal(ProgramCopyZone.Trash, choice.Zone);
         var codebreaker = battle.GetPendingProgramTargets().Single(o => o.Program.Definition.Id == "codebreaker");
@@ -162,12 +162,12 @@ public class BattleTests
         var (_, battle) = Breach();
         var state = battle.State;
         Assert.False(battle.ResolveEnemyTurn().Accepted);
-        Assert.True(battle.ExecuteProgramInstance(Ram(battle, "shield")).Accepted);
+        Assert.True(battle.ExecuteProgramInstance(RamInstanceId(battle, "shield")).Accepted);
         var intents = state.Adversaries.Select(a => battle.GetEnemyIntent(a.InstanceId)!).ToArray();
 
         Assert.True(battle.EndPlayerTurn().Accepted);
         Assert.Equal((BattlePhase.EnemyTurn, 0), (state.Phase, state.Power));
-        Assert.Equal("Not the player's turn.", battle.ExecuteProgramInstance(Ram(battle, "exploit")).Error);
+        Assert.Equal("Not the player's turn.", battle.ExecuteProgramInstance(RamInstanceId(battle, "exploit")).Error);
         var actions = battle.ResolveEnemyTurn().Events.Where(e => e.Kind == BattleEventKind.EnemyAction).ToArray();
 
         // Equal priorities act in roster order, each as its intent showed.
@@ -215,7 +215,7 @@ public class BattleTests
         var (game, battle) = Breach();
         var state = battle.State;
         state.CurrentHandProgramIds.Add("phishingattack");
-        Assert.True(battle.ExecuteProgramInstance(Ram(battle, "phishingattack")).Accepted);
+        Assert.True(battle.ExecuteProgramInstance(RamInstanceId(battle, "phishingattack")).Accepted);
         Assert.Equal(2, state.PendingStolenCredits);
         Assert.True(battle.EndPlayerTurn().Accepted);
         Assert.False(battle.JackOut().Accepted);
@@ -243,13 +243,13 @@ public class BattleTests
         var (game, battle) = Breach();
         var state = battle.State;
         state.CurrentHandProgramIds.Add("phishingattack");
-        Assert.True(battle.ExecuteProgramInstance(Ram(battle, "phishingattack")).Accepted);
+        Assert.True(battle.ExecuteProgramInstance(RamInstanceId(battle, "phishingattack")).Accepted);
         foreach (var enemy in state.Adversaries) enemy.Health = 3;
         var (first, second) = (Enemy(battle, 0).InstanceId, Enemy(battle, 1).InstanceId);
-        Assert.True(battle.ExecuteProgramInstance(Ram(battle, "brute_force"), first).Accepted);
+        Assert.True(battle.ExecuteProgramInstance(RamInstanceId(battle, "brute_force"), first).Accepted);
         Assert.Null(battle.Outcome);
         Assert.Equal("Target is not alive in this battle.", battle.SelectTarget(first).Error);
-        Assert.True(battle.ExecuteProgramInstance(Ram(battle, "brute_force"), second).Accepted);
+        Assert.True(battle.ExecuteProgramInstance(RamInstanceId(battle, "brute_force"), second).Accepted);
         Assert.Equal(BattleOutcomeKind.Victory, battle.Outcome!.Kind);
 
         Assert.True(game.ApplyBattleOutcome());
@@ -339,7 +339,7 @@ public class BattleTests
         // Botnet spends all Power for 3 damage each.
         Execute(battle, "botnet", second.InstanceId);
         Assert.Equal((8 - 6, 0), (second.Health, state.Power));
-        Assert.Equal("Botnet requires positive Power.", battle.ExecuteProgramInstance(Ram(battle, "botnet")).Error);
+        Assert.Equal("Botnet requires positive Power.", battle.ExecuteProgramInstance(RamInstanceId(battle, "botnet")).Error);
         Assert.Equal([wall.InstanceId, second.InstanceId], state.Adversaries.Select(a => a.InstanceId));
     }
 
@@ -395,11 +395,11 @@ public class BattleTests
     {
         var battle = Fight(out var run, ["watchdog"], ["phishingattack", "phishingattack", "phishingattack", "phishingattack", "brute_force"]);
         var state = battle.State;
-        int Phish() => battle.ExecuteProgramInstance(Ram(battle, "phishingattack")).Events.Single(e => e.Kind == BattleEventKind.CreditsStolen).After;
+        int Phish() => battle.ExecuteProgramInstance(RamInstanceId(battle, "phishingattack")).Events.Single(e => e.Kind == BattleEventKind.CreditsStolen).After;
         Assert.Equal([2, 6, 14], new[] { Phish(), Phish(), Phish() });
         EndTurn(battle);
         Assert.Equal(30, Phish());
-        Assert.Equal("ACCESS LOCKED", battle.ExecuteProgramInstance(Ram(battle, "phishingattack")).Error);
+        Assert.Equal("ACCESS LOCKED", battle.ExecuteProgramInstance(RamInstanceId(battle, "phishingattack")).Error);
         Enemy(battle, 0).Health = 3;
         Execute(battle, "brute_force");
         Assert.Equal((BattleOutcomeKind.Victory, 30, 0), (battle.Outcome!.Kind, battle.Outcome.StolenCredits, state.PendingStolenCredits));
@@ -414,15 +414,15 @@ public class BattleTests
         var battle = Fight(["blackice", "watchdog"], ["remote_execution"]);
         var (state, dog) = (battle.State, Enemy(battle, 1));
         state.DeckProgramIds.AddRange(["brute_force", "shield"]);
-        var started = battle.ExecuteProgramInstance(Ram(battle, "remote_execution"));
+        var started = battle.ExecuteProgramInstance(RamInstanceId(battle, "remote_execution"));
         Assert.Contains(started.Events, e => e.Kind == BattleEventKind.RemoteTargetRequired);
         var pending = battle.PendingRemoteExecution!;
         Assert.Equal((1, 2), (state.Power, state.DeckProgramIds.Count));
         Assert.False(battle.EndPlayerTurn().Accepted);
         Assert.False(battle.SelectRemoteExecutionTarget(pending.RequestId, 99).Accepted);
 
-        var run = battle.SelectRemoteExecutionTarget(pending.RequestId, dog.InstanceId);
-        Assert.Equal(2, run.Events.Count(e => e.Kind == BattleEventKind.ProgramExecuted && e.Detail == "REMOTE EXECUTION / FREE"));
+        var executed = battle.SelectRemoteExecutionTarget(pending.RequestId, dog.InstanceId);
+        Assert.Equal(2, executed.Events.Count(e => e.Kind == BattleEventKind.ProgramExecuted && e.Detail == "REMOTE EXECUTION / FREE"));
         Assert.Equal((8 - 3, 5, 1), (dog.Health, state.Firewall, state.Power));
         Assert.Null(battle.PendingRemoteExecution);
         Assert.Equal(["remote_execution", "brute_force", "shield"], state.TrashHeapProgramIds);
@@ -433,7 +433,7 @@ public class BattleTests
     {
         var battle = Fight(["blackice"], ["memory_lock", "exploit", "shield", "shield", "shield"]);
         var state = battle.State;
-        var source = Ram(battle, "memory_lock");
+        var source = RamInstanceId(battle, "memory_lock");
         Assert.True(battle.ExecuteProgramInstance(source).Accepted);
         var cancelled = battle.PendingProgramSelection!;
         Assert.Equal(4, battle.GetPendingProgramTargets().Count);
@@ -442,7 +442,7 @@ public class BattleTests
         Assert.NotNull(state.CurrentHandProgramIds.Find(source));
 
         Assert.True(battle.ExecuteProgramInstance(source).Accepted);
-        var exploit = Ram(battle, "exploit");
+        var exploit = RamInstanceId(battle, "exploit");
         var option = battle.GetPendingProgramTargets().Single(o => o.Selection.RamInstanceId == exploit);
         Assert.True(battle.SelectProgramCopy(battle.PendingProgramSelection!.RequestId, option.Selection).Accepted);
         EndTurn(battle);

@@ -8,7 +8,7 @@ using Godot;
 namespace CyberHacker.Tests;
 
 // A run through GameSession as the screens call it: menu, subnet map, loadout, rewards, services,
-// transition, victory and defeat (issue 7).
+// transition, victory and defeat.
 public class RunTests
 {
     private static GameSession NewRun()
@@ -207,7 +207,7 @@ public class RunTests
 
         // During the battle the loadout is closed and nothing is saved.
         Assert.False(session.CanOpenLoadout);
-        Assert.False(state.TrySetLootLoadout(new string?[6], session.Content).Success);
+        Assert.False(state.TrySetLootLoadout(new string?[GameState.LootSlotCount], session.Content).Success);
         Assert.False(session.Checkpoint());
 
         // A battle that fails to open is cancelled (SubnetView.StartPreparedHack).
@@ -386,7 +386,7 @@ public class RunTests
         var session = NewRun();
         var state = session.State;
         string[] bosses = ["sysadmin", "securityarchitect", "daemonhost", "aisentinel", "recognizer"];
-        for (int subnet = 1; subnet <= 5; subnet++)
+        for (int subnet = 1; subnet <= SubnetGenerator.TotalSubnets; subnet++)
         {
             Assert.Equal((subnet, 0, subnet - 1), (state.CurrentSubnet, state.Alert, state.CompletedSubnets));
             // Ordinary breaches until Alert opens the mainframe.
@@ -398,7 +398,7 @@ public class RunTests
             var mainframe = state.Servers.Single(s => s.Definition.Kind == ServerKind.Mainframe);
             Assert.Equal(bosses[subnet - 1], mainframe.Definition.EnemyIds[0]);
             Win(session, mainframe.Id);
-            if (subnet == 5) break;
+            if (subnet == SubnetGenerator.TotalSubnets) break;
 
             // A Loot item and a program chip, then the next subnet at full Integrity.
             Assert.Equal([OptionalRewardKind.Loot, OptionalRewardKind.Program], state.ActiveRewards!.Choices.Select(c => c.Kind));
@@ -473,7 +473,7 @@ public class RunTests
         var session = NewRun();
         var state = session.State;
         foreach (var id in new[] { "ai_integrity_module", "anon", "prototype_chip" }) state.AddOwnedLoot(id);
-        void Equip(params string?[] slots) => Assert.True(state.TrySetLootLoadout([.. slots, .. new string?[6 - slots.Length]], session.Content).Success);
+        void Equip(params string?[] slots) => Assert.True(state.TrySetLootLoadout([.. slots, .. new string?[GameState.LootSlotCount - slots.Length]], session.Content).Success);
 
         Equip("ai_integrity_module", "anon");
         Assert.Equal((30, 45), (state.Integrity, state.MaxIntegrity));
@@ -509,7 +509,7 @@ public class RunTests
         Assert.True(Smith(id => state.UpgradeProgram(id, "brute_force", 2, session.Content)).Success);
         Assert.Equal((credits - 600, 3, 7), (state.Credits, session.ResolveProgram("brute_force").Level, session.ResolveProgram("brute_force").Definition.Damage));
         state.AddCredits(2000);
-        while (state.OwnedProgramIds.Count > 5) Assert.True(Smith(id => state.UninstallProgram(id, state.OwnedProgramIds[0])).Success);
+        while (state.OwnedProgramIds.Count > ServicePricing.MinimumPrograms) Assert.True(Smith(id => state.UninstallProgram(id, state.OwnedProgramIds[0])).Success);
         Assert.Equal("Cannot uninstall below 5 owned Programs.", Smith(id => state.UninstallProgram(id, state.OwnedProgramIds[0])).Message);
     }
 
@@ -538,7 +538,7 @@ public class RunTests
         session.LeaveService();
         int wounded = state.Integrity;
         long restored = state.Statistics.Events.PlayerIntegrityRestored;
-        state.SetAlert(10);
+        state.SetAlert(SubnetRules.MainframeUnlockAlert);
         Win(session, "mainframe");
         SkipRewards(session);
 

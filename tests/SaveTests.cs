@@ -11,7 +11,7 @@ using Godot;
 
 namespace CyberHacker.Tests;
 
-// Issue 8: the checkpoint, settings and records as the menu, the screens and the next start read them.
+// The checkpoint, settings and records as the menu, the screens and the next start read them.
 public class SaveTests
 {
     const string SubnetScene = "res://Scenes/Subnet/Subnet.tscn";
@@ -117,7 +117,7 @@ public class SaveTests
         Assert.True(session.ContinueRun());
         string store = session.State.Servers.Single(s => s.Definition.Kind == ServerKind.Store).Id;
         Assert.True(session.EnterService(store, ServerKind.Store).Success);
-        Assert.True(session.State.TrySetLootLoadout(new string?[6], session.Content).Success);
+        Assert.True(session.State.TrySetLootLoadout(new string?[GameState.LootSlotCount], session.Content).Success);
         int credits = session.State.Credits;
         Assert.True(session.ServiceTransaction(ServerKind.Store,
             id => session.State.SellLoot(id, "heal_small", 2, session.Content)).Success);
@@ -367,7 +367,7 @@ public class SaveTests
         battle.Start();
         for (int turn = 0; battle.Outcome is null && turn < 50; turn++)
         {
-            for (int slot = 0; passive && slot < 6 && battle.State.Integrity < battle.State.MaxIntegrity; slot++)
+            for (int slot = 0; passive && slot < GameState.LootSlotCount && battle.State.Integrity < battle.State.MaxIntegrity; slot++)
                 battle.UseLootSlot(slot);
             while (!passive && battle.State.CurrentHandProgramIds.Slots.OfType<RamProgram>().Any(p =>
                 battle.ExecuteProgramInstance(p.InstanceId, battle.State.Adversaries

@@ -7,7 +7,7 @@ using Outcome = CyberHacker.Stubs.StatisticsServer.Outcome;
 
 namespace CyberHacker.Tests;
 
-// Issue 9: statistics upload and launch report (on the stand-in server), beta update contract, beta expiry.
+// Statistics upload and launch report (on the stand-in server), beta update contract, beta expiry.
 public class StatisticsTests
 {
     private readonly StatisticsServer _server = new();
@@ -22,7 +22,7 @@ public class StatisticsTests
         catch (System.IO.IOException) { return null; }
     }
 
-    private static void Until(Func<bool> done)
+    private static void WaitUntil(Func<bool> done)
     {
         for (int i = 0; i < 200 && !done(); i++) System.Threading.Thread.Sleep(25);
         Assert.True(done());
@@ -35,11 +35,11 @@ public class StatisticsTests
     {
         var client = Client(true);
         client.Observe(42, 1, "active", newRun: true);
-        Until(() => Sent("run").Length > 0);
+        WaitUntil(() => Sent("run").Length > 0);
         client.Observe(42, 2, "won");
         await client.CloseAsync();
 
-        Until(() => Saved() is { Pending.Count: 0, Run.Status: "won" });
+        WaitUntil(() => Saved() is { Pending.Count: 0, Run.Status: "won" });
         var saved = Saved()!;
         var session = Sent("session").Last();
         var run = Sent("run").Last();
@@ -56,13 +56,13 @@ public class StatisticsTests
     {
         var client = Client(true);
         client.Observe(9, 3, "active", newRun: true);
-        Until(() => Saved() is { Pending: [{ Revision: > 1 } entry] } && entry.AcknowledgedRevision == entry.Revision);
+        WaitUntil(() => Saved() is { Pending: [{ Revision: > 1 } entry] } && entry.AcknowledgedRevision == entry.Revision);
         client.Stop();
         var first = Sent("session")[^1];
         int before = Sent("session").Length;
 
         client = Client(true);
-        Until(() => Sent("session").Length == before + 2 && Saved() is { Pending.Count: 1 });
+        WaitUntil(() => Sent("session").Length == before + 2 && Saved() is { Pending.Count: 1 });
         client.Stop();
         var sent = Sent("session");
         Assert.Contains(sent, s => s.GetProperty("sessionId").GetGuid() == first.GetProperty("sessionId").GetGuid() && s.GetProperty("isClosed").GetBoolean());
@@ -75,7 +75,7 @@ public class StatisticsTests
     {
         var client = Client(true);
         client.Observe(7, 1, "active", newRun: true);
-        Until(() => Saved() is { Pending: [{ Revision: > 1 } entry] } && entry.AcknowledgedRevision == entry.Revision);
+        WaitUntil(() => Saved() is { Pending: [{ Revision: > 1 } entry] } && entry.AcknowledgedRevision == entry.Revision);
         int sent = _server.Reports().Length;
         if (atNextLaunch) { client.Stop(); client = Client(false); }
         else client.SetEnabled(false);
@@ -94,7 +94,7 @@ public class StatisticsTests
     {
         _server.Next.Enqueue(Outcome.Retry);
         var client = Client(true);
-        Until(() => Saved() is { Pending: [{ Failures: 1 }] });
+        WaitUntil(() => Saved() is { Pending: [{ Failures: 1 }] });
         client.Snapshot();
         await Task.Delay(300);
         client.Stop();
@@ -111,11 +111,11 @@ public class StatisticsTests
     {
         _server.Next.Enqueue(answer);
         var client = Client(true);
-        Until(() => _server.Reports().Length == 1);
+        WaitUntil(() => _server.Reports().Length == 1);
         await Task.Delay(100);
         client.Tick(.25, true);
         client.Snapshot();
-        Until(() => Sent("session").Length >= sessions);
+        WaitUntil(() => Sent("session").Length >= sessions);
         await Task.Delay(300);
         client.Stop();
 

@@ -52,7 +52,7 @@ public class Node : GodotObject
     public void QueueFree()
     {
         if (Tree is null) Free();
-        else Tree.Freed.Add(this);
+        else Tree.QueuedForFree.Add(this);
     }
 
     public void Free()
@@ -79,21 +79,21 @@ public class Node : GodotObject
 
     internal IEnumerable<Node> InTreeOrder() => _children.ToArray().SelectMany(child => child.InTreeOrder()).Prepend(this);
 
-    internal bool CanProcess(bool paused) => Mode switch
+    internal bool CanProcess(bool paused) => EffectiveProcessMode switch
     {
         ProcessModeEnum.Always => true,
         ProcessModeEnum.WhenPaused => paused,
         ProcessModeEnum.Disabled => false,
         _ => !paused
     };
-    private ProcessModeEnum Mode => ProcessMode == ProcessModeEnum.Inherit && _parent is not null ? _parent.Mode : ProcessMode;
+    private ProcessModeEnum EffectiveProcessMode => ProcessMode == ProcessModeEnum.Inherit && _parent is not null ? _parent.EffectiveProcessMode : ProcessMode;
 }
 
 public class MainLoop : GodotObject { }
 
 public class SceneTree : MainLoop
 {
-    internal readonly List<Node> Freed = new();
+    internal readonly List<Node> QueuedForFree = new();
     public Window Root { get; } = new() { Name = "root" };
     public Node? CurrentScene { get; set; }
     public bool Paused { get; set; }
@@ -110,8 +110,8 @@ public class SceneTree : MainLoop
     {
         foreach (var node in Root.InTreeOrder())
             if (node.Tree == this && node.CanProcess(Paused)) node._Process(delta);
-        foreach (var node in Freed.ToArray()) node.Free();
-        Freed.Clear();
+        foreach (var node in QueuedForFree.ToArray()) node.Free();
+        QueuedForFree.Clear();
     }
 }
 
