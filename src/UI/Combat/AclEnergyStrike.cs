@@ -85,9 +85,8 @@ public partial class AclEnergyStrike : Control
     {
         if (!Active || _lock == null) return;
         // Drawn in reverse so the main padlock, index 0, ends up on top.
-        for (var n = 4; n >= 0; n--)
+        for (var index = 4; index >= 0; index--)
         {
-            var index = n;
             var age = _age - (0.23f + index * 0.02f);
             // The window is 0.76 s, so the last padlock is gone by 1.07, before Active ends at
             // 1.1.

@@ -48,13 +48,13 @@ public partial class AiSentinelEnergyStrike : Godot.Control
         {
             // Pulse p runs from age 0.30 + 0.20p for 0.80; pulse 3 spans 0.90 to 1.70, inside the
             // Active window.
-            var origin = (_age - .30f - pulse * .20f) / .80f;
-            if (origin is < 0f or > 1f)
+            var progress = (_age - .30f - pulse * .20f) / .80f;
+            if (progress is < 0f or > 1f)
                 continue;
-            var source = _sources[0] + new Godot.Vector2(0f, 105f) * origin * origin;
-            var radius = Godot.Mathf.Lerp(9f, 99f, origin * origin);
-            // Alpha rises from 0 to full at origin 0.5, then fades back to 0.
-            var visibility = Godot.Mathf.Sin(origin * Godot.Mathf.Pi);
+            var source = _sources[0] + new Godot.Vector2(0f, 105f) * progress * progress;
+            var radius = Godot.Mathf.Lerp(9f, 99f, progress * progress);
+            // Alpha rises from 0 to full at progress 0.5, then fades back to 0.
+            var visibility = Godot.Mathf.Sin(progress * Godot.Mathf.Pi);
             for (var fragment = 0; fragment < 12; fragment++)
             {
                 var start = fragment * Godot.Mathf.Tau / 12f + .05f;

@@ -90,7 +90,7 @@ public partial class AiSentinelVisual : EnemyAnimationVisual, IEnemyDeathVisual
 		_lights?.SetShaderParameter("death_age", _death); _lights?.SetShaderParameter("strength", LightStrength);
 		if (_strike != null && GodotObject.IsInstanceValid(_strike) && _bounds != null)
 		{
-			var transform = ((CanvasItem)_strike.GetParent<Control>()).GetGlobalTransformWithCanvas().AffineInverse() * GetGlobalTransformWithCanvas();
+			var transform = _strike.GetParent<Control>().GetGlobalTransformWithCanvas().AffineInverse() * GetGlobalTransformWithCanvas();
 			var points = new Vector2[SourcePoints.Length];
 			// Maps atlas pixels into this control, then into the strike host's space. For example,
 			// with crop (0,0,1024,768) and Size (256,192), (510,176) maps to (127.5,44).

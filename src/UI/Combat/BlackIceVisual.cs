@@ -144,7 +144,7 @@ public partial class BlackIceVisual : EnemyAnimationVisual
         float glow = CoreIntensity * (0.15f + 0.40f * pulse + 0.85f * signature + 0.65f * burst
             + 1.60f * hitFlash + 1.30f * flash + 0.9f * shockFlash);
         // A red value above 1 overbrightens the glow layer.
-        DrawTextureRect(_glow, drawRect, false, new Color(3f * 1.0f, 0.35f * 1.0f, 0.15f * 1.0f,
+        DrawTextureRect(_glow, drawRect, false, new Color(3f, 0.35f, 0.15f,
            Mathf.Min(1f, glow)));
         for (int i = 10; i >= 1; i--) DrawCircle(sourceOffset, 2.5f + i * 0.85f, new Color(1f, 0.025f, 0.005f, Mathf.Min(0.18f, glow * 0.065f)));
         DrawCircle(sourceOffset, 2.3f, new Color(1f, 0.08f, 0.015f, Mathf.Clamp(glow * 0.55f, 0f, 1f)));

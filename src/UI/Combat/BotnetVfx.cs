@@ -31,7 +31,7 @@ namespace CyberHacker.UI.Combat
 			for (int i = 0; i < Endpoints.Length; i++)
 			{
 				// The modulo wraps the last node's link back to node 0, closing the ring.
-				Vector2 source = Node(i), hub = Node((i + 1) % Endpoints.Length);
+				Vector2 source = Node(i), next = Node((i + 1) % Endpoints.Length);
 				// Each node appears 0.025 s after the one before and takes 0.14 s to reach full
 				// opacity.
 				float reveal = Mathf.Clamp((age - i * 0.025f) / 0.14f, 0.0f, 1.0f);
@@ -39,9 +39,9 @@ namespace CyberHacker.UI.Combat
 				float laser = reveal * fade * flicker;
 				// Half a sine over 0.2 s from Arrival, peaking at 1.2 s and back to 0 at 1.3 s.
 				float impact = age >= Arrival && age < 1.3f ? Mathf.Sin((age - Arrival) / 0.2f * Mathf.Pi) : 0.0f;
-				Vector2 turn = new(hub.X, source.Y);
+				Vector2 turn = new(next.X, source.Y);
 				canvas.DrawLine(source, turn, new Color(Red, reveal * fade * (0.12f + impact * 0.35f)), scale, true);
-				canvas.DrawLine(turn, hub, new Color(Red, reveal * fade * (0.12f + impact * 0.35f)), scale, true);
+				canvas.DrawLine(turn, next, new Color(Red, reveal * fade * (0.12f + impact * 0.35f)), scale, true);
 				var sprite = new Rect2(source - new Vector2(13.0f, 10.0f) * scale, new Vector2(26.0f, 20.0f) * scale);
 				canvas.DrawRect(sprite, new Color(0.045f, 0.025f, 0.02f, laser * 0.9f));
 				canvas.DrawRect(sprite, new Color(Red, laser * 0.85f), false, scale);
@@ -62,12 +62,12 @@ namespace CyberHacker.UI.Combat
 					float travel = (age - start) / 0.10f;
 					// A fixed per-node and per-wave offset of up to ±17 by ±21 scaled pixels
 					// spreads the hits with no random state.
-					Vector2 mirrored = target + new Vector2((i * 13 + wave * 7) % 35 - 17,
+					Vector2 hitPoint = target + new Vector2((i * 13 + wave * 7) % 35 - 17,
 						(i * 17 + wave * 11) % 43 - 21) * scale;
 					if (travel is >= 0.0f and < 1.0f)
 					{
-						Vector2 heading = (mirrored - source).Normalized();
-						Vector2 head = source.Lerp(mirrored, travel);
+						Vector2 heading = (hitPoint - source).Normalized();
+						Vector2 head = source.Lerp(hitPoint, travel);
 						canvas.DrawLine(head - heading * 9.0f * scale, head, new Color(Amber, 0.85f), 2.0f * scale, true);
 						canvas.DrawRect(new Rect2(head + heading.Orthogonal() * 4.0f * scale,
 							new Vector2(3.0f, 2.0f) * scale), new Color(Red, 0.7f));
@@ -75,7 +75,7 @@ namespace CyberHacker.UI.Combat
 					// The hit flash starts when the pulse's 0.10 s travel ends and lasts 0.085 s.
 					float impactWave = (age - start - 0.10f) / 0.085f;
 					if (impactWave is >= 0.0f and < 1.0f)
-						canvas.DrawRect(new Rect2(mirrored + new Vector2(-7.0f, -2.0f) * scale,
+						canvas.DrawRect(new Rect2(hitPoint + new Vector2(-7.0f, -2.0f) * scale,
 							new Vector2(14.0f + wave * 2.0f, 3.0f) * scale), new Color(Red, (1.0f - impactWave) * 0.65f));
 				}
 				if (age >= 1.3f)

@@ -9,7 +9,7 @@ public sealed record CoreProgramEffectText(CoreProgramEffectKind Kind, int Amoun
 { public static CoreProgramEffectText Read(Data.GameProgram p) => (p.RunLevelSourceId ?? p.Id) switch {
     "shield" when p.ShieldAmount is { } s => new(CoreProgramEffectKind.FirewallGain, s, null),
     "firewallbreaker" when p.Damage is { } a && p.TargetsShieldsOnly == true => new(CoreProgramEffectKind.FirewallRemoval, a, p.FirewallBreakPowerRefund), "codebreaker" when p.Damage is { } b => new(CoreProgramEffectKind.NoPowerDamage, b, null),
-    "exploit" when p.Damage is { } c => new(CoreProgramEffectKind.Damage, c, p.KillPowerRefund), "botnet" when p.AllPowerMultiplier is { } d => new(CoreProgramEffectKind.VariableDamage, d, null), _ => null }; private static string Ic(string id, ref int size) => InlineCombatEffects.Icon(id, size);
+    "exploit" when p.Damage is { } c => new(CoreProgramEffectKind.Damage, c, p.KillPowerRefund), "botnet" when p.AllPowerMultiplier is { } d => new(CoreProgramEffectKind.VariableDamage, d, null), _ => null }; private static string Icon(string id, int size) => InlineCombatEffects.Icon(id, size);
 /// <summary>
 /// A given outgoing value wins for every kind. Otherwise only VariableDamage scales: Amount 2 with
 /// power 3 gives "6", with no power "2×X".
@@ -29,6 +29,6 @@ public string Reward => Kind == CoreProgramEffectKind.FirewallGain ? $"+{Amount}
 /// The refund part is yielded only when Refund is set. Only FirewallRemoval and Damage set it, so
 /// the else branch is the kill refund.
 /// </summary>
-public IEnumerable<string> Inline(int size, int? outgoing, int? power) { yield return Kind == CoreProgramEffectKind.FirewallGain ? $"{Ic("firewall", ref size)} +{Amount}" : Kind == CoreProgramEffectKind.FirewallRemoval ? $"{Ic("firewall", ref size)} −{DamageValue(outgoing,power)}" :
-        $"{Ic("damage", ref size)} {DamageValue(outgoing,power)}"; if (Refund is { } x) yield return Kind == CoreProgramEffectKind.FirewallRemoval ? $"BREAK → {Ic("power",ref size)} +{x}" : InlineCombatEffects.Trigger($"{Ic("power",ref size)}\u00A0+{x}", size); }
+public IEnumerable<string> Inline(int size, int? outgoing, int? power) { yield return Kind == CoreProgramEffectKind.FirewallGain ? $"{Icon("firewall", size)} +{Amount}" : Kind == CoreProgramEffectKind.FirewallRemoval ? $"{Icon("firewall", size)} −{DamageValue(outgoing,power)}" :
+        $"{Icon("damage", size)} {DamageValue(outgoing,power)}"; if (Refund is { } x) yield return Kind == CoreProgramEffectKind.FirewallRemoval ? $"BREAK → {Icon("power", size)} +{x}" : InlineCombatEffects.Trigger($"{Icon("power", size)}\u00A0+{x}", size); }
 }

@@ -71,8 +71,8 @@ public partial class CorruptDataInjection : Control
         var impact = ImpactPoint; var source = SourceNormalized * Size; var target = Point(_destination);
         if (!_backlash && Age < .23f)
         {
-            var select = Mathf.Pow(Mathf.Clamp(Age / .22f, 0, 1), 2);
-            var burst = source.Lerp(impact, select);
+            var travel = Mathf.Pow(Mathf.Clamp(Age / .22f, 0, 1), 2);
+            var burst = source.Lerp(impact, travel);
             for (int n = 0; n < 5; n++)
             {
                 // Each trail segment lags 0.014 behind the one before, and squared easing speeds
@@ -110,9 +110,9 @@ public partial class CorruptDataInjection : Control
                     var label = scale < .9f
                         ? (Quantity > 1 ? $"×{Quantity}" : "")
                         : (Quantity > 1 ? $"CORRUPT DATA ×{Quantity}" : "CORRUPT DATA");
-                    int size2 = scale < .9f ? 12 : Mathf.RoundToInt(11 * scale);
-                    while (size2 > 7 && font.GetStringSize(label, fontSize: size2).X > s.X - 10) size2--;
-                    DrawString(font, card.Position + new Vector2(5, s.Y - 7), label, HorizontalAlignment.Center, s.X - 10, size2, new(1, .65f, .68f, alpha));
+                    int fontSize = scale < .9f ? 12 : Mathf.RoundToInt(11 * scale);
+                    while (fontSize > 7 && font.GetStringSize(label, fontSize: fontSize).X > s.X - 10) fontSize--;
+                    DrawString(font, card.Position + new Vector2(5, s.Y - 7), label, HorizontalAlignment.Center, s.X - 10, fontSize, new(1, .65f, .68f, alpha));
                     if (Age < .55f) for (int line = 0; line < 3; line++) DrawRect(new(card.Position + new Vector2(3, 14 + line * 22), new(s.X - 6, 2)), new(Crimson, alpha * .22f));
                 }
             }

@@ -6,7 +6,7 @@ namespace CyberHacker.UI.Combat;
 public partial class CrtProgramReveal : Control
 {
     /// <summary>
-    /// Play scales this and the delay by speed, so speed 2 takes twice as long.
+    /// Play scales this and the delay by timeScale, so timeScale 2 takes twice as long.
     /// </summary>
     public const double Duration = 0.45;
     public const double Stagger = 0.055;
@@ -19,16 +19,16 @@ public partial class CrtProgramReveal : Control
         MouseFilter = MouseFilterEnum.Ignore;
         Resized += Layout;
     }
-    public void Play(double delay, double speed = 1)
+    public void Play(double delay, double timeScale = 1)
     {
         Settle();
         RevealCount++;
-        // Non-positive speed still counts a reveal but leaves the panel fully shown.
-        if (speed <= 0) return;
+        // Non-positive timeScale still counts a reveal but leaves the panel fully shown.
+        if (timeScale <= 0) return;
         SetProgress(0f);
         _tween = CreateTween();
-        _tween.TweenInterval(delay * speed);
-        _tween.TweenMethod(Callable.From<float>(SetProgress), 0f, 1f, Duration * speed);
+        _tween.TweenInterval(delay * timeScale);
+        _tween.TweenMethod(Callable.From<float>(SetProgress), 0f, 1f, Duration * timeScale);
     }
     public void Settle() { _tween?.Kill(); _tween = null; SetProgress(1f); }
     public override void _ExitTree() { Settle(); Resized -= Layout; }

@@ -61,11 +61,11 @@ public partial class DaemonCorruptionSurge : Control
         for (int index = 0; index < ShotCount; index++)
         {
             if (Sample(index, _age) is not { } shot) continue;
-            var back = shot.Centre + shot.Direction * shot.Length * 0.5f;
+            var front = shot.Centre + shot.Direction * shot.Length * 0.5f;
             var tail = shot.Centre - shot.Direction * shot.Length * 0.5f;
-            DrawLine(tail, back, new Color(.7f, 0, 0, shot.Alpha * .22f), shot.Width + 3, true);
-            DrawLine(tail, back, new Color(1, .025f, .015f, shot.Alpha), shot.Width + 1, true);
-            DrawLine(tail.Lerp(back, .15f), back, new Color(1, .72f, .62f, shot.Alpha), shot.Width, true);
+            DrawLine(tail, front, new Color(.7f, 0, 0, shot.Alpha * .22f), shot.Width + 3, true);
+            DrawLine(tail, front, new Color(1, .025f, .015f, shot.Alpha), shot.Width + 1, true);
+            DrawLine(tail.Lerp(front, .15f), front, new Color(1, .72f, .62f, shot.Alpha), shot.Width, true);
             for (int echo = 0; echo < 3; echo++)
             {
                 var last = tail - shot.Direction * (echo * 4 + 2) * (.4f + shot.Depth);
@@ -77,7 +77,7 @@ public partial class DaemonCorruptionSurge : Control
             if (index >= 18 && shot.Depth > .86f)
             {
                 var normal = new Vector2(-shot.Direction.Y, shot.Direction.X) * 4;
-                DrawLine(back - normal, back + normal, new Color(1, .18f, .1f, shot.Alpha * .65f), 1, true);
+                DrawLine(front - normal, front + normal, new Color(1, .18f, .1f, shot.Alpha * .65f), 1, true);
             }
         }
     }

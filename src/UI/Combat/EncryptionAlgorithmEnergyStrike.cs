@@ -28,7 +28,7 @@ public partial class EncryptionAlgorithmEnergyStrike : Control
 	{
 		if (!Active) return;
 		var source = _sources[0]; var gold = new Color(1f, .66f, .04f);
-		for (var index = 0; index < 12; index++)
+		for (var index = 0; index < LogicalEmissions; index++)
 		{
 			// Each of the 12 particles starts .046 later and lives .43, so the last runs from age
 			// .756 to 1.186, inside the Active window.

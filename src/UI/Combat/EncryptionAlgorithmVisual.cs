@@ -42,8 +42,8 @@ public partial class EncryptionAlgorithmVisual : EnemyAnimationVisual
 	/// A sine hump over the 1.3 s attack. With RecoilPixels 5 it peaks at 5 × 0.24 = 1.2 px at 0.65
 	/// s.
 	/// </summary>
-	private float BurstRecoil => _attack >= 1.3f ? 0f
-		: RecoilPixels * .24f * Mathf.Sin(Mathf.Clamp(_attack / 1.3f, 0f, 1f) * Mathf.Pi);
+	private float BurstRecoil => _attack >= AttackSeconds ? 0f
+		: RecoilPixels * .24f * Mathf.Sin(Mathf.Clamp(_attack / AttackSeconds, 0f, 1f) * Mathf.Pi);
 	/// <summary>
 	/// A hit gives a damped cosine shake starting at -RecoilPixels, plus a decaying drop. Otherwise
 	/// the attack burst pulls left.
@@ -117,7 +117,7 @@ public partial class EncryptionAlgorithmVisual : EnemyAnimationVisual
 		_lights?.SetShaderParameter("strength", LightStrength);
 		if (_strike is { } strike && GodotObject.IsInstanceValid(strike) && _bounds != null)
 		{
-			var parent = (CanvasItem)strike.GetParent<Control>();
+			var parent = strike.GetParent<Control>();
 			// The strike lives under the host, so points are converted from this control's space
 			// into the host's space.
 			var toHost = parent.GetGlobalTransformWithCanvas().AffineInverse() * GetGlobalTransformWithCanvas();

@@ -37,11 +37,11 @@ public static class ExpansionProgramVfx
       // late runs 0 to 1 between arrival and Duration. For CodeInjection (0.32, 0.80), age 0.56
       // gives late 0.5 and fade 0.5.
       float arrive=Arrival(v),progress=Mathf.Clamp(age/arrive,0,1),late=Mathf.Clamp((age-arrive)/(Duration(v)-arrive),0,1),fade=1-late;
-      Vector2 dir=(to-from).Normalized(),normal=dir.Orthogonal();Vector2 half=artwork*.45f;var c0=new Color("ff8528");var ok=new Color("69ff98");var teal=new Color("51d8ff");var corp=new Color("bb65ef");
+      Vector2 dir=(to-from).Normalized(),normal=dir.Orthogonal();Vector2 half=artwork*.45f;var orange=new Color("ff8528");var ok=new Color("69ff98");var teal=new Color("51d8ff");var corp=new Color("bb65ef");
       // Overcommit shares this path with a longer burst, thicker strokes and a recoil back to the
       // source.
       if(v is TravelVisual.Shellshock or TravelVisual.Overcommit)
-      { bool over=v==TravelVisual.Overcommit;float burst=over?.28f:.08f;var red=over?new Color("ff4c24"):c0;
+      { bool over=v==TravelVisual.Overcommit;float burst=over?.28f:.08f;var red=over?new Color("ff4c24"):orange;
         // Shards close in from a radius of 27 px to 5 px while fading in.
         if(age<burst){float b=age/burst;for(int i=0;i<8;i++){var p=from+Vector2.FromAngle(i*Mathf.Tau/8+b)*(22*(1-b)+5);if(Safe(p))Shard(c,p,i+b,4+b*3,new Color(red,b));}if(Safe(from))c.DrawCircle(from,9+b*7,new Color(red,.15f*b));}
         else if(age<arrive){float p=(age-burst)/(arrive-burst);Vector2 pos=from.Lerp(to,p*p);Vector2 tail=from.Lerp(to,Mathf.Max(0,p*p-.1f));if(Safe(pos)&&Safe(tail))Line(c,tail,pos,red,over?6:3);for(int i=0;i<6;i++){var q=pos-dir*i*5+normal*(i%2*2-1)*4;if(Safe(q))Shard(c,q,dir.Angle(),5,new Color(red,1-i*.12f));}}
@@ -55,7 +55,7 @@ public static class ExpansionProgramVfx
       { float appear=Mathf.Clamp(age/.30f,0,1),complete=Mathf.Clamp((age-.30f)/.35f,0,1);
         // Two loops start 2·half.X to either side and 30 px above the source. They meet at the
         // target by 0.30 s and unwind to ±0.36 rad by 0.65 s, matching Deadlock's arrival.
-        for(int side=-1;side<=1;side+=2){Vector2 center=(from+new Vector2(side*half.X*2,-30)).Lerp(to,appear),half2=new Vector2(half.X+9,half.Y*.42f+5);float angle=side*(1-complete)*2.5f+side*.36f;Loop(c,center,half2,angle,new Color(side<0?teal:corp,fade*.8f*appear));}
+        for(int side=-1;side<=1;side+=2){Vector2 center=(from+new Vector2(side*half.X*2,-30)).Lerp(to,appear),loopHalf=new Vector2(half.X+9,half.Y*.42f+5);float angle=side*(1-complete)*2.5f+side*.36f;Loop(c,center,loopHalf,angle,new Color(side<0?teal:corp,fade*.8f*appear));}
         // Scanlines show only during the first 35% of the late phase.
         if(age>=arrive && late<.35f)for(int i=0;i<5;i++){var p=to+new Vector2(-half.X,(i-2)*9);Line(c,p,p+new Vector2(half.X*2,Mathf.Sin(i*7+age*90)*5),new Color(teal,(1-late/.35f)*.6f),1);}
       }
@@ -63,7 +63,7 @@ public static class ExpansionProgramVfx
       { if(drawHub&&age<.32f){float e=Mathf.Clamp(age/.32f,0,1);Vector2 p=hub+new Vector2(Mathf.Sin(age*85)*e*5,0);c.DrawPolyline(new[]{p+new Vector2(-21,-28),p+new Vector2(21,8),p+new Vector2(3,9),p+new Vector2(-6,27),p+new Vector2(-13,10),p+new Vector2(-21,-28)},new Color(corp,1-e*.6f),2,true);for(int i=0;i<4;i++)Shard(c,p+Vector2.FromAngle(i*2.3f)*e*32,i,6,new Color(corp,e));}
         // Shards fly from hub to target between 0.20 and 0.44 s, even when the hub itself is not
         // drawn.
-        if(age>.20f&&age<arrive){for(int i=0;i<5;i++){float progress2=Mathf.Clamp((age-.20f)/.24f,0,1);Shard(c,(hub+new Vector2(i*5,-i*4)).Lerp(to,progress2),i+progress2,7,new Color(corp,.85f));}}
+        if(age>.20f&&age<arrive){for(int i=0;i<5;i++){float flight=Mathf.Clamp((age-.20f)/.24f,0,1);Shard(c,(hub+new Vector2(i*5,-i*4)).Lerp(to,flight),i+flight,7,new Color(corp,.85f));}}
         if(age>=arrive){c.DrawRect(new Rect2(to-half*.7f,half*1.4f),new Color(.04f,.01f,.08f,.22f*fade));for(int i=0;i<6;i++){float x=Mathf.Sin(i*13+age*65)*11*fade;var p=to+new Vector2(-half.X+x,(i-3)*half.Y*.24f);Line(c,p,p+new Vector2(half.X*(i%2==0?1.6f:1),0),new Color(corp,fade*.65f),1);}}
       }
       else if(v==TravelVisual.PacketFilter)

@@ -154,9 +154,9 @@ public partial class HoneyPotVisual : EnemyAnimationVisual
             var mouth = bodyPos + Point(new Vector2(414, 640)).Rotated(bodyAngle);
             // Converts the mouth from this control's local space to the blast host's local space
             // through both canvas transforms.
-            var global = _blastHost.GetGlobalTransformWithCanvas().AffineInverse()
+            var mouthInHost = _blastHost.GetGlobalTransformWithCanvas().AffineInverse()
                 * (GetGlobalTransformWithCanvas() * mouth);
-            _blast.SetPose(_attack, global, _blastBounds());
+            _blast.SetPose(_attack, mouthInHost, _blastBounds());
         }
         // Offsetting by the crop position makes the cropped region fill Size.
         var bodyRect = new Rect2(-_crop.Position * ratio - pivot, new Vector2(800, 800) * ratio);
@@ -192,9 +192,9 @@ public partial class HoneyPotVisual : EnemyAnimationVisual
         for (var i = 0; i < 4; i++)
         {
             var anchor = Point(Centers[i]);
-            var age = .3f + .7f * Mathf.Pow(Mathf.Sin(_time * .35f + i * 1.2f), 2f);
+            var orbitScale = .3f + .7f * Mathf.Pow(Mathf.Sin(_time * .35f + i * 1.2f), 2f);
             var orbit = new Vector2(Mathf.Sin(_time * (.8f + i * .11f) + i * 2.1f),
-                                    Mathf.Sin(_time * (1.15f + i * .07f) + i * 1.3f)) * BeeMotionPixels * age;
+                                    Mathf.Sin(_time * (1.15f + i * .07f) + i * 1.3f)) * BeeMotionPixels * orbitScale;
             var pocket = opening + new Vector2(i < 2 ? -9 : 9, i == 0 ? 5 : -2) - anchor;
             var swarm = new Vector2(Mathf.Sin(_signature * 7 + i * 1.7f), Mathf.Cos(_signature * 6 + i * 2.3f)) * SwarmPixels;
             var shift = orbit * (1f - sig) + pocket * sig + swarm * sig * (1f - sig) * 3f;

@@ -37,7 +37,7 @@ public partial class IdsEnergyStrike : Control
     public override void _Draw()
     {
         if (!Active) return;
-        Vector2 q = _sources[0];
+        Vector2 source = _sources[0];
         Color c = new(0.80f, 0.12f, 1.0f, 1.0f);
         for (int n = 0; n < LogicalEmissions; n++)
         {
@@ -46,9 +46,9 @@ public partial class IdsEnergyStrike : Control
             float local = (_age - .25f - n * .033f) / .47f;
             if (local < 0f || local > 1f) continue;
             float e = local * local;
-            Vector2 t = q + new Vector2(Mathf.Sin(n * 2.4f) * 105f, 82f + Mathf.Cos(n * 1.7f) * 28f);
-            Vector2 head = q.Lerp(t, e);
-            Vector2 rear = q.Lerp(t, Mathf.Max(0f, e - .13f));
+            Vector2 target = source + new Vector2(Mathf.Sin(n * 2.4f) * 105f, 82f + Mathf.Cos(n * 1.7f) * 28f);
+            Vector2 head = source.Lerp(target, e);
+            Vector2 rear = source.Lerp(target, Mathf.Max(0f, e - .13f));
             float w = 1f + 3f * e, alpha = 1f - Mathf.SmoothStep(.78f, 1f, local);
             DrawLine(rear, head, new Color(c, alpha), w, true);
             DrawLine(rear.Lerp(head, .4f), head, new Color(1,.85f,1,alpha), w * .36f, true);

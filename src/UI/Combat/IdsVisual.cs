@@ -55,7 +55,7 @@ public partial class IdsVisual : EnemyAnimationVisual
 	private float BurstRecoil => _attack < AttackSeconds
 		? RecoilPixels * .24f * Mathf.Sin(Mathf.Clamp(_attack / AttackSeconds, 0, 1) * Mathf.Pi)
 		: 0;
-	// COMBAT_ANIMATION: HIT recoil is backward (−x); hover offset is sine-driven invariantly.
+	// Hit recoil is backward (−x); hover offset is sine-driven invariantly.
 	private Vector2 Motion => new(_hit < .48f ? -RecoilPixels * Mathf.Exp(-_hit * 9) * Mathf.Cos(_hit * 22) : -BurstRecoil,
 		HoverPixels * Mathf.Sin(_time * .75f) + (_hit < .48f ? RecoilPixels * .6f * Mathf.Exp(-_hit * 8) : 0));
 	/// <summary>
@@ -132,10 +132,10 @@ public partial class IdsVisual : EnemyAnimationVisual
 		{
 			var host = _strike.GetParent<Control>();
 			// Converts this control's canvas space into the host's local space.
-			var hostFromShell = host.GetGlobalTransformWithCanvas().AffineInverse() * GetGlobalTransformWithCanvas();
+			var hostFromLocal = host.GetGlobalTransformWithCanvas().AffineInverse() * GetGlobalTransformWithCanvas();
 			var mapped = new Vector2[SourcePoints.Length];
 			for (int i = 0; i < mapped.Length; i++)
-				mapped[i] = hostFromShell * (Pivot + Motion + ((SourcePoints[i] - _crop.Position) * Size / _crop.Size - Pivot).Rotated(Angle));
+				mapped[i] = hostFromLocal * (Pivot + Motion + ((SourcePoints[i] - _crop.Position) * Size / _crop.Size - Pivot).Rotated(Angle));
 			_strike.SetPose(_attack, mapped, _bounds());
 		}
 		QueueRedraw();

@@ -69,11 +69,11 @@ public partial class IncidentResponseEnergyStrike : Control
         if (!Active) return;
         float visible = Mathf.SmoothStep(.24f, .28f, _age) * (1f - Mathf.SmoothStep(.65f, .85f, _age));
         float thickness = Mathf.Lerp(.7f, 5f, Depth * Depth);
-        // Top sits Length/2 further down the screen than Centre, as the leading tip.
-        Vector2 top = Centre + new Vector2(0f, Length * .5f), bottom = Centre - new Vector2(0f, Length * .5f);
-        DrawLine(bottom - new Vector2(0f, Length * .5f), top, new Color(1f, .12f, .015f, visible * .16f), thickness + 8f, true);
-        DrawColoredPolygon(new[] { top, bottom + new Vector2(thickness * .6f, 0f), bottom - new Vector2(thickness * .6f, 0f) }, new Color(1f, .28f, .03f, visible));
-        DrawLine(bottom.Lerp(top, .25f), top, new Color(1f, .9f, .65f, visible), thickness, true);
-        if (_age > .6f) DrawCircle(top, 7f * (1f - Mathf.SmoothStep(.6f, .85f, _age)), new Color(1f, .65f, .15f, visible * .7f));
+        // The head sits Length/2 further down the screen than Centre, as the leading tip.
+        Vector2 head = Centre + new Vector2(0f, Length * .5f), tail = Centre - new Vector2(0f, Length * .5f);
+        DrawLine(tail - new Vector2(0f, Length * .5f), head, new Color(1f, .12f, .015f, visible * .16f), thickness + 8f, true);
+        DrawColoredPolygon(new[] { head, tail + new Vector2(thickness * .6f, 0f), tail - new Vector2(thickness * .6f, 0f) }, new Color(1f, .28f, .03f, visible));
+        DrawLine(tail.Lerp(head, .25f), head, new Color(1f, .9f, .65f, visible), thickness, true);
+        if (_age > .6f) DrawCircle(head, 7f * (1f - Mathf.SmoothStep(.6f, .85f, _age)), new Color(1f, .65f, .15f, visible * .7f));
     }
 }

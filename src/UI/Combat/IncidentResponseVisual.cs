@@ -105,13 +105,13 @@ public partial class IncidentResponseVisual : EnemyAnimationVisual
         {
             // Converts this control's local space into the strike host's local space.
             var local = _strike.GetParent<Godot.Control>().GetGlobalTransformWithCanvas().AffineInverse() * GetGlobalTransformWithCanvas();
-            Vector2[] source = { new(465, 280), new(609, 633) }; var targets = new Vector2[2];
+            Vector2[] source = { new(465, 280), new(609, 633) }; var mapped = new Vector2[2];
             // Emitter points are in source-texture pixels. Subtracting the crop origin and scaling
             // by Size / crop size maps them onto the control, and Motion keeps the strike on the
             // moving artwork. For example, with a crop at (0,0) sized 1000x1000 and Size 200x200,
             // (465,280) lands at (93,56) before motion.
-            for (int index = 0; index < 2; index++) targets[index] = local * ((source[index] - _crop.Position) * Size / _crop.Size + Motion);
-            _strike.SetPose(_attack, _repair, targets, _bounds.Invoke());
+            for (int index = 0; index < 2; index++) mapped[index] = local * ((source[index] - _crop.Position) * Size / _crop.Size + Motion);
+            _strike.SetPose(_attack, _repair, mapped, _bounds.Invoke());
         }
         QueueRedraw();
     }

@@ -48,17 +48,16 @@ public partial class IpsEnergyStrike : Control
     {
         if (!Active) return;
         // Fades in over ages 0.23–0.28 and out over 0.66–0.85.
-        float composite = Mathf.SmoothStep(0.23f, 0.28f, _age)
+        float alpha = Mathf.SmoothStep(0.23f, 0.28f, _age)
             * (1f - Mathf.SmoothStep(0.66f, 0.85f, _age));
-        float w = Mathf.Lerp(1f, 4f, Depth * Depth); var top = Centre + new Vector2(0, Length * .5f);
-        var tip = Centre - new Vector2(0, Length * .5f);
-        float a = composite;
-        DrawLine(tip, top, new(1f, .22f, .01f, a * .15f), w + 7f, true);
-        DrawLine(tip, top, new(1f, .47f, .025f, a), w + 2f, true);
-        DrawLine(tip.Lerp(top, .2f), top, new(1f, .95f, .70f, a), w, true);
+        float w = Mathf.Lerp(1f, 4f, Depth * Depth); var head = Centre + new Vector2(0, Length * .5f);
+        var tail = Centre - new Vector2(0, Length * .5f);
+        DrawLine(tail, head, new(1f, .22f, .01f, alpha * .15f), w + 7f, true);
+        DrawLine(tail, head, new(1f, .47f, .025f, alpha), w + 2f, true);
+        DrawLine(tail.Lerp(head, .2f), head, new(1f, .95f, .70f, alpha), w, true);
         for (int i = 0; i < 3; i++)
-            DrawLine(tip - new Vector2(0, i * 7), tip - new Vector2(0, (i + 1) * 7),
-                new(1f, .32f, .01f, a * (.35f - i * .10f)), Mathf.Max(.6f, w * (.7f - i * .2f)), true);
-        if (_age < .33f) DrawLine(_source - new Vector2(5, 0), _source + new Vector2(5, 0), new(1f, .8f, .3f, a), 1.8f, true);
+            DrawLine(tail - new Vector2(0, i * 7), tail - new Vector2(0, (i + 1) * 7),
+                new(1f, .32f, .01f, alpha * (.35f - i * .10f)), Mathf.Max(.6f, w * (.7f - i * .2f)), true);
+        if (_age < .33f) DrawLine(_source - new Vector2(5, 0), _source + new Vector2(5, 0), new(1f, .8f, .3f, alpha), 1.8f, true);
     }
 }

@@ -49,8 +49,8 @@ public sealed class CodeStream
         var p = hostile ? Hostile : Player;
 
         // Fades travel fragments out between age 0.384 and 0.6, overlapping the impact.
-        var gone = 1f - Mathf.SmoothStep(.384f, .6f, age);
-        if (drawTravel && (lead - tail) * length > 2f && gone > 0f)
+        var travelFade = 1f - Mathf.SmoothStep(.384f, .6f, age);
+        if (drawTravel && (lead - tail) * length > 2f && travelFade > 0f)
         {
             for (var lane = 0; lane < Lanes; lane++)
             for (var i = 0; i < FragmentsPerLane; i += Math.Max(1, fragmentStride))
@@ -69,7 +69,7 @@ public sealed class CodeStream
                 if (blocked) continue;
                 // Alpha is 0.3 right at the leading edge and reaches full about 0.039 progress
                 // behind it.
-                var alpha = gone * Mathf.Min(1, (lead - progress) * 18 + .3f);
+                var alpha = travelFade * Mathf.Min(1, (lead - progress) * 18 + .3f);
                 var color = new Color(lane == 1 ? p.Code.Lightened(.14f) : p.Code, alpha);
                 canvas.DrawSetTransform(point, ReadableAngle(dir), Vector2.One * opacity);
                 if ((i + lane) % 4 == 0) { canvas.DrawRect(new(-8, -2, 14 + i % 3 * 3, 4), new(p.Core, alpha * .8f)); canvas.DrawRect(new(-8, -2, 14 + i % 3 * 3, 4), color, false, 1); }
