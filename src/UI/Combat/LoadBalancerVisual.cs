@@ -106,12 +106,12 @@ public partial class LoadBalancerVisual : EnemyAnimationVisual
         if (_strike is not null && GodotObject.IsInstanceValid(_strike) && _bounds is not null)
         {
             var parent = _strike.GetParent<Control>();
-            var parentToRunner = parent.GetGlobalTransformWithCanvas().AffineInverse() * GetGlobalTransformWithCanvas();
+            var toStrikeParent = parent.GetGlobalTransformWithCanvas().AffineInverse() * GetGlobalTransformWithCanvas();
             const float threatenX = 470, threatenY = 400;
             // The threaten point is in texture pixels. It is shifted by the crop origin, scaled to
             // Size (a 1000 px crop in a 500 px control gives ×0.5), moved by Motion, then mapped
             // into the strike parent's space.
-            _strike.SetPose(_attack, parentToRunner * ((new Vector2(threatenX, threatenY) - _crop.Position) * Size / _crop.Size + Motion), _bounds());
+            _strike.SetPose(_attack, toStrikeParent * ((new Vector2(threatenX, threatenY) - _crop.Position) * Size / _crop.Size + Motion), _bounds());
         }
         QueueRedraw();
     }

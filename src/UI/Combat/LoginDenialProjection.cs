@@ -32,6 +32,6 @@ public partial class LoginDenialProjection : Control {
         // Shrinks the font until the text fits 82% of the width, never below size 6.
         int fs=(int)Mathf.Lerp(6,21,Depth);string t="ACCESS DENIED";var s=_font.GetStringSize(t,fontSize:fs);while(fs>6&&s.X>w*.82f){fs--;s=_font.GetStringSize(t,fontSize:fs);}
         DrawString(_font,Centre+new Vector2(-s.X/2,fs*.35f),t,fontSize:fs,modulate:new Color(1,.65f,.69f,a));
-        float x=_age;if(x>.75f&&x<.88f)for(int i=0;i<3;i++)DrawLine(Centre+new Vector2(-w*.5f+i*24,h*.55f+4),Centre+new Vector2(-w*.5f+i*24+10,h*.55f+4),new(1,.1f,.16f,a*.65f),1,true);
+        if(_age>.75f&&_age<.88f)for(int i=0;i<3;i++)DrawLine(Centre+new Vector2(-w*.5f+i*24,h*.55f+4),Centre+new Vector2(-w*.5f+i*24+10,h*.55f+4),new(1,.1f,.16f,a*.65f),1,true);
     }
 }

@@ -43,13 +43,13 @@ public partial class NetworkSegmentationEnergyStrike : Control {
         for (int index = 0; index < LogicalEmissions; index++) {
             // Each panel starts 0.13 after the last and runs 0.5; at age 0.5, panel 1 is at 0.24.
             // Panel 4 ends at 1.27, inside Active.
-            float age = (_age - 0.25f - index * 0.13f) / 0.5f;
-            if (age is < 0 or > 1) continue;
-            float eased = age * age;
+            float progress = (_age - 0.25f - index * 0.13f) / 0.5f;
+            if (progress is < 0 or > 1) continue;
+            float eased = progress * progress;
             // Targets fan out from -98 to 98 across, 22 above the bottom edge.
             Vector2 center = origin.Lerp(new Vector2(origin.X + (index - 2) * 49, Size.Y - 22), eased);
             float size = 2 + 19 * eased;
-            float alpha = 1 - Mathf.SmoothStep(0.86f, 1.00f, age);
+            float alpha = 1 - Mathf.SmoothStep(0.86f, 1.00f, progress);
             Vector2[] projection = [
                 center + new Vector2(-size, -size * 0.8f), center + new Vector2(size, -size * 0.55f),
                 center + new Vector2(size, size * 0.8f), center + new Vector2(-size, size * 0.55f)

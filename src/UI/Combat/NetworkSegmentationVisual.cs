@@ -50,7 +50,7 @@ public partial class NetworkSegmentationVisual : EnemyAnimationVisual
     /// The sine rises and falls over the 1.3-second attack, peaking at 0.24 × RecoilPixels at 0.65
     /// seconds.
     /// </summary>
-    private float BurstRecoil => _attack < 1.3f ? RecoilPixels * 0.24f * Mathf.Sin(Mathf.Clamp(_attack / 1.3f, 0f, 1f) * Mathf.Pi) : 0f;
+    private float BurstRecoil => _attack < AttackSeconds ? RecoilPixels * 0.24f * Mathf.Sin(Mathf.Clamp(_attack / AttackSeconds, 0f, 1f) * Mathf.Pi) : 0f;
     /// <summary>
     /// While a hit is active, its damped shake replaces the attack recoil on X.
     /// </summary>
@@ -119,12 +119,12 @@ public partial class NetworkSegmentationVisual : EnemyAnimationVisual
         {
             // Converts this control's canvas transform into the strike parent's local space, so
             // the points stay correct wherever the host sits.
-            var toGlobal = _strike.GetParent<Control>().GetGlobalTransformWithCanvas().AffineInverse() * GetGlobalTransformWithCanvas();
+            var toStrikeParent = _strike.GetParent<Control>().GetGlobalTransformWithCanvas().AffineInverse() * GetGlobalTransformWithCanvas();
             var origin = Pivot + Motion; var points = new Vector2[SourcePoints.Length];
             // Maps a source-art pixel into this control by removing the crop origin and scaling by
             // Size over crop size, then applies the same pivot, motion and rotation as _Draw. With
             // a crop at the origin of 800×600 and Size 400×300, (397, 354) becomes (198.5, 177).
-            for (int i = 0; i < points.Length; i++) points[i] = toGlobal * (origin + (SourcePoints[i] - _crop.Position) * Size / _crop.Size - Pivot).Rotated(Angle);
+            for (int i = 0; i < points.Length; i++) points[i] = toStrikeParent * (origin + (SourcePoints[i] - _crop.Position) * Size / _crop.Size - Pivot).Rotated(Angle);
             _strike.SetPose(_attack, points, _bounds());
         }
         QueueRedraw();

@@ -44,8 +44,8 @@ public partial class PhishingExtraction : Control
         _age += (float)delta * _speed;
         _count?.Invoke(CountProgress(_age));
         // Brightening peaks mid-count at +16% red and +10.4% green, back to normal at both ends.
-        float completion = Mathf.Sin(CountProgress(_age) * Mathf.Pi) * 0.16f;
-        _frame.Modulate = new Color(1f + completion, 1f + completion * 0.65f, 1f, 1f);
+        float brighten = Mathf.Sin(CountProgress(_age) * Mathf.Pi) * 0.16f;
+        _frame.Modulate = new Color(1f + brighten, 1f + brighten * 0.65f, 1f, 1f);
         QueueRedraw();
         if (_age >= Duration)
         {

@@ -49,11 +49,11 @@ public partial class PlayerMeterDamage : Control
             // first.
             for (int i = 11; i >= 0; i--)
             {
-                float fullLeft = Math.Clamp((float)(before - i * chunk) / chunk, 0f, 1f);
+                float leftBefore = Math.Clamp((float)(before - i * chunk) / chunk, 0f, 1f);
                 float leftAfter = Math.Clamp((float)(after - i * chunk) / chunk, 0f, 1f);
                 float slotWidth = Math.Max(1f, bounds.Size.X / 12f - 2f);
-                if (fullLeft > leftAfter)
-                    sourceRects.Add(new Rect2(bounds.Position + new Vector2(i * bounds.Size.X / 12f + leftAfter * slotWidth, 0f), new Vector2((fullLeft - leftAfter) * slotWidth, bounds.Size.Y)));
+                if (leftBefore > leftAfter)
+                    sourceRects.Add(new Rect2(bounds.Position + new Vector2(i * bounds.Size.X / 12f + leftAfter * slotWidth, 0f), new Vector2((leftBefore - leftAfter) * slotWidth, bounds.Size.Y)));
             }
         }
         else

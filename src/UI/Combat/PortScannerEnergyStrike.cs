@@ -66,7 +66,7 @@ public partial class PortScannerEnergyStrike : Control
     {
         if (!Active) return;
         // Falls from 1 at 0.95 to 0 at 1.25, so the effect has faded before Active ends at 1.3.
-        float intro = 1f - Mathf.SmoothStep(0.95f, 1.25f, _age);
+        float outro = 1f - Mathf.SmoothStep(0.95f, 1.25f, _age);
 
         // ---- The charge: filaments set in an ellipse around the source, converging on the focus.
         for (int i = 0; i < 7; i++)
@@ -74,7 +74,7 @@ public partial class PortScannerEnergyStrike : Control
             float angle = i * Mathf.Tau / 7f;
             Vector2 start = _source + new Vector2(Mathf.Cos(angle) * 15f, Mathf.Sin(angle) * 12f);
             // Each filament starts 0.02 later; the last begins at 0.12 and is full by 0.24.
-            float on = Mathf.SmoothStep(i * .02f, i * .02f + .12f, _age) * intro;
+            float on = Mathf.SmoothStep(i * .02f, i * .02f + .12f, _age) * outro;
             DrawLine(start, Focus, new Color(.06f, .65f, 1f, on * .18f), 3f, true);
             DrawLine(start, Focus, new Color(.35f, .9f, 1f, on), .9f, true);
             // Wraps in 0..1, so each dot runs from start to focus three times a second.
@@ -83,7 +83,7 @@ public partial class PortScannerEnergyStrike : Control
         }
 
         // ---- The spread glow that the aimed bolt focuses into.
-        float core = Mathf.SmoothStep(.12f, .45f, _age) * intro;
+        float core = Mathf.SmoothStep(.12f, .45f, _age) * outro;
         for (int layer = 3; layer >= 1; layer--)
             DrawCircle(Focus, 2 + layer * 2,
                        new Color(.02f, .5f, 1f, core * .035f * (4 - layer)));

@@ -9,7 +9,7 @@ public partial class ProgramPileView : Control
     public string Title { get; set; } = "DECK";
     public bool CanInspect { get; set; }
     public int Count { get; private set; }
-    Label _count;
+    Label _countLabel;
     Tween _feedback;
 
     public void Pulse()
@@ -41,12 +41,12 @@ public partial class ProgramPileView : Control
         stack.AddThemeConstantOverride("separation", 3);
         center.AddChild(stack);
         var art = new TextureRect(); art.Name="Artwork"; art.Texture=GD.Load<Texture2D>(Title == "TRASH" ? "res://Assets/Images/Combat/trash.png" : "res://Assets/Images/Combat/stack.png"); art.CustomMinimumSize=new(64,64); art.ExpandMode=TextureRect.ExpandModeEnum.IgnoreSize; art.StretchMode=TextureRect.StretchModeEnum.KeepAspectCentered; art.TextureFilter=CanvasItem.TextureFilterEnum.LinearWithMipmaps; art.MouseFilter=MouseFilterEnum.Ignore; stack.AddChild(art);
-        _count = new() { Text = $"{Title} {Count}", HorizontalAlignment = HorizontalAlignment.Center, MouseFilter = MouseFilterEnum.Ignore };
-        _count.AddThemeFontSizeOverride("font_size", 12);
-        _count.AddThemeColorOverride("font_color", new("67dce4"));
-        _count.AddThemeColorOverride("font_outline_color", new("06101b"));
-        _count.AddThemeConstantOverride("outline_size", 4);
-        stack.AddChild(_count);
+        _countLabel = new() { Text = $"{Title} {Count}", HorizontalAlignment = HorizontalAlignment.Center, MouseFilter = MouseFilterEnum.Ignore };
+        _countLabel.AddThemeFontSizeOverride("font_size", 12);
+        _countLabel.AddThemeColorOverride("font_color", new("67dce4"));
+        _countLabel.AddThemeColorOverride("font_outline_color", new("06101b"));
+        _countLabel.AddThemeConstantOverride("outline_size", 4);
+        stack.AddChild(_countLabel);
     }
     public void Display(int count)
     {
@@ -54,9 +54,9 @@ public partial class ProgramPileView : Control
         TooltipText = $"{Title}: {count} Programs";
         // Display can run before _Ready builds the label. Count is kept so the label starts with
         // it.
-        if (_count != null)
+        if (_countLabel != null)
         {
-            _count.Text = $"{Title} {count}";
+            _countLabel.Text = $"{Title} {count}";
         }
     }
     public override void _GuiInput(InputEvent input)

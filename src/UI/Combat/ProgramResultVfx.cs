@@ -42,7 +42,7 @@ public sealed class ProgramResultVfx
         // Runs 0 to 1 over the result and is negative before arrival.
         var result = (age - travel) / Impact(visual);
         var fade = Mathf.Clamp(1f - result, 0f, 1f);
-        var delta = to - from; var direction = delta.Normalized(); var normal = direction.Orthogonal();
+        var direction = (to - from).Normalized(); var normal = direction.Orthogonal();
         var half = artwork * .5f;
         var color = visual switch
         {

@@ -36,7 +36,7 @@ public partial class RecognizerEnergyStrike:Control
     public override void _Draw()
     {
         if(!Active)return;
-        for(int i=0;i<2;i++)
+        for(int i=0;i<LogicalEmissions;i++)
         {
             // The second lens lags by .11; at age .5, e is .2 and .09.
             float e=_age-.3f-i*.11f;

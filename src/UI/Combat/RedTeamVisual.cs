@@ -36,7 +36,7 @@ public partial class RedTeamVisual : EnemyAnimationVisual
 	/// <summary>
 	/// A half-sine push back that peaks at 0.65 s, at 0.24 × RecoilPixels (1.2 px by default).
 	/// </summary>
-	float BurstRecoil => _attack < 1.3f ? RecoilPixels * .24f * Mathf.Sin(Mathf.Clamp(_attack / 1.3f, 0, 1) * Mathf.Pi) : 0;
+	float BurstRecoil => _attack < AttackSeconds ? RecoilPixels * .24f * Mathf.Sin(Mathf.Clamp(_attack / AttackSeconds, 0, 1) * Mathf.Pi) : 0;
 	Vector2 Motion => new(_hit < .48f ? -RecoilPixels * Mathf.Exp(-_hit * 9) * Mathf.Cos(_hit * 22) : -BurstRecoil, HoverPixels * Mathf.Sin(_time * .75f) + (_hit < .48f ? RecoilPixels * .6f * Mathf.Exp(-_hit * 8) : 0));
 	float Angle => _hit < .48f ? -.025f * Mathf.Exp(-_hit * 9) : 0;
 	Vector2 Pivot => new(Size.X * .5f, Size.Y * .9f);

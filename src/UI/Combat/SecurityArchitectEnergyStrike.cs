@@ -45,7 +45,7 @@ namespace CyberHacker.UI.Combat
         public override void _Draw()
         {
             if (!Active) return;
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < LogicalEmissions; i++)
             {
                 // Bolt i starts at .3 + .15*i seconds and lasts .75 s; bolt 4 runs 0.9–1.65 s,
                 // inside the Active window.

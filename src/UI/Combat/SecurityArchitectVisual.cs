@@ -91,13 +91,13 @@ public partial class SecurityArchitectVisual : EnemyAnimationVisual, IEnemyDeath
         _lights?.SetShaderParameter("hit_age", _hit); _lights?.SetShaderParameter("death_age", _death); _lights?.SetShaderParameter("strength", LightStrength);
         if (_strike != null && GodotObject.IsInstanceValid(_strike) && _bounds != null)
         {
-            var inv = _strike.GetParent<Control>().GetGlobalTransformWithCanvas().AffineInverse() * GetGlobalTransformWithCanvas();
-            var imported = new Vector2[SourcePoints.Length];
+            var toStrikeParent = _strike.GetParent<Control>().GetGlobalTransformWithCanvas().AffineInverse() * GetGlobalTransformWithCanvas();
+            var points = new Vector2[SourcePoints.Length];
             // Maps art pixels through the crop into control space, adds the current motion, then
             // converts into the strike host's space. Example: a crop of 700×700 at the origin and
             // a size of 350×350 turn (147, 206) into (73.5, 103).
-            for (int i = 0; i < imported.Length; i++) imported[i] = inv * ((SourcePoints[i] - _crop.Position) * Size / _crop.Size + Motion);
-            _strike.SetPose(_death < 0 ? _attack : 10, imported, _bounds());
+            for (int i = 0; i < points.Length; i++) points[i] = toStrikeParent * ((SourcePoints[i] - _crop.Position) * Size / _crop.Size + Motion);
+            _strike.SetPose(_death < 0 ? _attack : 10, points, _bounds());
         }
         QueueRedraw();
     }

@@ -124,10 +124,9 @@ public partial class SecurityBotVisual : EnemyAnimationVisual
         _lights?.SetShaderParameter("strength", LightStrength);
         if (_strike != null && GodotObject.IsInstanceValid(_strike) && _bounds != null)
         {
-            var parent = (CanvasItem)_strike.GetParent<Control>();
             // The strike is a child of the host rather than of this control, so its points need
             // this canvas-to-host transform.
-            var local = parent.GetGlobalTransformWithCanvas().AffineInverse() * GetGlobalTransformWithCanvas();
+            var local = _strike.GetParent<Control>().GetGlobalTransformWithCanvas().AffineInverse() * GetGlobalTransformWithCanvas();
             var points = new Vector2[SourcePoints.Length];
             // Maps a point from artwork pixels to this control's local space and then into the
             // strike host's space. Example: with a crop at (0,0) sized 1024x1024 and a 256x256

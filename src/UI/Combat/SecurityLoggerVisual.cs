@@ -37,7 +37,7 @@ public partial class SecurityLoggerVisual : EnemyAnimationVisual
     {
         _texture = texture;
         // A null texture yields a 1x1 crop, keeping the division in UpdatePose nonzero.
-        _crop = texture is AtlasTexture crop ? crop.Region : new(Vector2.Zero, texture?.GetSize() ?? Vector2.One);
+        _crop = texture is AtlasTexture atlas ? atlas.Region : new(Vector2.Zero, texture?.GetSize() ?? Vector2.One);
         _lights = new ShaderMaterial { Shader = GD.Load<Shader>("res://Assets/Shaders/SecurityLoggerActivity.gdshader") };
         Material = _lights;
         MouseFilter = MouseFilterEnum.Ignore;

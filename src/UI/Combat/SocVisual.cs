@@ -114,11 +114,11 @@ public partial class SocVisual : EnemyAnimationVisual
         if (_strike != null && GodotObject.IsInstanceValid(_strike) && _bounds != null)
         {
             // Maps this control's local space into the strike parent's local space.
-            var parent = _strike.GetParent<Control>().GetGlobalTransformWithCanvas().AffineInverse() * GetGlobalTransformWithCanvas();
+            var toStrikeParent = _strike.GetParent<Control>().GetGlobalTransformWithCanvas().AffineInverse() * GetGlobalTransformWithCanvas();
             // Maps the fixed artwork pixel (415,444) through the crop into control space and adds
             // Motion so the strike follows the bob. With crop (0,0,830,888) and Size (415,444),
             // the point is (207.5,222).
-            _strike.SetPose(_attack, parent * ((new Vector2(415f, 444f) - _crop.Position) * Size / _crop.Size + Motion), _bounds());
+            _strike.SetPose(_attack, toStrikeParent * ((new Vector2(415f, 444f) - _crop.Position) * Size / _crop.Size + Motion), _bounds());
         }
         QueueRedraw();
     }

@@ -206,7 +206,7 @@ public partial class StatusFrameEffect : Control
         {
             // A landing pulse draws brighter and thicker than the resting outline.
             float alpha = _pulse > 0 ? .95f : .55f;
-            for (int i = 0; i < 4; i++) { var point = Edge(i * .25f, 16); DrawCircle(point, 3, new(.45f, .95f, 1, alpha)); }
+            for (int i = 0; i < 4; i++) { DrawCircle(Edge(i * .25f, 16), 3, new(.45f, .95f, 1, alpha)); }
             for (int i = 1; i <= 48; i++) DrawLine(Edge((i - 1) / 48f, 16), Edge(i / 48f, 16), new(.45f, .95f, 1, alpha), _pulse > 0 ? 2 : 1, true);
         }
     }

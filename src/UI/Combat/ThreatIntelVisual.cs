@@ -21,14 +21,14 @@ public partial class ThreatIntelVisual : EnemyAnimationVisual
 	/// Seeds the hover clock from the instance id so several enemies on screen bob out of phase.
 	/// The start stays between 0 and 6; an id remainder of 498 gives about 3.0.
 	/// </summary>
-	public override void _Ready() { base._Ready(); _time = ((ulong)GetInstanceId() % 997UL) / 997f * 6f; }
+	public override void _Ready() { base._Ready(); _time = (GetInstanceId() % 997UL) / 997f * 6f; }
 	public bool ArtworkAvailable => _texture != null;
 	public bool CanProject => _strike is { CanProject: true };
 	public ThreatIntelEnergyStrike Strike => _strike;
 	public override bool SupportsSignature => ArtworkAvailable;
 	public override bool SignatureActive => _signature < 2f;
 	public override bool ReactionActive => _attack < AttackSeconds || _hit < 0.48f;
-	float BurstRecoil => _attack < 1.3f ? RecoilPixels * 0.24f * Mathf.Sin(Mathf.Clamp(_attack / 1.3f, 0, 1) * Mathf.Pi) : 0;
+	float BurstRecoil => _attack < AttackSeconds ? RecoilPixels * 0.24f * Mathf.Sin(Mathf.Clamp(_attack / AttackSeconds, 0, 1) * Mathf.Pi) : 0;
 	Vector2 Motion => new((_hit < .48f ? -RecoilPixels * Mathf.Exp(-_hit * 9) * Mathf.Cos(_hit * 22) : -BurstRecoil),
 		HoverPixels * Mathf.Sin(_time * .75f) + (_hit < .48f ? RecoilPixels * .6f * Mathf.Exp(-_hit * 8) : 0));
 	float Angle => _hit < .48f ? -.025f * Mathf.Exp(-_hit * 9) : 0;

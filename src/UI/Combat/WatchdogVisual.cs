@@ -140,13 +140,13 @@ public partial class WatchdogVisual : EnemyAnimationVisual {
         DrawTextureRect(_texture, new Rect2(-center, Size), false);
 
         Vector2 diode = _sensor * Size - center;
-        float signature = _attack is >= .3f and < .4f ? 1f - (_attack - .3f) / .1f : 0f;
+        float lungeFlash = _attack is >= .3f and < .4f ? 1f - (_attack - .3f) / .1f : 0f;
         float hit = _hit > .65f ? (_hit > .86f ? 1f : .25f) : _hit * .3f;
         // Glow peaks while the cone points straight down and is zero once |scanDir| reaches 0.30.
         // At scanDir 0.15 it is (1 - 0.5)² = 0.25.
         float scanDir = SignatureActive ? SearchDirection(_scan) : 0f, scanGlow = SignatureActive ? Mathf.Pow(Mathf.Clamp(1f - Mathf.Abs(scanDir) / .30f, 0, 1), 2f) : 0f;
         float pulse = .5f + .5f * Mathf.Sin(_time * Mathf.Tau / 2.8f);
-        float strength = GlowStrength * (.1f + (idle ? .6f : .45f) * pulse + .7f * a + 1.3f * signature + .9f * hit + .8f * scanGlow);
+        float strength = GlowStrength * (.1f + (idle ? .6f : .45f) * pulse + .7f * a + 1.3f * lungeFlash + .9f * hit + .8f * scanGlow);
         for (int i = 8; i >= 1; i--) DrawCircle(diode, 1.5f + i * .7f, new Color(1f, .025f, .005f, Mathf.Clamp(strength * .085f, 0f, .2f)));
         if (SignatureActive) {
             // Caps the length so the cone ends 5 px above the bottom edge below the diode.
@@ -159,7 +159,7 @@ public partial class WatchdogVisual : EnemyAnimationVisual {
                 DrawColoredPolygon(new[] { diode, diode + cone - side * width, diode + cone + side * width }, new Color(1f, .04f + i * .04f, .01f, opacity));
             }
         }
-        DrawCircle(diode, 1.3f, new Color(1f, .65f, .25f, Mathf.Clamp(GlowStrength * Mathf.Max(signature, Mathf.Max(hit, scanGlow)), 0, 1)));
+        DrawCircle(diode, 1.3f, new Color(1f, .65f, .25f, Mathf.Clamp(GlowStrength * Mathf.Max(lungeFlash, Mathf.Max(hit, scanGlow)), 0, 1)));
         DrawSetTransform(Vector2.Zero);
     }
 }
