@@ -212,19 +212,19 @@ public partial class CombatAnimationLayer : Control
 		// protected areas.
 		_protectedAreas.Clear();
 		var inverse = GetGlobalTransformWithCanvas().AffineInverse();
-		var slot = GetParent().GetNodeOrNull<HBoxContainer>("%Programs");
-		if (slot is not null) foreach (var child in slot.GetChildren(false)) if (child is ProgramView program)
+		var programRow = GetParent().GetNodeOrNull<HBoxContainer>("%Programs");
+		if (programRow is not null) foreach (var child in programRow.GetChildren(false)) if (child is ProgramView program)
 				{
 					Protect(program.GetNodeOrNull<Control>("%Cost")); Protect(program.GetNodeOrNull<Control>("%Title")); Protect(program.GetNodeOrNull<Control>("%Details"));
 				}
-		var usedKeyAttack = false;
+		var nullPointerDrawn = false;
 		foreach (var pulse in _pulses)
 		{
 			var from = pulse.From * Size;
 			var to = pulse.To * Size;
 			// Only expansion pulses drawn before the first NullPointer pulse get true as the last
 			// argument.
-			if (ExpansionProgramVfx.Handles(pulse.Visual)) { ExpansionProgramVfx.Draw(this, from, to, pulse.Artwork * Size, new Vector2(Size.X * .5f, to.Y + 70), pulse.Age, pulse.Visual, _protectedAreas, !usedKeyAttack); if (pulse.Visual == TravelVisual.NullPointer) usedKeyAttack = true; }
+			if (ExpansionProgramVfx.Handles(pulse.Visual)) { ExpansionProgramVfx.Draw(this, from, to, pulse.Artwork * Size, new Vector2(Size.X * .5f, to.Y + 70), pulse.Age, pulse.Visual, _protectedAreas, !nullPointerDrawn); if (pulse.Visual == TravelVisual.NullPointer) nullPointerDrawn = true; }
 			else if (pulse.Trojan) DrawTrojan(from, to, pulse.Age);
 			else if (ProgramResultVfx.Handles(pulse.Visual)) _results.Draw(this, from, to, pulse.Artwork * Size, pulse.Age, pulse.Visual, _protectedAreas);
 			else if (pulse.Visual is TravelVisual.Tendril or TravelVisual.Infection) _special.Draw(this, from, to, pulse.Age, pulse.Visual, _protectedAreas);

@@ -216,11 +216,11 @@ public partial class CombatView : Control
 		// hitTargets is cleared.
 		if (presentation is TravelVisual.CodeStream or TravelVisual.Coordinated
 				&& e.Kind is BattleEventKind.Damage or BattleEventKind.FirewallChanged
-				&& e.After < e.Before && e.EnemyId is { } consumed && !hitTargets.Contains(consumed)
-				&& _enemies.TryGetValue(consumed, out var streamTarget))
+				&& e.After < e.Before && e.EnemyId is { } streamTargetId && !hitTargets.Contains(streamTargetId)
+				&& _enemies.TryGetValue(streamTargetId, out var streamTarget))
 		{
-			hitTargets.Add(consumed);
-			var losses = AnimationLosses(events, index, consumed);
+			hitTargets.Add(streamTargetId);
+			var losses = AnimationLosses(events, index, streamTargetId);
 			PresentationRegistry.Launch(AttackAnimations, presentation,
 				new(origin * AttackAnimations.Size,
 					AttackAnimations.VisualAnchor(streamTarget.GetNode<Control>("%Artwork")),

@@ -78,7 +78,7 @@ public partial class CombatView : Control
 		// Cleared first so async continuations still in flight stop touching the node.
 		_alive = false;
 		CancelCorruptInjection();
-		GetNode<CyberHacker.UI.Combat.SystemVitals>("%Vitals").StopDamageFeedback();
+		GetNode<SystemVitals>("%Vitals").StopDamageFeedback();
 		CompletePresentationDelays();
 		if (AttackAnimations != null) AttackAnimations.StatusVisualsChanged -= RefreshImpactStatusVisuals;
 		AttackAnimations?.Stop();
@@ -223,7 +223,7 @@ public partial class CombatView : Control
 		var server = _session.State.Servers.Single(s => s.Id == _battle.State.ServerId);
 		// A mainframe in subnet 5 shows FINAL TARGET with no reward or stolen amount. Other
 		// mainframes show UNDISCLOSED.
-		var label = server.Definition.Kind == ServerKind.Mainframe && _battle.State.SubnetNumber == 5 ? "FINAL TARGET" : "BREACH REWARD / ";
+		var label = server.Definition.Kind == ServerKind.Mainframe && _battle.State.SubnetNumber == SubnetGenerator.TotalSubnets ? "FINAL TARGET" : "BREACH REWARD / ";
 		var reward = label == "FINAL TARGET" ? "" : server.Definition.Kind == ServerKind.Mainframe ? "UNDISCLOSED" : $"{server.Definition.Rewards.Credits} CR";
 		// For example, 120 credits with 30 pending gives "BREACH REWARD / 120 CR + 30 STOLEN".
 		var stolen = pending > 0 && label != "FINAL TARGET" ? $" + {pending} STOLEN" : "";
@@ -243,7 +243,7 @@ public partial class CombatView : Control
 			if (!_enemies.TryGetValue(enemy.InstanceId, out var view)) view = AddEnemy(enemy.InstanceId, enemy.TemplateId, enemy.Health, enemy.Shields);
 			view.SetVitals(enemy.Health, enemy.Shields);
 			var intent = _battle.GetEnemyIntent(enemy.InstanceId, true);
-			view.SetIntent(CyberHacker.Combat.StatusText.Intent(intent), CyberHacker.Combat.StatusText.IntentDetails(intent));
+			view.SetIntent(StatusText.Intent(intent), StatusText.IntentDetails(intent));
 			view.TooltipText = "Scheduled action; statuses and earlier actions can change its execution.";
 		}
 		// ToArray copies the keys so removing views does not change the dictionary while it is
@@ -277,7 +277,7 @@ public partial class CombatView : Control
 		RenderPrograms(state.CurrentHandProgramIds.Slots, state.DeckProgramIds.Count, state.TrashHeapProgramIds.Count);
 		var loot = GetNode<GridContainer>("%Loot"); Clear(loot);
 		// Six loot views are recreated on every sync, so LootSlots must hold at least six entries.
-		for (var i = 0; i < 6; i++)
+		for (var i = 0; i < GameState.LootSlotCount; i++)
 		{
 			var view = LootScene.Instantiate<LootSlotView>(); loot.AddChild(view);
 			var id = _battle.State.LootSlots[i]; var item = id != null ? _session.Content.Loot[id] : null;

@@ -70,29 +70,28 @@ namespace CyberHacker.UI.Combat
             // outcome.
             AudioManager.For(this).SetCriticalIntegrity(_integrity > 0 && _integrity < 5 && _battle.Outcome is null);
         }
-        private string StatusText(StatusView s) => CyberHacker.Combat.StatusText.Describe(s, _displayPhase);
+        private string DescribeStatus(StatusView s) => StatusText.Describe(s, _displayPhase);
         private void RenderStatuses()
         {
             foreach (var pair in _enemies)
             {
                 StatusView[] effects = _statuses.Values.Where(s => s.EnemyId == pair.Key).ToArray();
                 // Every status is known to the player, so all are presented as they stand.
-                List<StatusView> presentedEffects = effects.ToList();
-                pair.Value.SetStatuses(presentedEffects, _displayPhase);
-                StatusView victory = effects.FirstOrDefault(status => status.Type == "Isolated");
+                pair.Value.SetStatuses(effects, _displayPhase);
+                StatusView isolation = effects.FirstOrDefault(status => status.Type == "Isolated");
                 // Isolated marks the enemy isolated. Its Turns is shown, or 0 when
                 // absent.
-                pair.Value.SetIsolated(victory is not null, victory?.Turns ?? 0);
+                pair.Value.SetIsolated(isolation is not null, isolation?.Turns ?? 0);
                 Adversary adversary = _session.Content.Adversaries[pair.Value.TemplateId];
                 var adversaryState = _battle.State.Adversaries.FirstOrDefault(a => a.InstanceId == pair.Value.InstanceId);
                 if (adversaryState is not null) pair.Value.SetCoreProgramStatuses(adversaryState);
-                int bleeding = effects.Count(IsActiveStrengthen), weakened = effects.Count(status => status.Type == "Weakened");
+                int strengthened = effects.Count(IsActiveStrengthen), weakened = effects.Count(status => status.Type == "Weakened");
                 var pendingEnergy = StatusEnergy.None;
                 // Per damage action: Math.Round(damage × multiplier), doubled under the global
                 // boost. Math.Round rounds halves to even: 5 × 1.3 = 6.5 gives 6, boosted 12. Null
                 // damage counts as 0 and null Actions adds nothing.
                 foreach (AdversaryAction action in adversary.Actions ?? [])
-                    if (action.ActionType == AdversaryActionType.Attack) pendingEnergy |= HitEnergy(Math.Round((action.Damage ?? 0) * (adversaryState?.DamageMultiplier ?? 1)) * (_battle.State.EnemiesAlwaysDamageBoost ? 2 : 1), bleeding, weakened);
+                    if (action.ActionType == AdversaryActionType.Attack) pendingEnergy |= HitEnergy(Math.Round((action.Damage ?? 0) * (adversaryState?.DamageMultiplier ?? 1)) * (_battle.State.EnemiesAlwaysDamageBoost ? 2 : 1), strengthened, weakened);
                 if (effects.Any(status => status.Type == "Paralyzed")) pendingEnergy |= StatusEnergy.Paralysed;
                 if (effects.Any(status => status.Type == "Weakened")) pendingEnergy |= StatusEnergy.Weakened;
                 if (effects.Any(status => status.Type == "Confuse")) pendingEnergy |= StatusEnergy.Confused;
@@ -115,9 +114,9 @@ namespace CyberHacker.UI.Combat
             string segmentedText = state.Segmented ? "SEGMENTED" : "";
             string adrenalineText = state.AdrenalineWeakenAtTurnEnd ? "ADRENALINE\nDAMAGE x2 THIS TURN\nWEAKENED NEXT TURN" : "";
             string confusedText = state.ActiveGlobalEffects.Any(effect => effect.EffectType == GlobalEffectType.Confuse) ? "CONFUSED" : "";
-            string movementText = string.Join("\n", new[] { overclockedText, rateLimitText, traceText, segmentedText, adrenalineText, confusedText }.Where(text => text.Length > 0));
+            string battleStateText = string.Join("\n", new[] { overclockedText, rateLimitText, traceText, segmentedText, adrenalineText, confusedText }.Where(text => text.Length > 0));
             // The next-turn line is only appended under WEAKENED.
-            GetNode<RichTextLabel>("%Modifiers").Text = string.Join("\n", new[] { player.Any(status => status.Type == "Weakened") ? "WEAKENED\nPROGRAM DAMAGE x0.5" + (player.Any(status => status.Type == "Weakened" && status.PendingPlayerTurn) ? "\nNEXT PLAYER TURN" : "") : "", movementText, _resourcesText, _permanentText }.Where(text => text.Length > 0));
+            GetNode<RichTextLabel>("%Modifiers").Text = string.Join("\n", new[] { player.Any(status => status.Type == "Weakened") ? "WEAKENED\nPROGRAM DAMAGE x0.5" + (player.Any(status => status.Type == "Weakened" && status.PendingPlayerTurn) ? "\nNEXT PLAYER TURN" : "") : "", battleStateText, _resourcesText, _permanentText }.Where(text => text.Length > 0));
             // The placeholder is used only when no line was produced and the player has no
             // statuses.
             if (GetNode<RichTextLabel>("%Modifiers").Text.Length == 0 && player.Length == 0) GetNode<RichTextLabel>("%Modifiers").Text = "No active modifiers";
@@ -129,7 +128,7 @@ namespace CyberHacker.UI.Combat
                 (state.SelfDamagePerTurn == 0 ? "" : $"SELF DAMAGE: {state.SelfDamagePerTurn} each player turn.\n") +
                 string.Join("\n", _session.State.EquippedLootIds.Where(id => _session.Content.Loot.TryGetValue(id, out var item) && IsPermanentLoot(id)).Concat(_battle.State.ActivatedOneBattleLootIds)
                     .Select(id => _session.Content.Loot[id]).Select(item => item.Name + ": " + CyberHacker.UI.Services.ServiceItemText.LootEffects(item))) + "\n" +
-                string.Join("\n", player.Select(StatusText)) +
+                string.Join("\n", player.Select(DescribeStatus)) +
                 (state.RateLimitActive ? "\nRATE LIMIT: first three executions normal; later paid Programs cost +1 Power. Free children count without paying. Resets next player turn; only active sources enable the surcharge." : "") +
                 (state.TraceActive ? "\nTRACE\nPROGRAMS +1 TRACE\n3 TRACE -> VULNERABLE" : "") +
                 (state.Segmented ? "\nSEGMENTED: single-target Program damage is shared across all active enemies including its source. AoE remains normal. Disabled while all sources are dead/isolated." : "");
@@ -187,7 +186,7 @@ namespace CyberHacker.UI.Combat
             var container = GetNode<HBoxContainer>("%Programs");
             // Five slots with four gaps fill the visible width. Example: 800 px and separation 10
             // gives (800 − 40) / 5 = 152 px. The result is never below 1.
-            float available = ((Control)GetNode<ScrollContainer>("%RamScroll")).Size.X; float width = Math.Max(1, Mathf.Floor((available - container.GetThemeConstant("separation") * 4) / 5));
+            float available = GetNode<ScrollContainer>("%RamScroll").Size.X; float width = Math.Max(1, Mathf.Floor((available - container.GetThemeConstant("separation") * 4) / 5));
             foreach (var view in container.GetChildren(false).OfType<ProgramView>()) { view.SizeFlagsHorizontal = SizeFlags.Fill; view.CustomMinimumSize = new(width, 155); }
         }
     }

@@ -42,18 +42,18 @@ public partial class CombatView : Control
             // In an enemy sequence, consecutive enemy actions are separated by 0.35 s so each
             // announcement can be read.
             if (enemySequence && e.Kind == BattleEventKind.EnemyAction) {
-                if (_enemyActionPlaying) await DelayAsync(0.35);
+                if (_enemyActionPlaying) await DelayAsync(CombatPresentationTiming.BetweenEnemyActions);
                 if (!_alive) return;
                 _enemyActionPlaying = true;
                 var actor = _enemies.GetValueOrDefault(e.EnemyId ?? -1)?.GetNode<Label>("%Title").Text ?? "Hostile process";
                 Feedback(actor + " / " + (e.ActionDescription ?? e.ActionType.ToString()) + "…");
-                await DelayAsync(0.35);
+                await DelayAsync(CombatPresentationTiming.EnemyAnticipation);
                 if (!_alive) return;
             }
             // A phase change after enemy actions gives the last action a trailing pause before
             // play moves on.
             if (e.Kind == BattleEventKind.PhaseChanged && _enemyActionPlaying) {
-                await DelayAsync(0.35);
+                await DelayAsync(CombatPresentationTiming.BetweenEnemyActions);
                 if (!_alive) return;
                 _enemyActionPlaying = false;
             }
@@ -138,9 +138,9 @@ public partial class CombatView : Control
                         // inside the 0.90 s wait at EnemyKilled.
                         collapse.TweenInterval(Mathf.Min(0.15, _collapsing.Count * 0.05));
                         _collapsing.Add(e.EnemyId.Value);
-                        for (int age = 0; age < 4; age++) {
-                            collapse.TweenProperty(collapsing, "modulate:a", age % 2 == 0 ? 0.35f : 0.85f, 0.08);
-                            collapse.Parallel().TweenProperty(collapsing, "scale:x", age % 2 == 0 ? 1.06f : 0.94f, 0.08);
+                        for (int flicker = 0; flicker < 4; flicker++) {
+                            collapse.TweenProperty(collapsing, "modulate:a", flicker % 2 == 0 ? 0.35f : 0.85f, 0.08);
+                            collapse.Parallel().TweenProperty(collapsing, "scale:x", flicker % 2 == 0 ? 1.06f : 0.94f, 0.08);
                         }
                         collapse.TweenProperty(collapsing, "modulate:a", 0f, 0.38);
                     }
@@ -242,7 +242,7 @@ public partial class CombatView : Control
                     if (e.StatusBefore != null) _statuses.Remove(e.StatusBefore.Id);
                     if (e.StatusAfter != null) _statuses[e.StatusAfter.Id] = e.StatusAfter;
                     RenderStatuses();
-                    Feedback(CyberHacker.Combat.StatusText.Name(e.Detail) + (e.Kind == BattleEventKind.StatusRemoved ? " / Expired" : " / Active"));
+                    Feedback(StatusText.Name(e.Detail) + (e.Kind == BattleEventKind.StatusRemoved ? " / Expired" : " / Active"));
                     await PauseAsync();
                     break;
                 case BattleEventKind.ResourcesChanged:

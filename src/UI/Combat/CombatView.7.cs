@@ -11,7 +11,7 @@ namespace CyberHacker.UI.Combat;
 /// <summary>Local presentation of the existing battle command surface.</summary>
 public partial class CombatView : Control
 {
-    private async System.Threading.Tasks.Task PresentCorruptInjection(CorruptInjectionBatch injection)
+    private async Task PresentCorruptInjection(CorruptInjectionBatch injection)
     {
         var artwork = CombatArtwork.Program(injection.Program);
         if (artwork == null) return;
@@ -102,7 +102,7 @@ public partial class CombatView : Control
         reveal.Play(0, .5);
         _executionBanner.AddChild(new Label { Name = "Name", Text = $"{program.Name} / {mode}", MouseFilter = MouseFilterEnum.Ignore });
     }
-    private async System.Threading.Tasks.Task FlashAsync(Control control, Color color)
+    private async Task FlashAsync(Control control, Color color)
     {
         control.Modulate = color;
         control.CreateTween().TweenProperty(control, "modulate", Colors.White, FeedbackSeconds);
@@ -112,9 +112,9 @@ public partial class CombatView : Control
     /// During enemy actions the 0.4 base is scaled the same way as in DelayAsync, so a tween lasts
     /// as long as the PauseAsync that follows it.
     /// </summary>
-    private double FeedbackSeconds => _enemyActionPlaying ? .4 * EventSeconds / .12 : EventSeconds;
+    private double FeedbackSeconds => _enemyActionPlaying ? CombatPresentationTiming.EnemyImpact * EventSeconds / .12 : EventSeconds;
     private Task PauseAsync()
-        => DelayAsync(_enemyActionPlaying ? .4 : .12);
+        => DelayAsync(_enemyActionPlaying ? CombatPresentationTiming.EnemyImpact : CombatPresentationTiming.PlayerFeedback);
     private Task DelayAsync(double seconds)
     {
         // Once the view is gone, awaiting code continues at once instead of waiting on a timer.
@@ -391,9 +391,9 @@ public partial class CombatView : Control
         var playerStatuses = PlayerStatuses();
         // This counts status entries, not their stacks, so each Strengthen or Overclocked entry
         // counts as one doubling.
-        var states = playerStatuses.Count(s => s.Type is "Strengthen" or "Overclocked");
+        var strength = playerStatuses.Count(s => s.Type is "Strengthen" or "Overclocked");
         // Weak counts at most once, and only once it is no longer pending for the player's turn.
-        var pendingWeak = playerStatuses.Any(s => s.Type == "Weakened" && !s.PendingPlayerTurn) ? 1 : 0;
+        var activeWeak = playerStatuses.Any(s => s.Type == "Weakened" && !s.PendingPlayerTurn) ? 1 : 0;
         var spread = _statuses.Values.Any(s => s.Type == "DamageSpread" && s.Scope == PlayerOrServer.Server);
         foreach (var view in GetNode<HBoxContainer>("%Programs").GetChildren().OfType<ProgramView>())
         {
@@ -402,7 +402,7 @@ public partial class CombatView : Control
             if (!view.IsEmpty && _battle.State.CurrentHandProgramIds.Find(view.InstanceId) != null) view.RefreshAvailability(_battle.GetProgramInstanceAvailability(view.InstanceId));
             view.DisplayDamagePreview(_battle.PreviewProgramDamage(view.ProgramId));
             var energy = _displayPhase == BattlePhase.Finished || view.IsEmpty || !_enemies.Values.Any(e => e.Health > 0) || !_definitions.TryGetValue(view.ProgramId, out var definition)
-                ? StatusEnergy.None : ProgramEnergy(definition.AllPowerMultiplier is { } multiplier ? definition with { Damage = multiplier * _battle.State.Power } : definition, _battle.State.BonusDamage, states, pendingWeak, spread);
+                ? StatusEnergy.None : ProgramEnergy(definition.AllPowerMultiplier is { } multiplier ? definition with { Damage = multiplier * _battle.State.Power } : definition, _battle.State.BonusDamage, strength, activeWeak, spread);
             view.StatusEffect.Display(energy, false);
         }
     }

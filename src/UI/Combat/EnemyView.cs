@@ -274,10 +274,10 @@ public partial class EnemyView : Control
         // Each old visual is detached before QueueFree. A freed node stays a child until the frame
         // ends, so a new visual of the same name would be renamed and later lookups would find the
         // dying one.
-        if (artwork.GetNodeOrNull("RecognizerVisual") is RecognizerVisual old)
-        { artwork.RemoveChild(old); old.QueueFree(); }
-        if (artwork.GetNodeOrNull("AiSentinelVisual") is AiSentinelVisual senseless)
-        { artwork.RemoveChild(senseless); senseless.QueueFree(); }
+        if (artwork.GetNodeOrNull("RecognizerVisual") is RecognizerVisual recognizer)
+        { artwork.RemoveChild(recognizer); recognizer.QueueFree(); }
+        if (artwork.GetNodeOrNull("AiSentinelVisual") is AiSentinelVisual aiSentinel)
+        { artwork.RemoveChild(aiSentinel); aiSentinel.QueueFree(); }
         if (artwork.GetNodeOrNull("SecurityBotVisual") is SecurityBotVisual securityBot)
         { artwork.RemoveChild(securityBot); securityBot.QueueFree(); }
         if (artwork.GetNodeOrNull("SecurityArchitectVisual") is SecurityArchitectVisual securityArchitect)
@@ -324,8 +324,8 @@ public partial class EnemyView : Control
         { artwork.RemoveChild(logger); logger.QueueFree(); }
         if (artwork.GetNodeOrNull("BehavioralAiVisual") is BehavioralAiVisual ai)
         { artwork.RemoveChild(ai); ai.QueueFree(); }
-        if (artwork.GetNodeOrNull("NetworkSegmentationVisual") is NetworkSegmentationVisual map)
-        { artwork.RemoveChild(map); map.QueueFree(); }
+        if (artwork.GetNodeOrNull("NetworkSegmentationVisual") is NetworkSegmentationVisual segmentation)
+        { artwork.RemoveChild(segmentation); segmentation.QueueFree(); }
         if (artwork.GetNodeOrNull("ThreatIntelVisual") is ThreatIntelVisual intel)
         { artwork.RemoveChild(intel); intel.QueueFree(); }
         if (artwork.GetNodeOrNull("RedTeamVisual") is RedTeamVisual redTeam)
@@ -611,11 +611,11 @@ public partial class EnemyView : Control
         frame.CustomMinimumSize = new Vector2(0, Mathf.Clamp(availableHeight - fixedHeight, 100, 136));
         FitArtwork();
     }
-    public void SetStatuses(System.Collections.Generic.IReadOnlyList<StatusView> statuses, BattlePhase phase)
+    public void SetStatuses(IReadOnlyList<StatusView> statuses, BattlePhase phase)
     {
-        StatusIcons.Display(Health > 0 ? statuses : System.Array.Empty<StatusView>(), phase);
+        StatusIcons.Display(Health > 0 ? statuses : Array.Empty<StatusView>(), phase);
         // Details list every status even when health is 0, though no icons show then.
-        _statusDetails = string.Join("\n\n", System.Linq.Enumerable.Select(statuses, s => StatusText.Describe(s, phase)));
+        _statusDetails = string.Join("\n\n", statuses.Select(s => StatusText.Describe(s, phase)));
         RefreshInfo();
         TooltipText = "";
     }
@@ -631,7 +631,7 @@ public partial class EnemyView : Control
     private string _intentDetails = "";
     public void SetCoreProgramStatuses(AdversaryBattleState enemy)
     {
-        var details = new System.Collections.Generic.List<string>();
+        var details = new List<string>();
         if (enemy.TrojanPayloads.Count > 0)
         {
             details.Add("Trojan Payloads: " + string.Join(" + ", enemy.TrojanPayloads) +
@@ -641,11 +641,11 @@ public partial class EnemyView : Control
         foreach (var child in _payloads.GetChildren()) { _payloads.RemoveChild(child); child.QueueFree(); }
         int count = enemy.TrojanPayloads.Count;
         // One payload slot per 26 px of frame width, at least 1.
-        int display = Mathf.Max(1, (int)(GetNode<Control>("ContentContainer/Layout/Image").Size.X / 26));
+        int slots = Mathf.Max(1, (int)(GetNode<Control>("ContentContainer/Layout/Image").Size.X / 26));
         // When payloads overflow, one slot is kept for the "+N" label. Example: width 130 gives 5
         // slots, so 8 payloads show 4 icons and "+4". With 1 slot and 2 payloads it shows only
         // "+2".
-        int icons = count > display ? Mathf.Max(0, display - 1) : count;
+        int icons = count > slots ? Mathf.Max(0, slots - 1) : count;
         for (int i = 0; i < icons; i++)
         {
             var icon = new TextureRect { Name = $"Payload{i}", Texture = CombatArtwork.Load("Combat/Icons/payload"),

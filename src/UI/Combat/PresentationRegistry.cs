@@ -163,7 +163,7 @@ public static class PresentationRegistry {
     /// </summary>
     public static bool StatusSucceeded(TravelVisual visual,
         BattleEvent e, string? executingProgram) {
-        var succeeded = e.Kind == BattleEventKind.StatusApplied
+        return e.Kind == BattleEventKind.StatusApplied
             && e.StatusAfter is { } status && (visual switch {
                 TravelVisual.Deadlock => status.Type == "Paralyzed",
                 TravelVisual.NullPointer => status.Type == "Weakened",
@@ -177,7 +177,6 @@ public static class PresentationRegistry {
                 && status.ProgramId == executingProgram
             || visual == TravelVisual.FrostWave && status.Type == "Paralyzed"
             || visual == TravelVisual.Containment && status.Type == "Isolated");
-        return succeeded;
     }
     public static IEnumerable<string> Diagnostics(CombatPresentation? metadata, string owner) {
         if (metadata is null) yield break;
@@ -264,7 +263,7 @@ public static class PresentationRegistry {
             // A heal that does not raise the value stays silent but owned.
             if (e.Kind == BattleEventKind.Healing)
                 return ((e.After > e.Before && _groups.Add((_effect, "integrity_heal", null)))
-                    ? SoundEffect.Repair : (SoundEffect?)null, true);
+                    ? SoundEffect.Repair : null, true);
             // Enemy actions other than attacks, and attacks that resolved to no damage, are
             // silent. An attack without a recognised named execute_sfx uses the damage-scaled
             // sound instead.

@@ -221,9 +221,9 @@ public partial class ProgramView : Control
     if (_frameState == null) return;
     // The selection frame shows for the chosen card, or in copy mode for the focused selectable
     // card. Hover or focus glow applies only when that frame is hidden.
-    var eligible = _copySelection ? _copyEligible : _usable; var exclusive = eligible && (IsSelected || (_copySelection && CanSelect && HasFocus()));
-    var glow = !exclusive && CanSelect && (HasFocus() || GetGlobalRect().HasPoint(GetGlobalMousePosition())) ? .1f : 0f;
-    _selectionFrame.Visible = exclusive;
+    var eligible = _copySelection ? _copyEligible : _usable; var showSelectionFrame = eligible && (IsSelected || (_copySelection && CanSelect && HasFocus()));
+    var glow = !showSelectionFrame && CanSelect && (HasFocus() || GetGlobalRect().HasPoint(GetGlobalMousePosition())) ? .1f : 0f;
+    _selectionFrame.Visible = showSelectionFrame;
     var disabled = !IsEmpty && !eligible ? 1f : 0f;
     GetNode<DecorativeFrame>("%DecorativeFrame").Modulate = IsEmpty ? new Color(0.55f, 0.62f, 0.65f) : Colors.White;
     _frameState.SetShaderParameter("glow_strength", glow); _frameState.SetShaderParameter("disabled_strength", disabled); _artworkState.SetShaderParameter("disabled_strength", disabled);
