@@ -6,7 +6,7 @@ using Godot;
 
 namespace CyberHacker.Tests;
 
-// Battles as the subnet map and the combat screen run them (SubnetView.StartPreparedHack, CombatView.3.cs).
+// Battles as the subnet map and the combat screen run them (SubnetView.StartPreparedHack, CombatView.Commands.cs).
 public class BattleTests
 {
     // A new run from the menu, its loadout confirmed as LootLoadoutDialog.Confirm does, then a hack

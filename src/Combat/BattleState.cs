@@ -1,122 +1,176 @@
 using CyberHacker.Data;
+using CyberHacker.Game;
+using System.Collections.ObjectModel;
 
 namespace CyberHacker.Combat;
 
-/// <summary>
-/// A selected, played, or cloned program whose response remains unresolved.
-/// </summary>
-public sealed record PendingProgramSelection(
-    Guid RequestId,
-    ProgramCopySelection Source,
-    string ProgramId,
-    ProgramCopyZone Zone,
-    ProgramEffect Effect
-);
-
-/// <summary>
-/// A paused program execution suspended while a deck zone is being shuffled.
-/// </summary>
-public sealed record PendingRemoteExecution(
-    Guid RequestId,
-    string SourceId,
-    int Remaining,
-    int Turn,
-    IReadOnlyList<string> DeckSnapshot
-);
-
-/// <summary>
-/// A timed modification to a combatant's references, stats, or turn actions.
-/// </summary>
-public sealed class BattleEffect
+public sealed class BattleOutcome
 {
-    /// <summary>
-    /// Assigned once per construction and get-only, so an object initializer cannot set it. Each
-    /// new effect gets its own Id.
-    /// </summary>
-    public Guid Id { get; } = Guid.NewGuid();
-    public BattleEffectType EffectType { get; init; }
-    /// <summary>
-    /// Defaults to one turn when not set. It is the only mutable member, so countdowns change it in
-    /// place.
-    /// </summary>
-    public int TurnsRemaining { get; set; } = 1;
-    public string? SourceProgramId { get; init; }
-    public BattleEffectExpiry Expiry { get; init; }
+    internal GameState Owner { get; }
+    internal BattleContent Content { get; }
+    public Guid BattleId { get; }
+    public string ServerId { get; }
+    public int SubnetNumber { get; }
+    public BattleOutcomeKind Kind { get; }
+    public int Integrity { get; }
+    public int LootCredits { get; }
+    public int StolenCredits { get; }
+    public int EnemiesDefeated { get; }
+    public IReadOnlyList<string> ConsumedLootIds { get; }
+    public IReadOnlyList<string> LootSlots { get; }
+    public EventCounters EventCounters { get; internal set; } = new();
 
-    /// <summary>The adversary instance this effect applies to; null for players.</summary>
-    public int? AdversaryInstanceId { get; init; }
+    internal BattleOutcome(
+        GameState owner,
+        Guid battleId,
+        BattleState state,
+        BattleOutcomeKind kind,
+        IEnumerable<string> consumedLoot,
+        int lootCredits,
+        BattleContent content,
+        int enemiesDefeated = 0)
+    {
+        Owner = owner;
+        Content = content;
+        BattleId = battleId;
+        ServerId = state.ServerId;
+        SubnetNumber = state.SubnetNumber;
+        Kind = kind;
+        Integrity = state.Integrity;
+        // Both lists are copied here, so later loot consumption doesn't change this summary.
+        ConsumedLootIds = Array.AsReadOnly(consumedLoot.ToArray());
+        LootSlots = Array.AsReadOnly(state.LootSlots.ToArray());
+        LootCredits = lootCredits;
+        // Stolen credits are read once, when the outcome is created.
+        StolenCredits = state.PendingStolenCredits;
+        EnemiesDefeated = enemiesDefeated;
+    }
 }
 
-/// <summary>
-/// Damage-over-time attached to a combatant, lasting until its duration runs out.
-/// </summary>
-public sealed class DamageOverTimeEffect
+public sealed class BattleState
 {
-    public Guid Id { get; } = Guid.NewGuid();
-    public int Damage { get; init; }
+    private readonly string[] _lootSlots;
+
+    public string ServerId { get; }
+    public int SubnetNumber { get; }
+    public int PhishingSuccesses { get; internal set; }
+    public int PendingStolenCredits { get; internal set; }
+    public int PhishingStartingPayout { get; internal set; }
     /// <summary>
-    /// Unlike BattleEffect, there is no default here, so an unset duration starts at zero.
+    /// Phishing stops paying after four successes.
     /// </summary>
-    public int TurnsRemaining { get; set; }
+    public bool PhishingLocked => PhishingSuccesses >= 4;
     /// <summary>
-    /// Empty rather than null when no source is given, unlike BattleEffect.SourceProgramId.
+    /// The payout doubles with each success: a starting payout of 10 gives 10, 20, 40 and 80, then
+    /// 0.
     /// </summary>
-    public string SourceProgramId { get; init; } = "";
+    public int NextPhishingPayout => PhishingLocked ? 0 : PhishingStartingPayout << PhishingSuccesses;
+    public int Integrity { get; private set; }
+    public int MaxIntegrity { get; private set; }
+    public int Firewall { get; set; }
+    public int StartingFirewall { get; set; }
+    public int Power { get; set; }
+    public int RateLimitExecutions { get; internal set; }
+    public int Trace { get; internal set; }
+    public bool RateLimitActive { get; internal set; }
+    public bool TraceActive { get; internal set; }
+    public bool Segmented { get; internal set; }
+    public BattlePhase Phase { get; private set; }
+    public int TurnNumber { get; private set; }
+    public IReadOnlyList<AdversaryBattleState> Adversaries { get; }
+    public PendingProgramSelection? PendingProgramSelection { get; internal set; }
+    public IReadOnlyDictionary<string, int> ProgramUpgradeLevels { get; }
+    public bool AdrenalineWeakenAtTurnEnd { get; internal set; }
     /// <summary>
-    /// PatientZeroStatusId below is generated separately from Id whether or not this flag is set.
+    /// This wraps the live array rather than a copy, so slots consumed later read as null through
+    /// it.
     /// </summary>
-    public bool IsPatientZero { get; init; }
-
+    public IReadOnlyList<string> LootSlots => Array.AsReadOnly(_lootSlots);
     /// <summary>
-    /// A second identifier for the same effect, used for the Patient Zero status.
+    /// The slot is nulled, not removed, so the other slots keep their indexes. An index out of
+    /// range throws.
     /// </summary>
-    public Guid PatientZeroStatusId { get; } = Guid.NewGuid();
-}
+    internal void ConsumeLootSlot(int slot) => _lootSlots[slot] = null;
 
-/// <summary>A program's damage for one target, and whether it is shared.</summary>
-public sealed record ProgramDamagePreview(
-    int Damage,
-    bool Shared
-);
+    // One-battle loot flags
+    public bool AlwaysIgnoreShields { get; set; }
+    public bool AlwaysDamageBoost { get; set; }
+    public int HealOnKill { get; set; }
+    public int ShieldOnKill { get; set; }
+    public int BonusDamage { get; set; }
+    public int SelfDamagePerTurn { get; set; }
 
-/// <summary>
-/// Identifies a copyable program in RAM or in the trash.
-/// </summary>
-public sealed record ProgramCopySelection(
-    Guid Scope,
-    ProgramCopyZone Zone,
-    int? RamInstanceId,
-    Guid? TrashHandle
-);
+    // Adversary modifier flags
+    public bool EnemiesIgnorePlayerShields { get; set; }
+    public bool EnemiesAlwaysDamageBoost { get; set; }
+    public bool ForceNoShields { get; set; }
+    public Dictionary<int, int> ConfusedCosts { get; } = new();
+    public int MaxPower { get; set; } = 3;
+    public int HandSize { get; set; } = 5;
+    public double MapDifficultyMultiplier { get; set; } = 1.0;
+    public int NextAdversaryInstanceId { get; private set; } = 1;
+    private readonly List<AdversaryBattleState> _adversaries = new();
 
-/// <summary>A player-visible display row paired with its exact selection.</summary>
-public sealed record ProgramCopyOption(
-    ProgramCopySelection Selection,
-    EffectiveProgram Program
-);
+    public List<string> DeckProgramIds { get; } = new();
+    public ProgramTrash TrashHeapProgramIds { get; } = new();
+    public Guid ProgramCopyScope { get; } = Guid.NewGuid();
+    public ProgramMemory CurrentHandProgramIds { get; } = new();
+    public List<BattleEffect> ActiveEffects { get; } = new();
+    public List<BattleEffect> UpcomingEffects { get; } = new();
+    public List<GlobalEffect> ActiveGlobalEffects { get; } = new();
+    public List<GlobalEffect> UpcomingGlobalEffects { get; } = new();
+    public Dictionary<string, GameProgram> TemporaryPrograms { get; } = new();
+    public List<string> ActivatedOneBattleLootIds { get; } = new();
 
-/// <summary>A successful copy paired with its destination, when one exists.</summary>
-public sealed record ProgramCopyOutcome(
-    string ProgramId,
-    ProgramCopySelection Source,
-    ProgramMoveDestination? Destination = null,
-    int? NewRamInstanceId = null,
-    bool Retained = false
-);
+    public BattleState(string serverId, GameState run)
+    {
+        ArgumentNullException.ThrowIfNull(run);
+        if (string.IsNullOrWhiteSpace(serverId)) throw new ArgumentException("Server ID required.", nameof(serverId));
+        ServerId = serverId;
+        // The loadout is copied, so consuming slots never changes the run's own loadout.
+        _lootSlots = run.LootLoadout.ToArray();
+        SubnetNumber = run.CurrentSubnet;
+        Integrity = run.Integrity; MaxIntegrity = run.MaxIntegrity;
+        DeckProgramIds.AddRange(run.OwnedProgramIds);
+        // Upgrade levels are fixed when the battle starts and use ordinal keys.
+        ProgramUpgradeLevels = new ReadOnlyDictionary<string, int>(
+            run.ProgramUpgradeLevels.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal));
+        // A live read-only view, so it reflects later additions and removals.
+        Adversaries = _adversaries.AsReadOnly();
+    }
 
-/// <summary>
-/// A lingering effect on a player or a server.
-/// </summary>
-public sealed class GlobalEffect
-{
-    public Guid Id { get; } = Guid.NewGuid();
-    public GlobalEffectType EffectType { get; init; }
-    public PlayerOrServer AppliesTo { get; init; }
-
+    public void SetIntegrity(int value) => Integrity = Math.Clamp(value, 0, MaxIntegrity);
     /// <summary>
-    /// Internal, so code outside this assembly cannot read it. It is null when not set.
+    /// Max must be at least 1. Lowering it pulls Integrity down, but raising it doesn't heal.
     /// </summary>
-    internal Guid? OwnerId { get; init; }
+    public void SetMaxIntegrity(int value) { if (value < 1) throw new ArgumentOutOfRangeException(nameof(value)); MaxIntegrity = value; Integrity = Math.Min(Integrity, value); }
 
-    public int? SourceInstanceId { get; init; }
+    public void SetTurnPosition(BattlePhase phase, int turnNumber)
+    {
+        if (!Enum.IsDefined(phase)) throw new ArgumentOutOfRangeException(nameof(phase));
+        // Setup is only valid at turn 0, and the player and enemy turns need turn 1 or more.
+        if (turnNumber < 0 ||
+            (phase == BattlePhase.Setup && turnNumber != 0) ||
+            ((phase is BattlePhase.PlayerTurn or BattlePhase.EnemyTurn) && turnNumber == 0)) {
+            throw new ArgumentOutOfRangeException(nameof(turnNumber));
+        }
+        Phase = phase;
+        TurnNumber = turnNumber;
+    }
+
+    public AdversaryBattleState AddAdversary(string templateId) {
+        if (string.IsNullOrWhiteSpace(templateId)) throw new ArgumentException("Enemy template ID required.", nameof(templateId));
+        // Ids start at 1 and aren't reused after removal. Overflow throws instead of wrapping.
+        var enemy = new AdversaryBattleState(checked(NextAdversaryInstanceId++), templateId);
+        _adversaries.Add(enemy);
+        return enemy;
+    }
+
+    public bool RemoveAdversary(int instanceId) {
+        var idx = _adversaries.FindIndex(enemy => enemy.InstanceId == instanceId);
+        if (idx < 0) return false;
+        // Payloads are cleared on the removed instance, so anything still holding it sees none.
+        _adversaries[idx].TrojanPayloads.Clear();
+        _adversaries.RemoveAt(idx); return true;
+    }
 }
