@@ -37,11 +37,11 @@ public partial class DaemonHostVisual:EnemyAnimationVisual,IEnemyDeathVisual{
  /// </summary>
  private Vector2 Motion=>_death>=0?Vector2.Zero:new(_hit<.36f?-RecoilPixels*Mathf.Exp(-_hit*12)*Mathf.Cos(_hit*26):0,SignatureActive?0:HoverPixels*Mathf.Sin(_time*.85f));
  public void UpdatePose(){_lights?.SetShaderParameter("clock",_time);_lights?.SetShaderParameter("attack_age",_attack);_lights?.SetShaderParameter("hit_age",_hit);_lights?.SetShaderParameter("signature_age",_signature);_lights?.SetShaderParameter("death_age",_death);_lights?.SetShaderParameter("strength",ActivityStrength);
-  if(_surge!=null&&GodotObject.IsInstanceValid(_surge)&&_bounds!=null){Vector2[] normalized={new(376,197),new(143,290),new(676,291),new(273,434),new(469,497),new(204,622),new(654,643)};
+  if(_surge!=null&&GodotObject.IsInstanceValid(_surge)&&_bounds!=null){Vector2[] sources={new(376,197),new(143,290),new(676,291),new(273,434),new(469,497),new(204,622),new(654,643)};
    // Maps texture-pixel points into the surge parent's space. For example, with a crop of
    // (0,0,800,800) and Size 400×400, (376,197) becomes (188,98.5) before motion is added.
-   var transform=_surge.GetParent<Control>().GetGlobalTransformWithCanvas().AffineInverse()*GetGlobalTransformWithCanvas();for(int i=0;i<normalized.Length;i++)normalized[i]=transform*((normalized[i]-_crop.Position)*Size/_crop.Size+Motion);
+   var transform=_surge.GetParent<Control>().GetGlobalTransformWithCanvas().AffineInverse()*GetGlobalTransformWithCanvas();for(int i=0;i<sources.Length;i++)sources[i]=transform*((sources[i]-_crop.Position)*Size/_crop.Size+Motion);
    // While shutting down, the surge receives age 10, which reads as idle.
-   _surge.SetPose(_death<0?_attack:10,normalized,_bounds());}QueueRedraw();}
+   _surge.SetPose(_death<0?_attack:10,sources,_bounds());}QueueRedraw();}
  public override void _Draw(){if(_texture==null||Size.X<=0||Size.Y<=0)return;DrawSetTransform(Motion);DrawTextureRect(_texture,new Rect2(Vector2.Zero,Size),false);DrawSetTransform(Vector2.Zero);}
 }

@@ -59,7 +59,7 @@ public partial class GameSession : Node
                 credits += System.Math.Min(10_000 - credits, item.Collected.CreditsEarned);
             }
 
-            bool current = PlayerStats.Runs.TryGetValue(
+            bool trustedRun = PlayerStats.Runs.TryGetValue(
                     PlayerStatsStore.RunId(state.RunSeed), out var currentStats)
                 && currentStats.StartObserved && !currentStats.IncompleteHistory;
             // Ids are counted once each. Unknown ids and temporary programs are skipped, so owning
@@ -69,7 +69,7 @@ public partial class GameSession : Node
             var facts = new CyberHacker.Achievements.AchievementFacts(
                 enemies,
                 credits,
-                current,
+                trustedRun,
                 state.CurrentSubnet,
                 state.CompletedSubnets,
                 state.MainframeControlled,
@@ -241,7 +241,7 @@ public partial class GameSession : Node
         ClearBattle();
         // Subnet 5 is the last one. The run finishes here only when no reward review is still
         // waiting.
-        if (State.CurrentSubnet == 5 && State.MainframeControlled
+        if (State.CurrentSubnet == SubnetGenerator.TotalSubnets && State.MainframeControlled
             && !State.HasPendingRewardReview)
         {
             FinishSubnetIfReady();
@@ -335,8 +335,7 @@ public partial class GameSession : Node
                 return "res://Scenes/Progression/SubnetTransition.tscn";
             }
 
-            var service = NewlyUnlockedServiceScene;
-            return service ?? "res://Scenes/Subnet/Subnet.tscn";
+            return NewlyUnlockedServiceScene ?? "res://Scenes/Subnet/Subnet.tscn";
         }
     }
     private string? NewlyUnlockedServiceScene
@@ -497,7 +496,7 @@ public partial class GameSession : Node
 
         // On subnet 5 the run is completed. Otherwise the next subnet is generated from the same
         // run seed.
-        bool committed = State.CurrentSubnet == 5
+        bool committed = State.CurrentSubnet == SubnetGenerator.TotalSubnets
             ? State.TryCompleteRun()
             : State.TryAdvanceSubnet(CreateSubnet(State.CurrentSubnet + 1, State.RunSeed));
         // A committed subnet change is required here. Carrying on would checkpoint a half-finished

@@ -103,7 +103,7 @@ public sealed class GameState
     /// </summary>
     public GameState(int initialAlert = 0, int integrity = 30, int maxIntegrity = 30, int credits = 0, int currentSubnet = 1, long runSeed = 0)
     {
-        if (currentSubnet is < 1 or > 5) throw new ArgumentOutOfRangeException(nameof(currentSubnet));
+        if (currentSubnet is < 1 or > SubnetGenerator.TotalSubnets) throw new ArgumentOutOfRangeException(nameof(currentSubnet));
         if (maxIntegrity <= 0) throw new ArgumentOutOfRangeException(nameof(maxIntegrity));
         if (integrity is < 0 || integrity > maxIntegrity) throw new ArgumentOutOfRangeException(nameof(integrity));
         if (credits < 0) throw new ArgumentOutOfRangeException(nameof(credits));
@@ -477,7 +477,7 @@ public sealed class GameState
         RequireSave(s is not null && save.SavedAt != default && Enum.IsDefined(save.RunStatus), "Missing run state or invalid header.");
         RequireSave(s.Programs is not null && s.Loot is not null && s.Servers is not null &&
                     s.StoreOffers is not null && s.CodeSmithOffers is not null, "Missing run collections.");
-        RequireSave(s.CurrentSubnet is >= 1 and <= 5 && s.Alert is >= 0 and <= 10 &&
+        RequireSave(s.CurrentSubnet is >= 1 and <= SubnetGenerator.TotalSubnets && s.Alert is >= ServerBalance.MinAlert and <= SubnetRules.MaximumAlert &&
                     s.Credits >= 0, "Invalid run resources.");
         RequireSave(s.Programs.Length > 0 && s.Programs.All(id => id is { } && content.Programs.TryGetValue(id, out var p) && !p.IsTemporary),
             "Unknown owned Program.");
@@ -580,7 +580,7 @@ public sealed class GameState
                     s.Statistics.JackOuts >= 0 && s.Statistics.LootAcquired >= 0 &&
                     s.Statistics.ProgramsAcquired >= 0,
             "Invalid run statistics.");
-        // A victorious run records FinalSubnet completed subnets. Any other run records
+        // A victorious run records SubnetGenerator.TotalSubnets completed subnets. Any other run records
         // CurrentSubnet - 1, the same value the constructor derives.
         RequireSave(s.CompletedSubnets == (save.RunStatus == RunStatus.Victory
                 ? SubnetGenerator.TotalSubnets : s.CurrentSubnet - 1),
@@ -600,7 +600,7 @@ public sealed class GameState
         game.CompletedSubnets = s.CompletedSubnets; game.TransitionPending = s.TransitionPending;
         // Statistics whose event counters are missing or invalid keep their totals, but restart
         // event counting. They are flagged as not covering the run from its start.
-        game.Statistics = s.Statistics is { Events: null or { IsValid: false } } legacyEvents ? legacyEvents with
+        game.Statistics = s.Statistics is { Events: null or { IsValid: false } } legacyStatistics ? legacyStatistics with
         {
             Events = new(),
             EventHistoryFromRunStart = false
@@ -895,9 +895,9 @@ public sealed class GameState
         // Uninstalling is refused at or below MinimumPrograms owned programs.
         if (_ownedProgramIds.Count <= ServicePricing.MinimumPrograms) return Failure("Cannot uninstall below 5 owned Programs.");
         if (!_ownedProgramIds.Contains(programId)) return Failure("Program is no longer owned.");
-        if (Credits < 300) return Failure("Insufficient Credits.");
-        Credits -= 300;
-        AddEventCounters(new() { CreditsSpent = 300 });
+        if (Credits < ServicePricing.UninstallPrice) return Failure("Insufficient Credits.");
+        Credits -= ServicePricing.UninstallPrice;
+        AddEventCounters(new() { CreditsSpent = ServicePricing.UninstallPrice });
         _ownedProgramIds.Remove(programId);
         return Success("Program uninstalled. One copy removed.");
     }

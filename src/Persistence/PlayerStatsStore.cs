@@ -46,7 +46,7 @@ namespace CyberHacker.Persistence
                 // The damaged file is copied aside before it can be overwritten. If the copy
                 // fails, writing is disabled so Flush never replaces the only copy.
                 try { System.IO.File.Copy(path, $"{path}.invalid-{Guid.NewGuid():N}"); }
-                catch (Exception backup) when (Recoverable(backup)) { _writable = false; Diagnostic += " Backup: " + backup.Message; }
+                catch (Exception backupError) when (Recoverable(backupError)) { _writable = false; Diagnostic += " Backup: " + backupError.Message; }
             }
         }
 
@@ -55,7 +55,7 @@ namespace CyberHacker.Persistence
         /// The key must equal RunId, no high-water counter may sit below its baseline, and Victory
         /// or Defeated require the run to have been seen active.
         /// </summary>
-        private static bool Valid(string key, PlayerRunStats? r) => r is not null && key == r.RunId && (key == "legacy-unknown" || (key.Length == 20 && key.StartsWith("run-", StringComparison.Ordinal) && ulong.TryParse(key[4..], System.Globalization.NumberStyles.HexNumber, null, out _))) && r.HighestSubnet is >= 1 and <= 5 && double.IsFinite(r.ActiveSeconds) && r.ActiveSeconds >= 0 && r.Outcome is "Active" or "Victory" or "Defeated" or "Abandoned" or "Unknown" && Nonnegative(r.Baseline) && Nonnegative(r.HighWater) && r.HighWater.ServersBreached >= r.Baseline.ServersBreached && r.HighWater.EnemiesDefeated >= r.Baseline.EnemiesDefeated && r.HighWater.CreditsEarned >= r.Baseline.CreditsEarned && r.HighWater.JackOuts >= r.Baseline.JackOuts && r.HighWater.LootAcquired >= r.Baseline.LootAcquired && r.HighWater.ProgramsAcquired >= r.Baseline.ProgramsAcquired && r.HighWater.Events.Maximum(r.Baseline.Events) == r.HighWater.Events && !((r.Outcome is "Victory" or "Defeated") && !r.ActiveObserved);
+        private static bool Valid(string key, PlayerRunStats? r) => r is not null && key == r.RunId && (key == "legacy-unknown" || (key.Length == 20 && key.StartsWith("run-", StringComparison.Ordinal) && ulong.TryParse(key[4..], System.Globalization.NumberStyles.HexNumber, null, out _))) && r.HighestSubnet is >= 1 and <= Data.SubnetGenerator.TotalSubnets && double.IsFinite(r.ActiveSeconds) && r.ActiveSeconds >= 0 && r.Outcome is "Active" or "Victory" or "Defeated" or "Abandoned" or "Unknown" && Nonnegative(r.Baseline) && Nonnegative(r.HighWater) && r.HighWater.ServersBreached >= r.Baseline.ServersBreached && r.HighWater.EnemiesDefeated >= r.Baseline.EnemiesDefeated && r.HighWater.CreditsEarned >= r.Baseline.CreditsEarned && r.HighWater.JackOuts >= r.Baseline.JackOuts && r.HighWater.LootAcquired >= r.Baseline.LootAcquired && r.HighWater.ProgramsAcquired >= r.Baseline.ProgramsAcquired && r.HighWater.Events.Maximum(r.Baseline.Events) == r.HighWater.Events && !((r.Outcome is "Victory" or "Defeated") && !r.ActiveObserved);
         private static bool Recoverable(Exception e) => e is System.IO.IOException or UnauthorizedAccessException or JsonException or System.IO.InvalidDataException or OverflowException or NotSupportedException or ArgumentException;
 
         public void Observe(long seed, Game.RunStatistics counters, RunStatus status, int subnet, bool newRun = false)
@@ -66,11 +66,11 @@ namespace CyberHacker.Persistence
             // incomplete, so earlier progress is not credited to it.
             if (!_document.Runs.TryGetValue(id, out PlayerRunStats? row)) row = new PlayerRunStats { RunId = id, Baseline = newRun ? new() : counters with { Events = new() }, HighWater = counters, HighestSubnet = subnet, StartObserved = newRun, ActiveObserved = status == RunStatus.Active, IncompleteHistory = !newRun || counters.IncompleteHistory, IncompleteEventHistory = !counters.EventHistoryFromRunStart };
             // Counters merge by maximum, so high water never decreases.
-            var high_water = row.HighWater; var high = new Game.RunStatistics { ServersBreached = Math.Max(high_water.ServersBreached, counters.ServersBreached), EnemiesDefeated = Math.Max(high_water.EnemiesDefeated, counters.EnemiesDefeated), CreditsEarned = Math.Max(high_water.CreditsEarned, counters.CreditsEarned), JackOuts = Math.Max(high_water.JackOuts, counters.JackOuts), LootAcquired = Math.Max(high_water.LootAcquired, counters.LootAcquired), ProgramsAcquired = Math.Max(high_water.ProgramsAcquired, counters.ProgramsAcquired), Events = high_water.Events.Maximum(counters.Events), EventHistoryFromRunStart = high_water.EventHistoryFromRunStart || counters.EventHistoryFromRunStart };
+            var previousHighWater = row.HighWater; var highWater = new Game.RunStatistics { ServersBreached = Math.Max(previousHighWater.ServersBreached, counters.ServersBreached), EnemiesDefeated = Math.Max(previousHighWater.EnemiesDefeated, counters.EnemiesDefeated), CreditsEarned = Math.Max(previousHighWater.CreditsEarned, counters.CreditsEarned), JackOuts = Math.Max(previousHighWater.JackOuts, counters.JackOuts), LootAcquired = Math.Max(previousHighWater.LootAcquired, counters.LootAcquired), ProgramsAcquired = Math.Max(previousHighWater.ProgramsAcquired, counters.ProgramsAcquired), Events = previousHighWater.Events.Maximum(counters.Events), EventHistoryFromRunStart = previousHighWater.EventHistoryFromRunStart || counters.EventHistoryFromRunStart };
             // Only Unknown or Active outcomes can change. A finished status is kept only if the
             // run was seen active, matching Valid.
             var outcome = row.Outcome is "Unknown" or "Active" ? (status == RunStatus.Active ? "Active" : row.ActiveObserved ? status.ToString() : "Unknown") : row.Outcome;
-            var updated = row with { HighWater = high, Outcome = outcome, HighestSubnet = Math.Max(row.HighestSubnet, subnet), ActiveObserved = row.ActiveObserved || status == RunStatus.Active };
+            var updated = row with { HighWater = highWater, Outcome = outcome, HighestSubnet = Math.Max(row.HighestSubnet, subnet), ActiveObserved = row.ActiveObserved || status == RunStatus.Active };
             if (!_document.Runs.ContainsKey(id) || updated != row) { _document.Runs[id] = updated; _dirty = true; }
         }
         public void AddActiveSeconds(long seed, double seconds)

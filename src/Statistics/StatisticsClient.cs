@@ -202,7 +202,7 @@ public sealed partial class StatisticsClient
         state.Pending.All(x => x is { Session: not null } && x.Session.InstallationId == state.InstallationId && x.Session.SessionId != Guid.Empty &&
             double.IsFinite(x.CapturedActiveSeconds) && x.CapturedActiveSeconds >= 0 && x.Runs != null && x.Runs.All(r => r is not null && r.InstallationId == state.InstallationId && r.SessionId == x.Session.SessionId)) &&
         state.Pending.Sum(x => x.Runs.Count) <= MaxRuns &&
-        (state.Run is null || (state.Run.Id != Guid.Empty && double.IsFinite(state.Run.ActiveSeconds) && state.Run.ActiveSeconds >= 0 && state.Run.Progress is >= 1 and <= 5 && state.Run.Status is "active" or "won" or "lost" or "abandoned"));
+        (state.Run is null || (state.Run.Id != Guid.Empty && double.IsFinite(state.Run.ActiveSeconds) && state.Run.ActiveSeconds >= 0 && state.Run.Progress is >= 1 and <= Data.SubnetGenerator.TotalSubnets && state.Run.Status is "active" or "won" or "lost" or "abandoned"));
 
     private async Task UploadAsync(Upload upload)
     {

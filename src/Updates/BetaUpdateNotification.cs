@@ -43,9 +43,9 @@ namespace CyberHacker.Updates {
 			Header(49f, 21f, 402f, 16, new Color("ff6679"));
 			_installedVersion = VersionDisplay("INSTALLED", 49f, 46f, 112f, 31f, _accent);
 			_availableVersion = VersionDisplay("AVAILABLE", 187f, 46f, 112f, 31f, new Color("ff6679"));
-			Label update = Copy("→", 22, _accent);
-			update.HorizontalAlignment = HorizontalAlignment.Center;
-			At(update, 161f, 47f, 26f, 29f);
+			Label arrow = Copy("→", 22, _accent);
+			arrow.HorizontalAlignment = HorizontalAlignment.Center;
+			At(arrow, 161f, 47f, 26f, 29f);
 			Download(307f, 44f, 144f);
 			ReleaseNotesLink(49f, 82f, 402f, 12);
 			_ = LoadRelease();
