@@ -42,7 +42,7 @@ internal sealed class BattleChanges
   /// Events follow a fixed order: credits, player vitals, enemies, expiries, applies and refreshes,
   /// defeats, resources, deck.
   /// </summary>
-  public void Append(BattleState state,List<BattleEvent> events,DamageAudioSource? damageSource=null){var b=Statuses(state);
+  public void Append(BattleState state,List<BattleEvent> events,DamageAudioSource? damageSource=null){var currentStatuses=Statuses(state);
     if(_stolen!=state.PendingStolenCredits)events.Add(new(BattleEventKind.CreditsStolen,null,"phishingattack",_stolen,state.PendingStolenCredits));
     Vitals(null,_integrity,state.Integrity,_firewall,state.Firewall,events);
     foreach(var a in state.Adversaries){
@@ -51,17 +51,17 @@ internal sealed class BattleChanges
         if(!a.OrphanCollapsed)Vitals(a.InstanceId,old.Health,a.Health,old.Shields,a.Shields,events,damageSource);
       } else events.Add(new(BattleEventKind.EnemySpawned,a.InstanceId,a.TemplateId,0,a.Health,null,0,a.Shields));
     }
-    foreach(var s in _statuses.Values)if(!b.ContainsKey(s.Id))events.Add(new(BattleEventKind.StatusRemoved,s.EnemyId,null,s.Turns??0,0,s.Type,null,null,s,null));
+    foreach(var s in _statuses.Values)if(!currentStatuses.ContainsKey(s.Id))events.Add(new(BattleEventKind.StatusRemoved,s.EnemyId,null,s.Turns??0,0,s.Type,null,null,s,null));
     // A status missing from the snapshot is an apply; one present but unequal to its old view is a
     // refresh.
-    foreach(var n in b.Values){_statuses.TryGetValue(n.Id,out var old);if(old!=n)events.Add(new(old==null?BattleEventKind.StatusApplied:BattleEventKind.StatusChanged,n.EnemyId,null,old?.Turns??0,n.Turns??0,n.Type,null,null,old,n));}
+    foreach(var n in currentStatuses.Values){_statuses.TryGetValue(n.Id,out var old);if(old!=n)events.Add(new(old==null?BattleEventKind.StatusApplied:BattleEventKind.StatusChanged,n.EnemyId,null,old?.Turns??0,n.Turns??0,n.Type,null,null,old,n));}
     // A snapshot enemy no longer in the state counts as defeated, going from its old values to
     // zero.
     foreach(var old in _enemies)if(!state.Adversaries.Any(a=>a.InstanceId==old.Key))events.Add(new(BattleEventKind.EnemyKilled,old.Key,old.Value.TemplateId,old.Value.Health,0,null,old.Value.Shields,0));
     var r=Resources(state);if(r!=_resources)events.Add(new(BattleEventKind.ResourcesChanged,null,null,0,0,null,null,null,null,null,null,null,_resources,r));
-    var q=Programs(state);
+    var programs=Programs(state);
     // The hand is compared through its slots. SequenceEqual counts reordering as a change.
-    if(!_programs.Deck.SequenceEqual(q.Deck)||!_programs.Slots.SequenceEqual(q.Slots)||!_programs.Trash.SequenceEqual(q.Trash)||!_programs.Temporary.SequenceEqual(q.Temporary))events.Add(new(BattleEventKind.ProgramsChanged,null,null,0,0,null,null,null,null,null,null,null,null,null,_programs,q));
+    if(!_programs.Deck.SequenceEqual(programs.Deck)||!_programs.Slots.SequenceEqual(programs.Slots)||!_programs.Trash.SequenceEqual(programs.Trash)||!_programs.Temporary.SequenceEqual(programs.Temporary))events.Add(new(BattleEventKind.ProgramsChanged,null,null,0,0,null,null,null,null,null,null,null,null,null,_programs,programs));
   }
   static void Vitals(int? id,int beforeHealth,int afterHealth,int beforeShield,int afterShield,List<BattleEvent> events,DamageAudioSource? damageSource=null){
     // The shield event comes before the health event. The audio source is attached only to

@@ -193,12 +193,12 @@ public sealed partial class BattleCoordinator
         }
         var events = new System.Collections.Generic.List<BattleEvent>();
         int power = State.Power;
-        ProgramCopyResult? effect = null;
-        Capture(() => effect = _engine.CommitMemoryProgram(pending, target), events);
+        ProgramCopyResult? copyResult = null;
+        Capture(() => copyResult = _engine.CommitMemoryProgram(pending, target), events);
         // The selection is consumed even when the commit fails; the player must start again.
         ClearPendingProgramSelection();
-        if (effect?.Success != true)
-            return Reject(effect?.Error ?? "Selection failed.");
+        if (copyResult?.Success != true)
+            return Reject(copyResult?.Error ?? "Selection failed.");
         var executionCopy = _engine.LastExecutedCopy;
         events.Insert(0, new BattleEvent(
             BattleEventKind.ProgramExecuted,
@@ -209,8 +209,8 @@ public sealed partial class BattleCoordinator
         events.Insert(1, new BattleEvent(
             BattleEventKind.ProgramCopyChanged,
             null,
-            effect.Outcome.ProgramId,
-            CopyOutcome: effect.Outcome));
+            copyResult.Outcome.ProgramId,
+            CopyOutcome: copyResult.Outcome));
         Cleanup(events, true);
         CheckTerminal(events);
         return Accept(events) with
@@ -259,20 +259,20 @@ public sealed partial class BattleCoordinator
             {
                 // Valid targets are alive and not isolated, are the taunter if one exists, and
                 // have Firewall when the Program hits shields only.
-                var values = State.Adversaries.Where(a => Alive(a.InstanceId) && (Taunter is null || Taunter == a.InstanceId)
+                var validTargets = State.Adversaries.Where(a => Alive(a.InstanceId) && (Taunter is null || Taunter == a.InstanceId)
                     && (program.TargetsShieldsOnly != true || a.Shields > 0)).ToArray();
-                if (values.Length == 0)
+                if (validTargets.Length == 0)
                 {
                     events.Add(new BattleEvent(BattleEventKind.RemoteStopped, null, null, 0, 0, "NO VALID TARGET — REMOTE EXECUTION STOPPED"));
                     return;
                 }
                 // A still-valid earlier target is kept. A lone valid target is taken and also
                 // becomes the selected target.
-                if (target is null || !values.Any(a => a.InstanceId == target))
+                if (target is null || !validTargets.Any(a => a.InstanceId == target))
                 {
-                    if (values.Length == 1)
+                    if (validTargets.Length == 1)
                     {
-                        target = values[0].InstanceId;
+                        target = validTargets[0].InstanceId;
                         SelectedTargetId = target;
                     }
                     else

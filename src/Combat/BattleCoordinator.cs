@@ -245,7 +245,7 @@ public sealed partial class BattleCoordinator
     {
         if (!CanPlayerAct) return Reject("Not the player's turn.");
         // Only slots 0 to 5 exist.
-        if (slot is < 0 or >= 6 || State.LootSlots[slot] is not { } id || !_content.Loot.TryGetValue(id, out var item))
+        if (slot is < 0 or >= GameState.LootSlotCount || State.LootSlots[slot] is not { } id || !_content.Loot.TryGetValue(id, out var item))
             return Reject("Loot is not available.");
         if (State.ActivatedOneBattleLootIds.Contains(id)) return Reject("OneBattle loot is already active.");
         string error = BattleEngine.UnsupportedLootReason(item);
@@ -261,7 +261,7 @@ public sealed partial class BattleCoordinator
             if (target is null || !Alive(target.Value)) return Reject("Loot requires a living target.");
         }
         // Rejected loot can neither change battle state nor credits.
-        int creditDelta = checked(_lootCredits + (item.Benefits?.Credits ?? 0));
+        int newLootCredits = checked(_lootCredits + (item.Benefits?.Credits ?? 0));
         if (!_engine.CanLootChangeState(item, target))
         {
             return Reject("Loot has no effect right now.");
@@ -271,7 +271,7 @@ public sealed partial class BattleCoordinator
         events.Add(new(BattleEventKind.LootUsed, target, id));
         Capture(() => _engine.ApplyLoot(item, target), events);
         // Credits, the slot and the one-battle flag change only after ApplyLoot returns.
-        _lootCredits = creditDelta;
+        _lootCredits = newLootCredits;
         State.ConsumeLootSlot(slot);
         _consumedLoot.Add(id);
         if (item.Duration == LootDuration.OneBattle) State.ActivatedOneBattleLootIds.Add(id);
@@ -409,16 +409,16 @@ public sealed partial class BattleCoordinator
             _engine.RefreshCountermeasures();
             int start = events.Count;
             changes.Append(State, events, _engine.CurrentDamageAudioSource);
-            foreach (var enemyEvent in events.Skip(start))
+            foreach (var newEvent in events.Skip(start))
             {
-                long damage = Math.Max(0L, (long)Math.Max(0, enemyEvent.Before) - Math.Max(0, enemyEvent.After));
-                long healed = Math.Max(0L, (long)Math.Max(0, enemyEvent.After) - Math.Max(0, enemyEvent.Before));
-                if (enemyEvent.Kind == BattleEventKind.Damage)
-                    _eventCounters = _eventCounters.Add(enemyEvent.EnemyId is null
+                long damage = Math.Max(0L, (long)Math.Max(0, newEvent.Before) - Math.Max(0, newEvent.After));
+                long healed = Math.Max(0L, (long)Math.Max(0, newEvent.After) - Math.Max(0, newEvent.Before));
+                if (newEvent.Kind == BattleEventKind.Damage)
+                    _eventCounters = _eventCounters.Add(newEvent.EnemyId is null
                         ? new EventCounters { PlayerIntegrityDamage = damage }
                         : new EventCounters { EnemyIntegrityDamage = damage });
-                else if (enemyEvent.Kind == BattleEventKind.Healing)
-                    _eventCounters = _eventCounters.Add(enemyEvent.EnemyId is null
+                else if (newEvent.Kind == BattleEventKind.Healing)
+                    _eventCounters = _eventCounters.Add(newEvent.EnemyId is null
                         ? new EventCounters { PlayerIntegrityRestored = healed }
                         : new EventCounters { EnemyIntegrityRestored = healed });
             }

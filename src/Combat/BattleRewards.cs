@@ -52,7 +52,7 @@ public sealed class PendingBattleRewards
         GameState.RequireSave(server!.Definition.Rewards.GenerateOptional
             ? s.ChoicesGenerated && s.LootIds.All(id => content.Loot.TryGetValue(id,
                 out var l) && l.Benefits?.Credits is null && l.Benefits?.Program is null or 1) && (s.LootIds.Length == 1 ||
-            (server.Definition.Kind == ServerKind.Mainframe && run.CurrentSubnet < 5 && s.LootIds.Length == 2 &&
+            (server.Definition.Kind == ServerKind.Mainframe && run.CurrentSubnet < SubnetGenerator.TotalSubnets && s.LootIds.Length == 2 &&
             ((content.Loot[s.LootIds[0]].Benefits?.Program is null && content.Loot[s.LootIds[1]].Benefits?.Program == 1)))
             )
             : s.LootIds.SequenceEqual(server.Definition.Rewards.LootIds), "Reward content changed.");
@@ -171,7 +171,7 @@ public sealed class PendingBattleRewards
     {
         if (ChoicesGenerated) return;
         var offers = Choices.Where(c => c.Kind == OptionalRewardKind.Program)
-            .ToDictionary(c => c.Id, c => (IReadOnlyList<string>)ProgramRewardGenerator.Generate(Content.Programs.Values,
+            .ToDictionary(c => c.Id, c => ProgramRewardGenerator.Generate(Content.Programs.Values,
                 Content.Loot[c.LootId].Rarity, random, _subnet, _difficulty, _mainframe));
         foreach (var c in Choices.Where(c => c.Kind == OptionalRewardKind.Program)) c.ProgramIds = offers[c.Id];
         ChoicesGenerated = true;

@@ -14,7 +14,7 @@ public sealed record PendingProgramSelection(
 );
 
 /// <summary>
-/// A paused program execution suspended while a deck zone is being shuffled.
+/// A remote execution sequence paused until the player picks a target.
 /// </summary>
 public sealed record PendingRemoteExecution(
     Guid RequestId,

@@ -13,18 +13,18 @@ public sealed class EffectiveProgramResolver(
     {
         if (string.IsNullOrWhiteSpace(id)) return null;
         // A temporary program takes precedence over a permanent program with the same id.
-        if (temporary != null && temporary.TryGetValue(id, out var run))
+        if (temporary != null && temporary.TryGetValue(id, out var temporaryProgram))
         {
             // When the temporary program has a level source, it takes that program's saved level
             // (1 if none is saved) but keeps its own id and the temporary flag.
-            var source = run.RunLevelSourceId;
+            var source = temporaryProgram.RunLevelSourceId;
             if (source != null && definitions.TryGetValue(source, out var sourceDefinition))
             {
                 var current = levels.TryGetValue(source, out var l) ? l : 1;
                 var leveled = sourceDefinition.AtLevel(current) with { Id = id, IsTemporary = true, RunLevelSourceId = source };
                 return new EffectiveProgram(leveled, leveled.Level);
             }
-            return new EffectiveProgram(run, 1);
+            return new EffectiveProgram(temporaryProgram, 1);
         }
         if (!definitions.TryGetValue(id, out var definition)) return null;
         var requested = levels.TryGetValue(id, out var saved) ? saved : 1;

@@ -54,7 +54,7 @@ public record GameProgram
         return Upgrades.Exists(u => u.Level == level + 1);
     }
 
-    // 005-Skalierung
+    // Skalierung
     public int? PayloadDamage { get; init; }
     public int? KillPowerRefund { get; init; }
     public int? RevealCount { get; init; }

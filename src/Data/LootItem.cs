@@ -54,12 +54,12 @@ public class LootBenefits
     public bool? IgnoreShields { get; init; }
     public LootBypassDuration IgnoreShieldsDuration { get; init; }
 
-    // Status-Effekte (005 Kampf)
+    // Status-Effekte (Kampf)
     public bool? Vulnerable { get; init; }
     public bool? Weaken { get; init; }
     public bool? Paralyse { get; init; }
 
-    // Kampfstart-Effekte (005)
+    // Kampfstart-Effekte
     public int? HandSize { get; init; }
     public int? HealOnKill { get; init; }
     public int? ShieldOnKill { get; init; }
