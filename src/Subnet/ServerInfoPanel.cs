@@ -51,10 +51,10 @@ public partial class ServerInfoPanel : PanelContainer
     public void ShowServer(Game.Server target, int alert)
     {
         var server = target.Definition;
-        var artifact = GetNode<TextureRect>("%TargetArtwork");
-        artifact.Texture = GD.Load<Texture2D>(ServerPresentation.InspectionArtwork(target));
-        artifact.TooltipText = server.Description;
-        artifact.MouseFilter = Control.MouseFilterEnum.Pass;
+        var targetArtwork = GetNode<TextureRect>("%TargetArtwork");
+        targetArtwork.Texture = GD.Load<Texture2D>(ServerPresentation.InspectionArtwork(target));
+        targetArtwork.TooltipText = server.Description;
+        targetArtwork.MouseFilter = Control.MouseFilterEnum.Pass;
         // _service selects both the button label and which signal RequestHack emits.
         _selectedId = server.Id; _service = target.IsServiceUsable;
         // Enabled when the target can be attacked or its service used.

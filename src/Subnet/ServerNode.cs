@@ -21,7 +21,7 @@ public partial class ServerNode : Button
     public string ArtworkPath => _artwork.Texture.ResourcePath;
     public bool LockBadgeVisible => _badge.Visible && Server!.State == ServerState.Locked;
     public bool ControlledBadgeVisible => _badge.Visible && Server!.State == ServerState.Hacked;
-    private Label _identity = null!, _role = null!, _status = null!;
+    private Label _identity = null!, _difficulty = null!, _status = null!;
     private TextureRect _artwork = null!;
     private TextureRect _badge = null!;
     private Panel _card = null!, _selection = null!;
@@ -95,7 +95,7 @@ public partial class ServerNode : Button
         _identity = AddLabel(stack, compactLabel, 13);
         _identity.Name = "CompactIndex";
         int difficulty = ServerPresentation.SecuritySegments(Definition.Difficulty);
-        _role = new DifficultyIndicators {
+        _difficulty = new DifficultyIndicators {
             Filled = difficulty,
             Text = mainframe ? "" : string.Join(" ",
                 Enumerable.Range(0, 4).Select(i => i < difficulty ? "●" : "○")),
@@ -103,12 +103,12 @@ public partial class ServerNode : Button
             HorizontalAlignment = HorizontalAlignment.Center,
             MouseFilter = MouseFilterEnum.Ignore
         };
-        _role.AddThemeFontSizeOverride("font_size", 15);
+        _difficulty.AddThemeFontSizeOverride("font_size", 15);
         // The dot string stays in Text but its font colour has zero alpha, so the glyphs never
         // show.
-        _role.AddThemeColorOverride("font_color", new Color(1, 1, 1, 0));
-        stack.AddChild(_role);
-        _role.Name = "DifficultyIndicators"; _role.Visible = !mainframe;
+        _difficulty.AddThemeColorOverride("font_color", new Color(1, 1, 1, 0));
+        stack.AddChild(_difficulty);
+        _difficulty.Name = "DifficultyIndicators"; _difficulty.Visible = !mainframe;
         _status = AddLabel(stack, "", 11);
         _status.Visible = false;
         _badge = new TextureRect { Name = "StateBadge",
@@ -199,7 +199,7 @@ public partial class ServerNode : Button
         _selection.Visible = selected || HasFocus();
         AddThemeColorOverride("font_color", locked ? new Color("7f919d") : color);
         _identity.Modulate = color;
-        _role.Modulate = locked ? new Color("7f919d") : new Color("9cbac4");
+        _difficulty.Modulate = locked ? new Color("7f919d") : new Color("9cbac4");
         _status.Modulate = color;
         QueueRedraw();
     }
@@ -209,12 +209,12 @@ public partial class ServerNode : Button
         get
         {
             if (_artwork.Texture == null) return new Rect2(Vector2.Zero, _artwork.Size);
-            var texture = _artwork.Texture.GetSize();
-            // Matches KeepAspectCentered by scaling the texture by the tighter ratio and centring
-            // it. For example, a 256×128 texture in a 130×76 area scales by 0.508 to 130×65,
+            var textureSize = _artwork.Texture.GetSize();
+            // Matches KeepAspectCentered by scaling the textureSize by the tighter ratio and centring
+            // it. For example, a 256×128 textureSize in a 130×76 area scales by 0.508 to 130×65,
             // placed at (0, 5.5).
-            float fit = Mathf.Min(_artwork.Size.X / texture.X, _artwork.Size.Y / texture.Y);
-            var image = texture * fit;
+            float fit = Mathf.Min(_artwork.Size.X / textureSize.X, _artwork.Size.Y / textureSize.Y);
+            var image = textureSize * fit;
             return new Rect2((_artwork.Size - image) / 2, image);
         }
     }

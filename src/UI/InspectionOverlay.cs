@@ -24,11 +24,11 @@ public partial class InspectionOverlay : Control
         var shade = new ColorRect { Color = new Color(0.005f, 0.012f, 0.025f, 0.88f), MouseFilter = MouseFilterEnum.Stop };
         AddChild(shade);
         shade.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
-        var margin = new CenterContainer { MouseFilter = MouseFilterEnum.Ignore };
-        AddChild(margin);
-        margin.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        var center = new CenterContainer { MouseFilter = MouseFilterEnum.Ignore };
+        AddChild(center);
+        center.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
         var panel = new PanelContainer { CustomMinimumSize = new Vector2(900, 0), MouseFilter = MouseFilterEnum.Stop };
-        margin.AddChild(panel);
+        center.AddChild(panel);
         panel.AddThemeStyleboxOverride("panel", SharedArtwork.Padding(36, 30));
         SharedArtwork.Frame(panel, "res://Assets/Images/UI/Dialogs/standard_dialog.png", 32, false, 0.5f);
         var outer = new VBoxContainer();

@@ -399,8 +399,8 @@ public partial class MainMenu : Control
 		Button help = GetNode<Button>("%HelpButton"), about = GetNode<Button>("%AboutButton");
 		help.FocusNeighborRight = about.GetPath(); about.FocusNeighborLeft = help.GetPath();
 		Button settings = GetNode<Button>("%SettingsButton"),
-			completion = GetNode<Button>("%StatisticsButton");
-		settings.FocusNeighborRight = completion.GetPath();
-		completion.FocusNeighborLeft = settings.GetPath();
+			statistics = GetNode<Button>("%StatisticsButton");
+		settings.FocusNeighborRight = statistics.GetPath();
+		statistics.FocusNeighborLeft = settings.GetPath();
 	}
 }

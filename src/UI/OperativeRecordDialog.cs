@@ -133,21 +133,21 @@ public partial class OperativeRecordDialog : StandardDialog {
         }
     }
     private void Career() {
-        var t = _snapshot.Lifetime;
+        var lifetime = _snapshot.Lifetime;
         var anyPartial = _snapshot.Runs.Values.Any(r => r.IncompleteHistory);
         var heroFigures = new HBoxContainer { Name = "HeroFigures" }; heroFigures.AddThemeConstantOverride("separation", 28);
         _body.AddChild(heroFigures);
         // Zero playtime alongside partial runs means it was never measured, so a dash is shown.
-        Figure(heroFigures, "ACTIVE PLAYTIME", anyPartial && t.ActiveSeconds == 0.0 ? "—" : Duration(t.ActiveSeconds), "ActivePlaytime", 28);
+        Figure(heroFigures, "ACTIVE PLAYTIME", anyPartial && lifetime.ActiveSeconds == 0.0 ? "—" : Duration(lifetime.ActiveSeconds), "ActivePlaytime", 28);
         // Subnet 0 means none was reached. Other values pad to two digits, so 7 shows "07".
-        Figure(heroFigures, "DEEPEST SUBNET", t.HighestSubnet == 0 ? "—" : $"{t.HighestSubnet:00}", "DeepestSubnet", 32);
-        Figure(heroFigures, "ENEMIES DEFEATED", CareerNumber(t.Kills, anyPartial), "EnemiesDefeated", 32);
-        Figure(heroFigures, "CREDITS EARNED", CareerNumber(t.CreditsEarned, anyPartial), "CreditsEarned", 32);
+        Figure(heroFigures, "DEEPEST SUBNET", lifetime.HighestSubnet == 0 ? "—" : $"{lifetime.HighestSubnet:00}", "DeepestSubnet", 32);
+        Figure(heroFigures, "ENEMIES DEFEATED", CareerNumber(lifetime.Kills, anyPartial), "EnemiesDefeated", 32);
+        Figure(heroFigures, "CREDITS EARNED", CareerNumber(lifetime.CreditsEarned, anyPartial), "CreditsEarned", 32);
         var runCounters = new HBoxContainer { Name = "SecondaryFigures" }; runCounters.AddThemeConstantOverride("separation", 28);
         _body.AddChild(runCounters);
-        Figure(runCounters, "RUNS STARTED", CareerNumber(t.RunsStarted, anyPartial), "RunsStarted", 21);
-        Figure(runCounters, "RUNS WON", CareerNumber(t.RunsWon, anyPartial), "RunsWon", 21);
-        Figure(runCounters, "BATTLES WON", CareerNumber(t.BattlesWon, anyPartial), "BattlesWon", 21);
+        Figure(runCounters, "RUNS STARTED", CareerNumber(lifetime.RunsStarted, anyPartial), "RunsStarted", 21);
+        Figure(runCounters, "RUNS WON", CareerNumber(lifetime.RunsWon, anyPartial), "RunsWon", 21);
+        Figure(runCounters, "BATTLES WON", CareerNumber(lifetime.BattlesWon, anyPartial), "BattlesWon", 21);
         var records = new VBoxContainer { Name = "PersonalRecords" }; records.AddThemeConstantOverride("separation", 8);
         _body.AddChild(records);
         Text(records, "PERSONAL RECORDS", 18).Modulate = new(0x67 / 255f, 0xdc / 255f, 0xe4 / 255f);
@@ -202,10 +202,10 @@ public partial class OperativeRecordDialog : StandardDialog {
         // For runs with incomplete history a zero may only mean it was never recorded, so zero
         // values are dropped. Complete runs show their zeros.
         if (run.ActiveSeconds > 0 || !run.IncompleteHistory) {
-            var active = Math.Floor(run.ActiveSeconds / 60d);
+            var minutes = Math.Floor(run.ActiveSeconds / 60d);
             // For example, 30 s shows "<1 min" and 125 s shows "2 min". A complete run with 0 s
             // shows "0 min".
-            summaryParts.Add(active == 0 && run.ActiveSeconds > 0 ? "<1 min" : active.ToString("N0", CultureInfo.InvariantCulture) + " min");
+            summaryParts.Add(minutes == 0 && run.ActiveSeconds > 0 ? "<1 min" : minutes.ToString("N0", CultureInfo.InvariantCulture) + " min");
         }
         if (collected.CreditsEarned > 0 || !run.IncompleteHistory) {
             summaryParts.Add(Number(collected.CreditsEarned) + " CR");
@@ -239,9 +239,9 @@ public partial class OperativeRecordDialog : StandardDialog {
         if (Section != "RUN HISTORY" || input is not InputEventKey key || !key.Pressed) {
             return;
         }
-        var scroll = key.Keycode switch { Key.Down => 36, Key.Up => -36, Key.Pagedown => 240, Key.Pageup => -240, _ => 0 };
-        if (scroll != 0) {
-            _scroll.ScrollVertical += scroll;
+        var scrollStep = key.Keycode switch { Key.Down => 36, Key.Up => -36, Key.Pagedown => 240, Key.Pageup => -240, _ => 0 };
+        if (scrollStep != 0) {
+            _scroll.ScrollVertical += scrollStep;
             // The event is consumed so the key does not also move focus.
             _scroll.AcceptEvent();
         }

@@ -146,7 +146,7 @@ public partial class RunProgressionView : Control
 		Text(panelBox, "TrackTitle", "NETWORK PENETRATION", 17, "98eee9");
 		var track = new HBoxContainer { Name = "Track", Alignment = BoxContainer.AlignmentMode.Center };
 		panelBox.AddChild(track);
-		var step = GD.Load<PackedScene>("res://Scenes/Main/MenuSubnetStep.tscn");
+		var stepScene = GD.Load<PackedScene>("res://Scenes/Main/MenuSubnetStep.tscn");
 		for (int number = 1; number <= 5; number++)
 		{
 			if (number > 1)
@@ -159,7 +159,7 @@ public partial class RunProgressionView : Control
 				// dim.
 				connector.Modulate = number <= run.CompletedSubnets ? new Color("65ecad") : number == run.CurrentSubnet ? Colors.White : new Color(.4f, .5f, .55f);
 			}
-			var item = step.Instantiate<MenuSubnetStep>();
+			var item = stepScene.Instantiate<MenuSubnetStep>();
 			item.Name = $"Subnet{number}";
 			item.CustomMinimumSize = new Vector2(108, 82);
 			track.AddChild(item);
@@ -168,15 +168,15 @@ public partial class RunProgressionView : Control
 			{
 				// Copied because a C# for-loop variable is shared by every closure created in the
 				// loop.
-				int taskNumber = number;
+				int stepNumber = number;
 				// The step first shows its previous state: the cleared subnet still as current,
 				// the next one not yet current. It fades to 0.45 alpha, switches to the final
 				// state, then fades back in. This runs for at most two steps.
-				item.Display(taskNumber, false, taskNumber == run.CompletedSubnets);
+				item.Display(stepNumber, false, stepNumber == run.CompletedSubnets);
 				var tween = CreateTween();
 				_trackTweens.Add(tween);
 				tween.TweenProperty(item, "modulate:a", .45f, .35);
-				tween.TweenCallback(Callable.From(() => { item.Display(taskNumber, taskNumber == run.CompletedSubnets, taskNumber == run.CurrentSubnet); item.Modulate = new Color(1,1,1,.45f); }));
+				tween.TweenCallback(Callable.From(() => { item.Display(stepNumber, stepNumber == run.CompletedSubnets, stepNumber == run.CurrentSubnet); item.Modulate = new Color(1,1,1,.45f); }));
 				tween.TweenProperty(item, "modulate:a", 1f, .65).SetTrans(Tween.TransitionType.Sine).SetEase(Tween.EaseType.Out);
 			}
 		}

@@ -9,7 +9,7 @@ public partial class SettingsDialog : StandardDialog
     HSlider _volume = null!;
     CheckButton _mute = null!;
     CheckButton _statistics = null!;
-    Label _value = null!;
+    Label _volumeLabel = null!;
     public override void _Ready()
     {
         base._Ready(); UseCustomContent = true;
@@ -22,7 +22,7 @@ public partial class SettingsDialog : StandardDialog
         _fullscreen.Pressed += () => _settings.SetDisplayMode(true);
         _windowed.Pressed += () => _settings.SetDisplayMode(false);
 
-        _value = new Label(); CustomContent.AddChild(_value);
+        _volumeLabel = new Label(); CustomContent.AddChild(_volumeLabel);
         _volume = new HSlider { Name="Volume", MinValue=0, MaxValue=100, Step=1, CustomMinimumSize=new Vector2(0,36), FocusMode=FocusModeEnum.All }; CustomContent.AddChild(_volume);
         // Step=1 keeps the value whole, so the int cast drops nothing.
         _volume.ValueChanged += v => _settings.SetVolume((int)v);
@@ -54,7 +54,7 @@ public partial class SettingsDialog : StandardDialog
         // would call back into _settings and could re-enter Refresh.
         _fullscreen.SetPressedNoSignal(_settings.Fullscreen); _windowed.SetPressedNoSignal(!_settings.Fullscreen);
         _volume.SetValueNoSignal(_settings.Settings.Volume); _mute.SetPressedNoSignal(_settings.Settings.Muted);
-        _value.Text = $"SOUND VOLUME: {_settings.Settings.Volume}%";
+        _volumeLabel.Text = $"SOUND VOLUME: {_settings.Settings.Volume}%";
         _statistics.SetPressedNoSignal(_settings.ShareGameplayStatistics);
     }
     public void Open()

@@ -25,12 +25,12 @@ public static class SharedArtwork
             // under 32.
             panel.Resized += () => { frame.Size = panel.Size / frame.Scale.X; backing.Size = (panel.Size - new Vector2(32,32)).Max(Vector2.Zero); };
         }
-        var texture = host.GetNode<NinePatchRect>("Frame");
-        texture.Scale = new Vector2(scale,scale); texture.Texture = GD.Load<Texture2D>(path); texture.DrawCenter = center;
-        texture.PatchMarginLeft = texture.PatchMarginRight = texture.PatchMarginTop = texture.PatchMarginBottom = sourceBorder;
+        var ninePatch = host.GetNode<NinePatchRect>("Frame");
+        ninePatch.Scale = new Vector2(scale,scale); ninePatch.Texture = GD.Load<Texture2D>(path); ninePatch.DrawCenter = center;
+        ninePatch.PatchMarginLeft = ninePatch.PatchMarginRight = ninePatch.PatchMarginTop = ninePatch.PatchMarginBottom = sourceBorder;
         // A scale of .5 on a 300x200 panel gives a 600x400 frame. The backing is hidden when the
         // frame draws its own center.
-        texture.Size = panel.Size / scale; host.GetNode<ColorRect>("Backing").Visible = !center;
+        ninePatch.Size = panel.Size / scale; host.GetNode<ColorRect>("Backing").Visible = !center;
         host.GetNode<ColorRect>("Backing").Size = (panel.Size - new Vector2(32,32)).Max(Vector2.Zero);
     }
 }

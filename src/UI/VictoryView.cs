@@ -99,7 +99,7 @@ public partial class VictoryView : Control
         // The lines panel fades out over 0.9 s from FinalStart. For example, Elapsed = FinalStart
         // + 0.45 gives alpha 0.5. Before FinalStart the ratio is negative and clamps to 0, so
         // alpha is 1. The panel stays hidden while there are no lines.
-        float opening=1-Mathf.Clamp((float)(Timeline.Elapsed-Timeline.FinalStart)/.9f,0,1); ((CanvasItem)_lines.GetParent()).Modulate=new(1,1,1,Timeline.LineCount==0?0:opening);
+        float linesOpacity=1-Mathf.Clamp((float)(Timeline.Elapsed-Timeline.FinalStart)/.9f,0,1); ((CanvasItem)_lines.GetParent()).Modulate=new(1,1,1,Timeline.LineCount==0?0:linesOpacity);
         _faceMaterial.SetShaderParameter("progress",Timeline.FaceProgress); _face.Visible=Timeline.FaceProgress>0; _finalLine.Text=Timeline.FinalLine;
         _thankYou.Modulate=new(1,1,1,Timeline.ThankYouOpacity); _skip.Visible=Timeline.CanSkip;
         // The layer's Visible flag makes this branch, and its fade, run only once.

@@ -68,22 +68,22 @@ public partial class HelpArticle : VBoxContainer
             readingMargin.AddThemeConstantOverride("margin_left", margin);
             readingMargin.AddThemeConstantOverride("margin_right", margin);
         };
-        var viewport = HelpVisuals.Column(22);
-        viewport.Name = "Sections";
-        readingMargin.AddChild(viewport);
+        var sections = HelpVisuals.Column(22);
+        sections.Name = "Sections";
+        readingMargin.AddChild(sections);
 
         // A topic with no sections shows only this notice. Nothing after this point is built for
         // it.
         if (!topic.Available)
         {
-            viewport.AddChild(HelpVisuals.Text("CONTENT PENDING", 26, true));
-            viewport.AddChild(HelpVisuals.Text("This topic is not available yet. The three Getting Started articles are ready to read.", 20, true));
+            sections.AddChild(HelpVisuals.Text("CONTENT PENDING", 26, true));
+            sections.AddChild(HelpVisuals.Text("This topic is not available yet. The three Getting Started articles are ready to read.", 20, true));
             return;
         }
         foreach (var section in topic.Sections)
         {
             var box = HelpVisuals.Column(12);
-            viewport.AddChild(box);
+            sections.AddChild(box);
             var heading = HelpVisuals.Text(section.Heading, 24, true);
             heading.Modulate = HelpVisuals.Cyan;
             box.AddChild(heading);

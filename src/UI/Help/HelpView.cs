@@ -33,7 +33,7 @@ public partial class HelpView : Control
    bool reference=group.Key=="REFERENCE";
    PanelContainer panel=HelpVisuals.Panel("category_panel",24);panel.Name=group.Key.Replace(" ","");panel.SizeFlagsHorizontal=SizeFlags.ExpandFill;panel.SizeFlagsVertical=SizeFlags.ExpandFill;_landing.AddChild(panel);
    var inner=HelpVisuals.Column(10);panel.AddChild(inner);
-   var cyan=HelpVisuals.Text(group.Key,18,true);cyan.Modulate=HelpVisuals.Cyan;inner.AddChild(cyan);
+   var categoryTitle=HelpVisuals.Text(group.Key,18,true);categoryTitle.Modulate=HelpVisuals.Cyan;inner.AddChild(categoryTitle);
    // Reference panels lay tiles out two per row, so the count is rounded up. Other panels use one
    // tile per row. For example, 5 reference topics give (5+1)/2 = 3 rows.
    int cellRows=(group.Count()+(reference?1:0))/(reference?2:1);
@@ -77,7 +77,7 @@ public partial class HelpView : Control
  private Button CreateTopic(HelpTopic topic,bool reference){
   var button=new Button{Name=topic.Id,CustomMinimumSize=new(0,44),SizeFlagsHorizontal=SizeFlags.ExpandFill,SizeFlagsVertical=SizeFlags.ShrinkCenter,MouseDefaultCursorShape=Control.CursorShape.PointingHand,TooltipText=topic.Available?"Read article":"Content pending"};
   // Only the resting state differs by category. Hover and pressed share the highlighted tile.
-  var layouts=new[]{"normal","hover","pressed","hover_pressed"};foreach(var state in layouts){string file=state=="normal"?(reference?"reference_tile":"topic_tile"):"topic_tile_highlighted";button.AddThemeStyleboxOverride(state,new StyleBoxTexture{Texture=GD.Load<Texture2D>("res://Assets/Images/Help/"+file+".png"),DrawCenter=false,TextureMarginLeft=18,TextureMarginRight=18,TextureMarginTop=12,TextureMarginBottom=12});}
+  var states=new[]{"normal","hover","pressed","hover_pressed"};foreach(var state in states){string file=state=="normal"?(reference?"reference_tile":"topic_tile"):"topic_tile_highlighted";button.AddThemeStyleboxOverride(state,new StyleBoxTexture{Texture=GD.Load<Texture2D>("res://Assets/Images/Help/"+file+".png"),DrawCenter=false,TextureMarginLeft=18,TextureMarginRight=18,TextureMarginTop=12,TextureMarginBottom=12});}
   button.AddThemeStyleboxOverride("focus",HudFocus.Style());
   var row=new HBoxContainer{MouseFilter=Control.MouseFilterEnum.Ignore};button.AddChild(row);
   row.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);row.OffsetLeft=14;row.OffsetRight=-14;row.OffsetTop=4;row.OffsetBottom=-4;

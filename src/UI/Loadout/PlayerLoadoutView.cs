@@ -452,14 +452,14 @@ public partial class PlayerLoadoutView : Control
                     // Records the dropped item's position before the drop, so selection can move
                     // to whatever takes that slot. For example, dropping index 3 of 4 leaves 3
                     // items, and the clamp selects index 2.
-                    int old = Array.IndexOf(SortedIds(), id);
+                    int droppedIndex = Array.IndexOf(SortedIds(), id);
                     LootDropResult result = _session.DropLoot(id);
                     // Selection moves only when the last copy is gone. While copies remain, the
                     // same id stays selected and its count drops.
                     if (result.Success && !_session.State.OwnedLootIds.Contains(id))
                     {
                         string[] remaining = SortedIds();
-                        SelectedId = remaining.Length == 0 ? null : remaining[Math.Clamp(old, 0, remaining.Length - 1)];
+                        SelectedId = remaining.Length == 0 ? null : remaining[Math.Clamp(droppedIndex, 0, remaining.Length - 1)];
                     }
                     Render();
                     // Set after Render, because Render clears the feedback text.

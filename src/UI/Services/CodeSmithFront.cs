@@ -105,12 +105,12 @@ public partial class CodeSmithFront : MarginContainer
         offers.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         offers.SizeFlagsStretchRatio = 1.4f;
         status.AddChild(offers);
-        var dealer = new VBoxContainer { Name = "Offers" };
-        offers.AddChild(dealer);
-        Register(dealer);
-        dealer.AddChild(programNavigation);
+        var offerColumn = new VBoxContainer { Name = "Offers" };
+        offers.AddChild(offerColumn);
+        Register(offerColumn);
+        offerColumn.AddChild(programNavigation);
         _gridScroll = new ScrollContainer { Name = "ProgramGridScroll", SizeFlagsVertical = SizeFlags.ExpandFill, HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled, FollowFocus = true };
-        dealer.AddChild(_gridScroll);
+        offerColumn.AddChild(_gridScroll);
         _grid = new GridContainer { Name = "ProgramGrid", Columns = 3, SizeFlagsHorizontal = SizeFlags.ExpandFill };
         _gridScroll.AddChild(_grid);
         _grid.AddThemeConstantOverride("h_separation", 8);
@@ -135,12 +135,12 @@ public partial class CodeSmithFront : MarginContainer
         var inspector = new VBoxContainer();
         inspector.AddThemeConstantOverride("separation", 4);
         detail.AddChild(inspector);
-        var top_info = new HBoxContainer();
-        inspector.AddChild(top_info);
+        var topInfo = new HBoxContainer();
+        inspector.AddChild(topInfo);
         _art = new TextureRect { Name = "ProgramArtwork", CustomMinimumSize = new Vector2(128, 128), ExpandMode = TextureRect.ExpandModeEnum.IgnoreSize, StretchMode = TextureRect.StretchModeEnum.KeepAspectCentered, TextureFilter = CanvasItem.TextureFilterEnum.LinearWithMipmaps };
-        top_info.AddChild(_art);
+        topInfo.AddChild(_art);
         var info = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
-        top_info.AddChild(info);
+        topInfo.AddChild(info);
         _name = Text(info, "ProgramName", "", 23); _name.AutowrapMode = TextServer.AutowrapMode.WordSmart;
         _metadata = Text(info, "ProgramMetadata", "", 15); _owned = Text(info, "ProgramOwned", "", 14);
         _summary = Text(inspector, "ProgramSummary", "", 16); _summary.AutowrapMode = TextServer.AutowrapMode.WordSmart;
@@ -168,11 +168,11 @@ public partial class CodeSmithFront : MarginContainer
             // id is declared inside the loop body, so each Pressed handler captures its own repair
             // id. Capturing i would read 3 once the loop had finished.
             var id = ServicePricing.RepairIds[i];
-            var buy = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
-            buttons.AddChild(buy);
-            _effective[i] = Text(buy, $"Effective{i}", "", 13);
+            var repairCell = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+            buttons.AddChild(repairCell);
+            _effective[i] = Text(repairCell, $"Effective{i}", "", 13);
             _repairs[i] = new SharedButton { Name = id, Compact = true };
-            buy.AddChild(_repairs[i]);
+            repairCell.AddChild(_repairs[i]);
             _repairs[i].Pressed += () =>
             {
                 // A press on a disabled button is dropped here. The id maps back to this same
@@ -400,8 +400,8 @@ public partial class CodeSmithFront : MarginContainer
         if (offer == null) return;
         // The offer id is captured, not the slot. The transaction targets that exact offer even if
         // stock moves before it runs.
-        var token = offer.OfferId;
-        Activate(() => _transaction(server => _session.State.PurchaseProgram(server, token, _session.Content)));
+        var offerId = offer.OfferId;
+        Activate(() => _transaction(server => _session.State.PurchaseProgram(server, offerId, _session.Content)));
     }
 
     /// <summary>

@@ -19,22 +19,22 @@ public partial class ProgramUpgradePicker : Control
         // Duplicate ids collapse into one row with a ×count, because every copy resolves to the
         // same level.
         foreach(var group in session.State.OwnedProgramIds.GroupBy(id=>id))
-        {var f=session.ResolveProgram(group.Key);var d=f.Definition;var row=new HBoxContainer();row.AddThemeConstantOverride("separation",16);_overlay.Content.AddChild(row);
+        {var resolved=session.ResolveProgram(group.Key);var d=resolved.Definition;var row=new HBoxContainer();row.AddThemeConstantOverride("separation",16);_overlay.Content.AddChild(row);
             var thumb=new TextureRect{TextureFilter=CanvasItem.TextureFilterEnum.LinearWithMipmaps,Texture=CombatArtwork.Program(d),CustomMinimumSize=new Vector2(72,72),ExpandMode=TextureRect.ExpandModeEnum.IgnoreSize,StretchMode=TextureRect.StretchModeEnum.KeepAspectCentered};row.AddChild(thumb);
             var text=new VBoxContainer{SizeFlagsHorizontal=Control.SizeFlags.ExpandFill};row.AddChild(text);
-            var title=new Label{Text=$"{d.Name} ×{group.Count()} / LEVEL {Roman(f.Level)}",AutowrapMode=TextServer.AutowrapMode.WordSmart};title.AddThemeFontSizeOverride("font_size",18);text.AddChild(title);
-            var hasNext=d.HasNextLevel(f.Level);
+            var title=new Label{Text=$"{d.Name} ×{group.Count()} / LEVEL {Roman(resolved.Level)}",AutowrapMode=TextServer.AutowrapMode.WordSmart};title.AddThemeFontSizeOverride("font_size",18);text.AddChild(title);
+            var hasNext=d.HasNextLevel(resolved.Level);
             // Fallback order: next-level preview, then scalable cap, then authored max, then no
             // upgrades at all.
-            string status=hasNext?$"{Roman(f.Level)} → {Roman(f.Level+1)}: {ProgramText.Summary(d.AtLevel(f.Level+1),true)}":d.IsScalable?"TECHNICAL CAP 99 — NOT GAMEPLAY MAX":d.Upgrades.Count>0?"MAX LEVEL":"LEVEL I ONLY / NO AUTHORED UPGRADES";
-            if(d.IsScalable&&hasNext)status=$"Unlimited upgrades. / {ServicePricing.PlaytestUpgradePrice(d,f.Level)} CR PER LEVEL\n"+status;
+            string status=hasNext?$"{Roman(resolved.Level)} → {Roman(resolved.Level+1)}: {ProgramText.Summary(d.AtLevel(resolved.Level+1),true)}":d.IsScalable?"TECHNICAL CAP 99 — NOT GAMEPLAY MAX":d.Upgrades.Count>0?"MAX LEVEL":"LEVEL I ONLY / NO AUTHORED UPGRADES";
+            if(d.IsScalable&&hasNext)status=$"Unlimited upgrades. / {ServicePricing.PlaytestUpgradePrice(d,resolved.Level)} CR PER LEVEL\n"+status;
             var detail=new Label{Text=$"{ProgramText.Summary(d,true)}\n{status}",AutowrapMode=TextServer.AutowrapMode.WordSmart};detail.AddThemeFontSizeOverride("font_size",14);text.AddChild(detail);
             // Only rows with a next level get a button. Price depends on the current level.
             // Credits equal to the price still allow the purchase.
-            if(!hasNext)continue;int price=ServicePricing.PlaytestUpgradePrice(d,f.Level);var buy=new SharedButton{Name="Upgrade_"+group.Key,Text=$"UPGRADE / {price} CR",Compact=true,Disabled=session.State.Credits<price};
+            if(!hasNext)continue;int price=ServicePricing.PlaytestUpgradePrice(d,resolved.Level);var buy=new SharedButton{Name="Upgrade_"+group.Key,Text=$"UPGRADE / {price} CR",Compact=true,Disabled=session.State.Credits<price};
             // Disabling on press blocks a second purchase before the caller refreshes. The
             // captured level is the pre-upgrade level.
-            row.AddChild(buy);if(buy.Disabled)buy.TooltipText="Insufficient Credits.";string id=group.Key;int level=f.Level;buy.Pressed+=()=>{buy.Disabled=true;upgrade(id,level);};}
+            row.AddChild(buy);if(buy.Disabled)buy.TooltipText="Insufficient Credits.";string id=group.Key;int level=resolved.Level;buy.Pressed+=()=>{buy.Disabled=true;upgrade(id,level);};}
         _overlay.Open();}
     /// <summary>
     /// Only levels 1–3 become numerals; 4 renders as "4".
