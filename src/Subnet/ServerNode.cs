@@ -149,9 +149,9 @@ public partial class ServerNode : Button
         _artwork.SelfModulate = locked ? new Color(.7f, .76f, .8f) : Colors.White;
         _badge.Visible = locked || controlled; _badge.Modulate = Colors.White;
         _badge.Texture = locked
-            ? GD.Load<Texture2D>("res://Assets/Images/Subnet/Overlays/locked.png")
+            ? GD.Load<Texture2D>(ServerPresentation.LockedOverlay)
             : controlled
-                ? GD.Load<Texture2D>("res://Assets/Images/Subnet/Overlays/controlled.png")
+                ? GD.Load<Texture2D>(ServerPresentation.ControlledOverlay)
                 : null;
         // Per-frame processing runs only while a mainframe is neither locked nor hacked. At other
         // times _phase does not advance and no pulse is drawn.

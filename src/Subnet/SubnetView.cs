@@ -31,7 +31,7 @@ public partial class SubnetView : Control
     {
         // The pulse only runs at full alert. Alpha swings between 0.16 and 0.36. It edits the
         // styleboxes that RefreshView recreates, so each refresh briefly restores 0.30.
-        if (_state == null || _state.Alert < 10) return;
+        if (_state == null || _state.Alert < SubnetRules.MaximumAlert) return;
         _alertPulse += (float)delta;
         float alpha = 0.26f + 0.10f * Mathf.Sin(_alertPulse * 2.2f);
         foreach (var segment in GetNode<HBoxContainer>("%AlertMeter").GetChildren(false).OfType<Panel>())
@@ -85,7 +85,7 @@ public partial class SubnetView : Control
         // This runs once after the first layout, in case Resized has not fired yet.
         Callable.From(() => { header.CustomMinimumSize = new Vector2(0, header.Size.X * 214f / 2167f); }).CallDeferred();
         var meter = GetNode<HBoxContainer>("%AlertMeter"); meter.SizeFlagsVertical = SizeFlags.Fill; meter.AddThemeConstantOverride("separation", 6);
-        for (int i = 0; i < 10; i++) meter.AddChild(new Panel { SizeFlagsHorizontal = SizeFlags.ExpandFill, MouseFilter = MouseFilterEnum.Ignore });
+        for (int i = 0; i < SubnetRules.MaximumAlert; i++) meter.AddChild(new Panel { SizeFlagsHorizontal = SizeFlags.ExpandFill, MouseFilter = MouseFilterEnum.Ignore });
         try
         {
             GetNode<GameSession>("/root/GameSession").InitializePrototype();
@@ -144,7 +144,7 @@ public partial class SubnetView : Control
         GetNode<Label>("%PersistentStats").Text = $"CREDITS  {_state.Credits}";
         GetNode<Label>("Margin/Layout/Header/IntegrityStats").Text = $"INTEGRITY  {_state.Integrity}/{_state.MaxIntegrity}";
         // At 10 or more the meter is red, from 6 to 9 it is amber, and below 6 it is cyan.
-        var alertColor = new Color(_state.Alert >= 10 ? "ff2948" : _state.Alert >= 6 ? "e9ad75" : "45d6dd");
+        var alertColor = new Color(_state.Alert >= SubnetRules.MaximumAlert ? "ff2948" : _state.Alert >= 6 ? "e9ad75" : "45d6dd");
         GetNode<Label>("%AlertValue").Text = ""; GetNode<Label>("%AlertValue").Hide(); int segment = 0;
         foreach (var indicator in GetNode<HBoxContainer>("%AlertMeter").GetChildren(false).OfType<Panel>())
         {
@@ -153,7 +153,7 @@ public partial class SubnetView : Control
             bool lit = segment++ < _state.Alert;
             indicator.AddThemeStyleboxOverride("panel", new StyleBoxFlat { BgColor = lit ? alertColor : new Color("203642"), BorderColor = lit ? alertColor.Lightened(.15f) : new Color("36505b"), BorderWidthLeft = 1, BorderWidthRight = 1, BorderWidthTop = 1, BorderWidthBottom = 1, CornerRadiusTopLeft = 2, CornerRadiusTopRight = 2, CornerRadiusBottomLeft = 2, CornerRadiusBottomRight = 2, ShadowColor = new Color(alertColor, lit ? .30f : 0), ShadowSize = lit ? (_state.Alert >= 10 ? 5 : 3) : 0 });
         }
-        GetNode<Label>("%MainframeNotice").Text = _state.MainframeControlled ? "MAINFRAME CONTROLLED" : _state.Alert >= 10 ? "MAINFRAME EXPOSED / ORDINARY TARGETS LOCKED" : "MAINFRAME LOCKED / ALERT 10 REQUIRED";
+        GetNode<Label>("%MainframeNotice").Text = _state.MainframeControlled ? "MAINFRAME CONTROLLED" : _state.Alert >= SubnetRules.MainframeUnlockAlert ? "MAINFRAME EXPOSED / ORDINARY TARGETS LOCKED" : "MAINFRAME LOCKED / ALERT 10 REQUIRED";
         GetNode<Label>("%MainframeNotice").Modulate = alertColor; GetNode<Label>("%MainframeNotice").Visible = false;
         foreach (var pair in _nodes) pair.Value.Refresh(pair.Key == _selectedId);
         if (_selectedId != null) _info.ShowServer(_nodes[_selectedId].Server, _state.Alert);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CyberHacker.Game;
 using CyberHacker.Persistence;
+using CyberHacker.Subnet;
 using CyberHacker.UI.Menu;
 using Godot;
 
@@ -242,7 +243,7 @@ public partial class MainMenu : Control
 		HBoxContainer track = GetNode<HBoxContainer>("%Track");
 		// Five subnet steps with a connector before each step after the first, giving four
 		// connectors.
-		for (int index = 1; index <= 5; index++)
+		for (int index = 1; index <= Data.SubnetGenerator.TotalSubnets; index++)
 		{
 			if (index > 1) track.AddChild(new TextureRect
 			{
@@ -352,14 +353,14 @@ public partial class MainMenu : Control
 		if (!active) return;
 		GetNode<Label>("%CurrentSubnet").Text = state!.CurrentSubnet.ToString("00");
 		GetNode<Label>("%IntegrityValue").Text = $"{state.Integrity} / {state.MaxIntegrity}";
-		GetNode<Label>("%AlertValue").Text = $"{state.Alert} / {10}";
+		GetNode<Label>("%AlertValue").Text = $"{state.Alert} / {SubnetRules.MaximumAlert}";
 		GetNode<Label>("%CreditsValue").Text = state.Credits.ToString("N0");
 		GetNode<ProgressBar>("%IntegrityBar").MaxValue = state.MaxIntegrity;
 		GetNode<ProgressBar>("%IntegrityBar").Value = state.Integrity;
-		GetNode<ProgressBar>("%AlertBar").MaxValue = 10;
+		GetNode<ProgressBar>("%AlertBar").MaxValue = SubnetRules.MaximumAlert;
 		GetNode<ProgressBar>("%AlertBar").Value = state.Alert;
 		// At alert 10 or higher, the mainframe counts as exposed unless it is already controlled.
-		bool breachReady = state.Alert >= 10;
+		bool breachReady = state.Alert >= SubnetRules.MainframeUnlockAlert;
 		GetNode<Label>("%MainframeState").Text = state.MainframeControlled ? "CONTROLLED"
 			: breachReady ? "EXPOSED" : "LOCKED";
 		GetNode<Label>("%MainframeState").Modulate = state.MainframeControlled
@@ -367,7 +368,7 @@ public partial class MainMenu : Control
 			? new Color("70ffff") : new Color("a1b5bf");
 		GetNode<Label>("%MainframeHint").Text = state.MainframeControlled ? "Breach complete"
 			: breachReady ? "Ready to breach"
-				: $"Alert {10} required";
+				: $"Alert {SubnetRules.MainframeUnlockAlert} required";
 		GetNode<Label>("%RunHint").Text = state.HasPendingRewardReview
 			? "REWARD REVIEW PENDING" : state.TransitionPending
 			? "NEXT SUBNET READY"

@@ -147,7 +147,7 @@ public partial class RunProgressionView : Control
 		var track = new HBoxContainer { Name = "Track", Alignment = BoxContainer.AlignmentMode.Center };
 		panelBox.AddChild(track);
 		var stepScene = GD.Load<PackedScene>("res://Scenes/Main/MenuSubnetStep.tscn");
-		for (int number = 1; number <= 5; number++)
+		for (int number = 1; number <= SubnetGenerator.TotalSubnets; number++)
 		{
 			if (number > 1)
 			{

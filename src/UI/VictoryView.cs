@@ -120,7 +120,7 @@ public partial class VictoryView : Control
         var track=new HBoxContainer{Name="Track",Alignment=BoxContainer.AlignmentMode.Center}; column.AddChild(track); var scene=GD.Load<PackedScene>("res://Scenes/Main/MenuSubnetStep.tscn");
         // Five steps with a connector before every step but the first, which gives four
         // connectors.
-        for (int s=1;s<=5;s++){ if(s>1){var connector=Art($"Connector{s}","res://Assets/Images/Menu/Subnet/connector.png"); connector.CustomMinimumSize=new(65,78); connector.Modulate=new Color("6eeab0"); track.AddChild(connector);}
+        for (int s=1;s<=Data.SubnetGenerator.TotalSubnets;s++){ if(s>1){var connector=Art($"Connector{s}","res://Assets/Images/Menu/Subnet/connector.png"); connector.CustomMinimumSize=new(65,78); connector.Modulate=new Color("6eeab0"); track.AddChild(connector);}
             var step=scene.Instantiate<MenuSubnetStep>(); step.CustomMinimumSize=new(116,78); track.AddChild(step); step.Display(s,true,false); }
         var stage=new CenterContainer(); column.AddChild(stage);
         var summaryStage=new Control{Name="SummaryPanel",CustomMinimumSize=new(660,440)}; stage.AddChild(summaryStage);

@@ -16,7 +16,7 @@ public partial class LootLoadoutDialog : Control
     public Button? CancelAction { get; private set; }
     public Button EquipAction { get; private set; }=null!; public Button UnequipAction { get; private set; }=null!; public Button MoveLeftAction { get; private set; }=null!; public Button MoveRightAction { get; private set; }=null!;
     public GridContainer Inventory { get; private set; }=null!; public Label Details { get; private set; }=null!; public LootSlotView[] Slots { get; private set; } = [];
-    private string?[] _draft = new string?[6]; public IReadOnlyList<string?> Draft => Array.AsReadOnly(_draft);
+    private string?[] _draft = new string?[GameState.LootSlotCount]; public IReadOnlyList<string?> Draft => Array.AsReadOnly(_draft);
     public override void _Ready()
     {
         SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect); MouseFilter=MouseFilterEnum.Stop;
@@ -26,7 +26,7 @@ public partial class LootLoadoutDialog : Control
         _title=LabelAt("Title",new(350,24),new(500,28),22); _title.HorizontalAlignment=HorizontalAlignment.Center;
         LabelAt("EquippedTitle",new(60,93),new(1080,28),16).Text="CURRENT LOADOUT";
         var row=new HBoxContainer{Name="EquippedSlots",Position=new(70,134),Size=new(1060,136)};row.AddThemeConstantOverride("separation",18);_surface.AddChild(row);
-        Slots=[.. Enumerable.Range(0,6).Select(slot=>{var v=GD.Load<PackedScene>("res://Scenes/Loadout/LootSlot.tscn").Instantiate<LootSlotView>();row.AddChild(v);v.CustomMinimumSize=new(160,136);v.Selected+=SelectSlot;return v;})];
+        Slots=[.. Enumerable.Range(0,GameState.LootSlotCount).Select(slot=>{var v=GD.Load<PackedScene>("res://Scenes/Loadout/LootSlot.tscn").Instantiate<LootSlotView>();row.AddChild(v);v.CustomMinimumSize=new(160,136);v.Selected+=SelectSlot;return v;})];
         _detailArt=new TextureRect{Name="SelectedArtwork",Position=new(85,321),Size=new(130,87),ExpandMode=TextureRect.ExpandModeEnum.IgnoreSize,StretchMode=TextureRect.StretchModeEnum.KeepAspectCentered,MouseFilter=MouseFilterEnum.Ignore}; _surface.AddChild(_detailArt);
         var detailScroll=new ScrollContainer{Name="DetailScroll",Position=new(78,412),Size=new(177,180),HorizontalScrollMode=ScrollContainer.ScrollMode.Disabled};
         _surface.AddChild(detailScroll);Details=new Label{Name="Details",CustomMinimumSize=new(163,0),SizeFlagsHorizontal=SizeFlags.ExpandFill,AutowrapMode=TextServer.AutowrapMode.WordSmart};Details.AddThemeFontSizeOverride("font_size",15);detailScroll.AddChild(Details);

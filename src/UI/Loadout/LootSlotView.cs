@@ -86,7 +86,7 @@ public partial class LootSlotView : Control
 		_art.Texture = loot == null ? null : CombatArtwork.Definition("Loot", loot.Id);
 		CombatArtwork.ApplyArtworkFilter(_art);
 		Info.Visible = loot is not null;
-		Info.Details = loot is null ? "" : $"{loot.Name}\n{loot.Rarity.ToString().ToUpperInvariant()} / {PlayerText.Duration(loot.Duration)}\n{ServiceItemText.LootEffects(loot)}\n{loot.Description}" + (loot.Benefits?.Damage is not null ? "\nFixed Loot damage ignores Strengthened, Weakened,\nVulnerable and Program hit bonuses.\nFirewall and Bypass still apply." : "");
+		Info.Details = loot is null ? "" : $"{loot.Name}\n{loot.Rarity.ToString().ToUpperInvariant()} / {PlayerText.Duration(loot.Duration)}\n{ServiceItemText.LootEffects(loot)}\n{loot.Description}" + (loot.Benefits?.Damage is not null ? "\n" + PlayerText.FixedLootDamage : "");
 		// Replaces the whole details text built above for this one item.
 		if (loot?.Id == "packet_burst") Info.Details = $"{loot.Name}\n{loot.Benefits?.Damage} DAMAGE • ALL ENEMIES\nFixed damage, absorbed by Firewall.";
 		// Each Configure re-enables interaction and recomputes the tint.

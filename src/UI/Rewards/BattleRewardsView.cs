@@ -267,7 +267,7 @@ public partial class BattleRewardsView : Control
         _status.Visible = _status.Text.Length > 0;
         _continue.Text = cleared.Definition.Kind switch
         {
-            ServerKind.Mainframe => _session.State.CurrentSubnet == 5
+            ServerKind.Mainframe => _session.State.CurrentSubnet == SubnetGenerator.TotalSubnets
                 ? "COMPLETE RUN" : "CONTINUE TO NEXT SUBNET",
             ServerKind.Store => "ENTER STORE",
             ServerKind.CodeSmith => "ENTER CODE SMITH",

@@ -190,7 +190,7 @@ public partial class CodeSmithFront : MarginContainer
         _count = Text(managementColumn, "OwnedCount", "", 16);
         _managementReason = Text(managementColumn, "ManagementReason", "", 13);
         var actions = new HBoxContainer(); managementColumn.AddChild(actions);
-        _uninstall = new SharedButton { Name = "Uninstall", Text = $"UNINSTALL / {300} CR", Kind = SharedButtonKind.Destructive, Compact = true };
+        _uninstall = new SharedButton { Name = "Uninstall", Text = $"UNINSTALL / {ServicePricing.UninstallPrice} CR", Kind = SharedButtonKind.Destructive, Compact = true };
         actions.AddChild(_uninstall); _uninstall.Pressed += OpenPicker;
         _emptyUpgrades = new Label { Name = "NoUpgrades", Text = "NO AVAILABLE PROGRAM UPGRADES", Visible = false };
         // The empty-upgrades label sits in the grid after the six offer tiles. Upgrade tiles added
@@ -307,11 +307,11 @@ public partial class CodeSmithFront : MarginContainer
             _repairs[i].Disabled = !available || effective == 0 || session.State.Credits < price;
         }
         var owned = session.State.OwnedProgramIds.Count;
-        _count.Text = $"{owned} OWNED PROGRAMS / MINIMUM {5}";
+        _count.Text = $"{owned} OWNED PROGRAMS / MINIMUM {ServicePricing.MinimumPrograms}";
         // At least five programs must stay owned, and one removal costs 300 credits. With 6 owned,
         // one copy can go and 5 remain. With 5 owned, uninstall is blocked.
-        _managementReason.Text = owned <= 5 ? $"MINIMUM {5} / UNINSTALL UNAVAILABLE" : session.State.Credits < 300 ? $"INSUFFICIENT CREDITS / {300} REQUIRED" : $"Remove one owned copy for {300} Credits.";
-        _uninstall.Disabled = !available || owned <= 5 || session.State.Credits < 300;
+        _managementReason.Text = owned <= ServicePricing.MinimumPrograms ? $"MINIMUM {ServicePricing.MinimumPrograms} / UNINSTALL UNAVAILABLE" : session.State.Credits < ServicePricing.UninstallPrice ? $"INSUFFICIENT CREDITS / {ServicePricing.UninstallPrice} REQUIRED" : $"Remove one owned copy for {ServicePricing.UninstallPrice} Credits.";
+        _uninstall.Disabled = !available || owned <= ServicePricing.MinimumPrograms || session.State.Credits < ServicePricing.UninstallPrice;
         _upgrade.Disabled = !available;
         // Focus is grabbed only when nothing holds it, so a re-render never pulls focus away from
         // a control the player is on.

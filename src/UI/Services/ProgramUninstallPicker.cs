@@ -40,7 +40,7 @@ public partial class ProgramUninstallPicker : Control
         var content = new VBoxContainer();
         content.AddThemeConstantOverride("separation", 12); surface.AddChild(content);
         Text(content, "Header", "UNINSTALL PROGRAM", 26);
-        Text(content, "DeckRule", $"{session.State.OwnedProgramIds.Count} OWNED / MINIMUM {5} / {session.State.Credits:N0} CREDITS", 16);
+        Text(content, "DeckRule", $"{session.State.OwnedProgramIds.Count} OWNED / MINIMUM {ServicePricing.MinimumPrograms} / {session.State.Credits:N0} CREDITS", 16);
         var body = new HBoxContainer { SizeFlagsVertical = SizeFlags.ExpandFill };
         body.AddThemeConstantOverride("separation", 20); content.AddChild(body);
         var scroll = new ScrollContainer { Name = "ProgramBrowser", CustomMinimumSize = new Vector2(600, 380), SizeFlagsVertical = SizeFlags.ExpandFill, SizeFlagsHorizontal = SizeFlags.ExpandFill, HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled, FollowFocus = true };
@@ -62,13 +62,13 @@ public partial class ProgramUninstallPicker : Control
         _effect = Text(inner, "SelectedEffect", "Inspect a Program before uninstalling.", 16);
         _effect.SizeFlagsVertical = SizeFlags.ExpandFill;
         _copies = Text(inner, "SelectedCopy", "No selection. No copies will be removed.", 16);
-        Text(inner, "UninstallCost", $"COST / {300} CR", 20);
+        Text(inner, "UninstallCost", $"COST / {ServicePricing.UninstallPrice} CR", 20);
         _reason = Text(inner, "SelectionReason", "", 15); _reason.Modulate = new Color("ffc29a");
         var footer = new HBoxContainer { Alignment = BoxContainer.AlignmentMode.End };
         footer.AddThemeConstantOverride("separation", 16); content.AddChild(footer);
         _cancel = new SharedButton { Name = "CancelUninstall", Text = "CANCEL", Kind = SharedButtonKind.Secondary };
         footer.AddChild(_cancel);
-        _confirm = new SharedButton { Name = "ConfirmUninstall", Text = $"UNINSTALL — {300} CR", Kind = SharedButtonKind.Destructive, Disabled = true };
+        _confirm = new SharedButton { Name = "ConfirmUninstall", Text = $"UNINSTALL — {ServicePricing.UninstallPrice} CR", Kind = SharedButtonKind.Destructive, Disabled = true };
         footer.AddChild(_confirm);
         Confirmation = new StandardDialog { Name = "UninstallConfirmation" };
         AddChild(Confirmation);
@@ -102,7 +102,7 @@ public partial class ProgramUninstallPicker : Control
             string programId = _selected;
             // The remaining count reflects the single copy removed. For example, 8 owned reads "7
             // Programs remain".
-            Confirmation.Present(DialogVariant.Destructive, "UNINSTALL PROGRAM?", "Remove ONE copy of " + session.ResolveProgram(programId).Definition.Name + "?", $"{300} Credits / {session.State.OwnedProgramIds.Count - 1} Programs remain. Shared level is retained.", "UNINSTALL", "CANCEL", () =>
+            Confirmation.Present(DialogVariant.Destructive, "UNINSTALL PROGRAM?", "Remove ONE copy of " + session.ResolveProgram(programId).Definition.Name + "?", $"{ServicePricing.UninstallPrice} Credits / {session.State.OwnedProgramIds.Count - 1} Programs remain. Shared level is retained.", "UNINSTALL", "CANCEL", () =>
             {
                 // The eligibility check runs again when the player accepts, because conditions can
                 // lapse while the confirmation is showing.
@@ -138,7 +138,7 @@ public partial class ProgramUninstallPicker : Control
         // Reasons are checked in priority order: service, minimum, credits, selection. Only the
         // first that fails is shown. The check is "<= 5", so removal needs at least 6 owned, which
         // means at least 5 always remain. For example, 6 owned allows removal and leaves 5.
-        _reason.Text = !_session.CanUseActiveService(ServerKind.CodeSmith) ? "SERVICE UNAVAILABLE / FINISH SAVE RETRY" : _session.State.OwnedProgramIds.Count <= 5 ? $"MINIMUM {5} PROGRAMS REQUIRED" : _session.State.Credits < 300 ? "INSUFFICIENT CREDITS" : _selected == null || !_session.State.OwnedProgramIds.Contains(_selected) ? "SELECT A PROGRAM" : "";
+        _reason.Text = !_session.CanUseActiveService(ServerKind.CodeSmith) ? "SERVICE UNAVAILABLE / FINISH SAVE RETRY" : _session.State.OwnedProgramIds.Count <= ServicePricing.MinimumPrograms ? $"MINIMUM {ServicePricing.MinimumPrograms} PROGRAMS REQUIRED" : _session.State.Credits < ServicePricing.UninstallPrice ? "INSUFFICIENT CREDITS" : _selected == null || !_session.State.OwnedProgramIds.Contains(_selected) ? "SELECT A PROGRAM" : "";
         // Confirm is enabled only when no reason text is set.
         _confirm.Disabled = _closing || _reason.Text.Length > 0;
     }
