@@ -57,8 +57,7 @@ public partial class SubnetView : Control
             return;
         }
         GetNode<Label>("%SubnetIdentity").Text = _state.SubnetName;
-        var headingFont = CombatTypography.SecondaryFont();
-        GetNode<Label>("%SubnetIdentity").AddThemeFontOverride("font", headingFont);
+        GetNode<Label>("%SubnetIdentity").AddThemeFontOverride("font", CombatTypography.SecondaryFont());
         GetNode<Label>("%SubnetIdentity").AddThemeFontSizeOverride("font_size", 20);
         GetNode<Label>("%SubnetIdentity").AddThemeColorOverride("font_color", new Color("a9cad6"));
         GetNode<Label>("%PersistentStats").AddThemeFontOverride("font", new SystemFont { FontNames = CombatTypography.HeadingFamilies, FontWeight = 600, FontStretch = 75 });

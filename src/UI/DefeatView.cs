@@ -49,7 +49,7 @@ namespace CyberHacker.UI;public partial class DefeatView:Control{private Game.Ga
  /// </summary>
  private MenuAction Action(Node parent,string name,string text,bool primary){var button=new MenuAction{Name=name,Text=text,IconName=name=="ResultsButton"?"icon_stats":""};parent.AddChild(button);button.Owner=this;button.UniqueNameInOwner=true;button.SetPrimary(primary);button.CustomMinimumSize=new Vector2(250,60);button.Modulate=primary?new Color(.90f,.80f,.75f):new Color(.67f,.68f,.70f);return button;}
  private Label Text(Node parent,string name,string value,int size,string color){var label=new Label{Name=name,Text=value,MouseFilter=MouseFilterEnum.Ignore};label.AddThemeFontSizeOverride("font_size",size);label.AddThemeColorOverride("font_color",new Color(color));parent.AddChild(label);label.Owner=this;label.UniqueNameInOwner=true;return label;}
- private static TextureRect Art(string name,string path){var rect=new TextureRect{Name=name,Texture=GD.Load<Texture2D>(path),ExpandMode=TextureRect.ExpandModeEnum.IgnoreSize,StretchMode=TextureRect.StretchModeEnum.KeepAspectCentered,MouseFilter=MouseFilterEnum.Ignore};return rect;}
+ private static TextureRect Art(string name,string path){return new TextureRect{Name=name,Texture=GD.Load<Texture2D>(path),ExpandMode=TextureRect.ExpandModeEnum.IgnoreSize,StretchMode=TextureRect.StretchModeEnum.KeepAspectCentered,MouseFilter=MouseFilterEnum.Ignore};}
  /// <summary>
  /// A blocked save makes this a silent no-op. That applies both to cancel and to the dialog's MAIN
  /// MENU action.

@@ -81,7 +81,7 @@ public partial class LootLoadoutDialog : Control
     public void UnequipSelected(){if(_selectedSlot<0||_draft[_selectedSlot]==null)return;_draft[_selectedSlot]=null;_selectedSlot=-1;Render();}
     private void Render()
     {
-        for(int i=0;i<Slots.Length;i++){int slot=i;var id=_draft[i];Slots[i].Configure(slot,id==null?null:_session!.Content.Loot[id],false,true);Slots[i].SetSelected(i==_selectedSlot);}
+        for(int i=0;i<Slots.Length;i++){var id=_draft[i];Slots[i].Configure(i,id==null?null:_session!.Content.Loot[id],false,true);Slots[i].SetSelected(i==_selectedSlot);}
         // Removing the buttons before freeing them keeps the deferred frees out of the grid being
         // rebuilt below.
         foreach(var child in Inventory.GetChildren(false)){Inventory.RemoveChild(child);child.QueueFree();}

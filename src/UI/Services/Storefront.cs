@@ -21,7 +21,7 @@ public partial class Storefront:MarginContainer {
   // from the panel on every resize.
   var creditsArt=new TextureRect{Texture=GD.Load<Texture2D>("res://Assets/Images/Store/credits_panel.png"),ExpandMode=TextureRect.ExpandModeEnum.IgnoreSize,StretchMode=TextureRect.StretchModeEnum.KeepAspectCentered,MouseFilter=Control.MouseFilterEnum.Ignore};artLayer.AddChild(creditsArt);credits.Resized+=()=>creditsArt.Size=credits.Size;
   var content=new Control{Name="CreditsSafeArea"};credits.AddChild(content);
-  var creditsCaption=(Control)Label(content,"CreditsCaption","CREDITS",13);creditsCaption.AnchorLeft=0.23f;creditsCaption.AnchorRight=0.5f;creditsCaption.AnchorTop=.28f;creditsCaption.AnchorBottom=.72f;
+  var creditsCaption=Label(content,"CreditsCaption","CREDITS",13);creditsCaption.AnchorLeft=0.23f;creditsCaption.AnchorRight=0.5f;creditsCaption.AnchorTop=.28f;creditsCaption.AnchorBottom=.72f;
   var creditValue=Label(content,"Credits","",23);creditValue.AnchorLeft=.54f;creditValue.AnchorRight=.87f;creditValue.AnchorTop=.28f;creditValue.AnchorBottom=.72f;creditValue.HorizontalAlignment=HorizontalAlignment.Center;creditValue.Resized+=FitCredits;
  // _purchasing is cleared on a deferred call, so a second press in the same frame is ignored. The
  // finally block clears it even if the callback throws. A sale passes the current owned count of
