@@ -14,21 +14,21 @@ public partial class CombatView
         if (!IsInstanceValid(_opponentCover) || !IsInstanceValid(_opponentCoverFrame) || !IsInstanceValid(_opponentCoverOverlay) || !IsInstanceValid(_opponentTokens) || !IsInstanceValid(_adversaryCards) || !IsInstanceValid(_globalEffects)) return;
         // In defence mode the overlay drops all margins and the cover image is shown. In other
         // modes the cover is hidden.
-        bool repulsor = _battle.State.Mode == CombatMode.DefendEnemyServer;
+        bool defending = _battle.State.Mode == CombatMode.DefendEnemyServer;
         // Width comes from height at the 464:810 art ratio. A 400px-tall overlay gives about
         // 229x226. The minimums keep it visible before layout, when the size is still zero.
         _opponentCover.Size = _opponentCoverFrame.Size = new Vector2(Mathf.Max(20f, _opponentCoverOverlay.Size.Y * (464f / 810f)), Mathf.Max(28f, _opponentCoverOverlay.Size.Y * 0.565f));
-        _opponentCoverOverlay.AddThemeConstantOverride("margin_left", repulsor ? 0 : Mathf.RoundToInt(_opponentCoverOverlay.Size.Y * 0.555f));
-        _opponentCoverOverlay.AddThemeConstantOverride("margin_top", repulsor ? 0 : Mathf.RoundToInt(_opponentCoverOverlay.Size.Y * 0.268f));
-        _opponentCoverOverlay.AddThemeConstantOverride("margin_bottom", repulsor ? 0 : Mathf.RoundToInt(_opponentCoverOverlay.Size.Y * 0.368f));
-        _opponentCoverOverlay.AddThemeConstantOverride("margin_right", repulsor ? 0 : Mathf.RoundToInt(_opponentCoverOverlay.Size.Y * 0.037f));
+        _opponentCoverOverlay.AddThemeConstantOverride("margin_left", defending ? 0 : Mathf.RoundToInt(_opponentCoverOverlay.Size.Y * 0.555f));
+        _opponentCoverOverlay.AddThemeConstantOverride("margin_top", defending ? 0 : Mathf.RoundToInt(_opponentCoverOverlay.Size.Y * 0.268f));
+        _opponentCoverOverlay.AddThemeConstantOverride("margin_bottom", defending ? 0 : Mathf.RoundToInt(_opponentCoverOverlay.Size.Y * 0.368f));
+        _opponentCoverOverlay.AddThemeConstantOverride("margin_right", defending ? 0 : Mathf.RoundToInt(_opponentCoverOverlay.Size.Y * 0.037f));
         _opponentTokens.Position = new Vector2(_opponentCoverOverlay.Size.X * 0.571f, _opponentCoverOverlay.Size.Y * 0.328f);
         _opponentTokens.Size = new Vector2(_opponentCoverOverlay.Size.X * 0.429f, _opponentCoverOverlay.Size.Y * 0.263f);
         _adversaryCards.Position = new Vector2(_opponentCoverOverlay.Size.X * 0.042f, _opponentCoverOverlay.Size.Y * 0.303f);
         _adversaryCards.Size = new Vector2(_opponentCoverOverlay.Size.X * 0.500f, _opponentCoverOverlay.Size.Y * 0.538f);
-        _opponentCover.Visible = repulsor;
+        _opponentCover.Visible = defending;
         // X is kept; only the vertical offset depends on mode.
-        _globalEffects.Position = new Vector2(_globalEffects.Position.X, repulsor ? 0f : _opponentCoverFrame.Size.Y * 0.24f);
+        _globalEffects.Position = new Vector2(_globalEffects.Position.X, defending ? 0f : _opponentCoverFrame.Size.Y * 0.24f);
         _globalEffects.Size = new Vector2(_opponentCoverOverlay.Size.X * 0.39f, _opponentCoverOverlay.Size.Y * 0.19f);
         // Corner icons are positioned relative to other controls, so they run after the main
         // layout.

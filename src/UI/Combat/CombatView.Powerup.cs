@@ -31,29 +31,29 @@ public partial class CombatView
         // The voice starts only after the overlay is fully shown.
         AudioManager.Instance?.Voice(AudioEvent.LovelaceRewards);
         var panel = _canvas!.GetNode<Control>("ClaimBoxPanel");
-        var tween1 = CreateTween();
-        tween1.SetParallel();
-        tween1.TweenProperty(panel, "modulate:a", 1.0, 0.35);
-        tween1.TweenProperty(panel, "scale", Vector2.One, 0.35).SetTrans(Tween.TransitionType.Back).SetEase(Tween.EaseType.Out);
-        await ToSignal(tween1, Tween.SignalName.Finished);
+        var panelTween = CreateTween();
+        panelTween.SetParallel();
+        panelTween.TweenProperty(panel, "modulate:a", 1.0, 0.35);
+        panelTween.TweenProperty(panel, "scale", Vector2.One, 0.35).SetTrans(Tween.TransitionType.Back).SetEase(Tween.EaseType.Out);
+        await ToSignal(panelTween, Tween.SignalName.Finished);
         AudioManager.Instance!.Sound(AudioEventClip.ClaimBoxAppears);
         await Task.Delay(100);
-        var tween2 = CreateTween();
-        tween2.SetParallel();
-        tween2.TweenProperty(ClaimBox, "modulate:a", 1.0, 0.35);
-        tween2.TweenProperty(ClaimBoxMachine, "modulate:a", 1.0, 0.35);
-        tween2.TweenProperty(ClaimBox, "scale", Vector2.One, 0.35).SetTrans(Tween.TransitionType.Back).SetEase(Tween.EaseType.Out);
-        await ToSignal(tween2, Tween.SignalName.Finished);
-        var r = ResolveActionButton(BtnContinueAfterClaim, "Continue");
-        r.Visible = true;
-        r.Modulate = new Color(1, 1, 1, 0);
-        r.Scale = new Vector2(0.6f, 0.6f);
+        var boxTween = CreateTween();
+        boxTween.SetParallel();
+        boxTween.TweenProperty(ClaimBox, "modulate:a", 1.0, 0.35);
+        boxTween.TweenProperty(ClaimBoxMachine, "modulate:a", 1.0, 0.35);
+        boxTween.TweenProperty(ClaimBox, "scale", Vector2.One, 0.35).SetTrans(Tween.TransitionType.Back).SetEase(Tween.EaseType.Out);
+        await ToSignal(boxTween, Tween.SignalName.Finished);
+        var continueButton = ResolveActionButton(BtnContinueAfterClaim, "Continue");
+        continueButton.Visible = true;
+        continueButton.Modulate = new Color(1, 1, 1, 0);
+        continueButton.Scale = new Vector2(0.6f, 0.6f);
         // The pivot is set after Size is known so the scale-in stays centred.
-        r.PivotOffset = r.Size * 0.5f;
-        var tween3 = CreateTween();
-        tween3.SetParallel();
-        tween3.TweenProperty(r, "modulate:a", 1.0, 0.3);
-        tween3.TweenProperty(r, "scale", Vector2.One, 0.3).SetTrans(Tween.TransitionType.Back).SetEase(Tween.EaseType.Out);
-        await ToSignal(tween3, Tween.SignalName.Finished);
+        continueButton.PivotOffset = continueButton.Size * 0.5f;
+        var buttonTween = CreateTween();
+        buttonTween.SetParallel();
+        buttonTween.TweenProperty(continueButton, "modulate:a", 1.0, 0.3);
+        buttonTween.TweenProperty(continueButton, "scale", Vector2.One, 0.3).SetTrans(Tween.TransitionType.Back).SetEase(Tween.EaseType.Out);
+        await ToSignal(buttonTween, Tween.SignalName.Finished);
     }
 }

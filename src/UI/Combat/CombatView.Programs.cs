@@ -56,12 +56,12 @@ public partial class CombatView
         }
 
         // The box is one fifth of the PlayerRAM width and half its height: 1000x200 gives 200x100.
-        Vector2 amount = new(_canvas!.GetNode<Control>("PlayerRAM").Size.X / 5f, _canvas.GetNode<Control>("PlayerRAM").Size.Y / 2f);
-        source!.CustomMinimumSize = source.Size = amount;
+        Vector2 boxSize = new(_canvas!.GetNode<Control>("PlayerRAM").Size.X / 5f, _canvas.GetNode<Control>("PlayerRAM").Size.Y / 2f);
+        source!.CustomMinimumSize = source.Size = boxSize;
         // The pivot is folded into Position so resetting it to zero does not move the control.
         source.Position -= source.PivotOffset;
         source.PivotOffset = Vector2.Zero;
-        ((Control)source.GetChild(0)).Size = amount * 1.3333334f;
+        ((Control)source.GetChild(0)).Size = boxSize * 1.3333334f;
         ProgramView inject = CorruptInjectionSlot(batch, target);
         inject.BaseAttack = batch.Pulse.ToString();
         Control targetControl = _ramSlots[6];
@@ -76,12 +76,12 @@ public partial class CombatView
         var tween = CreateTween().SetParallel();
         tween.TweenProperty(_stageRow, ThemeProperty.Name, earlier, 0.25).SetEase(Tween.EaseType.Out);
         Vector2 injectionPosition = targetControl.Position + new Vector2(
-            amount.X * Godot.Mathf.Sign(_ramSlots[5].Position.X - _ramSlots[6].Position.X),
-            Godot.Mathf.Sign(_ramSlots[5].Position.Y - _ramSlots[6].Position.Y) * amount.Y * 0.95f);
+            boxSize.X * Godot.Mathf.Sign(_ramSlots[5].Position.X - _ramSlots[6].Position.X),
+            Godot.Mathf.Sign(_ramSlots[5].Position.Y - _ramSlots[6].Position.Y) * boxSize.Y * 0.95f);
         // Falls back to the shared RAM box when CreateBox yields null.
         Box copy = new(CreateBox(inject, false, false, null) ?? _ramBox!);
         _ramSlots[6].AddChild(copy);
-        copy.Box.MouseFilter = MouseFilterEnum.Ignore; copy.Size = amount / 0.75f;
+        copy.Box.MouseFilter = MouseFilterEnum.Ignore; copy.Size = boxSize / 0.75f;
         copy.Box.Size = copy.Size; copy.Box.Position += copy.Box.PivotOffset; copy.Box.PivotOffset = Vector2.Zero;
         copy.Position = injectionPosition;
         copy.Scale = new Vector2(0.65f, 0.65f);
