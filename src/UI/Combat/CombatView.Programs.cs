@@ -64,29 +64,29 @@ public partial class CombatView
         ((Control)source.GetChild(0)).Size = boxSize * 1.3333334f;
         ProgramView inject = CorruptInjectionSlot(batch, target);
         inject.BaseAttack = batch.Pulse.ToString();
-        Control targetControl = _ramSlots[6];
+        Control targetControl = _ramSlots[_remoteStageSlot];
 
         _ = PlayUi(AudioEventClip.CorruptInjection);
         Vector2 earlier = Vector2.Zero;
-        // Starts one step later when slot 6 already holds a selected program; always runs down to
-        // -11.
-        for (int delta = _selectedSlot == 6 && _selectedProgram is not null ? -1 : -2; delta >= -11; delta--)
+        // Starts one step later when the target's slot already holds a selected program; always runs
+        // down to -11.
+        for (int delta = _selectedSlot == _remoteStageSlot && _selectedProgram is not null ? -1 : -2; delta >= -11; delta--)
             earlier = CollectorTween(earlier, Mathf.Pow(_stageRow.GetSpacing(0), delta));
         earlier = CollectorTween(earlier, _stageRow.GetSpacing(0) / 2f);
         var tween = CreateTween().SetParallel();
         tween.TweenProperty(_stageRow, ThemeProperty.Name, earlier, 0.25).SetEase(Tween.EaseType.Out);
         Vector2 injectionPosition = targetControl.Position + new Vector2(
-            boxSize.X * Godot.Mathf.Sign(_ramSlots[5].Position.X - _ramSlots[6].Position.X),
-            Godot.Mathf.Sign(_ramSlots[5].Position.Y - _ramSlots[6].Position.Y) * boxSize.Y * 0.95f);
+            boxSize.X * Godot.Mathf.Sign(_ramSlots[Math.Max(0, _remoteStageSlot - 1)].Position.X - targetControl.Position.X),
+            Godot.Mathf.Sign(_ramSlots[Math.Max(0, _remoteStageSlot - 1)].Position.Y - targetControl.Position.Y) * boxSize.Y * 0.95f);
         // Falls back to the shared RAM box when CreateBox yields null.
         Box copy = new(CreateBox(inject, false, false, null) ?? _ramBox!);
-        _ramSlots[6].AddChild(copy);
+        targetControl.AddChild(copy);
         copy.Box.MouseFilter = MouseFilterEnum.Ignore; copy.Size = boxSize / 0.75f;
         copy.Box.Size = copy.Size; copy.Box.Position += copy.Box.PivotOffset; copy.Box.PivotOffset = Vector2.Zero;
         copy.Position = injectionPosition;
         copy.Scale = new Vector2(0.65f, 0.65f);
         copy.PivotOffset = copy.Size / 2f;
-        _ramInterfaces[6] = copy;
+        _ramInterfaces[_remoteStageSlot] = copy;
         // Hidden while the tween runs and shown only once it finishes.
         copy.Visible = false;
         tween.TweenProperty(copy, Node2D.PropertyName.Position.ToString(), targetControl.Position, 0.5).SetEase(Tween.EaseType.Out);
